@@ -1,0 +1,29 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+namespace JetUpdater;
+public sealed class PublicationClient:IDisposable{
+ /// <summary>
+ /// Redirects are off so a signed request is never forwarded elsewhere.
+ /// </summary>
+ private readonly UpdateTrust _trust;private readonly RSA _key;private readonly HttpClient _http; public PublicationClient(UpdateTrust trust,RSA signingKey,HttpMessageHandler? handler=null){ReleaseSecurity.ValidateTrust(trust);_trust=trust;_key=signingKey;var httpHandler=handler??SolvoVex.Security.ServiceTlsTrust.Configure(new HttpClientHandler{AllowAutoRedirect=false});_http=new HttpClient(httpHandler){Timeout=TimeSpan.FromMinutes(15)};}
+ /// <summary>
+ /// Server-chosen files must be distinct, no more than the release holds, and each must name a
+ /// signed file. Each one is hashed again just before upload in case it changed after the earlier
+ /// check, then rewound. Path segments are escaped separately so '/' stays a separator. Success
+ /// means the public feed returns the exact envelope bytes. Anything else leaves the release safe
+ /// to publish again unchanged.
+ /// </summary>
+ public async Task PublishAsync(byte[] envelope,string files,CancellationToken ct,IProgress<string>? progress=null){var release=ReleaseSecurity.Verify(envelope,_trust,DateTimeOffset.UtcNow,0,false);foreach(var file in release.Files)if(!ReleaseSecurity.Matches(ReleaseSecurity.SafePath(files,file.Path),file))throw new InvalidDataException("Local publication files differ.");var route=$"api/update-publish/{release.Product}/{release.Channel}/{release.Platform}";using var begin=await SendAsync(route+"/begin","POST",Convert.ToHexString(SHA256.HashData(envelope)),new ByteArrayContent(envelope),ct);var plan=JsonSerializer.Deserialize<PublicationPlan>(await ReadSmallAsync(begin,1048576,ct),ReleaseSecurity.Json)??throw new InvalidDataException("Missing publication plan.");if(plan.Missing==null||plan.Missing.Length>release.Files.Length||plan.Missing.Distinct(StringComparer.Ordinal).Count()!=plan.Missing.Length)throw new InvalidDataException("Invalid publication plan.");foreach(var name in plan.Missing){var file=release.Files.SingleOrDefault(f=>f.Path==name)??throw new InvalidDataException("Server requested a file outside the signed release.");progress?.Report(file.Path);using var stream=new FileStream(ReleaseSecurity.SafePath(files,file.Path),FileMode.Open,FileAccess.Read,FileShare.Read);if(stream.Length!=file.Size||!Convert.ToHexString(SHA256.HashData(stream)).Equals(file.Sha256,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Publication file changed.");stream.Position=0;using var upload=await SendAsync(route+$"/{release.Sequence}/files/"+string.Join('/',file.Path.Split('/').Select(Uri.EscapeDataString)),"PUT",file.Sha256,new StreamContent(stream),ct);}using var commit=await SendAsync(route+"/commit","POST",Convert.ToHexString(SHA256.HashData(envelope)),new ByteArrayContent(envelope),ct);using var feed=await _http.GetAsync(new Uri(new(_trust.Source),$"api/updates/{release.Product}/{release.Channel}/{release.Platform}"),HttpCompletionOption.ResponseHeadersRead,ct);if(feed.StatusCode!=System.Net.HttpStatusCode.OK||!(await ReadSmallAsync(feed,1048576,ct)).SequenceEqual(envelope))throw new IOException("Publication is not yet visible in the public feed; safely retry the same release.");}
+ /// <summary>
+ /// Every request fetches a fresh nonce, and the signature covers nonce, method, unescaped path and
+ /// hash, so a captured request cannot be replayed or moved. Comparing RequestUri with redirects
+ /// turned off ensures the signed URI is the one that answered. The caller disposes the returned
+ /// response.
+ /// </summary>
+ private async Task<HttpResponseMessage> SendAsync(string relative,string method,string hash,HttpContent content,CancellationToken ct){using(content){var challengeUri=new Uri(new(_trust.Source),$"api/update-publish/{_trust.Product}/{_trust.Channel}/{_trust.Platform}/challenge");using var challengeRequest=new HttpRequestMessage(HttpMethod.Post,challengeUri){Content=new ByteArrayContent(Array.Empty<byte>())};using var challenge=await _http.SendAsync(challengeRequest,HttpCompletionOption.ResponseHeadersRead,ct);if(challenge.StatusCode!=System.Net.HttpStatusCode.OK||challenge.RequestMessage?.RequestUri!=challengeUri)throw new HttpRequestException("Publication endpoint unavailable or not provisioned.");using var document=JsonDocument.Parse(await ReadSmallAsync(challenge,4096,ct));var nonce=document.RootElement.GetProperty("nonce").GetString()??throw new InvalidDataException();var uri=new Uri(new(_trust.Source),relative);using var request=new HttpRequestMessage(new(method),uri){Content=content};request.Headers.Add("X-JetUpdater-Nonce",nonce);request.Headers.Add("X-JetUpdater-Hash",hash);request.Headers.Add("X-JetUpdater-Signature",PublicationProof.Sign(_key,nonce,method,Uri.UnescapeDataString(uri.AbsolutePath),hash));var response=await _http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,ct);if(response.StatusCode!=System.Net.HttpStatusCode.OK||response.RequestMessage?.RequestUri!=uri){response.Dispose();throw new HttpRequestException("Publication rejected; the previous public version remains available.");}return response;}}
+ /// <summary>
+ /// The limit is checked before writing, so with 1048576 even one byte over throws.
+ /// </summary>
+ static async Task<byte[]> ReadSmallAsync(HttpResponseMessage response,int maximum,CancellationToken ct){using var input=await response.Content.ReadAsStreamAsync(ct);using var output=new MemoryStream();var buffer=new byte[16384];while(true){int count=await input.ReadAsync(buffer,ct);if(count==0)return output.ToArray();if(output.Length+count>maximum)throw new InvalidDataException("Publication response too large.");output.Write(buffer,0,count);}}
+ public void Dispose()=>_http.Dispose();
+}

@@ -1,0 +1,1 @@
+namespace JetUpdater;public sealed record UpdateTrust(string Product,string Channel,string Platform,string Source,string PublicKey);

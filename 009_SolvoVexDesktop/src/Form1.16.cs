@@ -1,0 +1,343 @@
+using JetUpdater.Core;
+using System.Drawing.Drawing2D;
+using System.Runtime.Versioning;
+using System.Runtime.ExceptionServices;
+using SolvoVex.Client.Core;
+using SolvoVex.Contracts;
+using SolvoVex.Localization;
+using SolvoVex.Video.Contracts;
+using SolvoVex.Video.Orchestration;
+using SolvoVex.Video.ProviderLoading;
+using SolvoVex.Video.Jrs5Provider;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net.Security;
+using System.Security.Cryptography;
+using System.Security.Authentication;
+
+namespace SolvoVex.Desktop;
+
+public sealed partial class Form1 : Form
+{
+    /// <summary>
+    /// Runs one operator workflow until it ends or a newer workflow replaces it. The first pass
+    /// uses the lease and request passed in. Each later pass (resume) re-authenticates with the
+    /// saved recovery credential and creates a fresh request. It does so after a viewer handoff or
+    /// after a failure that the recovery policy gives a nonzero retry delay.
+    /// </summary>
+    private async Task WorkflowAsync(
+        BrokerApiClient broker,
+        LeaseCredentials lease,
+        ManagedOperatorHandshake? handshake,
+        PendingViewerCredential? pendingCredential,
+        string requestId,
+        RemoteCapability? maximumCapabilities,
+        TcpListener? tunnelListener,
+        int tunnelRemotePort,
+        long generation,
+        CancellationToken ct)
+    {
+        ViewerRecoveryCredential? recovery = _viewerRecovery;
+        bool resume = false;
+        bool decisionApproved = false;
+        bool pastSuccessfulAuth = false;
+        bool? toService = null;
+        int reconnectDelayMs = 0;
+        string? tunnelFailure = null;
+        try
+        {
+            try
+            {
+                while (IsCurrentOperatorWorkflow(generation, ct))
+                {
+                    try
+                    {
+                        if (resume)
+                        {
+                            // Resuming needs a recovery credential that has not been forbidden.
+                            // Without one the workflow just ends.
+                            if (recovery is null || recovery.Forbidden) return;
+                            await InvokeOnUiAsync(() =>
+                            {
+                                _status.Text = recovery.ToService
+                                    ? UiLanguage.Text("nativeControl.status.reconnectingService")
+                                    : UiLanguage.Text("nativeControl.status.reconnectingDevice");
+                                _label.Text = _status.Text;
+                                UpdateNativeMenus();
+                                return Task.CompletedTask;
+                            }).ConfigureAwait(false);
+                            // The previous attempt is ended before the delay and the new
+                            // challenge, so the old lease is not left open while waiting.
+                            await EndOperatorAttemptAsync(broker, lease).ConfigureAwait(false);
+                            if (reconnectDelayMs > 0)
+                                await Task.Delay(reconnectDelayMs, ct).ConfigureAwait(false);
+                            ct.ThrowIfCancellationRequested();
+                            // The old handshake is disposed and nulled before the challenge wait.
+                            // If that wait throws, the final cleanup then does not dispose it a
+                            // second time.
+                            handshake?.Dispose();
+                            handshake = null;
+                            UnattendedAuthenticationChallengeResponse challenge = await broker.WaitForHostChallengeAsync(recovery.Locator, recovery.RootPin, ct, toService).ConfigureAwait(false);
+                            RemoteCapability capabilities = UnattendedAccessCrypto.SelectAuthenticationCapabilities(challenge, recovery.Requested);
+                            handshake = new ManagedOperatorHandshake(challenge);
+                            string password = recovery.Open();
+                            // Continuity is asked for only without service delegation, and only
+                            // when both Video and SecureAttention were selected.
+                            recovery.ContinuityRequested = !challenge.HasServiceDelegation
+                                && (capabilities & (RemoteCapability.Video | RemoteCapability.SecureAttention)) == (RemoteCapability.Video | RemoteCapability.SecureAttention);
+                            UnattendedAuthenticationEnvelope envelope = handshake.Encrypt(broker, challenge, recovery.Locator, capabilities, password, recovery.RootPin, recovery.ContinuityRequested);
+                            CreateOperatorRequestResponse created = await broker.CreateOperatorRequestAsync(
+                                recovery.Locator,
+                                CreateFingerprint(),
+                                capabilities,
+                                null,
+                                envelope,
+                                ct,
+                                !challenge.HasServiceDelegation,
+                                capabilities.HasFlag(RemoteCapability.SecureAttention),
+                                !challenge.HasServiceDelegation && NativeVideoRuntimeGate.Evaluate().UsesBuiltInJrs5,
+                                !challenge.HasServiceDelegation,
+                                false,
+                                false,
+                                false).ConfigureAwait(false);
+                            // Cleared because this request authenticates with the recovery
+                            // credential, not the pending one.
+                            pendingCredential = null;
+                            lease = new LeaseCredentials(created.OperatorLeaseId, created.OperatorLeaseToken);
+                            requestId = created.RequestId;
+                            // Under service delegation the selected capabilities become the
+                            // ceiling that the approval is checked against. Null skips that check.
+                            maximumCapabilities = challenge.HasServiceDelegation ? capabilities : null;
+                            StartOperatorRenewal(
+                                broker,
+                                lease,
+                                created.OperatorLeaseExpiresUtc == default ? created.ExpiresUtc.AddMinutes(3) : created.OperatorLeaseExpiresUtc,
+                                ct);
+                            recovery.NewAttempt();
+                            resume = false;
+                            // From here on, a rejection will not delete the stored credential, the
+                            // credential is not persisted again, and the automatic tunnel is not
+                            // started.
+                            pastSuccessfulAuth = true;
+                        }
+                        // TickCount64 is monotonic, so the 120 s approval window is unaffected by
+                        // wall-clock changes.
+                        long requestedAt = Environment.TickCount64;
+                        RequestDecision decision;
+                        while (true)
+                        {
+                            ct.ThrowIfCancellationRequested();
+                            decision = await broker.GetOperatorDecisionAsync(lease, requestId, ct).ConfigureAwait(false);
+                            // If the workflow was superseded while polling, any session already
+                            // granted is stopped so it does not stay open.
+                            if (!IsCurrentOperatorWorkflow(generation, ct))
+                            {
+                                if (decision.SessionId is not null)
+                                    await StopLateSessionAsync(broker, lease, decision.SessionId);
+                                return;
+                            }
+                            if (decision.State is RemoteRequestState.Denied or RemoteRequestState.Expired)
+                                throw new ViewerConnectionException(decision.State == RemoteRequestState.Expired ? ConnectionFailure.TimedOut : ConnectionFailure.TemporarilyUnavailable);
+                            if (decision.State == RemoteRequestState.Rejected)
+                            {
+                                // A rejection forbids further resumes. The stored credential is
+                                // removed only if this workflow never authenticated successfully.
+                                // A failed removal is ignored so the rejection is still reported.
+                                recovery?.Forbid();
+                                if (pendingCredential is not null && !pastSuccessfulAuth)
+                                    try { _viewerCredentialStore.Remove(pendingCredential.HostLocator); }
+                                    catch (IOException) { }
+                                throw new ViewerConnectionException(ConnectionFailure.HostRejected);
+                            }
+                            // An approval without a session id or view grant keeps polling.
+                            if (decision.State == RemoteRequestState.Approved && decision.SessionId is not null && decision.ViewGrant is not null)
+                                break;
+                            if (Environment.TickCount64 - requestedAt >= 120_000)
+                                throw new ViewerConnectionException(ConnectionFailure.TimedOut);
+                            await InvokeOnUiAsync(() =>
+                            {
+                                // Integer division truncates. For example, 45,300 ms elapsed shows
+                                // (120,000 - 45,300) / 1000 = 74 s. Math.Max keeps the figure from
+                                // going negative if time passes after the timeout check.
+                                _label.Text = UiLanguage.Format("nativeControl.status.acceptanceCountdown", Math.Max(0L, (120_000L - (Environment.TickCount64 - requestedAt)) / 1000L));
+                                return Task.CompletedTask;
+                            });
+                            await Task.Delay(100, ct).ConfigureAwait(false);
+                        }
+                        decisionApproved = true;
+                        if (maximumCapabilities is not null)
+                        {
+                            RemoteCapability maximum = maximumCapabilities.Value;
+                            // A delegated service session must include Video and stay within the
+                            // ceiling. It must not turn on display switching or JRS5 video, and it
+                            // must not flag secure attention without that capability. The session
+                            // is stopped before the error is thrown.
+                            if ((!decision.Capabilities.HasFlag(RemoteCapability.Video))
+                                || (decision.Capabilities & ~maximum) != 0
+                                || decision.DisplaySwitch
+                                || (decision.SecureAttention && !decision.Capabilities.HasFlag(RemoteCapability.SecureAttention))
+                                || decision.Jrs5Video)
+                            {
+                                await StopLateSessionAsync(broker, lease, decision.SessionId);
+                                throw new AuthenticationException("Unsupported service capabilities.");
+                            }
+                        }
+                        // Once a host fingerprint has been discovered, the approval must carry a
+                        // direct transport whose certificate fingerprint matches it. The
+                        // comparison is fixed-time.
+                        if (_operatorDiscoveredFingerprint is not null
+                            && (decision.DirectTransport is null
+                                || !SecretValue.FixedTimeEquals(_operatorDiscoveredFingerprint, decision.DirectTransport.HostCertificateFingerprint)))
+                        {
+                            throw new AuthenticationException(UiLanguage.Text("desktop.errorHostKeyMismatch"));
+                        }
+                        // The copy is taken before pendingCredential is cleared, so the automatic
+                        // tunnel can still use it.
+                        SavedViewerCredential? credential = pendingCredential is null
+                            ? null
+                            : new SavedViewerCredential(pendingCredential.HostLocator, pendingCredential.HostKeyFingerprint, pendingCredential.Password);
+                        if (!pastSuccessfulAuth)
+                            PersistApprovedViewerCredential(pendingCredential);
+                        pendingCredential = null;
+                        bool handoff = false;
+                        try
+                        {
+                            if (tunnelListener is not null)
+                            {
+                                // Tunnel mode requires exactly TcpTunnel. Any extra capability is
+                                // refused.
+                                if (decision.Capabilities != RemoteCapability.TcpTunnel)
+                                    throw new AuthenticationException(UiLanguage.Text("tunnel.notAuthorized"));
+                                await RunOperatorTunnelAsync(
+                                    broker,
+                                    lease,
+                                    decision.SessionId,
+                                    decision.ViewGrant,
+                                    tunnelListener,
+                                    tunnelRemotePort,
+                                    generation,
+                                    ct,
+                                    handshake?.Authentication);
+                            }
+                            else
+                            {
+                                using var controlLinks = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                                // The automatic tunnel runs only for a first, non-delegated
+                                // session.
+                                Task automaticTunnel = maximumCapabilities.HasValue || pastSuccessfulAuth
+                                    ? Task.CompletedTask
+                                    : RunAutomaticTunnelAsync(credential, recovery?.Locator ?? _operatorCode.Text, controlLinks.Token);
+                                try
+                                {
+                                    await RunViewerAsync(
+                                        broker,
+                                        lease,
+                                        decision.SessionId,
+                                        decision.ViewGrant,
+                                        decision.Capabilities,
+                                        decision.DirectTransport,
+                                        generation,
+                                        ct,
+                                        decision.DisplaySwitch,
+                                        decision.SecureAttention,
+                                        decision.Jrs5Video,
+                                        maximumCapabilities.HasValue,
+                                        () => handoff = true,
+                                        handshake?.Authentication,
+                                        decision.SecureDesktopBridge,
+                                        decision.ScreenSettings,
+                                        decision.Jrs5Resize);
+                                }
+                                finally
+                                {
+                                    // The automatic tunnel is cancelled with the viewer and
+                                    // awaited, so it has finished before the session is stopped.
+                                    controlLinks.Cancel();
+                                    await automaticTunnel;
+                                }
+                            }
+                        }
+                        finally
+                        {
+                            // The session is stopped whether the viewer or tunnel returned or
+                            // threw.
+                            await StopLateSessionAsync(broker, lease, decision.SessionId);
+                        }
+                        // A new pass starts only when the viewer signalled a handoff and the
+                        // recovery credential is still usable.
+                        if (!handoff || recovery is null || recovery.Forbidden || !IsCurrentOperatorWorkflow(generation, ct))
+                            return;
+                        toService = recovery.ToService ? null : false;
+                        resume = true;
+                        decisionApproved = false;
+                        // After a handoff the reconnect starts with no delay.
+                        reconnectDelayMs = 0;
+                    }
+                    catch (OperationCanceledException) when (ct.IsCancellationRequested)
+                    {
+                        return;
+                    }
+                    catch (Exception ex)
+                    {
+                        ConnectionFailure? failure = ConnectionFailurePolicy.Classify(ex);
+                        // A 404 after approval counts as temporary unavailability, not a hard
+                        // failure.
+                        if (ex is HttpRequestException { StatusCode: HttpStatusCode.NotFound } && decisionApproved)
+                            failure = ConnectionFailure.TemporarilyUnavailable;
+                        if (failure == ConnectionFailure.TemporarilyUnavailable)
+                        {
+                            // If the recovery has recorded network evidence, the failure is
+                            // treated as lost connectivity instead.
+                            if (recovery?.NetworkEvidence == true && !recovery.Forbidden)
+                                failure = ConnectionFailure.ConnectivityLost;
+                        }
+                        // A zero delay means no retry, and it is always zero without a recovery
+                        // credential. The exception then goes to the outer handler.
+                        reconnectDelayMs = failure.HasValue && recovery is not null
+                            ? recovery.RetryDelay(failure.Value, !IsCurrentOperatorWorkflow(generation, ct))
+                            : 0;
+                        if (reconnectDelayMs == 0)
+                            throw;
+                        ClientDiagnostics.Event(
+                            "viewer",
+                            "reauthentication_retry",
+                            ("delay_ms", reconnectDelayMs),
+                            ("reason", (int)failure!.Value));
+                        resume = true;
+                        decisionApproved = false;
+                        // Unlike a handoff, a retry after a failure does not restrict the target.
+                        toService = null;
+                    }
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+            }
+            catch (Exception ex)
+            {
+                ClientDiagnostics.Exception(
+                    "viewer",
+                    "workflow_failed",
+                    ex,
+                    ("generation", generation),
+                    ("cancelled", ct.IsCancellationRequested));
+                // Tunnel mode shows a generic transport message rather than the detailed
+                // connection error.
+                tunnelFailure = tunnelListener is null
+                    ? DescribeConnectionError(ex)
+                    : UiLanguage.Text("tunnel.transportFailed");
+            }
+        }
+        finally
+        {
+            handshake?.Dispose();
+            // ObjectDisposedException is ignored so the remaining cleanup still runs.
+            try { await EndOperatorAttemptAsync(broker, lease).ConfigureAwait(false); }
+            catch (ObjectDisposedException) { }
+            // Only the current workflow updates the UI, so a superseded one cannot overwrite a
+            // newer workflow's state.
+            if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishTunnel(tunnelFailure));
+        }
+    }
+}

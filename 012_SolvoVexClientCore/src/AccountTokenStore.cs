@@ -1,0 +1,19 @@
+using SolvoVex.Contracts;
+
+namespace SolvoVex.Client.Core;
+
+public interface IAccountTokenStore
+{
+    /// <summary>
+    /// Dispose the returned handle to release the acquisition. Read may return null.
+    /// </summary>
+    Task<IDisposable> AcquireAsync(TimeSpan timeout, CancellationToken cancellationToken);
+    AccountTokens? Read();
+    void Save(AccountTokens tokens);
+}
+public interface IProtectedRecordStore
+{
+    IDisposable Acquire();
+    byte[] Read(int maximumBytes);
+    void Write(ReadOnlySpan<byte> plaintext);
+}
