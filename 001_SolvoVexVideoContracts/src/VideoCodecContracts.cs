@@ -2,8 +2,19 @@ namespace SolvoVex.Video.Contracts;
 
 public enum VideoProviderAcceleration { Software = 1, Hardware = 2 }
 public enum VideoPixelFormat { Bgra8 = 1, Nv12 = 2, ProviderGpuSurface = 3 }
-public enum VideoRecoveryReason { InitialFrame = 1, SequenceGap = 2, DecoderFailure = 3, EpochChange = 4, ResolutionChange = 5 }
+// Values stay in step with SolvoVex.Contracts.ViewVideoRecoveryReason, which the viewer casts to and from.
+public enum VideoRecoveryReason
+{
+    InitialFrame = 1, SequenceGap = 2, DecoderFailure = 3, EpochChange = 4, ResolutionChange = 5,
+    TransportLoss = 6, TransportCorruption = 7, UnsupportedRequest = 8, FragmentInvalid = 9, RenderFailed = 10,
+    CapabilityChanged = 11, NetworkQualityDegraded = 12, Timeout = 13, DecoderReset = 14,
+    StreamStart = InitialFrame, AccessUnitGap = SequenceGap,
+}
 public enum VideoProviderHealth { Unavailable = 1, Degraded = 2, Healthy = 3 }
+/// <summary>A provider-owned (GPU) surface handed out with a frame; disposing it returns the surface to its provider.</summary>
+public interface IVideoFrameSurfaceLease : IAsyncDisposable
+{
+}
 public enum VideoEpochFrameDecision { Reject = 1, AwaitRecovery = 2, Decode = 3 }
 
 public interface IVideoDecoder : IAsyncDisposable

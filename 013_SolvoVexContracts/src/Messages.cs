@@ -230,11 +230,22 @@ public enum ViewVideoControlKind : byte
 
 public enum ViewVideoRecoveryReason : byte
 {
+    None = 0,
     InitialFrame = 1,
     SequenceGap = 2,
     DecoderFailure = 3,
     EpochChange = 4,
     ResolutionChange = 5,
+    TransportLoss = 6,
+    TransportCorruption = 7,
+    UnsupportedRequest = 8,
+    FragmentInvalid = 9,
+    RenderFailed = 10,
+    CapabilityChanged = 11,
+    NetworkQualityDegraded = 12,
+    Timeout = 13,
+    DecoderReset = 14,
+    ReorderGap = SequenceGap,
 }
 
 /// <summary>

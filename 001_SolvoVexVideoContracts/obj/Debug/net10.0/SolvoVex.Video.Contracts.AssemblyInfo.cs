@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("SolvoVex.Video.Contracts")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+227c9730195626a572088d6886a50a8bb7736f22")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+c420d8ce1c2d2c1e4b1e80fd42d5ebfc6ee4e1c5")]
 [assembly: System.Reflection.AssemblyProductAttribute("SolvoVex.Video.Contracts")]
 [assembly: System.Reflection.AssemblyTitleAttribute("SolvoVex.Video.Contracts")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
