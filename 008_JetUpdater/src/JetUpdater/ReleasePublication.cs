@@ -218,7 +218,7 @@ public sealed class ReleasePublication
             bytes,
             trust,
             DateTimeOffset.UtcNow,
-            requireCurrent: true);
+            allowExpired: true);
         // For example, if current is 5 and the release is 4, this throws. If current is 5 with
         // identical bytes, it returns true.
         if (original.Sequence > release.Sequence ||

@@ -94,7 +94,7 @@ public static partial class ReleaseSecurity
         {
             if (file == null) throw new InvalidDataException("Missing release file.");
             ValidatePath(file.Path);
-            if (file.Path == "payload/client/.jet-update-release.json" || file.Path == "payload/client/.solvovex-install.sha256" || file.Path == "package-manifest.sha256") throw new InvalidDataException("Reserved package metadata path.");
+            if (file.Path == "payload/client/.jet-update-release.json" || file.Path == "payload/client/.jet-install.sha256" || file.Path == "package-manifest.sha256") throw new InvalidDataException("Reserved package metadata path.");
             // Each file is 0 to 1 GiB and needs a 64-character hex SHA-256. Either case passes.
             if (!files.Add(file.Path) || file.Size < 0 || file.Size > 1L << 30 || file.Sha256 == null || file.Sha256.Length != 64 || !file.Sha256.All(Uri.IsHexDigit))
                 throw new InvalidDataException("Invalid release file.");

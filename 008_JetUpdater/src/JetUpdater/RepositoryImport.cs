@@ -119,7 +119,7 @@ public static class RepositoryImport
                     bytes,
                     trust,
                     DateTimeOffset.UtcNow,
-                    requireCurrent: true);
+                    allowExpired: true);
                 // With preserveNewer, a destination that is already ahead keeps its release. This
                 // requires that its trust is installed and its current release is intact on disk;
                 // the branch is then skipped below. Without preserveNewer, being ahead or having

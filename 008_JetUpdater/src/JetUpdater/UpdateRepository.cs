@@ -16,7 +16,7 @@ public sealed class UpdateRepository(string root)
         if (t.Length>32) throw new InvalidDataException();
         foreach(var v in t)ReleaseSecurity.ValidateTrust(v); return t;
     }
-    public (Release manifest, byte[] raw, string files)? Read(string product, string channel, string platform, long? sequence=null)
+    public (Release Release, byte[] Envelope, string Files)? Read(string product, string channel, string platform, long? sequence=null)
     {
         // A null sequence passes, since a lifted comparison with null is false.
         if(!ReleaseSecurity.Identifier(product)||!ReleaseSecurity.Identifier(channel)||!ReleaseSecurity.Identifier(platform)||sequence<1)return null;
@@ -25,7 +25,9 @@ public sealed class UpdateRepository(string root)
         var trust=Trusts().SingleOrDefault(t=>t.Product==product&&t.Channel==channel&&t.Platform==platform);if(trust is null)return null;
         string release=product+"/"+channel+"/"+platform, path=ReleaseSecurity.SafePath(directory, release+(sequence is null ? "/current.json" : "/"+sequence+"/release.json"));
         if(!File.Exists(path)||new FileInfo(path).Length>1048576L)return null;
-        byte[] raw=File.ReadAllBytes(path);var m=ReleaseSecurity.Verify(raw, trust, DateTimeOffset.UtcNow, 0L, false);
+        // An expired release is still read, so a stale branch is served and mirrored like the rest;
+        // clients refuse it themselves.
+        byte[] raw=File.ReadAllBytes(path);var m=ReleaseSecurity.Verify(raw, trust, DateTimeOffset.UtcNow, 0L, true);
         // The signed manifest's own sequence must match the requested one, refusing a release.json
         // filed under another number.
         if(sequence is not null&&m.Sequence!=sequence)return null;var files=ReleaseSecurity.SafePath(directory, release+"/"+m.Sequence+"/files");

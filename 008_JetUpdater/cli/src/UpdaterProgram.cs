@@ -1,0 +1,173 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace JetUpdater.Cli;
+
+/// <summary>
+/// The updater's start: publish a release folder, import a repository, or update an installation
+/// whose record sits in the sibling folder "&lt;install&gt;.update".
+/// </summary>
+public static class UpdaterProgram
+{
+    private const string Usage = """
+        jetupdater publish --trust TRUST.json --key KEY.pem --files DIR --sequence N --version X.Y.Z [--days N] [--notes TEXT]
+        jetupdater import --source DIR --destination DIR [--preserve-newer]
+        jetupdater update --install DIR
+        """;
+
+    public static async Task<int> Main(string[] args)
+    {
+        try
+        {
+            return await RunAsync(args);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            Console.Error.WriteLine(exception.Message);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// A supplied handler replaces the default HTTPS handler of UpdateClient and PublicationClient,
+    /// which dispose it.
+    /// </summary>
+    public static async Task<int> RunAsync(string[] args, HttpMessageHandler? handler = null, CancellationToken ct = default)
+    {
+        var options = new Dictionary<string, string>(StringComparer.Ordinal);
+        for (var index = 1; index < args.Length; index++)
+        {
+            if (!args[index].StartsWith("--", StringComparison.Ordinal)) return Fail();
+            options[args[index][2..]] = index + 1 < args.Length && !args[index + 1].StartsWith("--", StringComparison.Ordinal) ? args[++index] : "";
+        }
+        string Option(string name) => options.TryGetValue(name, out var value) && value.Length != 0 ? value : throw new ArgumentException($"--{name} is required.");
+        switch (args.FirstOrDefault())
+        {
+            case "publish":
+                await PublishAsync(Read<UpdateTrust>(Option("trust")), Option("key"), Option("files"), long.Parse(Option("sequence")), Option("version"),
+                    options.TryGetValue("days", out var days) ? int.Parse(days) : 30, options.GetValueOrDefault("notes", ""), handler, ct);
+                return 0;
+            case "import":
+                Console.WriteLine($"imported {await RepositoryImport.ImportAsync(Option("source"), Option("destination"), ct, options.ContainsKey("preserve-newer"))} files");
+                return 0;
+            case "update":
+                Console.WriteLine(await UpdateAsync(Option("install"), handler, ct));
+                return 0;
+            default:
+                return Fail();
+        }
+    }
+
+    private static int Fail()
+    {
+        Console.Error.WriteLine(Usage);
+        return 2;
+    }
+
+    private static T Read<T>(string path) where T : class =>
+        JsonSerializer.Deserialize<T>(File.ReadAllBytes(path), ReleaseSecurity.Json) ?? throw new InvalidDataException($"Empty {path}.");
+
+    /// <summary>Signs every file under the folder as one release of the trust's branch and publishes it.</summary>
+    private static async Task PublishAsync(UpdateTrust trust, string keyPath, string folder, long sequence, string version, int days, string notes,
+        HttpMessageHandler? handler, CancellationToken ct)
+    {
+        folder = Path.GetFullPath(folder);
+        var files = DirectoryTransaction.SafeFiles(folder).Order(StringComparer.Ordinal).Select(path =>
+        {
+            using var stream = File.OpenRead(path);
+            return new ReleaseFile(Path.GetRelativePath(folder, path).Replace('\\', '/'), stream.Length, Convert.ToHexString(SHA256.HashData(stream)));
+        }).ToArray();
+        var now = DateTimeOffset.UtcNow;
+        using var key = RSA.Create();
+        key.ImportFromPem(File.ReadAllText(keyPath));
+        var envelope = ReleaseSecurity.Sign(new Release(trust.Product, trust.Channel, trust.Platform, sequence, version, now, now.AddDays(days),
+            ReleaseSecurity.ProtocolVersion, notes, files), key);
+        using var client = new PublicationClient(trust, key, handler);
+        await client.PublishAsync(envelope, folder, ct, new Progress<string>(path => Console.WriteLine($"upload {path}")));
+        Console.WriteLine($"published {trust.Product}/{trust.Channel}/{trust.Platform} sequence {sequence}");
+    }
+
+    /// <summary>
+    /// Finishes or undoes an interrupted transaction, then installs the newest release when it is
+    /// newer than the installed one. updater.lock is held throughout, so a second updater or the
+    /// desktop's migration helper cannot run beside it.
+    /// </summary>
+    public static async Task<string> UpdateAsync(string installRoot, HttpMessageHandler? handler, CancellationToken ct)
+    {
+        installRoot = Path.GetFullPath(installRoot).TrimEnd(Path.DirectorySeparatorChar);
+        var update = installRoot + ".update";
+        var recordPath = Path.Combine(update, "installation.json");
+        var installation = Read<Installation>(recordPath);
+        if (!Path.GetFullPath(installation.InstallRoot).TrimEnd(Path.DirectorySeparatorChar).Equals(installRoot, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("Installation path mismatch.");
+        using var updater = new FileStream(Path.Combine(update, "updater.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+        var transaction = new DirectoryTransaction(installRoot, Path.Combine(update, "transaction"));
+        if (transaction.HasPending || File.Exists(Path.Combine(update, "activation.lock")))
+            await UnderActivationAsync(update, transaction, () => { transaction.Recover(); return Task.CompletedTask; }, ct);
+
+        var installedPath = Path.Combine(installRoot, ".jet-update-release.json");
+        var installed = File.Exists(installedPath)
+            ? ReleaseSecurity.Verify(File.ReadAllBytes(installedPath), installation.Trust, DateTimeOffset.UtcNow, 0, allowExpired: true)
+            : null;
+        using var client = new UpdateClient(installation.Trust, handler);
+        var (release, envelope) = await client.LatestAsync(installed?.Sequence ?? 0, ct);
+        if (release.Sequence == installed?.Sequence) return $"up to date at sequence {release.Sequence}";
+        ReleaseSecurity.RequireCompatibleServiceProfile(installed, release);
+        var downloads = Path.Combine(update, "download");
+        var staging = Path.Combine(downloads, release.Sequence.ToString());
+        await client.DownloadAsync(release, staging, ct);
+
+        const string prefix = "payload/client/";
+        var inventory = Path.Combine(installRoot, ".jet-install.sha256");
+        // Inventory lines after the header read "<sha256> *<path>"; those paths are the old payload.
+        var managed = File.Exists(inventory)
+            ? File.ReadAllLines(inventory).Skip(1).Select(line => line.Split(" *", 2)).Where(parts => parts.Length == 2).Select(parts => parts[1]).ToArray()
+            : [];
+        transaction.Prepare(release, staging, envelope, managed);
+        var payload = release.Files.Where(file => file.Path.StartsWith(prefix, StringComparison.Ordinal)).ToArray();
+        await UnderActivationAsync(update, transaction, () => transaction.ActivateAsync(() => Task.FromResult(
+            payload.All(file => ReleaseSecurity.Matches(ReleaseSecurity.SafePath(installRoot, file.Path[prefix.Length..]), file)))), ct);
+        // The desktop accepts an installed source that is the release's next source.
+        if (release.NextSource is { } next)
+            ReleaseSecurity.AtomicWrite(recordPath, JsonSerializer.SerializeToUtf8Bytes(installation with { Trust = installation.Trust with { Source = next } }, ReleaseSecurity.Json));
+        DirectoryTransaction.DeleteTree(downloads);
+        return $"installed sequence {release.Sequence}";
+    }
+
+    /// <summary>
+    /// activation.lock makes desktops that start now exit; run.lock, which every running desktop
+    /// holds shared, is then taken exclusively, waiting up to two minutes for them to exit. The
+    /// activation lock stays while a transaction still needs recovery.
+    /// </summary>
+    private static async Task UnderActivationAsync(string update, DirectoryTransaction transaction, Func<Task> action, CancellationToken ct)
+    {
+        var activation = Path.Combine(update, "activation.lock");
+        File.WriteAllBytes(activation, []);
+        try
+        {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            timeout.CancelAfter(TimeSpan.FromMinutes(2));
+            FileStream run;
+            while (true)
+            {
+                try
+                {
+                    run = new FileStream(Path.Combine(update, "run.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                    break;
+                }
+                catch (IOException)
+                {
+                    await Task.Delay(100, timeout.Token);
+                }
+            }
+            using (run)
+                await action();
+        }
+        finally
+        {
+            if (!transaction.HasPending) File.Delete(activation);
+        }
+    }
+
+    private sealed record Installation(string InstallRoot, UpdateTrust Trust, string UserSid, string Language);
+}
