@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using SolvoVex.Localization;
 using System.Text.Json;
-using SolvoVex.Localization.Core;
 using System.Windows.Forms;
 
 namespace SolvoVex.Localization;
@@ -53,6 +52,9 @@ public static class UiLanguage
 
     /// <summary>Provides dynamic Control.Text translation for forms/caption/tray text.</summary>
     public static string Text(string key, params object[] arguments) => LanguageCatalog.Text(key, arguments);
+
+    /// <summary>Formats a catalog text with arguments; the same as Text.</summary>
+    public static string Format(string key, params object[] arguments) => Text(key, arguments);
 
     /// <summary>Translates static English controls, including ampersand menu text.</summary>
     public static string TranslateKnown(string value) => LanguageCatalog.TranslateKnown(value);
