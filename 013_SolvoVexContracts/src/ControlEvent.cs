@@ -10,13 +10,15 @@ public enum ControlEventKind : byte
     MouseWheel = 3,
     SecureAttention = 4,
     Text = 5,
-    Key = 6
+    Key = 6,
+    PointerMove = MouseMove,
+    PointerButton = MouseButton,
 }
 
 [Flags]
 public enum ControlEventFlags : ushort
 {
-    Down = 1, Extended = 2
+    None = 0, Down = 1, Extended = 2
 }
 public enum ControlMouseButton : byte
 {

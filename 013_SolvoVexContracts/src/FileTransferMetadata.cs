@@ -2,18 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace SolvoVex.Contracts;
 
-/// <summary>Client-selected behavior when an upload target already exists.</summary>
-public enum FileConflictPolicy
-{
-    /// <summary>
-    /// Zero is the default for this enum and for the metadata record's ConflictPolicy, so metadata
-    /// that omits a policy gets Fail.
-    /// </summary>
-    Fail = 0,
-    Rename = 1,
-    Overwrite = 2
-}
-
 /// <summary>Metadata that precedes every file bytestream.</summary>
 public sealed record FileTransferMetadata(
     string FileName,

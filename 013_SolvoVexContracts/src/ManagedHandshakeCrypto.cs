@@ -130,6 +130,29 @@ public static partial class ManagedHandshakeCrypto
     }
 
     /// <summary>
+    /// Domain, version and suite come first, then every transcript field; keys enter as their
+    /// decoded SPKI bytes, and the ephemeral keys must be canonical P-256.
+    /// </summary>
+    private static byte[] EncodeTranscript(ManagedHandshakeTranscript transcript)
+    {
+        ArgumentNullException.ThrowIfNull(transcript);
+        using var stream = new MemoryStream();
+        Span<byte> number = stackalloc byte[4];
+        Field(stream, Encoding.ASCII.GetBytes(Domain));
+        BinaryPrimitives.WriteInt32BigEndian(number, Version);
+        Field(stream, number);
+        Field(stream, Encoding.ASCII.GetBytes(Suite));
+        Field(stream, Encoding.UTF8.GetBytes(transcript.SessionId));
+        BinaryPrimitives.WriteInt32BigEndian(number, (int)transcript.Capabilities);
+        Field(stream, number);
+        Field(stream, Encoding.UTF8.GetBytes(transcript.Carrier));
+        Field(stream, Decode(transcript.HostIdentityPublicKey, 1024));
+        Field(stream, DecodeEphemeral(transcript.HostEphemeralPublicKey));
+        Field(stream, DecodeEphemeral(transcript.OperatorEphemeralPublicKey));
+        return stream.ToArray();
+    }
+
+    /// <summary>
     /// A 4-byte big-endian length prefix keeps joined fields unambiguous; a 3-byte value is written
     /// as 00 00 00 03 and then the bytes.
     /// </summary>

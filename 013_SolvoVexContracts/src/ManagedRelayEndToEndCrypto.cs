@@ -152,6 +152,8 @@ public static partial class ManagedRelayEndToEndCrypto
         return aad;
     }
 
+    private static int Compare(byte[] left, byte[] right) => left.AsSpan().SequenceCompareTo(right);
+
     private static byte[] Combine(byte[] first, byte[] second)
     {
         var result = new byte[first.Length + second.Length];

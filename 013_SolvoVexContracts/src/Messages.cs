@@ -1,37 +1,6 @@
 namespace SolvoVex.Contracts;
 
 /// <summary>
-/// These numeric values are protocol wire values; renumbering any member breaks compatibility with
-/// existing peers.
-/// </summary>
-[Flags]
-public enum ControlEventFlags : ushort
-{
-    None = 0,
-    Down = 1,
-    Extended = 2,
-}
-
-public enum ControlEventKind : byte
-{
-    MouseMove = 1,
-    MouseButton = 2,
-    MouseWheel = 3,
-    Key = 4,
-    SecureAttention = 5,
-    Text = 6,
-}
-
-public enum ControlMouseButton
-{
-    Left = 1,
-    Right = 2,
-    Middle = 3,
-    X1 = 4,
-    X2 = 5,
-}
-
-/// <summary>
 /// A byte-backed kind must stay within 1 to 255.
 /// </summary>
 public enum DataMessageKind : byte
@@ -58,6 +27,8 @@ public enum DataMessageKind : byte
     FileSnapshotResponse = 20,
     FileRangeRequest = 21,
     FileRangeResponse = 22,
+    FileDownloadCancel = 23,
+    ClipboardFileRevoke = ClipboardFileClear,
 }
 
 public enum DisplayControlKind : byte
@@ -77,6 +48,10 @@ public enum FileConflictPolicy : byte
     Skip = 1,
     Replace = 2,
     KeepBoth = 3,
+    Cancel = 4,
+    None = Fail,
+    Overwrite = Replace,
+    Rename = KeepBoth,
 }
 
 public static class FileSelection
@@ -94,12 +69,14 @@ public enum FileSystemOperationKind : byte
     Move = 1,
     Delete = 2,
     CreateDirectory = 3,
+    Rename = Move,
 }
 
 public enum HostServiceDelegationPurpose
 {
-    Enrollment = 1,
-    LeaseRegistration = 2,
+    Registration = 1,
+    Lease = 2,
+    Revocation = 3,
 }
 
 public enum ManagedRelayChannel : byte
@@ -131,6 +108,7 @@ public enum ManagedTransportFragmentKind : byte
     KeepAlive = 4,
     Close = 5,
     PathProbe = 6,
+    Ack = Acknowledgement,
 }
 
 public enum NativeVideoMode
@@ -167,6 +145,14 @@ public enum RemoteCapability
     File = 8,
     Tunnel = 16,
     RdpTunnel = 32,
+    Video = View,
+    RemoteInput = Control,
+    SecureAttention = Control,
+    Chat = Clipboard,
+    FileTransfer = File,
+    Files = File,
+    TcpTunnel = Tunnel,
+    ClipboardFileTransfer = Clipboard | File,
 }
 
 /// <summary>
@@ -186,6 +172,8 @@ public enum ScreenPacketKind : byte
     KeyFrame = 1,
     DeltaFrame = 2,
     Cursor = 3,
+    Keyframe = KeyFrame,
+    Delta = DeltaFrame,
 }
 
 public enum ScreenQualityMode
@@ -212,12 +200,16 @@ public enum SecureAttentionStatus : byte
     Ready = 5,
     Failed = 6,
     Revoked = 7,
+    Busy = 8,
+    Pending = 0,
 }
 
 public enum ViewVideoControlKind : byte
 {
     CapabilityOffer = 1,
     CapabilityAccept = 2,
+    CapabilityRequest = CapabilityOffer,
+    CapabilityGrant = CapabilityAccept,
     RecoveryRequest = 3,
     TransportFeedback = 4,
     RecoveryDecoded = 5,
@@ -226,6 +218,9 @@ public enum ViewVideoControlKind : byte
     PresentationFence = 8,
     UserSessionHandoff = 9,
     LogoffServiceHandoff = 10,
+    FramePresentationCancel = 11,
+    FramePresentationClose = 12,
+    FramePresentationRequest = PresentationFence,
 }
 
 public enum ViewVideoRecoveryReason : byte

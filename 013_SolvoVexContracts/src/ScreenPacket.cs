@@ -15,6 +15,7 @@ public sealed record ScreenPacket(
 {
 	private const uint Magic = 0x4A525334; // "JRS4"
 	private const byte Version = 1;
+	public const string ContractVersion = "jrs4";
 	public const int HeaderLength = 48;
 	public const int RegionHeaderLength = 24;
 	public const int MaxRegions = 512;

@@ -28,9 +28,9 @@ public sealed record ScreenSettingsPacket(
     /// The caller states which kind is expected, so a request is rejected where a response is
     /// required, and the reverse.
     /// </summary>
-    public static ScreenSettingsPacket Decode(ReadOnlySpan<byte> bytes, bool response)
+    public static ScreenSettingsPacket Decode(ReadOnlySpan<byte> bytes, bool accepted)
     {
-        if (!ScreenSettingsWire.IsValid(bytes, response))
+        if (!ScreenSettingsWire.IsValid(bytes, accepted))
             throw new InvalidDataException("Invalid screen settings.");
         return new(
             BinaryPrimitives.ReadUInt32BigEndian(bytes[4..]),

@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -30,8 +31,7 @@ public static partial class UnattendedAccessCrypto
     public const int MaximumEnvelopePartBytes = 4096;
 
     /// <summary>
-    /// None of these password character sets are read by the code shown here; together with
-    /// RandomCharacter and DefaultGeneratedPasswordLength they serve password generation.
+    /// Character sets for CreateRandomPassword; the look-alikes I, O, l, 0 and 1 are left out.
     /// </summary>
     private const string PasswordUppercaseCharacters = "ABCDEFGHJKLMNPQRSTUVWXYZ";
     private const string PasswordLowercaseCharacters = "abcdefghijkmnopqrstuvwxyz";
@@ -474,6 +474,87 @@ public static partial class UnattendedAccessCrypto
     /// </summary>
     public static bool IsAuthenticationPasswordValid(string password)
         => password is not null && password.Length is >= MinimumPasswordLength and <= MaximumPasswordLength && password.All(c => !char.IsControl(c));
+
+    /// <summary>
+    /// One character from each set, the rest from all of them, in random order, so the result
+    /// always passes ValidatePassword.
+    /// </summary>
+    public static string CreateRandomPassword(int length = DefaultGeneratedPasswordLength)
+    {
+        ArgumentOutOfRangeException.ThrowIfLessThan(length, MinimumPasswordLength);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(length, MaximumPasswordLength);
+        const string all = PasswordUppercaseCharacters + PasswordLowercaseCharacters +
+            PasswordDigitCharacters + PasswordSpecialCharacters;
+        var characters = new char[length];
+        characters[0] = RandomCharacter(PasswordUppercaseCharacters);
+        characters[1] = RandomCharacter(PasswordLowercaseCharacters);
+        characters[2] = RandomCharacter(PasswordDigitCharacters);
+        characters[3] = RandomCharacter(PasswordSpecialCharacters);
+        for (var index = 4; index < length; index++)
+            characters[index] = RandomCharacter(all);
+        RandomNumberGenerator.Shuffle(characters.AsSpan());
+        try { return new string(characters); }
+        finally { Array.Clear(characters); }
+    }
+
+    /// <summary>
+    /// Checks a broker challenge before anything is encrypted to it: the fingerprint must be the
+    /// SHA-256 of the host key, and must equal the pinned root fingerprint when one is given. The
+    /// service role also needs a delegation certificate that the root key signed for this locator
+    /// and broker.
+    /// </summary>
+    public static bool TryValidateChallenge(UnattendedAuthenticationChallengeResponse? challenge,
+        string hostLocator, string? expectedRootFingerprint, string? brokerAuthority,
+        [NotNullWhen(true)] out UnattendedAuthenticationChallengeResponse? validated,
+        bool serviceRole = false)
+    {
+        validated = null;
+        try
+        {
+            if (challenge is null || !HostLocator.TryNormalize(hostLocator, out var normalized) ||
+                string.IsNullOrWhiteSpace(challenge.ChallengeId) || challenge.ChallengeId.Length > MaximumPasswordLength ||
+                string.IsNullOrWhiteSpace(challenge.ChallengeNonce) || challenge.ChallengeNonce.Length > 256 ||
+                !SecretValue.FixedTimeEquals(PublicKeyFingerprint(challenge.HostPublicKeySpki), challenge.HostKeyFingerprint))
+                return false;
+            if (!string.IsNullOrEmpty(expectedRootFingerprint) &&
+                !SecretValue.FixedTimeEquals(expectedRootFingerprint, challenge.HostKeyFingerprint))
+                return false;
+            if (serviceRole && (string.IsNullOrEmpty(expectedRootFingerprint) || brokerAuthority is null ||
+                challenge.ServiceDelegation is not { } certificate ||
+                !HostServiceDelegationCrypto.VerifyCertificate(certificate, challenge.HostPublicKeySpki,
+                    normalized, brokerAuthority, certificate.Payload.Generation, DateTimeOffset.UtcNow)))
+                return false;
+            validated = challenge;
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or FormatException or CryptographicException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Only the current algorithm is accepted; the iteration count is left to Pbkdf2.
+    /// </summary>
+    private static bool TryDecodeVerifier(UnattendedPasswordVerifier verifier, out byte[] salt, out byte[] expected)
+    {
+        salt = [];
+        expected = [];
+        if (verifier is null || !string.Equals(verifier.Algorithm, PasswordAlgorithm, StringComparison.Ordinal))
+            return false;
+        try
+        {
+            salt = DecodeBase64Bounded(verifier.Salt, 64, "salt");
+            expected = DecodeBase64Bounded(verifier.Verifier, 64, "verifier");
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or FormatException)
+        {
+            CryptographicOperations.ZeroMemory(salt);
+            salt = [];
+            return false;
+        }
+    }
 
     private static char RandomCharacter(string characters)
         => characters[RandomNumberGenerator.GetInt32(characters.Length)];
