@@ -81,6 +81,53 @@ public sealed record VideoTransportFragment(
     }
 
     /// <summary>
+    /// The inverse of Encode. The payload is a slice of the packet, not a copy. Reserved bytes and
+    /// the padding after the codec ID must be zero, and the declared payload length must match.
+    /// </summary>
+    public static bool TryDecode(ReadOnlyMemory<byte> packet, out VideoTransportFragment? fragment)
+    {
+        fragment = null;
+        var input = packet.Span;
+        if (input.Length <= HeaderLength || input.Length > MaxPacketBytes ||
+            BinaryPrimitives.ReadUInt32BigEndian(input) != Magic ||
+            input[4] != Version ||
+            input[7] != 0 ||
+            input[6] is 0 or > VideoCodecId.MaxLength ||
+            BinaryPrimitives.ReadInt32BigEndian(input[44..]) != input.Length - HeaderLength ||
+            input[(48 + input[6])..HeaderLength].IndexOfAnyExcept((byte)0) >= 0)
+        {
+            return false;
+        }
+
+        var epoch = BinaryPrimitives.ReadUInt64BigEndian(input[8..]);
+        if (epoch == 0)
+        {
+            return false;
+        }
+
+        try
+        {
+            fragment = new VideoTransportFragment(
+                new VideoCodecId(System.Text.Encoding.ASCII.GetString(input.Slice(48, input[6]))),
+                new VideoStreamEpoch(epoch),
+                BinaryPrimitives.ReadUInt64BigEndian(input[16..]),
+                BinaryPrimitives.ReadInt64BigEndian(input[24..]),
+                BinaryPrimitives.ReadInt32BigEndian(input[32..]),
+                (VideoTransportFragmentFlags)input[5],
+                BinaryPrimitives.ReadUInt16BigEndian(input[36..]),
+                BinaryPrimitives.ReadUInt16BigEndian(input[38..]),
+                BinaryPrimitives.ReadInt32BigEndian(input[40..]),
+                packet[HeaderLength..]).Validate();
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or InvalidDataException)
+        {
+            fragment = null;
+            return false;
+        }
+    }
+
+    /// <summary>
     /// Duration must be 1 to 1,000,000 microseconds and the unit at most 33,554,432 bytes. The
     /// payload must be nonempty and no longer than the unit.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using System.IO.Compression;
+using SolvoVex.Video.Contracts;
 
 namespace SolvoVex.Jrs5;
 
@@ -117,7 +118,7 @@ public sealed class Jrs5Encoder : IDisposable
 
     public Jrs5Packet? EncodeSharp(
         ReadOnlySpan<byte> bgra, int width, int height, int stride, long presentationTimestampMicroseconds,
-        IReadOnlyList<Jrs5Rectangle>? dirtyRectangles = null, IReadOnlyList<Jrs5CopyRectangle>? copyRectangles = null,
+        IReadOnlyList<VideoDamageRectangle>? dirtyRectangles = null, IReadOnlyList<VideoCopyRectangle>? copyRectangles = null,
         bool forceRecovery = false, int durationMicroseconds = 16_667)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -284,8 +285,8 @@ public sealed class Jrs5Encoder : IDisposable
         long presentationTimestampMicroseconds,
         bool forceRecovery = false,
         int durationMicroseconds = 16_667,
-        IReadOnlyList<Jrs5Rectangle>? dirtyRectangles = null,
-        IReadOnlyList<Jrs5CopyRectangle>? copyRectangles = null,
+        IReadOnlyList<VideoDamageRectangle>? dirtyRectangles = null,
+        IReadOnlyList<VideoCopyRectangle>? copyRectangles = null,
         int motionThresholdDivisor = 8)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
@@ -495,12 +496,12 @@ public sealed class Jrs5Encoder : IDisposable
             _sequence + 1,
             presentationTimestampMicroseconds,
             durationMicroseconds,
-            Jrs5PacketKind.MotionFrame,
+            Jrs5PacketKind.DeltaFrame,
             Jrs5QualityMode.MotionAdaptiveV2,
             width,
             height,
             _tileSize,
-            [new Jrs5Update(Jrs5UpdateKind.MotionFieldV2, 0, 0, width, height, -1, -1, payload)]);
+            [new Jrs5Update(Jrs5UpdateKind.MotionBlocksV2, 0, 0, width, height, -1, -1, payload)]);
         packet.Validate();
 
         // The reference keeps the exact source, not the coarse field. Leaving motion rebuilds the
@@ -596,8 +597,8 @@ public sealed class Jrs5Encoder : IDisposable
             }
         }
         var packet = new Jrs5Packet(Epoch, _sequence + 1, presentationTimestampMicroseconds, durationMicroseconds,
-            Jrs5PacketKind.MotionFrame, Jrs5QualityMode.MotionAdaptiveV1, width, height, _tileSize,
-            [new Jrs5Update(Jrs5UpdateKind.MotionField, 0, 0, width, height, -1, -1, payload)]);
+            Jrs5PacketKind.DeltaFrame, Jrs5QualityMode.MotionAdaptiveV1, width, height, _tileSize,
+            [new Jrs5Update(Jrs5UpdateKind.MotionBlocksV1, 0, 0, width, height, -1, -1, payload)]);
         packet.Validate();
         CopySurface(bgra, stride, _reference, width, height);
         RememberMotionReference(payload, Jrs5QualityMode.MotionAdaptiveV1);
@@ -696,7 +697,7 @@ public sealed class Jrs5Encoder : IDisposable
             checked((int)Math.Min(1_000_000L, (long)changed * 1_000_000L / total)));
     }
 
-    private IReadOnlyList<int> SelectTiles(ReadOnlySpan<byte> surface, int stride, int width, int height, byte[] baseline, IReadOnlyList<Jrs5Rectangle>? dirty, bool recovery)
+    private IReadOnlyList<int> SelectTiles(ReadOnlySpan<byte> surface, int stride, int width, int height, byte[] baseline, IReadOnlyList<VideoDamageRectangle>? dirty, bool recovery)
     {
         var tilesWide = Jrs5Packet.DivideRoundUp(width, _tileSize);
         var tilesHigh = Jrs5Packet.DivideRoundUp(height, _tileSize);
@@ -982,7 +983,7 @@ public sealed class Jrs5Encoder : IDisposable
         }
     }
 
-    private static void ValidateCopy(Jrs5CopyRectangle copy, int width, int height)
+    private static void ValidateCopy(VideoCopyRectangle copy, int width, int height)
     {
         if (!Jrs5Packet.IsRectangleValid(copy.X, copy.Y, copy.Width, copy.Height, width, height) ||
             !Jrs5Packet.IsRectangleValid(copy.SourceX, copy.SourceY, copy.Width, copy.Height, width, height))
@@ -992,7 +993,7 @@ public sealed class Jrs5Encoder : IDisposable
     /// <summary>
     /// The reference is tightly packed, while the surface uses stride.
     /// </summary>
-    private static bool SourceMatchesDestination(byte[] reference, ReadOnlySpan<byte> surface, int stride, int surfaceWidth, Jrs5CopyRectangle copy)
+    private static bool SourceMatchesDestination(byte[] reference, ReadOnlySpan<byte> surface, int stride, int surfaceWidth, VideoCopyRectangle copy)
     {
         var rowBytes = checked(copy.Width * 4);
         for (var row = 0; row < copy.Height; row++)
@@ -1004,7 +1005,7 @@ public sealed class Jrs5Encoder : IDisposable
         return true;
     }
 
-    internal static void ApplyCopy(byte[] surface, int width, Jrs5CopyRectangle copy)
+    internal static void ApplyCopy(byte[] surface, int width, VideoCopyRectangle copy)
     {
         var rowBytes = checked(copy.Width * 4);
         // When the destination is below the source, rows are copied bottom-up so overlapping

@@ -43,7 +43,7 @@ internal sealed class Jrs5RateController : IVideoRateController
             ? Math.Max(5, current.FramesPerSecond / 2)
             : degraded
                 ? Math.Max(10, current.FramesPerSecond * 3 / 4)
-                : Math.Min(30, current.FramesPerSecond + 2);
+                : Math.Min(60, current.FramesPerSecond + 2);
         return current with { BitrateBitsPerSecond = target, FramesPerSecond = fps };
     }
 }

@@ -16,11 +16,11 @@ public sealed class Jrs5VideoCodecProvider : IVideoCodecProvider
     public static readonly VideoCodecId CodecId = new("jrs5.screen.v2");
     public const string SharpProfile = "sharp-lossless";
     public const string AdaptiveProfile = "adaptive-screen-v1";
-    private static readonly VideoCodecDescriptor Descriptor = new(CodecId, "MelteVo Screen Codec 5", 1,
-        new VideoCodecCapabilities([SharpProfile, AdaptiveProfile], new VideoDimensions(8192, 8192), 60, 200_000_000, true, true, true, true, VideoProviderAcceleration.CpuOnly)).Validate();
+    private static readonly VideoCodecDescriptor Descriptor = new VideoCodecDescriptor(CodecId, "MelteVo Screen Codec 5", 1,
+        new VideoCodecCapabilities([SharpProfile, AdaptiveProfile], new VideoDimensions(8192, 8192), 60, 200_000_000, true, true, true, true, VideoProviderAcceleration.Software)).Validate();
     public IReadOnlyList<VideoCodecDescriptor> Codecs { get; } = [Descriptor];
     /// <summary>
-    /// A single shared instance is used, and it always reports Available without probing anything.
+    /// A single shared instance is used, and it always reports Healthy without probing anything.
     /// </summary>
     private static readonly IVideoProviderHealthCheck Health = new ManagedHealthCheck();
     public IVideoProviderHealthCheck HealthCheck => Health;
@@ -43,6 +43,6 @@ public sealed class Jrs5VideoCodecProvider : IVideoCodecProvider
     private sealed class ManagedHealthCheck : IVideoProviderHealthCheck
     {
         public ValueTask<VideoProviderHealthReport> CheckAsync(CancellationToken cancellationToken = default) =>
-            ValueTask.FromResult(new VideoProviderHealthReport(VideoProviderHealth.Available, "builtin_managed_available").Validate());
+            ValueTask.FromResult(new VideoProviderHealthReport(VideoProviderHealth.Healthy, "builtin_managed_available").Validate());
     }
 }

@@ -6,7 +6,7 @@ namespace SolvoVex.Video.Jrs5Provider;
 /// <summary>
 /// A JRS5 video software decoder.
 /// </summary>
-internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize
+internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize, IJrs5DiagnosticProvider
 {
     private readonly VideoDecodeOptions _options;
     private readonly object _sync = new();
@@ -20,6 +20,11 @@ internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize
     public bool AllowRecoveryResize
     {
         set { lock (_sync) { _decoder.AllowRecoveryResize = value; } }
+    }
+
+    public Jrs5DecoderDiagnosticState State
+    {
+        get { lock (_sync) { return _decoder.State; } }
     }
 
     internal Jrs5VideoDecoder(VideoDecodeOptions options)
@@ -76,7 +81,7 @@ internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize
                 throw new InvalidDataException("ResetAsync must arm a JRS5 epoch transition before decoding.");
             }
             var result = _decoder.Apply(packet);
-            if (result is Jrs5DecodeResult.RejectedInvalidated or Jrs5DecodeResult.RejectedMalformed)
+            if (result is Jrs5DecodeResult.RejectedStale or Jrs5DecodeResult.RejectedInvalid)
             {
                 throw new InvalidDataException("JRS5 decoder rejected the access unit.");
             }
@@ -98,10 +103,10 @@ internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize
                 accessUnit.PresentationTimestampMicroseconds,
                 accessUnit.DurationMicroseconds,
                 new VideoDimensions(packet.Width, packet.Height),
-                VideoPixelFormat.Bgra8888NonPremultiplied,
+                VideoPixelFormat.Bgra8,
                 frame) { Damage = new VideoFrameDamage(packet.Kind == Jrs5PacketKind.RecoveryFrame
                     ? [new VideoDamageRectangle(0, 0, packet.Width, packet.Height)]
-                    : packet.Updates.Select(static update => new VideoDamageRectangle(update.X, update.Y, update.Width, update.Height)).ToArray()) }.Validate();
+                    : packet.Updates.Select(static update => new VideoDamageRectangle(update.X, update.Y, update.Width, update.Height)).ToArray(), []) }.Validate();
             return new(surface);
         }
     }

@@ -30,7 +30,7 @@ public static class Jrs5VideoDiagnostics
         if (!Jrs5Packet.TryReadWireSummary(payload, out var wire)) return false;
         var recovery = wire.Kind == Jrs5PacketKind.RecoveryFrame;
         // Both adaptive quality modes count as motion; every other mode reports false.
-        var motion = wire.Quality is Jrs5QualityMode.Adaptive or Jrs5QualityMode.AdaptiveAll;
+        var motion = wire.Quality is Jrs5QualityMode.MotionAdaptiveV1 or Jrs5QualityMode.MotionAdaptiveV2;
         summary = new Jrs5AccessUnitSummary(
             recovery,
             motion,

@@ -145,9 +145,8 @@ internal sealed class Jrs5VideoEncoder : IVideoEncoder, IJrs5EncoderDiagnostics,
             }
 
             // With no damage information both arrays stay null.
-            var dirty = frame.Damage?.DirtyRectangles.Select(rectangle => new Jrs5Rectangle(rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height)).ToArray();
-            var copyRectangles = frame.Damage?.CopyRectangles.Select(rectangle => new Jrs5CopyRectangle(
-                rectangle.SourceX, rectangle.SourceY, rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height)).ToArray();
+            var dirty = frame.Damage?.DirtyRectangles.ToArray();
+            var copyRectangles = frame.Damage?.CopyRectangles.ToArray();
             Jrs5Packet? packet;
             // Quality 2 keeps the explicit visually-lossless path. The other
             // modes adapt under the adaptive profile; mode 4 uses divisor 8,
