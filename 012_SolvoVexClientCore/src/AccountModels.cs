@@ -3,7 +3,7 @@ namespace SolvoVex.Client.Core;
 public sealed record AccountTokens(
     string AccessToken,
     string RefreshToken,
-    DateTimeOffset ExpiresUtc);
+    DateTimeOffset AccessExpiresAt);
 
 /// <summary>
 /// The message is fixed; the specific sign-in error is kept only in Error.

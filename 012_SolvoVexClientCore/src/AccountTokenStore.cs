@@ -5,11 +5,12 @@ namespace SolvoVex.Client.Core;
 public interface IAccountTokenStore
 {
     /// <summary>
-    /// Dispose the returned handle to release the acquisition. Read may return null.
+    /// Dispose the returned handle to release the acquisition. Load may return null, and Save(null)
+    /// clears the stored tokens.
     /// </summary>
     Task<IDisposable> AcquireAsync(TimeSpan timeout, CancellationToken cancellationToken);
-    AccountTokens? Read();
-    void Save(AccountTokens tokens);
+    AccountTokens? Load();
+    void Save(AccountTokens? tokens);
 }
 public interface IProtectedRecordStore
 {

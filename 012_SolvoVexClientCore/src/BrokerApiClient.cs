@@ -91,8 +91,10 @@ public sealed partial class BrokerApiClient : IDisposable
                 lease: null,
                 waitTimeout.Token).ConfigureAwait(false);
             var validationRole = serviceRole ?? response.HasServiceDelegation;
+            // Only the service role binds the challenge to ServiceBrokerAuthority; the user role
+            // never evaluates it, so it also works against a plain loopback or LAN-test broker.
             if (!UnattendedAccessCrypto.TryValidateChallenge(
-                    response, locator, expectedRootFingerprint, ServiceBrokerAuthority,
+                    response, locator, expectedRootFingerprint, validationRole ? ServiceBrokerAuthority : null,
                     out var validated, validationRole))
                 throw new AuthenticationException("Invalid unattended authentication challenge.");
             if (serviceRole is true && !response.HasServiceDelegation)
@@ -137,7 +139,7 @@ public sealed partial class BrokerApiClient : IDisposable
                     waitTimeout.Token).ConfigureAwait(false);
                 var validationRole = serviceRole ?? response.HasServiceDelegation;
                 if (UnattendedAccessCrypto.TryValidateChallenge(
-                        response, locator, expectedRootFingerprint, ServiceBrokerAuthority,
+                        response, locator, expectedRootFingerprint, validationRole ? ServiceBrokerAuthority : null,
                         out var challenge, validationRole) &&
                     (serviceRole is not true || response.HasServiceDelegation))
                     return challenge;
@@ -236,6 +238,15 @@ public sealed partial class BrokerApiClient : IDisposable
     }
 
     /// <summary>
+    /// A broker answer that asking again cannot change: any 4xx status except 408 and 429.
+    /// Transport failures, 5xx, throttling and invalid challenges stay retryable.
+    /// </summary>
+    private static bool IsNonRetryableBrokerResponse(Exception exception) =>
+        exception is HttpRequestException { StatusCode: { } status } &&
+        (int)status is >= 400 and < 500 &&
+        status is not (HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests);
+
+    /// <summary>
     /// Exact ordinal comparison with ServiceBrokerAuthority. Any difference in scheme, host or port
     /// form counts as another authority. This also throws when the service transport rule fails.
     /// </summary>
@@ -295,7 +306,7 @@ public sealed partial class BrokerApiClient : IDisposable
     public Task<CreateOperatorRequestResponse> CreateOperatorRequestAsync(string locator, string fingerprint, RemoteCapability requestedCapabilities, string directDiscoveryProof, CancellationToken ct) => CreateOperatorRequestAsync(locator, fingerprint, requestedCapabilities, directDiscoveryProof, unattendedAuthentication: null, ct);
 
     public Task<SessionInfo> GetSessionStatusAsync(LeaseCredentials lease, string sessionId,
-        string grant, CancellationToken ct) => SendAsync<SessionInfo>(HttpMethod.Get, $"api/sessions/{Uri.EscapeDataString(sessionId)}/status", null, lease, ct, viewGrant: grant);
+        string? grant, CancellationToken ct) => SendAsync<SessionInfo>(HttpMethod.Get, $"api/sessions/{Uri.EscapeDataString(sessionId)}/status", null, lease, ct, viewGrant: grant);
 
     public async Task<LeaseRenewalResponse> RenewLeaseAsync(LeaseCredentials lease, CancellationToken ct) => await SendAsync<LeaseRenewalResponse>(HttpMethod.Post, "api/leases/renew", null, lease, ct).ConfigureAwait(false);
     /// <summary>

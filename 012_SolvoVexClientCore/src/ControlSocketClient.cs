@@ -48,7 +48,7 @@ public sealed class ControlSocketClient : IAsyncDisposable
         ViewVideoControlPacket acknowledgement, CancellationToken cancellationToken)
     {
         // Rejected before encoding or touching the socket lifetime.
-        if (acknowledgement.Kind != ViewVideoControlKind.DisplayPresented)
+        if (acknowledgement.Kind != ViewVideoControlKind.FramePresented)
             throw new InvalidDataException("A service control barrier must acknowledge presentation.");
         byte[] bytes = acknowledgement.Encode();
         using var _ = _lifetime.Enter();
@@ -88,11 +88,11 @@ public sealed class ControlSocketClient : IAsyncDisposable
                 count += result.Count;
             } while (!result.EndOfMessage);
 
-            // Only a 52-byte DisplayPresented packet goes to the barrier callback. Every other
+            // Only a 52-byte FramePresented packet goes to the barrier callback. Every other
             // message must decode as a 28-byte control event.
             if (presentationBarrier != null && count == 52 &&
                 ViewVideoControlPacket.TryDecode(buffer.AsSpan(0, count), out ViewVideoControlPacket? barrier) &&
-                barrier != null && barrier.Kind == ViewVideoControlKind.DisplayPresented)
+                barrier != null && barrier.Kind == ViewVideoControlKind.FramePresented)
             {
                 await presentationBarrier(barrier).ConfigureAwait(false);
                 continue;

@@ -54,7 +54,7 @@ public sealed class DataSocketClient : IAsyncDisposable
         {
             throw new InvalidDataException("Zwischenablage ist leer oder größer als 1 MiB.");
         }
-        return SendAsync(new DataPacket(0, DataMessageKind.Clipboard, Guid.NewGuid(), payload), ct);
+        return SendAsync(new DataPacket(0, DataMessageKind.ClipboardText, Guid.NewGuid(), payload), ct);
     }
 
     public async Task SendStreamAsync(
@@ -73,14 +73,14 @@ public sealed class DataSocketClient : IAsyncDisposable
         await SendAsync(
             new DataPacket(
                 0,
-                DataMessageKind.FileOffer,
+                DataMessageKind.FileStart,
                 transferId,
                 JsonSerializer.SerializeToUtf8Bytes(metadata)),
             ct).ConfigureAwait(false);
         try
         {
             using var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            // Files go out in 64 KiB chunks. A 100 KiB file becomes two FileData packets of 65536
+            // Files go out in 64 KiB chunks. A 100 KiB file becomes two FileChunk packets of 65536
             // and 36864 bytes.
             var buffer = new byte[65536];
             var sent = 0L;
@@ -99,20 +99,20 @@ public sealed class DataSocketClient : IAsyncDisposable
                 }
                 digest.AppendData(buffer, 0, count);
                 await SendAsync(
-                    new DataPacket(0, DataMessageKind.FileData, transferId, buffer.AsSpan(0, count).ToArray()),
+                    new DataPacket(0, DataMessageKind.FileChunk, transferId, buffer.AsSpan(0, count).ToArray()),
                     ct).ConfigureAwait(false);
                 sent += count;
                 progress?.Invoke(sent, metadata.Length);
             }
-            // A source that ends early is also rejected, so FileFinish only follows exactly
+            // A source that ends early is also rejected, so FileEnd only follows exactly
             // metadata.Length bytes.
             if (sent != metadata.Length)
             {
                 throw new EndOfStreamException("Transfer length changed.");
             }
-            // The FileFinish payload is the 32-byte SHA-256 of exactly the bytes sent.
+            // The FileEnd payload is the 32-byte SHA-256 of exactly the bytes sent.
             await SendAsync(
-                new DataPacket(0, DataMessageKind.FileFinish, transferId, digest.GetHashAndReset()),
+                new DataPacket(0, DataMessageKind.FileEnd, transferId, digest.GetHashAndReset()),
                 ct).ConfigureAwait(false);
         }
         catch

@@ -5,6 +5,16 @@ using SolvoVex.Video.Jrs5Provider;
 
 namespace SolvoVex.Client.Core;
 
+public enum VideoMetricStage { Arrive = 1, Decode }
+
+public enum EvaluationMetricRole { Video = 1 }
+
+public sealed record EvaluationMetricSnapshot(
+    double FramesPerSecond,
+    double MegabitsPerSecond,
+    double StageP95Milliseconds,
+    Jrs5TrafficSnapshot? Traffic);
+
 /// <summary>
 /// Counts frames and bytes with Interlocked adds, so recording needs no lock, and keeps the last
 /// 2048 stage latencies in a ring buffer for the p95 figure.
@@ -62,6 +72,28 @@ public sealed class EvaluationVideoMetrics
                 _next = (_next + 1) % Capacity;
                 if (_count < Capacity) _count++;
             }
+        }
+    }
+
+    /// <summary>
+    /// The viewer's form of RecordFrame: an Arrive counts one frame, every stage adds the bytes it
+    /// names, and every stage after Arrive adds its latency to the p95 window.
+    /// </summary>
+    internal void Record(
+        VideoMetricStage stage,
+        double milliseconds,
+        EvaluationMetricRole role = EvaluationMetricRole.Video,
+        long wireBytes = 0,
+        long messageBytes = 0)
+    {
+        if (stage == VideoMetricStage.Arrive) Interlocked.Increment(ref _frames);
+        Interlocked.Add(ref _bytes, wireBytes + messageBytes);
+        if (stage == VideoMetricStage.Arrive) return;
+        lock (_gate)
+        {
+            _latencies[_next] = milliseconds;
+            _next = (_next + 1) % Capacity;
+            if (_count < Capacity) _count++;
         }
     }
 

@@ -60,10 +60,10 @@ public static class InteractionDiagnostics
     /// </summary>
     internal static bool IsClick(ControlEvent input) =>
         input.Kind == ControlEventKind.PointerButton &&
-        (input.Flags & 1) != 0;
+        (input.Flags & ControlEventFlags.Down) != 0;
     internal static bool IsRelease(ControlEvent input) =>
         input.Kind == ControlEventKind.PointerButton &&
-        (input.Flags & 1) == 0;
+        (input.Flags & ControlEventFlags.Down) == 0;
     /// <summary>
     /// Both arguments are Stopwatch timestamps. The result is rounded to 3 decimals, e.g. 12.34567
     /// becomes 12.346.

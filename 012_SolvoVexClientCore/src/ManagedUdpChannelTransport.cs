@@ -25,7 +25,7 @@ public sealed class ManagedUdpChannelTransport : IDesktopWebSocketTransport
 
     public WebSocketState State => _session.State;
 
-    public void Configure(Uri endpoint, LeaseCredentials lease, string viewGrant)
+    public void Configure(Uri endpoint, LeaseCredentials lease, string? viewGrant = null)
     {
         // The adapter is bound to the already-open managed-UDP session, so there is nothing to configure.
     }

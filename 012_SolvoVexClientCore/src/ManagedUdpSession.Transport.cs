@@ -29,7 +29,7 @@ public sealed partial class ManagedUdpSession
             if (type != 0x4a525334) return new(null);
             return (ScreenPacketKind)payload[5] switch
             {
-                ScreenPacketKind.Key => new(TimeSpan.FromMilliseconds(700)),
+                ScreenPacketKind.Keyframe => new(TimeSpan.FromMilliseconds(700)),
                 ScreenPacketKind.Delta => new(TimeSpan.FromMilliseconds(200)),
                 _ => new(null)
             };

@@ -81,7 +81,7 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
         _authenticated = authenticatedHandshake is not null;
         if (authenticatedHandshake is { } transcript)
         {
-            var peerEphemeral = localRole == global::SolvoVex.Contracts.ManagedRelayParticipantRole.Operator ? transcript.OperatorEphemeralPublicKey : transcript.HostEphemeralPublicKey;
+            var peerEphemeral = localRole == global::SolvoVex.Contracts.ManagedRelayParticipantRole.Operator ? transcript.HostEphemeralPublicKey : transcript.OperatorEphemeralPublicKey;
             // Any mismatch with the authenticated transcript throws before any key is derived.
             if (transcript.SessionId != sessionId || capabilities != transcript.Capabilities || !global::System.Convert.FromBase64String(peerEphemeral).AsSpan().SequenceEqual(peerPublicKey) || !Enum.IsDefined(localRole)) throw new CryptographicException("Authenticated transport context mismatch.");
         }
@@ -93,9 +93,9 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
         if (capabilities is { } effective)
         {
             if (!effective.HasFlag(RemoteCapability.Video)) _revoked.Add(ManagedRelayChannel.View);
-            if (!effective.HasFlag(RemoteCapability.ControlInput)) _revoked.Add(ManagedRelayChannel.Control);
+            if (!effective.HasFlag(RemoteCapability.RemoteInput)) _revoked.Add(ManagedRelayChannel.Control);
             // Data stays usable only if at least one of these capabilities is granted.
-            if ((effective & (RemoteCapability.Audio | RemoteCapability.Transfer | RemoteCapability.AudioOutput | RemoteCapability.SystemIdentityControl)) == 0) _revoked.Add(ManagedRelayChannel.Data);
+            if ((effective & (RemoteCapability.Clipboard | RemoteCapability.File | RemoteCapability.Tunnel)) == 0) _revoked.Add(ManagedRelayChannel.Data);
         }
         // View sequences start at 1024, so the first View datagram uses 1025.
         _outgoingSequences[(byte)ManagedRelayChannel.View] = 1024;
@@ -179,7 +179,7 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
         finally { gate.Release(); }
     }
 
-    public async ValueTask<byte[]> ReceiveMessageAsync(ManagedRelayChannel channel, CancellationToken cancellationToken)
+    public async ValueTask<byte[]> ReceiveAsync(ManagedRelayChannel channel, CancellationToken cancellationToken)
     {
         // After the session closes, queued messages are still returned. The empty array appears
         // only once the queue is drained.
@@ -233,6 +233,7 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
                 // The route is told about a datagram only after it decrypts, decodes and passes
                 // the replay check.
                 _route.OnAuthenticatedReceive(received);
+                Volatile.Write(ref _lastAuthenticatedReceive, Environment.TickCount64);
                 if (fragment.Kind == ManagedTransportFragmentKind.Ack)
                 {
                     // For an Ack fragment the acknowledged sequence travels in the message-id

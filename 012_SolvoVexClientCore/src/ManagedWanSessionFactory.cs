@@ -695,9 +695,9 @@ public static partial class ManagedWanSessionFactory
                     try
                     {
                         ManagedTransportFragment? fragment = null;
-                        if (ManagedTransportFragmentProtocol.TryDecode(clear, ref fragment) &&
+                        if (ManagedTransportFragmentProtocol.TryDecode(clear, out fragment) &&
                             fragment is not null &&
-                            fragment.Kind == ManagedTransportFragmentKind.Data &&
+                            fragment.Kind == ManagedTransportFragmentKind.Hello &&
                             fragment.Channel == ManagedRelayChannel.Control &&
                             fragment.Payload.Length == (ordered ? 41 : 33) &&
                             (!ordered || fragment.Payload.AsSpan(33).SequenceEqual("JROUDP01"u8)) &&
@@ -749,7 +749,7 @@ public static partial class ManagedWanSessionFactory
     private static byte[] EncryptUdpHello(byte[] payload, byte[] key, string sessionId)
     {
         byte[] fragment = ManagedTransportFragmentProtocol.Encode(new ManagedTransportFragment(
-            ManagedTransportFragmentKind.Data,
+            ManagedTransportFragmentKind.Hello,
             ManagedRelayChannel.Control,
             0,
             0,

@@ -19,4 +19,18 @@ public sealed class RdpHostRegistrationException : HttpRequestException
     private static bool IsDenial(RdpHostRegistrationError code) => (uint)((int)code - 3) <= 2u;
 }
 
+/// <summary>
+/// A recognised 409 body of a persistent host lease request; Code says which conflict.
+/// </summary>
+public sealed class HostRegistrationException : HttpRequestException
+{
+    internal HostRegistrationException(HostRegistrationError code)
+        : base("Host registration conflict.", null, HttpStatusCode.Conflict)
+    {
+        Code = code;
+    }
+
+    public HostRegistrationError Code { get; }
+}
+
 public sealed record PixelSnapshot(int Width, int Height, int[] Pixels);

@@ -86,7 +86,7 @@ public sealed class OperatorControlTransmitter : IAsyncDisposable
     {
         ArgumentNullException.ThrowIfNull(sendViewAcknowledgement);
         var acknowledgement = new ViewVideoControlPacket(
-            ViewVideoControlKind.ServicePresentationAcknowledgement,
+            ViewVideoControlKind.FramePresented,
             epoch,
             sequence,
             "jrs4",
@@ -147,7 +147,7 @@ public sealed class OperatorControlTransmitter : IAsyncDisposable
             // sent before a resume.
             _pending.Clear(); _paused = true;
             _pending.AddLast(new QueuedInput(
-                new ControlEvent(1, ControlEventKind.SecureAttentionSequence, 0, request, 0, 0),
+                new ControlEvent(1, ControlEventKind.SecureAttention, 0, request, 0, 0),
                 Stopwatch.GetTimestamp(), 0, _serviceGeneration));
             _available.Release(); return true;
         }

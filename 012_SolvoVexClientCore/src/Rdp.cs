@@ -400,7 +400,7 @@ public static class RemoteInput
     public static ControlEvent Key(int virtualKey, bool down, bool extended)
     {
         if (virtualKey is < 1 or > 254) throw new ArgumentOutOfRangeException(nameof(virtualKey));
-        var flags = down ? ControlEventFlags.KeyDown : ControlEventFlags.KeyUp;
+        var flags = down ? ControlEventFlags.Down : ControlEventFlags.None;
         // These codes are always sent with the extended flag whatever the caller passes; a caller
         // can add the flag but not clear it.
         if (!extended && virtualKey is 33 or 34 or 35 or 36 or 37 or 38 or 39 or 40 or 45 or 46 or 163 or 165)

@@ -25,7 +25,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
     private VideoProviderCandidate? _candidate;
     private VideoStreamEpoch _epoch;
     private readonly VideoReceiveEpochGate _receiveGate;
-    private VideoDimensions _visibleDimensions;
+    private VideoDimensions? _visibleDimensions;
     private bool _allowResize;
 
     public bool AllowResize
@@ -49,6 +49,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
     private int _stopped;
     private int _failed;
     private long _pendingWireBytes;
+    private long _lastArrival;
     private long _feedbackWindowStarted = Stopwatch.GetTimestamp();
     private long _feedbackWindowBytes;
     private RoyaltyFreeVideoViewerSession(IVideoCodecProvider provider,
@@ -147,7 +148,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
         {
             throw new InvalidDataException("Invalid RFV viewer control packet.");
         }
-        if (control.Kind == ViewVideoControlKind.FallbackToJrs4)
+        if (control.Kind == ViewVideoControlKind.Fallback)
         {
             if (!string.Equals(
                     control.CodecId,
@@ -157,7 +158,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                 throw new InvalidDataException("Invalid RFV fallback target.");
             }
             await FailToJrs4Async(
-                    control.RecoveryReason,
+                    (VideoRecoveryReason)control.RecoveryReason,
                     cancellationToken)
                 .ConfigureAwait(false);
             return;
@@ -205,13 +206,13 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                     "product_gate_healthy"));
             _orchestrator.ObserveTransport(_candidate!, _epoch, success: true);
             var capabilityAccepted = new ViewVideoControlPacket(
-                ViewVideoControlKind.CapabilityAccepted,
+                ViewVideoControlKind.CapabilityAccept,
                 _epoch.Value,
                 0,
                 Jrs5VideoCodecProvider.CodecId.Value,
                 "adaptive-screen-v1");
             await _send(capabilityAccepted.Encode(), cancellationToken).ConfigureAwait(false);
-            // The timeout starts only after CapabilityAccepted has been sent. If no frame is shown
+            // The timeout starts only after CapabilityAccept has been sent. If no frame is shown
             // within the window, the session falls back.
             _upgradeTimeout = MonitorUpgradeTimeoutAsync();
         }
@@ -236,7 +237,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
         VideoTransportPushResult result;
         try
         {
-            result = _reassembler.Push(_epoch, fragment.Span);
+            result = _reassembler.Push(fragment);
         }
         catch (InvalidDataException)
         {
@@ -244,7 +245,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                 .ConfigureAwait(false);
             return null;
         }
-        if (result.RequestKeyframe is { } keyframe)
+        if (result.RecoveryRequest is { } keyframe)
         {
             await SendRecoveryAsync(
                     keyframe,
@@ -252,34 +253,23 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                     cancellationToken)
                 .ConfigureAwait(false);
         }
-        if (!result.IsAccessUnitComplete) return null;
-        var arrival = PipelineMetrics.RecordArrival();
+        if (result.Status != VideoTransportPushStatus.Completed) return null;
+        // Arrival is the interval since the previous complete access unit (0 for the first); the
+        // pipeline recorder keeps it as its receive series.
+        var arrivedAt = Stopwatch.GetTimestamp();
+        var previousArrival = Interlocked.Exchange(ref _lastArrival, arrivedAt);
+        var arrivalMilliseconds = previousArrival == 0 ? 0 : Stopwatch.GetElapsedTime(previousArrival, arrivedAt).TotalMilliseconds;
+        PipelineMetrics.TryRecord(VideoMetricKind.Receive, arrivalMilliseconds);
         var wireBytes = Interlocked.Exchange(ref _pendingWireBytes, 0);
         _metrics.Record(
             VideoMetricStage.Arrive,
-            arrival.DurationMilliseconds,
-            arrival.OperationsPerSecond,
-            arrival.MegabitsPerSecond,
-            EvaluationMetricRole.Video,
+            arrivalMilliseconds,
+            role: EvaluationMetricRole.Video,
             wireBytes: wireBytes);
-        var accessUnit = result.CompletedAccessUnit!.Value;
-        // The decode deadline is 80 ms after now on the transport clock; for example, 10,000 gives
-        // 10,080.
-        var deadline = TransportTimeStampMilliseconds() + 80;
-        var packet = new VideoPacket(
-            Jrs5VideoCodecProvider.CodecId,
-            accessUnit.Epoch,
-            accessUnit.Sequence,
-            accessUnit.DisplayTimestampMilliseconds,
-            deadline,
-            accessUnit.Kind,
-            accessUnit.ReliableKeyframe,
-            accessUnit.PayloadBytes);
-        // The lease owns the reassembled payload and is released only after decoding returns,
-        // because the packet refers to that memory.
-        using var lease = result.MemoryOwner!;
+        // The reassembler hands over a validated access unit that owns its payload.
+        var accessUnit = result.AccessUnit!;
         var decodeClock = System.Diagnostics.Stopwatch.GetTimestamp();
-        VideoFrameSurface surface;
+        VideoFrameSurface? surface;
         try
         {
             await _decoderGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -289,7 +279,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                 // the gate; a decode that waited behind disposal must not use the decoder
                 // afterwards.
                 if (Volatile.Read(ref _stopped) != 0) return null;
-                surface = await _decoder.DecodeAsync(packet, cancellationToken)
+                surface = await _decoder.DecodeAsync(accessUnit, cancellationToken)
                     .ConfigureAwait(false);
             }
             finally
@@ -297,12 +287,13 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                 _decoderGate.Release();
             }
         }
-        catch (Exception exception) when (exception is InvalidOperationException orError &&
-            (orError.Message.Contains("decoder reported failure", StringComparison.Ordinal) ||
-             orError.Message.Contains("ResetAsync", StringComparison.Ordinal)))
+        catch (InvalidDataException)
         {
+            // The JRS5 decoder reports a refused access unit, a wrong epoch and a missing
+            // framebuffer as InvalidDataException.
+            var failed = ((IJrs5DiagnosticProvider)_decoder).State;
             await FailToJrs4Async(
-                    ((IJrs5DiagnosticProvider)_decoder).State.RecoveryReason,
+                    failed.RecoveryRequested ? failed.RecoveryReason : VideoRecoveryReason.DecoderFailure,
                     cancellationToken)
                 .ConfigureAwait(false);
             return null;
@@ -313,7 +304,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
         _metrics.Record(
             VideoMetricStage.Decode,
             decodeMilliseconds,
-            messageBytes: checked((long)accessUnit.PayloadBytes.Length),
+            messageBytes: checked((long)accessUnit.Payload.Length),
             role: EvaluationMetricRole.Video);
         var diagnostics = ((IJrs5DiagnosticProvider)_decoder).State;
         if (diagnostics.RecoveryRequested)
@@ -325,15 +316,15 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
             return null;
         }
         // After a fallback has started, decoded frames are dropped so that legacy frames remain
-        // the ones presented.
-        if (Volatile.Read(ref _awaitingJrs4Recovery) != 0)
+        // the ones presented. A unit the decoder held back while it awaits recovery has no surface.
+        if (Volatile.Read(ref _awaitingJrs4Recovery) != 0 || surface is null)
         {
             return null;
         }
-        // Empty dimensions mean nothing has been shown yet, so the first surface sets the size.
+        // Null dimensions mean nothing has been shown yet, so the first surface sets the size.
         // After that, a size change falls back unless resizing is allowed.
-        if (!_allowResize && _visibleDimensions != VideoDimensions.Empty &&
-            surface.ActiveDimensions != _visibleDimensions)
+        if (!_allowResize && _visibleDimensions is not null &&
+            surface.Dimensions != _visibleDimensions)
         {
             await FailToJrs4Async(
                     VideoRecoveryReason.RenderFailed,
@@ -351,7 +342,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
         if (_orchestrator.ReadyToDisplay(_candidate!, _epoch)
             && _orchestrator.ConfirmDisplay(_epoch)== VideoCommandResult.Applied)
         {
-            _visibleDimensions = surface.ActiveDimensions;
+            _visibleDimensions = surface.Dimensions;
             Volatile.Write(ref _alternativeVisible, 1);
             await SendRecoveryAsync(
                     new VideoRecoveryRequest(
@@ -439,7 +430,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
         // RTT is sent in microseconds and loss in parts per million. The 30 s cap gives at most
         // 30,000,000 µs, which fits in an int.
         var health = new ViewVideoControlPacket(
-            ViewVideoControlKind.ClientHealth,
+            ViewVideoControlKind.TransportFeedback,
             _epoch.Value,
             lastSequence,
             Jrs5VideoCodecProvider.CodecId.Value,

@@ -112,7 +112,7 @@ public class ScreenFrameDecoder<TSurface, TImage> : IDisposable
             // Written as width > desktop - x rather than x + width > desktop, so large values
             // cannot overflow int. Each payload is at most 4,194,304 bytes.
             if (region.X < 0 || region.Y < 0 || region.Width <= 0 || region.Height <= 0 || region.Width > packet.DesktopWidth - region.X ||
-                region.Height > packet.DesktopHeight - region.Y || region.Codec is not (ScreenRegionCodec.Rle or ScreenRegionCodec.Deflate or ScreenRegionCodec.CopyRectangle) ||
+                region.Height > packet.DesktopHeight - region.Y || region.Codec is not (ScreenRegionCodec.Png or ScreenRegionCodec.Jpeg or ScreenRegionCodec.CopyRectangle) ||
                 region.Payload is null || region.Payload.Length is <= 0 or > 4194304) throw new InvalidDataException("Ungültige Bildschirmregion.");
             if (region.Codec == ScreenRegionCodec.CopyRectangle)
             {

@@ -67,7 +67,7 @@ public sealed class ServiceViewerPresentation
                 _applied <= _painted) return null;
             _painted = _applied;
             return new SolvoVex.Contracts.ViewVideoControlPacket(
-                SolvoVex.Contracts.ViewVideoControlKind.Acknowledgement, _epoch,
+                SolvoVex.Contracts.ViewVideoControlKind.FramePresented, _epoch,
                 _painted, "jrs4", "",
                 SolvoVex.Contracts.ViewVideoRecoveryReason.None, 0, 0, 0);
         }
@@ -78,7 +78,7 @@ public sealed class ServiceViewerPresentation
         // An acknowledgement must belong to the current epoch, move past the last one sent and not
         // exceed what was painted. This rejects acknowledgements made before a fence.
         lock (_gate) return !_handoff &&
-            packet.Kind == SolvoVex.Contracts.ViewVideoControlKind.Acknowledgement &&
+            packet.Kind == SolvoVex.Contracts.ViewVideoControlKind.FramePresented &&
             packet.Epoch == _epoch && packet.LastSequence > _acknowledged &&
             packet.LastSequence <= _painted;
     }

@@ -36,7 +36,7 @@ public sealed class SessionAuthority(string sessionId, RemoteCapability approved
         if (status.SessionId != _sessionId ||
             (status.Capabilities & ~_remaining) != RemoteCapability.None)
             throw new ViewerConnectionException(ConnectionFailure.Security);
-        if (!status.Capabilities.HasFlag(RemoteCapability.ViewScreen) || window <= TimeSpan.Zero)
+        if (!status.Capabilities.HasFlag(RemoteCapability.View) || window <= TimeSpan.Zero)
             throw new ViewerConnectionException(ConnectionFailure.SessionEnded);
         _remaining = status.Capabilities;
         _validFor = window;
@@ -87,7 +87,7 @@ public sealed class SessionAuthority(string sessionId, RemoteCapability approved
                     // already held.
                     if ((info.Capabilities & ~previous) != RemoteCapability.None)
                         throw new ViewerConnectionException(ConnectionFailure.Security);
-                    if (!previous.HasFlag(RemoteCapability.ViewScreen))
+                    if (!previous.HasFlag(RemoteCapability.View))
                     {
                         failure = new ViewerConnectionException(ConnectionFailure.SessionEnded);
                         break;

@@ -41,7 +41,7 @@ public sealed class TcpTunnelSession
     private readonly TaskCompletionSource _singleFinished =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    internal TcpTunnelSession(IDesktopWebSocketTransport transport, bool host,
+    internal TcpTunnelSession(IDesktopWebSocketTransport transport, bool host = false,
         Func<int, CancellationToken, Task<bool>>? authorize = null, bool requireNla = false)
     {
         _transport = transport;
@@ -117,7 +117,7 @@ public sealed class TcpTunnelSession
             if (heartbeat.IsCompleted) await heartbeat.ConfigureAwait(false);
             Diagnostics.Set(ct.IsCancellationRequested ? RdpTunnelTerminationReason.LocalCancellation
                 : receiver.IsCompletedSuccessfully ? RdpTunnelTerminationReason.RemoteTransportClosed
-                : RdpTunnelTerminationReason.TransportException);
+                : RdpTunnelTerminationReason.TransportError);
         }
         catch (Exception ex)
         {

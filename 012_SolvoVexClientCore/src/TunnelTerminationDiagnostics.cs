@@ -17,7 +17,7 @@ internal sealed class TunnelTerminationDiagnostics
     private readonly string _correlation;
     private readonly bool _host;
 
-    internal TunnelTerminationDiagnostics(bool host, string sessionId)
+    internal TunnelTerminationDiagnostics(bool host, string? sessionId = null)
     {
         _host = host;
         // Only the first 12 hex characters (6 bytes) of the SHA-256 digest are kept, so the raw

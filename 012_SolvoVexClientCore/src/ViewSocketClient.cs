@@ -6,7 +6,7 @@ namespace SolvoVex.Client.Core;
 public interface IDesktopWebSocketTransport : IDisposable
 {
     WebSocketState State { get; }
-    void Configure(Uri endpoint, LeaseCredentials lease, string? viewGrant);
+    void Configure(Uri endpoint, LeaseCredentials lease, string? viewGrant = null);
     Task ConnectAsync(Uri endpoint, CancellationToken cancellationToken);
     ValueTask SendAsync(ReadOnlyMemory<byte> payload, WebSocketMessageType messageType, bool endOfMessage, CancellationToken cancellationToken);
     ValueTask<ValueWebSocketReceiveResult> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken);
@@ -115,6 +115,7 @@ public sealed class ViewSocketClient : IAsyncDisposable
 {
     private readonly AbortableSocketLifetime _lifetime;
     public Boolean NetworkInterrupted { get; private set; }
+    public Exception? RemoteException { get; private set; }
     public Boolean AuthenticatedPeerClose => _lifetime.Transport.AuthenticatedPeerClose;
     public ViewSocketClient(bool allowUntrustedLanCertificate = false) : this(new ClientWebSocketTransport(allowUntrustedLanCertificate)) { }
     internal ViewSocketClient(IDesktopWebSocketTransport transport) { _lifetime = new(transport); }
@@ -123,7 +124,7 @@ public sealed class ViewSocketClient : IAsyncDisposable
     /// gate.
     /// </summary>
     private readonly SemaphoreSlim _sendGate = new(1, 1);
-    public async Task ConnectAsync(Uri endpoint, LeaseCredentials lease, String? viewGrant, CancellationToken ct)
+    public async Task ConnectAsync(Uri endpoint, LeaseCredentials lease, String? viewGrant = null, CancellationToken ct = default)
     {
         // The lease keeps the transport from being disposed until the connect attempt returns.
         using var operation = _lifetime.Enter();
@@ -143,6 +144,45 @@ public sealed class ViewSocketClient : IAsyncDisposable
         await _sendGate.WaitAsync(linked.Token).ConfigureAwait(false);
         try { await _lifetime.Transport.SendAsync(frame, WebSocketMessageType.Binary, true, linked.Token).ConfigureAwait(false); }
         finally { _sendGate.Release(); }
+    }
+
+    /// <summary>
+    /// Hands each binary message, at most the 8 MiB of a screen packet, to the callback in its own
+    /// buffer, and awaits the callback before reading on. A close ends the loop normally; a failing
+    /// transport is recorded in RemoteException and NetworkInterrupted before it is rethrown.
+    /// </summary>
+    public async Task ReceiveFramesAsync(Func<ReadOnlyMemory<byte>, Task> callback, CancellationToken ct)
+    {
+        using var operation = _lifetime.Enter();
+        using var linked = _lifetime.Link(ct);
+        ct = linked.Token;
+        var buffer = new byte[64 * 1024];
+        while (_lifetime.Transport.State == WebSocketState.Open && !ct.IsCancellationRequested)
+        {
+            var message = new MemoryStream();
+            ValueWebSocketReceiveResult result;
+            do
+            {
+                try { result = await _lifetime.Transport.ReceiveAsync(buffer, ct).ConfigureAwait(false); }
+                catch (Exception error) when (!ct.IsCancellationRequested && error is WebSocketException or IOException)
+                {
+                    RemoteException = error;
+                    NetworkInterrupted = true;
+                    CoreDiagnostics.Exception("view_socket", "receive_failed", error);
+                    throw;
+                }
+                if (result.MessageType == WebSocketMessageType.Close)
+                {
+                    CoreDiagnostics.Warning("view_socket", "close_received");
+                    return;
+                }
+                if (result.MessageType != WebSocketMessageType.Binary || message.Length + result.Count > ScreenPacket.MaxPacketBytes)
+                    throw new InvalidDataException("Invalid view packet.");
+                message.Write(buffer, 0, result.Count);
+            }
+            while (!result.EndOfMessage);
+            await callback(message.GetBuffer().AsMemory(0, (int)message.Length)).ConfigureAwait(false);
+        }
     }
 
     public ValueTask DisposeAsync()

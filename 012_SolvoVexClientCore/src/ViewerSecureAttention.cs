@@ -27,7 +27,7 @@ public sealed class ViewerSecureAttention
     /// Once _failed is set nothing clears it, so after any failure this instance refuses every
     /// later request.
     /// </summary>
-    public System.Boolean CanRequest => !_failed && !Pending && Status is SecureAttentionStatus.NoSession or SecureAttentionStatus.Ready && !lifetime.IsCancellationRequested;
+    public System.Boolean CanRequest => !_failed && !Pending && Status is SecureAttentionStatus.Available or SecureAttentionStatus.Ready && !lifetime.IsCancellationRequested;
     public async System.Threading.Tasks.Task RequestAsync()
     {
         if (!CanRequest) throw new InvalidOperationException("Secure attention unavailable.");
@@ -57,10 +57,10 @@ public sealed class ViewerSecureAttention
         // Replies carrying an older request id are ignored.
         if (!Pending || packet.Request != _request) return;
         Status = packet.Status;
-        // Ready names the frame that must be shown before completion; Reconnecting keeps waiting;
+        // Ready names the frame that must be shown before completion; Requested keeps waiting;
         // any other status fails.
         if (packet.Status == SecureAttentionStatus.Ready) { _ready = packet.FrameSequence; Complete(); }
-        else if (packet.Status != SecureAttentionStatus.Reconnecting) Fail(new InvalidOperationException("Secure attention not confirmed."));
+        else if (packet.Status != SecureAttentionStatus.Requested) Fail(new InvalidOperationException("Secure attention not confirmed."));
     }
     /// <summary>
     /// Max keeps the presented sequence from moving backwards on out-of-order reports.
