@@ -34,7 +34,7 @@ internal class Program
         // Win32 error.
         return ServiceDispatcher.Run(async ct =>
         {
-            ClientPlatform.ConfigureNetwork(new ExtensionNetworkPlatform());
+            ClientPlatform.ConfigureNetwork(new WindowsNetworkPlatform());
             var controller = new ExtensionController(new ProtectedSettingsStore(), new ManagedExtensionBackend(ct));
             // The controller is disposed however the run ends, including cancellation by a stop.
             try

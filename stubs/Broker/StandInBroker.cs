@@ -54,6 +54,7 @@ public sealed class StandInBroker : IAsyncDisposable
         var state = new BrokerState(relay);
         app.Lifetime.ApplicationStopping.Register(relay.AbortAll);
         app.UseWebSockets();
+        app.MapRdpRoutes(state);
 
         app.MapPost("api/host-leases", (CreateHostLeaseRequest body) => state.CreateHostLease(body));
         app.MapPost("api/leases/renew", (HttpRequest request) => state.RenewLease(request));

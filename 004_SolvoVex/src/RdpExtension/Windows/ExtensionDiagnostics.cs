@@ -76,9 +76,9 @@ internal sealed class ExtensionDiagnostics
     {
         RdpHostRegistrationError.DeviceAlreadyOnline => "device_already_online",
         RdpHostRegistrationError.DeviceIdentityConflict => "device_identity_conflict",
-        RdpHostRegistrationError.RdpDeviceUnavailable => "rdp_device_unavailable",
-        RdpHostRegistrationError.RdpBindingMismatch => "rdp_binding_mismatch",
-        RdpHostRegistrationError.RdpRecoveryQuarantined => "rdp_recovery_quarantined",
+        RdpHostRegistrationError.DeviceUnavailable => "rdp_device_unavailable",
+        RdpHostRegistrationError.BindingMismatch => "rdp_binding_mismatch",
+        RdpHostRegistrationError.RecoveryQuarantined => "rdp_recovery_quarantined",
         _ => null,
     } : null;
 
@@ -161,7 +161,7 @@ internal sealed class ExtensionDiagnostics
     /// <summary>
     /// A non-positive process id is recorded as null.
     /// </summary>
-    internal void WriteStartup(Version serviceBuild, int processId) => Record(ExtensionDiagnosticEvent.ServiceStarted,
+    internal void WriteStartup(Version? serviceBuild, int processId) => Record(ExtensionDiagnosticEvent.ServiceStarting,
         null, "none", "unspecified", null, null, ExtensionDiagnosticStage.None,
         serviceBuild, processId > 0 ? processId : null);
 
@@ -211,7 +211,7 @@ internal sealed class ExtensionDiagnostics
         {
             // A fallback whose reason is not on the list is recorded as "unknown".
             var reason = name == "direct_no_candidates" ? "no_candidates" : Choice(Field(fields, "reason"), "no_direct_path", "authenticated_unavailable", "timeout", "connectivity") ?? "unknown";
-            Record(name == "direct_no_candidates" ? ExtensionDiagnosticEvent.DirectNoCandidates : ExtensionDiagnosticEvent.DirectFirstFallback, _sessionCorrelation.Value, reason, "direct");
+            Record(name == "direct_no_candidates" ? ExtensionDiagnosticEvent.DirectNoCandidates : ExtensionDiagnosticEvent.DirectFallback, _sessionCorrelation.Value, reason, "direct");
             return;
         }
         if (component == "managed_transport" && name == "direct_candidate_summary")
@@ -261,7 +261,7 @@ internal sealed class ExtensionDiagnostics
             // progress.
             var operation = name.EndsWith("failed", StringComparison.Ordinal)
                 ? ExtensionDiagnosticEvent.TransportFailed
-                : ExtensionDiagnosticEvent.TransportProgress;
+                : ExtensionDiagnosticEvent.TransportEvent;
             // The name prefix alone decides between direct and relay.
             Record(operation, _sessionCorrelation.Value, reason, name.StartsWith("direct_", StringComparison.Ordinal) ? "direct" : "relay");
         }
@@ -304,7 +304,7 @@ internal sealed class ExtensionDiagnostics
                 _log.Write(JsonSerializer.Serialize(new
                 {
                     component = "rdp_extension",
-                    operation = Enum.IsDefined(operation) ? operation.ToString() : nameof(ExtensionDiagnosticEvent.Unknown),
+                    operation = Enum.IsDefined(operation) ? operation.ToString() : "Unknown",
                     session_correlation = correlation,
                     failure_reason = reason,
                     relay = transport,

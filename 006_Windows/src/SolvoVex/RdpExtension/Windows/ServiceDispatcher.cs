@@ -21,19 +21,19 @@ internal static class ServiceDispatcher
             // The delegate runs synchronously up to its first await; a fault there is rethrown
             // before RUNNING is reported.
             if (task.IsFaulted) task.GetAwaiter().GetResult();
-            Report(4); ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ShutdownRequested);
+            Report(4); ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceReady);
             // A run that ends without a stop request counts as failure: exit 1066 with
             // service-specific error 1.
             task.GetAwaiter().GetResult(); if (!Stop.IsCancellationRequested) exitError = 1066;
         }
         catch (OperationCanceledException) when (Stop.IsCancellationRequested) { }
-        catch (Exception exception) { exitError = 1066; ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceFaulted, exception: exception); }
+        catch (Exception exception) { exitError = 1066; ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceFailed, exception: exception); }
         finally
         {
             // Waits for stop cancellation callbacks to finish so their faults are logged before
             // STOPPED is reported.
             try { StopSignal.Completion.GetAwaiter().GetResult(); }
-            catch (Exception exception) { exitError = 1066; ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceFaulted, exception: exception); }
+            catch (Exception exception) { exitError = 1066; ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceFailed, exception: exception); }
             ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceStopped); Report(1, exitError);
         }
     }
@@ -41,7 +41,7 @@ internal static class ServiceDispatcher
     /// Only stop (1) and shutdown (5) are handled; stop-pending is reported before the signal
     /// fires.
     /// </summary>
-    private static void Control(uint control) { if (control is 1 or 5) { ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.StopRequested); Report(3); StopSignal.Request(); } }
+    private static void Control(uint control) { if (control is 1 or 5) { ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.ServiceStopping); Report(3); StopSignal.Request(); } }
     /// <summary>
     /// Pending states get a 15-second wait hint; only RUNNING accepts controls.
     /// </summary>
