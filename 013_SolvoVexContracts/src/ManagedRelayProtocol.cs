@@ -54,6 +54,47 @@ public static class ManagedRelayProtocol
         return encoded;
     }
 
+    /// <summary>
+    /// Reverses Encode: the tag must verify under the key, and the header, lengths and kind rules
+    /// must match exactly; any other datagram leaves packet null.
+    /// </summary>
+    public static bool TryDecode(ReadOnlySpan<byte> encoded, ReadOnlySpan<byte> authenticationKey, out ManagedRelayPacket? packet)
+    {
+        packet = null;
+        if (authenticationKey.Length != AuthenticationKeyLength ||
+            encoded.Length is < HeaderLength + TagLength or > MaximumDatagramLength ||
+            BinaryPrimitives.ReadUInt32BigEndian(encoded) != Magic ||
+            encoded[4] != Version ||
+            encoded.Length != HeaderLength + BinaryPrimitives.ReadUInt16BigEndian(encoded.Slice(32, sizeof(ushort))) + TagLength)
+        {
+            return false;
+        }
+
+        Span<byte> tag = stackalloc byte[AuthenticationKeyLength];
+        HMACSHA256.HashData(authenticationKey, encoded[..^TagLength], tag);
+        var valid = CryptographicOperations.FixedTimeEquals(tag[..TagLength], encoded[^TagLength..]);
+        CryptographicOperations.ZeroMemory(tag);
+        if (!valid) return false;
+        var decoded = new ManagedRelayPacket(
+            (ManagedRelayPacketKind)encoded[5],
+            (ManagedRelayChannel)encoded[6],
+            (ManagedRelayParticipantRole)encoded[7],
+            encoded.Slice(8, AllocationIdLength).ToArray(),
+            BinaryPrimitives.ReadUInt64BigEndian(encoded.Slice(24, sizeof(ulong))),
+            encoded[HeaderLength..^TagLength].ToArray());
+        try
+        {
+            ValidatePacket(decoded, authenticationKey);
+        }
+        catch (InvalidDataException)
+        {
+            return false;
+        }
+
+        packet = decoded;
+        return true;
+    }
+
     public static string EncodeAllocationId(ReadOnlySpan<byte> allocationId)
     {
         if (allocationId.Length != AllocationIdLength)

@@ -74,6 +74,7 @@ public sealed class StandInBroker : IAsyncDisposable
         app.Map("ws/{channel}/{role}/{sessionId}",
             (HttpContext context, string channel, string role, string sessionId) =>
                 state.RelayAsync(context, channel, role, sessionId));
+        app.MapManagedTransportRoutes(state);
         return app;
     }
 
