@@ -8,7 +8,6 @@ public enum VideoRecoveryReason
     InitialFrame = 1, SequenceGap = 2, DecoderFailure = 3, EpochChange = 4, ResolutionChange = 5,
     TransportLoss = 6, TransportCorruption = 7, UnsupportedRequest = 8, FragmentInvalid = 9, RenderFailed = 10,
     CapabilityChanged = 11, NetworkQualityDegraded = 12, Timeout = 13, DecoderReset = 14,
-    StreamStart = InitialFrame, AccessUnitGap = SequenceGap,
 }
 public enum VideoProviderHealth { Unavailable = 1, Degraded = 2, Healthy = 3 }
 /// <summary>A provider-owned (GPU) surface handed out with a frame; disposing it returns the surface to its provider.</summary>

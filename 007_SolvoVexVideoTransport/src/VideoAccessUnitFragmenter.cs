@@ -327,7 +327,7 @@ public sealed class VideoAccessUnitReassembler
             new VideoRecoveryRequest(
                     _epoch,
                     last,
-                    VideoRecoveryReason.AccessUnitGap)
+                    VideoRecoveryReason.SequenceGap)
                 .Validate());
     }
 

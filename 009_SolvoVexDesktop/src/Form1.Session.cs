@@ -75,7 +75,7 @@ public sealed partial class Form1 : Form
             // Math.Max clamps a negative sequence to 0, so the checked ulong cast cannot overflow.
             // For example, -5 is sent as 0 and 42 is sent as 42.
             var request = new ViewVideoControlPacket(ViewVideoControlKind.KeyframeRequest, 1, checked(
-                (ulong)Math.Max(0L, lastSequence)), "jrs4", "", ViewVideoRecoveryReason.ReorderGap);
+                (ulong)Math.Max(0L, lastSequence)), "jrs4", "", ViewVideoRecoveryReason.SequenceGap);
             await socket.SendFrameAsync(request.Encode(), token).ConfigureAwait(false);
             ClientDiagnostics.Warning("wan_adaptive", "jrs4_recovery_sent",
                 ("last_sequence", lastSequence));

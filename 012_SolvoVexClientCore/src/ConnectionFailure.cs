@@ -12,9 +12,9 @@ public enum ConnectionFailure
     Unknown, Temporary, Maintenance,
     // Names the desktop client uses for the same reasons.
     TimedOut = ApprovalTimeout, Timeout = ApprovalTimeout, ApprovalDenied = AccessDenied, HostRejected = AccessDenied,
-    NetworkUnavailable = Network, NetworkInterrupted = Network, ConnectivityLost = Network,
+    NetworkUnavailable = Network, NetworkInterrupted = Transport, ConnectivityLost = Network,
     BrokerUnavailable = ServerUnavailable, ProtocolMismatch = ServerUnavailable, ProtocolViolation = ServerResponse,
-    SessionInvalidated = SessionEnded, SessionClosed = SessionEnded, TransportFailure = Transport, TransportUnavailable = Transport,
+    SessionInvalidated = SessionEnded, SessionClosed = SessionEnded, TransportFailure = Transport, TransportUnavailable = Network,
     TrustFailure = Security, SecurityPolicyBlocked = Security, RateLimited = RateLimit, CompletionUnsupported = BrokerUpdate,
     TemporarilyUnavailable = Temporary
 }

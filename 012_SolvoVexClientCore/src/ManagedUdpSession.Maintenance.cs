@@ -8,11 +8,8 @@ public sealed partial class ManagedUdpSession
 {
     private static readonly TimeSpan MaintenanceInterval = TimeSpan.FromMilliseconds(20);
     private static readonly TimeSpan KeepAliveInterval = TimeSpan.FromSeconds(2);
-    /// <summary>With keepalives every 2 s, 30 s of silence means the peer or the path is gone.</summary>
-    private static readonly TimeSpan PeerSilenceLimit = TimeSpan.FromSeconds(30);
     /// <summary>View frames expire after at most 700 ms, so a View message still incomplete after this is dead.</summary>
     private static readonly TimeSpan StaleViewAssemblyAge = TimeSpan.FromSeconds(5);
-    private long _lastAuthenticatedReceive = Environment.TickCount64;
 
     /// <summary>
     /// Every 20 ms: gives up expired View datagrams, retransmits datagrams whose acknowledgement is
@@ -61,8 +58,6 @@ public sealed partial class ManagedUdpSession
                 if (now - lastKeepAlive >= KeepAliveInterval)
                 {
                     lastKeepAlive = now;
-                    if (TimeSpan.FromMilliseconds(Environment.TickCount64 - Volatile.Read(ref _lastAuthenticatedReceive)) > PeerSilenceLimit)
-                        throw new TimeoutException("Managed transport peer stopped answering.");
                     ManagedRelayChannel? channel;
                     lock (_revocationSync) channel = Channels.Where(candidate => !_revoked.Contains(candidate) && !_locallyClosing.Contains(candidate)).Select(candidate => (ManagedRelayChannel?)candidate).FirstOrDefault();
                     if (channel is { } open)

@@ -233,7 +233,6 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
                 // The route is told about a datagram only after it decrypts, decodes and passes
                 // the replay check.
                 _route.OnAuthenticatedReceive(received);
-                Volatile.Write(ref _lastAuthenticatedReceive, Environment.TickCount64);
                 if (fragment.Kind == ManagedTransportFragmentKind.Ack)
                 {
                     // For an Ack fragment the acknowledged sequence travels in the message-id

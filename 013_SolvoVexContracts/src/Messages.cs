@@ -240,7 +240,6 @@ public enum ViewVideoRecoveryReason : byte
     NetworkQualityDegraded = 12,
     Timeout = 13,
     DecoderReset = 14,
-    ReorderGap = SequenceGap,
 }
 
 /// <summary>

@@ -84,7 +84,7 @@ public static class UpdateServer
         {
             if (!nonces.TryTake(nonce)) return Results.StatusCode(StatusCodes.Status403Forbidden);
             PublicationProof.Verify(trust, request.Headers["X-JetUpdater-Signature"].ToString(), nonce, request.Method,
-                Uri.UnescapeDataString((request.PathBase + request.Path).ToUriComponent()), hash);
+                (request.PathBase + request.Path).Value!, hash);
             if (envelopeBody)
             {
                 envelope = await ReadEnvelopeAsync(request, context.RequestAborted);

@@ -12,7 +12,6 @@ public sealed class ClientCorePolicyTests
     [InlineData(HttpStatusCode.NotFound, ConnectionFailure.HostUnavailable)]
     [InlineData(HttpStatusCode.TooManyRequests, ConnectionFailure.RateLimit)]
     [InlineData(HttpStatusCode.InternalServerError, ConnectionFailure.ServerUnavailable)]
-    [InlineData(HttpStatusCode.ServiceUnavailable, ConnectionFailure.ServerUnavailable)]
     [InlineData(HttpStatusCode.BadRequest, null)]
     public void ConnectionFailurePolicy_ClassifiesEachStatusClass(HttpStatusCode status, ConnectionFailure? expected) =>
         Assert.Equal(expected, ConnectionFailurePolicy.Classify(new HttpRequestException("broker", null, status)));

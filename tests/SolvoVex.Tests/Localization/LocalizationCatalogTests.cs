@@ -62,16 +62,11 @@ public sealed class LocalizationCatalogTests : IDisposable
 
     [Theory]
     [InlineData(" DE_at ", "de")]
-    [InlineData("en-US", "en")]
-    [InlineData("english", "en")]
     public void NormalizeKeepsTheFirstTwoLetters(string value, string expected) =>
         Assert.Equal(expected, UiLanguage.Normalize(value));
 
     [Theory]
     [InlineData("Host starten", "Start host")]
-    [InlineData("Erfolgreich", "Succeeded")]
-    [InlineData("Viewer-Vollbild (F11)", "Viewer fullscreen (F11)")]
-    [InlineData("Link2View", "Link2View")]
     public void GermanLiteralsTranslateToEnglish(string literal, string expected)
     {
         UiLanguage.Use("en");

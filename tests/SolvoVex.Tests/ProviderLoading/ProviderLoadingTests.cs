@@ -10,6 +10,7 @@ public sealed class ProviderLoadingTests
     [InlineData("unsigned", "manifest_signature")]
     [InlineData("hash", "manifest_hash")]
     [InlineData("policy", "not_allowlisted")]
+    [InlineData("none", "runtime_architecture")]
     public void ProviderLoading_RefusesManifestsThatFailThePolicy(string fault, string errorCode)
     {
         var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "providerloading-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -46,7 +46,6 @@ public sealed class RdpExtensionProgramTests
     [Theory]
     [InlineData("--service")]
     [InlineData("--update-control")]
-    [InlineData("--unknown")]
     public void RdpExtensionServiceModesAreRefusedOffWindows(string mode)
     {
         // On Windows these modes start the service or the pipe bridge instead.

@@ -17,7 +17,7 @@ public sealed class UpdaterPublishTests
         var (folder, release) = UpdaterTestKit.ReleaseFolder(1, new Dictionary<string, string>
         {
             ["payload/client/app.txt"] = "one",
-            ["payload/client/lib/a b#c.dll"] = "library",
+            ["payload/client/lib/a b#c%41.dll"] = "library",
         });
         var envelope = ReleaseSecurity.Sign(release, UpdaterTestKit.Key);
 
@@ -26,7 +26,7 @@ public sealed class UpdaterPublishTests
 
         using var http = server.Client();
         Assert.Equal(envelope, await http.GetByteArrayAsync(Feed));
-        Assert.Equal("library", await http.GetStringAsync(Feed + "/1/files/payload/client/lib/a%20b%23c.dll"));
+        Assert.Equal("library", await http.GetStringAsync(Feed + "/1/files/payload/client/lib/a%20b%23c%2541.dll"));
     }
 
     [Theory]

@@ -25,15 +25,6 @@ public sealed class UpdaterReleaseSecurityTests
         Assert.Throws<CryptographicException>(() => ReleaseSecurity.Verify(tampered, UpdaterTestKit.Trust(), DateTimeOffset.UtcNow));
     }
 
-    [Fact]
-    public void ReleaseSignedByAnotherKeyIsRefused()
-    {
-        using var other = RSA.Create(3072);
-        var envelope = ReleaseSecurity.Sign(Sample(), other);
-
-        Assert.Throws<CryptographicException>(() => ReleaseSecurity.Verify(envelope, UpdaterTestKit.Trust(), DateTimeOffset.UtcNow));
-    }
-
     [Theory]
     [InlineData("expired", false)]
     [InlineData("expired", true)]

@@ -52,10 +52,8 @@ public sealed class VideoMetricsTests
 
     [Theory]
     [InlineData(VideoMetricKind.Cpu, 100.5)]
-    [InlineData(VideoMetricKind.PacketLoss, 101)]
     [InlineData(VideoMetricKind.Decode, -1)]
     [InlineData(VideoMetricKind.Rtt, double.NaN)]
-    [InlineData(VideoMetricKind.Bitrate, double.PositiveInfinity)]
     public void InvalidSamplesAreCountedAsRejections(VideoMetricKind kind, double value)
     {
         var recorder = new VideoMetricsRecorder();

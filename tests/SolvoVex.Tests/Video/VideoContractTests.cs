@@ -73,7 +73,7 @@ public sealed class VideoContractTests
     [Fact]
     public void RecoveryRequestRefusesUndefinedReasonAndZeroEpoch()
     {
-        Assert.NotNull(new VideoRecoveryRequest(new VideoStreamEpoch(3), 0, VideoRecoveryReason.AccessUnitGap).Validate());
+        Assert.NotNull(new VideoRecoveryRequest(new VideoStreamEpoch(3), 0, VideoRecoveryReason.SequenceGap).Validate());
         Assert.Throws<ArgumentException>(() => new VideoRecoveryRequest(new VideoStreamEpoch(3), 0, (VideoRecoveryReason)99).Validate());
         Assert.Throws<ArgumentException>(() => new VideoRecoveryRequest(default, 0, VideoRecoveryReason.Timeout).Validate());
     }

@@ -61,7 +61,7 @@ public sealed class Jrs5Depacketizer : IVideoDepacketizer
             // A fresh epoch must begin with sequence 1 as a recovery frame.
             if (_lastCompletedSequence == 0 && (header.Sequence != 1 || !header.IsRecoveryFrame))
             {
-                return Fail(VideoRecoveryReason.StreamStart, "A JRS5 epoch must start with recovery sequence one.");
+                return Fail(VideoRecoveryReason.InitialFrame, "A JRS5 epoch must start with recovery sequence one.");
             }
             _assembly = new(header);
         }

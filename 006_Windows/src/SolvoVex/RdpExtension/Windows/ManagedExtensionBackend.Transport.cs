@@ -6,8 +6,6 @@ namespace SolvoVex.RdpExtension.Windows;
 
 internal sealed partial class ManagedExtensionBackend
 {
-    static ManagedExtensionBackend() => Tunnel = RunTunnelAsync;
-
     /// <summary>
     /// Direct paths are tried first unless the settings allow only the relay; the tunnel then
     /// carries exactly one connection to the configured local RDP port.

@@ -19,13 +19,6 @@ internal sealed partial class ManagedExtensionBackend :
     private static readonly TimeSpan OfferInterval = TimeSpan.FromSeconds(2);
     private const int MaximumSessions = 4;
 
-    /// <summary>
-    /// Runs one session's tunnel over the client core's managed transport and reports whether it
-    /// is relayed. Set by ManagedExtensionBackend.Transport.cs; null while that file is out of the
-    /// build, and sessions then fail with RdpTransportUnavailable.
-    /// </summary>
-    private static readonly Func<BrokerApiClient, LeaseCredentials, RdpHostSession, ExtensionSettings, Action<bool>, CancellationToken, Task>? Tunnel;
-
     private readonly CancellationToken _stopping;
     private readonly Func<bool> _hasIdentity;
     private readonly Func<bool, ServiceIdentityMetadata> _loadIdentity;
@@ -309,7 +302,7 @@ internal sealed partial class ManagedExtensionBackend :
                 throw new InvalidDataException("RdpSessionMismatch");
             ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.SessionStarting, stage: ExtensionDiagnosticStage.Session);
             ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.TransportConnecting);
-            await (Tunnel ?? throw new IOException("RdpTransportUnavailable"))(broker, lease, session, settings, isRelay =>
+            await RunTunnelAsync(broker, lease, session, settings, isRelay =>
             {
                 relay = isRelay;
                 ExtensionDiagnostics.Current.Write(ExtensionDiagnosticEvent.TransportConnected, relay: relay);
