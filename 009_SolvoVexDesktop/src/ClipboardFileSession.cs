@@ -170,7 +170,7 @@ sealed class ClipboardFileSession : IDisposable
     }
     public async Task ReceiveAsync(DataPacket packet)
     {
-        if (packet.Kind == DataMessageKind.ClipboardFileSelect)
+        if (packet.Kind == DataMessageKind.ClipboardFileOffer)
         {
             ClipboardFileOffer remote = packet.Deserialize<ClipboardFileOffer>(); remote.Validate();
             _remote = remote; await _send(DataMessageKind.ClipboardFileRevoke, packet.Id, null, _token).ConfigureAwait(false);

@@ -396,7 +396,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             if (!IsPresentationReady || !_capabilities.HasFlag(RemoteCapability.ClipboardFileTransfer) ||
                 Volatile.Read(ref _disposed) != 0)
                 throw new OperationCanceledException();
-            if (kind == DataMessageKind.ClipboardFileCancel)
+            if (kind == DataMessageKind.ClipboardFileRevoke)
                 await _client.SendPacketAsync(kind, id, Array.Empty<byte>(), token).ConfigureAwait(false);
             else
                 await _client.SendJsonAsync(kind, id, value, token).ConfigureAwait(false);
@@ -619,7 +619,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         try
         {
             var token = ct == default ? _lifetime.Token : ct;
-            await _client.SendJsonAsync(DataMessageKind.NetworkSearchRequest, requestId, new HostToolsRequest(1), token).ConfigureAwait(false);
+            await _client.SendJsonAsync(DataMessageKind.SolvoVexNetworkSearchRequest, requestId, new HostToolsRequest(1), token).ConfigureAwait(false);
             var response = await completion.Task.WaitAsync(TimeSpan.FromSeconds(45), token).ConfigureAwait(false);
             if (response.Error is not null) { throw new InvalidOperationException(UiLanguage.Text("hostTools.searchFailed")); }
             return response;
@@ -845,7 +845,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
     {
         switch (packet.Kind)
         {
-            case DataMessageKind.ClipboardUpdate:
+            case DataMessageKind.ClipboardText:
                 // Clipboard text is validated before it is kept or passed on.
                 _receivedClipboard = SolvoVex.Contracts.ClipboardTextContract.Validate(packet.Payload);
                 await (_clipboardTextReceived?.Invoke(_receivedClipboard) ?? Task.CompletedTask).ConfigureAwait(false);
@@ -864,7 +864,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             case DataMessageKind.ClipboardFileBegin:
             case DataMessageKind.ClipboardFileData:
             case DataMessageKind.ClipboardFileEnd:
-            case DataMessageKind.ClipboardFileCancel:
+            case DataMessageKind.ClipboardFileRevoke:
                 throw new InvalidDataException("A data-channel credential attempted to use the control channel message contract.");
 
             case DataMessageKind.FileSystemListRequest:
@@ -882,7 +882,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             case DataMessageKind.FileRangeRequest:
                 await HandleRangeRequestAsync(packet).ConfigureAwait(false);
                 break;
-            case DataMessageKind.FileRangeData:
+            case DataMessageKind.FileRangeResponse:
             case DataMessageKind.FileRangeEnd:
                 HandleRangeResponse(packet);
                 break;
@@ -892,10 +892,10 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             case DataMessageKind.HostInformationResponse:
                 HandleHostInformationResponse(packet);
                 break;
-            case DataMessageKind.NetworkSearchRequest:
+            case DataMessageKind.SolvoVexNetworkSearchRequest:
                 await HandleNetworkSearchRequestAsync(packet).ConfigureAwait(false);
                 break;
-            case DataMessageKind.NetworkSearchResponse:
+            case DataMessageKind.SolvoVexNetworkSearchResponse:
                 HandleNetworkSearchResponse(packet);
                 break;
             case DataMessageKind.FileSystemOperationRequest:
@@ -912,11 +912,11 @@ internal sealed partial class DataSessionController : IAsyncDisposable
                 CancelFile(packet.TransferId);
                 break;
 
-            case DataMessageKind.FileBegin:
+            case DataMessageKind.FileStart:
                 await StartFileAsync(packet).ConfigureAwait(false);
                 break;
 
-            case DataMessageKind.FileData:
+            case DataMessageKind.FileChunk:
                 await AppendFileAsync(packet).ConfigureAwait(false);
                 break;
 
@@ -1041,7 +1041,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         {
             response = new SolvoVexNetworkSearchResult(DateTimeOffset.UtcNow, 0, 0, Array.Empty<string>(), Array.Empty<SolvoVexDiscoveredHost>(), "search_failed");
         }
-        await _client.SendJsonAsync(DataMessageKind.NetworkSearchResponse, packet.TransferId, response, _lifetime.Token).ConfigureAwait(false);
+        await _client.SendJsonAsync(DataMessageKind.SolvoVexNetworkSearchResponse, packet.TransferId, response, _lifetime.Token).ConfigureAwait(false);
     }
 
     private void HandleNetworkSearchResponse(DataPacket packet)

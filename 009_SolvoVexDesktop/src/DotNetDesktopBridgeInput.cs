@@ -39,7 +39,7 @@ internal sealed class DotNetDesktopBridgeInput(Func<bool> permitted, string devi
         // while permitted.
         DotNetDesktopBridgeWindows.Require(permitted() && e.Sequence == _sequence && e.Sequence > _applied);
         _applied = e.Sequence;
-        if (e.Kind == ControlEventKind.Unicode)
+        if (e.Kind == ControlEventKind.Text)
         {
             // Each UTF-16 unit becomes a unicode key-down (flag 4) and key-up (flags 4|2), so a
             // surrogate pair yields four inputs.
@@ -108,7 +108,7 @@ internal sealed class DotNetDesktopBridgeInput(Func<bool> permitted, string devi
                 }
             }
         });
-        if (e.Kind == ControlEventKind.Button)
+        if (e.Kind == ControlEventKind.MouseButton)
         {
             var button = (ControlMouseButton)e.Value3;
             var down = e.Flags.HasFlag(ControlEventFlags.Down);
@@ -116,7 +116,7 @@ internal sealed class DotNetDesktopBridgeInput(Func<bool> permitted, string devi
             if (down) _ = _buttons.Add(button);
             else _ = _buttons.Remove(button);
         }
-        else if (e.Kind == ControlEventKind.Wheel)
+        else if (e.Kind == ControlEventKind.MouseWheel)
             Send(new NativeInput
             {
                 Union = new InputUnion
@@ -137,7 +137,7 @@ internal sealed class DotNetDesktopBridgeInput(Func<bool> permitted, string devi
             ControlMouseButton.Middle => down ? 0x0020u : 0x0040u,
             _ => down ? 0x0080u : 0x0100u
         };
-        var data = button == ControlMouseButton.Button5 ? 2u : button == ControlMouseButton.Button4 ? 1u : 0u;
+        var data = button == ControlMouseButton.X2 ? 2u : button == ControlMouseButton.X1 ? 1u : 0u;
         Send(new NativeInput { Union = new InputUnion { Mouse = new MouseInput { Data = data, Flags = flag } } });
     }
 

@@ -122,9 +122,9 @@ internal sealed class DotNetPrelogonBroker:IDotNetPrelogonBroker,IDisposable
         // The challenge comes first because the proof signs its id and nonce for the prelogon
         // purpose. The lease is then keyed by the certificate's delegate key fingerprint.
         SolvoVex.Contracts.PersistentDeviceRegistrationChallengeResponse challenge=await _broker.CreateServiceDelegationChallengeAsync(
-            state.Locator,(byte)SolvoVex.Contracts.HostServiceDelegationPurpose.PrelogonRendezvous,state.Generation,ct).ConfigureAwait(false);
+            state.Locator,(byte)SolvoVex.Contracts.HostServiceDelegationPurpose.Lease,state.Generation,ct).ConfigureAwait(false);
         SolvoVex.Contracts.HostServiceChallengeProof proof=SolvoVex.Contracts.HostServiceDelegationCrypto.SignChallenge(key,
-            state.Certificate,challenge.ChallengeId,challenge.ChallengeNonce,SolvoVex.Contracts.HostServiceDelegationPurpose.PrelogonRendezvous);
+            state.Certificate,challenge.ChallengeId,challenge.ChallengeNonce,SolvoVex.Contracts.HostServiceDelegationPurpose.Lease);
         return await _broker.CreateServiceHostLeaseAsync(state.Certificate.Payload.DelegateKeyFingerprint,
             new SolvoVex.Contracts.HostServiceLeaseRegistration(state.Certificate,proof),ct).ConfigureAwait(false);
     }

@@ -128,7 +128,7 @@ internal static class DotNetPrelogonProvisioning
                             certificate,
                             challengeResponse.ChallengeId,
                             challengeResponse.ChallengeNonce,
-                            HostServiceDelegationPurpose.Host);
+                            HostServiceDelegationPurpose.Registration);
                         // Publish the verifier only after the broker accepted
                         // the leaf. A broker or network failure leaves the old
                         // secret/revision intact.
@@ -273,7 +273,7 @@ internal static class DotNetPrelogonClient
             prepared.Issued,
             prepared.Issued,
             0,
-            RemoteCapability.ViewControl | RemoteCapability.Attended));
+            HostServiceDelegationCrypto.AllowedCapabilities));
         // Either way, the certificate is verified against the root key before commit and must
         // certify exactly the delegate key from prepare.
         DotNetDesktopBridgeWindows.Require(

@@ -23,7 +23,7 @@ internal sealed record DotNetPrelogonState(int Version, string Owner, string Loc
                 || !Uri.TryCreate(Authority, UriKind.Absolute, out Uri? authority) || authority.Scheme != "https"
                 || authority.UserInfo.Length != 0 || authority.Query.Length != 0 || authority.Fragment.Length != 0
                 || authority.GetComponents(UriComponents.SchemeAndServer, UriFormat.UriEscaped) != Authority
-                || Certificate.Payload.Capabilities != (RemoteCapability.Desktop | RemoteCapability.FileTransfer)
+                || Certificate.Payload.Capabilities != HostServiceDelegationCrypto.AllowedCapabilities
                 || !HostServiceDelegationCrypto.VerifyCertificate(Certificate, RootSpki, Locator, Authority,
                     Generation, now))
             throw new CryptographicException("Invalid prelogon binding.");

@@ -109,7 +109,7 @@ public sealed partial class Form1 : Form
 				if (bridge is not null) await bridge.RevokeAsync().ConfigureAwait(false);
 			}
 			// Losing either Display or Input is enough to withdraw the data channels.
-			if ((revokedCapabilities & (RemoteCapability.Display | RemoteCapability.Input)) != 0 &&
+			if ((revokedCapabilities & (RemoteCapability.View | RemoteCapability.Control)) != 0 &&
 				Interlocked.Exchange(ref authorityDataRevoked, 1) == 0) {
 				managedWan?.RevokeChannel(DirectChannelKind.Data);
 				webRtc?.RevokeChannel(DirectChannelKind.Data);
@@ -193,7 +193,7 @@ public sealed partial class Form1 : Form
 				// one sends nothing here.
 				if (!displays.Select(display)) {
 					await socket.SendFrameAsync(
-						new DisplayControlPacket(DisplayControlKind.SelectionRejected, display.Selection, display.Request, 0L, 0L, null).Encode(),
+						new DisplayControlPacket(DisplayControlKind.Rejected, display.Selection, display.Request, 0L, 0L, null).Encode(),
 						linked.Token).ConfigureAwait(false);
 				}
 				return;

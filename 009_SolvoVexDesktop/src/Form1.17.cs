@@ -329,7 +329,7 @@ public sealed partial class Form1 : Form
                                     {
                                         if ((allowed & RemoteCapability.RemoteInput) == 0)
                                             DetachViewerInput();
-                                        if (allowed == RemoteCapability.ViewOnly)
+                                        if (allowed == RemoteCapability.View)
                                         {
                                             sasViewer?.SetEnabled(false);
                                             displays?.Detach();

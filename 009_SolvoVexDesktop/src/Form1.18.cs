@@ -35,7 +35,7 @@ public sealed partial class Form1 : Form
         PersistentDeviceLeaseProof registration = _persistentDeviceIdentityStore.CreateLeaseProof(identity, company.Locator, result);
         // A removal sends an empty directory entry flagged ReadKeyRemoved, while enroll and update
         // send the captured profile with ReadKeyHash cleared.
-        ManagedHostRequest managedHostRequest = new ManagedHostRequest(company.Id, operation, registration, operation != "remove" ? DeviceDirectoryPublisher.Capture(profile) with { ReadKeyHash = null } : new DeviceDirectoryUpdate("", "", "", Array.Empty<string>(), null, ReadKeyRemoved: true), "");
+        ManagedHostRequest managedHostRequest = new ManagedHostRequest(company.Id, operation, registration, operation != "remove" ? DeviceDirectoryPublisher.Capture(profile) with { ReadKeyHash = null } : new DeviceDirectoryUpdate("", "", "", Array.Empty<string>(), null, Remove: true), "");
         using System.Security.Cryptography.RSA key = _persistentDeviceIdentityStore.OpenPrivateKey(identity);
         // The signature covers the request as built above, before Signature is assigned, so any
         // field changed after this point invalidates it.
@@ -53,7 +53,7 @@ public sealed partial class Form1 : Form
         // Requests are also refused while a display selection is pending.
         if (secureAttention?.CanRequest != true || (_displaySelection?.Pending ?? false))
         {
-            string text = secureAttention?.Status == SecureAttentionStatus.DisabledByPolicy ? "viewer.sasPolicy" : "viewer.sasUnavailable";
+            string text = secureAttention?.Status == SecureAttentionStatus.PolicyDenied ? "viewer.sasPolicy" : "viewer.sasUnavailable";
             DesktopMessageBox.Show(_fullscreenWindow ?? this, UiLanguage.Text(text), UiLanguage.Text("viewer.sasTitle"), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             return;
         }

@@ -251,7 +251,7 @@ public sealed partial class Form1 : Form
             await socket.ConnectAsync(
                 ToWebSocketUri("ws/view/host/" + sessionId),
                 _hostLease,
-                cancellationToken: ct);
+                ct: ct);
             // The logoff handoff is offered only for bridged continuity sessions, and the finally
             // always clears it.
             _hostLogoffHandoff = bridge is not null && continuityAllowed is not null

@@ -118,12 +118,12 @@ public sealed partial class Form1 : Form
                 stride,
                 damage);
             _rfvPresentationMetrics.TryRecordElapsed(
-                ZenvaNix.Realtime.Video.VideoMetricKind.RfvBitmapCopy,
+                ZenvaNix.Realtime.Video.VideoMetricKind.Compose,
                 copyStarted);
             if (copied > 0)
             {
                 _rfvPresentationMetrics.TryIncrement(
-                    ZenvaNix.Realtime.Video.VideoMetricKind.RfvBitmapCopiedBytes,
+                    ZenvaNix.Realtime.Video.VideoMetricKind.CopiedBytes,
                     copied);
             }
         }

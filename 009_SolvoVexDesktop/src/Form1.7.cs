@@ -547,7 +547,7 @@ public sealed partial class Form1
         if (TryMap(viewer, e.Location, out int x, out int y) && ToButton(e.Button) is { } button)
         {
             QueueInput(new ControlEvent(0, ControlEventKind.PointerButton,
-                ControlEventFlags.Pressed, x, y, (int)button));
+                ControlEventFlags.Down, x, y, (int)button));
         }
     }
 
@@ -564,7 +564,7 @@ public sealed partial class Form1
     private void ViewerMouseWheel(object? sender, MouseEventArgs e)
     {
         if (_inputTransmitter is not null)
-            QueueInput(new ControlEvent(0, ControlEventKind.Wheel, ControlEventFlags.None,
+            QueueInput(new ControlEvent(0, ControlEventKind.MouseWheel, ControlEventFlags.None,
                 _lastNormalizedX, _lastNormalizedY, Math.Clamp(e.Delta, -1200, 1200)));
     }
 

@@ -308,12 +308,12 @@ public sealed partial class Form1 : Form
     {
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         var authority = new SessionAuthority(session, capabilities);
-        await authority.InitializeAsync(token => broker.GetSessionAsync(lease, session, grant, token), ct).ConfigureAwait(false);
+        await authority.InitializeAsync(token => broker.GetSessionStatusAsync(lease, session, grant, token), ct).ConfigureAwait(false);
         // The broker has to confirm exactly the requested capabilities. Any difference, wider or
         // narrower, is treated as a closed session.
         if (authority.Capabilities != capabilities) throw new ViewerConnectionException(ConnectionFailure.SessionClosed);
         authority.ApplyCapabilitiesAsync = _ => Task.CompletedTask;
-        var watch = authority.MonitorAsync(token => broker.GetSessionAsync(lease, session, grant, token), stop.Token);
+        var watch = authority.MonitorAsync(token => broker.GetSessionStatusAsync(lease, session, grant, token), stop.Token);
         var running = channels(authority, stop.Token);
         // The inner await yields whichever task finished first and the outer await rethrows its
         // fault. So the session ends as soon as either the authority monitor or the channels stop,

@@ -145,7 +145,7 @@ public sealed partial class Form1 : Form
             }
             // Losing either video or audio rights closes the whole data channel, and this also
             // runs at most once.
-            if ((retired & (RemoteCapability.ViewVideo | RemoteCapability.ViewAudio)) != 0 &&
+            if ((retired & RemoteCapability.View) != 0 &&
                 Interlocked.Exchange(ref authorityDataRevoked, 1) == 0)
             {
                 channels.transport.managedWan?.RevokeChannel(DirectChannelKind.Data);

@@ -358,7 +358,7 @@ internal static class QuickSupportRuntime
     /// </summary>
     internal static bool Allows(RemoteRequestInfo request) =>
         request.UnattendedAuthentication != null && request.DirectDiscoveryProof == null &&
-        request.RequestedCapabilities.HasFlag(RemoteCapability.RemoteControl) &&
+        request.RequestedCapabilities.HasFlag(RemoteCapability.Control) &&
         ((int)request.RequestedCapabilities & ~0xF) == 0;
 
     /// <summary>

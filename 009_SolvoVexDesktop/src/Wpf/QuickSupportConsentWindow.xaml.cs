@@ -21,7 +21,7 @@ public partial class QuickSupportConsentWindow : Window
         // Viewing the screen is always listed; each further line appears only when its capability
         // flag is set.
         var rights = new List<string> { QuickSupportRuntime.Text("• Bildschirm ansehen", "• View screen") };
-        if (capabilities.HasFlag(RemoteCapability.RemoteControl)) rights.Add(QuickSupportRuntime.Text("• Maus und Tastatur bedienen", "• Control mouse and keyboard"));
+        if (capabilities.HasFlag(RemoteCapability.Control)) rights.Add(QuickSupportRuntime.Text("• Maus und Tastatur bedienen", "• Control mouse and keyboard"));
         if (capabilities.HasFlag(RemoteCapability.Clipboard)) rights.Add(QuickSupportRuntime.Text("• Textzwischenablage übertragen", "• Transfer clipboard text"));
         if (capabilities.HasFlag(RemoteCapability.FileTransfer)) rights.Add(QuickSupportRuntime.Text("• Dateien lesen und ändern", "• Read and change files"));
         Rights.Text = string.Join("\n", rights);
