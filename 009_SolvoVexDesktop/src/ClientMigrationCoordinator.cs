@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using SolvoVex.Windows;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;

@@ -4,7 +4,6 @@ using SolvoVex.Desktop.Wpf;
 using SolvoVex.Video.Contracts;
 using SolvoVex.Video.Orchestration;
 using SolvoVex.Video.ProviderLoading;
-using SolvoVex.Video.Windows;
 using System.Buffers;
 using System.IO.Compression;
 using System.IO.Pipes;

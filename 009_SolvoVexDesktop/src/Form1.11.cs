@@ -11,7 +11,6 @@ using System.Threading.Channels;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using ZenvaNix.Realtime.Video.Windows;
-using JetUpdater.Core;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
 using SolvoVex.Localization;

@@ -7,11 +7,7 @@ using ZenvaNix.Realtime.Video;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
 using SolvoVex.Desktop.Wpf;
-using JetUpdater.Core;
 using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.Graphics.Gdi;
-using Windows.Win32.UI.WindowsAndMessaging;
 using WinForms = System.Windows.Forms;
 using System.Windows.Interop;
 

@@ -1,4 +1,3 @@
-using JetUpdater.Core;
 using System.Drawing.Drawing2D;
 using System.Runtime.Versioning;
 using System.Runtime.ExceptionServices;

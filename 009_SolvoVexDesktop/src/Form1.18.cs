@@ -9,11 +9,8 @@ using System.Text.Json;
 using System.Windows.Forms;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
-using SolvoVex.Desktop.Security;
-using SolvoVex.Desktop.Utilities;
 using SolvoVex.Desktop.Wpf;
 using SolvoVex.Localization;
-using JetUpdater.Core;
 using Microsoft.Win32;
 
 namespace SolvoVex.Desktop;

@@ -8,8 +8,6 @@ using System.Threading.Channels;
 using System.Windows.Threading;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
-using SolvoVex.Desktop.Capture;
-using SolvoVex.Desktop.WindowsHost;
 using SolvoVex.Localization;
 using SolvoVex.Video.Contracts;
 using SolvoVex.Video.Orchestration;

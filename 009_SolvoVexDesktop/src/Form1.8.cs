@@ -20,11 +20,9 @@ using JetUpdater;
 using SolvoVex.Video.Jrs5Provider;
 using SolvoVex.Video.Orchestration;
 using SolvoVex.Video.ProviderLoading;
-using JetUpdater.Core;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
-using MapMode = System.Drawing.Drawing2D.MapMode;
 
 namespace SolvoVex.Desktop;
 

@@ -8,9 +8,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using JetCertificatePinner;
 using SolvoVex.Client.Core;
-using SolvoVex.CommandLine;
 using SolvoVex.Contracts;
 using SolvoVex.Localization;
 

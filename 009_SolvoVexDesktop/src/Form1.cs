@@ -17,7 +17,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using ZenvaNix.Realtime.Video;
 using JetUpdater;
-using JetUpdater.Core;
 using SolvoVex.Video.Contracts;
 using SolvoVex.Video.ProviderLoading;
 using SolvoVex.Localization;

@@ -1,6 +1,3 @@
-using SolvoVex.Desktop.LocalMedia;
-using SolvoVex.Desktop.Startup;
-using SolvoVex.Desktop.UserAccounts;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -15,6 +15,6 @@ public interface IAccountTokenStore
 public interface IProtectedRecordStore
 {
     IDisposable Acquire();
-    byte[] Read(int maximumBytes);
+    byte[]? Read(int maximumBytes);
     void Write(ReadOnlySpan<byte> plaintext);
 }

@@ -103,7 +103,7 @@ public partial class MainWindow : Window
         _closeToTray = true;
         _runtime.ShowWpfTrayIcon();
     }
-    private void TargetKeyDown(object sender, KeyEventArgs e)
+    private void TargetKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key == Key.Enter && DataContext is Form1.WpfMainModel model) { model.Connect.Execute(null); e.Handled = true; }
     }
@@ -115,7 +115,7 @@ public partial class MainWindow : Window
         if (original != null && DataContext is Form1.WpfMainModel model && model.SelectedConnection != null) model.Connect.Execute(null);
     }
 
-    private void SavedKeyDown(object sender, KeyEventArgs e)
+    private void SavedKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (DataContext is not Form1.WpfMainModel model) return;
         if (e.Key == Key.Enter) { model.Connect.Execute(null); e.Handled = true; }

@@ -5,7 +5,7 @@ using SolvoVex.Desktop.Wpf;
 
 namespace SolvoVex.Desktop.Wpf;
 
-public partial class QuickSupportView : UserControl
+public partial class QuickSupportView : System.Windows.Controls.UserControl
 {
     /// <summary>
     /// Every label is set here as a German/English pair; the XAML leaves them empty.

@@ -110,7 +110,7 @@ public partial class CompanyWindow : Window
     /// </summary>
     private async void PreviousClick(object sender, RoutedEventArgs e) { _offset = Math.Max(0, _offset - 100); await Reload(); }
     private async void NextClick(object sender, RoutedEventArgs e) { _offset += 100; await Reload(); }
-    private async void SearchKeyDown(object sender, KeyEventArgs e)
+    private async void SearchKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     { if (e.Key == Key.Enter) { e.Handled = true; _offset = 0; await Reload(); } }
     private void RowChanged(object sender, SelectionChangedEventArgs e) => Connect.IsEnabled = Rows.SelectedItem is HostRow { Online: true };
     private void ConnectClick(object sender, RoutedEventArgs e) => Choose();
@@ -122,7 +122,7 @@ public partial class CompanyWindow : Window
     { if (e.OriginalSource is DependencyObject source && FindRow(source)) Choose(); }
     private static bool FindRow(DependencyObject node)
     { for (; node != null; node = VisualTreeHelper.GetParent(node)) if (node is DataGridRow) return true; return false; }
-    private void RowsKeyDown(object sender, KeyEventArgs e)
+    private void RowsKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     { if (e.Key == Key.Enter) { e.Handled = true; Choose(); } }
     private void Choose()
     {
