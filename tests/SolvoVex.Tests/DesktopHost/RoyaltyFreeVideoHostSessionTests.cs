@@ -1,0 +1,74 @@
+using System.Net;
+using System.Net.Sockets;
+using SolvoVex.Client.Core;
+using SolvoVex.Desktop;
+using SolvoVex.Video.Contracts;
+
+namespace SolvoVex.Tests.DesktopHost;
+
+public sealed class RoyaltyFreeVideoHostSessionTests
+{
+    /// <summary>
+    /// Two view sockets joined over loopback TCP with the direct channel's framing.
+    /// </summary>
+    static async Task<(ViewSocketClient Host, ViewSocketClient Viewer, IDisposable Sockets)> SocketPairAsync()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var viewer = new TcpClient();
+        await viewer.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        var host = await listener.AcceptTcpClientAsync();
+        listener.Stop();
+        return (new ViewSocketClient(new DirectClientTransport(host.GetStream())),
+            new ViewSocketClient(new DirectClientTransport(viewer.GetStream())), new Pair(host, viewer));
+    }
+
+    sealed record Pair(TcpClient A, TcpClient B) : IDisposable
+    {
+        public void Dispose() { A.Dispose(); B.Dispose(); }
+    }
+
+    [Fact]
+    public async Task HostSession_StreamsJrs5ThatTheViewerSessionShowsPixelForPixel()
+    {
+        var dimensions = new VideoDimensions(96, 64);
+        var frame = new byte[96 * 64 * 4];
+        for (var index = 0; index < frame.Length; index += 4)
+        {
+            var pixel = index / 4;
+            frame[index] = (byte)(pixel % 96 < 48 ? 200 : 30);
+            frame[index + 1] = (byte)(pixel / 96 * 3);
+            frame[index + 2] = (byte)(pixel % 7 * 30);
+            frame[index + 3] = 255;
+        }
+        var (hostSocket, viewerSocket, sockets) = await SocketPairAsync();
+        using var _ = sockets;
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        await using var host = await RoyaltyFreeVideoHostSession.CreateAsync(dimensions, 10_000_000,
+            (packet, ct) => new ValueTask(hostSocket.SendFrameAsync(packet, ct)), stop.Token);
+        await using var viewer = await RoyaltyFreeVideoViewerSession.CreateBuiltInAsync(dimensions,
+            (packet, ct) => new ValueTask(viewerSocket.SendFrameAsync(packet, ct)), stop.Token, TimeSpan.FromSeconds(20));
+        var protocol = new ViewerProtocolSession(viewer);
+        var shown = new TaskCompletionSource<VideoFrameSurface>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var viewerLoop = viewerSocket.ReceiveFramesAsync(async packet =>
+        {
+            var decoded = await protocol.DecodeAsync(packet, stop.Token);
+            if (decoded.Surface is not null) shown.TrySetResult(decoded.Surface);
+        }, stop.Token);
+        var hostLoop = hostSocket.ReceiveFramesAsync(async packet => await host.ProcessControlAsync(packet, stop.Token), stop.Token);
+
+        // Until the viewer accepts the offer, frames are not sent.
+        while (!await host.SendFrameAsync(frame, dimensions, null, stop.Token)) await Task.Delay(20, stop.Token);
+        var surface = await shown.Task.WaitAsync(stop.Token);
+
+        Assert.Equal(dimensions, surface.Dimensions);
+        Assert.Equal(frame, surface.CpuPayload.ToArray());
+        // The viewer reports the shown frame; the host then stops needing JRS4 visuals.
+        while (host.ShouldSendJrs4Visuals) await Task.Delay(20, stop.Token);
+        Assert.True(viewer.EvaluationSucceeded);
+        stop.Cancel();
+        await Task.WhenAll(viewerLoop, hostLoop).ContinueWith(_ => { });
+        await hostSocket.DisposeAsync();
+        await viewerSocket.DisposeAsync();
+    }
+}
