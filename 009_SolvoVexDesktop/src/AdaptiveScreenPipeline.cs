@@ -40,13 +40,13 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
     internal WanTransitionSnapshot WanTransitionSnapshot => _wanTransition.Snapshot;
     public int WanJpegQuality { get; set; } = 86;
     /// <summary>
-    /// LowBandwidth and any unlisted mode use the 33 ms default.
+    /// Automatic and any unlisted mode use the 33 ms default.
     /// </summary>
     public int CaptureIntervalMilliseconds => QualityMode switch
     {
         ScreenQualityMode.Balanced => 33,
-        ScreenQualityMode.Smooth => 50,
-        ScreenQualityMode.HighFidelity => 25,
+        ScreenQualityMode.Fast => 50,
+        ScreenQualityMode.Sharp => 25,
         _ => 33
     };
 
@@ -106,7 +106,7 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
             // security/desktop reuse portal. A verified source or shadow
             // generation may then reuse the shadow. WAN also checks genuine
             // no-damage frames while we wait for a 30-second photo refresh.
-            changeAnalysis = _detector.Analyze(bitmap, force: sizeChanged || generationChanged);
+            changeAnalysis = _detector.Analyze(bitmap, forceAll: sizeChanged || generationChanged);
             dirty = changeAnalysis.Changes;
         }
         else if (captured.HasNativeDamage)
@@ -117,7 +117,7 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
         else
         {
             changeAnalysis = _detector.Analyze(bitmap,
-                force: sizeChanged || generationChanged);
+                forceAll: sizeChanged || generationChanged);
             dirty = changeAnalysis.Changes;
         }
         // Move metadata is an optimization hint. WAN/verified shadow always
@@ -142,10 +142,10 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
         double fullFrameCoverageThreshold;
         switch (QualityMode)
         {
-            case ScreenQualityMode.HighFidelity: fullFrameCoverageThreshold = 0.18; break;
-            case ScreenQualityMode.LowBandwidth: fullFrameCoverageThreshold = 0.28; break;
+            case ScreenQualityMode.Sharp: fullFrameCoverageThreshold = 0.18; break;
+            case ScreenQualityMode.Automatic: fullFrameCoverageThreshold = 0.28; break;
             case ScreenQualityMode.Balanced: fullFrameCoverageThreshold = 0.35; break;
-            // Smooth and any unlisted mode never escalate to a full frame by coverage.
+            // Fast and any unlisted mode never escalate to a full frame by coverage.
             default: fullFrameCoverageThreshold = double.PositiveInfinity; break;
         }
 
@@ -159,7 +159,7 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
         // makes WAN look like an artificial 1-2 fps video player.
         var decision = WanFrameDecision.Normal;
         if (WanAdaptiveEnabled
-            && QualityMode != ScreenQualityMode.Smooth
+            && QualityMode != ScreenQualityMode.Fast
             && !sizeChanged
             && !cadenceDue
             && !LastEncodeRequiredRecovery

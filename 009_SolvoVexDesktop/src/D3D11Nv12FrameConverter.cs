@@ -197,11 +197,10 @@ internal sealed partial class D3D11Nv12FrameConverter : IDisposable
             var stride = data.Stride; var rowBytes = checked(bitmap.Width * 4); var source = (byte*)data.Scan0;
             for (var y = 0; y < bitmap.Height; y++)
             {
-                // A negative stride reverses the order in which source rows are read.
-                var sourceY = stride >= 0 ? y : bitmap.Height - 1 - y;
-                // Rows are packed at Width*4 bytes each, dropping any stride padding; for example,
-                // width 100 gives 400-byte rows.
-                new ReadOnlySpan<byte>(source + sourceY * Math.Abs(stride), rowBytes).CopyTo(_upload.AsSpan(y * rowBytes, rowBytes));
+                // Row y starts at Scan0 + y * stride for either sign of the stride (a negative one
+                // means a bottom-up bitmap). Rows are packed at Width*4 bytes each, dropping any
+                // stride padding; for example, width 100 gives 400-byte rows.
+                new ReadOnlySpan<byte>(source + (long)y * stride, rowBytes).CopyTo(_upload.AsSpan(y * rowBytes, rowBytes));
             }
         }
         finally { bitmap.UnlockBits(data); }

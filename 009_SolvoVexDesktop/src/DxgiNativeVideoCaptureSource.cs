@@ -38,6 +38,33 @@ internal sealed class DxgiNativeVideoCaptureSource : IDisposable
     private bool _runtimeAvailable;
     private string? _unavailableReason;
 
+    /// <summary>
+    /// One D3D11 device on the adapter of this screen's output serves duplication and NV12
+    /// conversion alike.
+    /// </summary>
+    public DxgiNativeVideoCaptureSource(System.Windows.Forms.Screen screen)
+    {
+        using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        (_adapter, _output) = FindOutput(factory, screen);
+        try
+        {
+            D3D11.D3D11CreateDevice(_adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport, null,
+                out Device device, out ID3D11DeviceContext context).CheckError();
+            _device = device!;
+            _context = context!;
+            _converter = new D3D11Nv12FrameConverter(_device);
+        }
+        catch
+        {
+            _context?.Dispose();
+            _device?.Dispose();
+            _output.Dispose();
+            _adapter.Dispose();
+            throw;
+        }
+        lock (_sync) RecreateDuplication();
+    }
+
     public Device Device => _device;
 
     public NativeVideoConversionCapabilities Capabilities
@@ -51,8 +78,8 @@ internal sealed class DxgiNativeVideoCaptureSource : IDisposable
 
                 var conversionCapabilities = _converter.Capabilities;
                 return conversionCapabilities.IsAvailable
-                    ? conversionCapabilities
-                    : new NativeVideoConversionCapabilities(true, true, true, "DXGI GPU texture -> D3D11 VideoProcessor NV12", null);
+                    ? new NativeVideoConversionCapabilities(true, true, true, "DXGI GPU texture -> D3D11 VideoProcessor NV12", null)
+                    : conversionCapabilities;
             }
         }
     }

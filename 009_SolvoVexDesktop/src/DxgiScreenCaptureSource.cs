@@ -8,6 +8,7 @@ using Vortice;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using SolvoVex.Client.Core;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace SolvoVex.Desktop;
 
@@ -45,6 +46,34 @@ internal sealed class DxgiScreenCaptureSource : IScreenCaptureSource, IDisposabl
     private int _metadataWindows;
     private readonly CaptureCursorPolicy _cursorPolicy = new();
     private readonly CaptureDecisionDiagnostics _decisions = new();
+    /// <summary>
+    /// Duplicates the output that shows this screen on a device of its own adapter, with four CPU
+    /// surfaces: one published, one queued, one being encoded and one being written.
+    /// </summary>
+    public DxgiScreenCaptureSource(Screen screen)
+    {
+        _deviceName = screen.DeviceName;
+        using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        (_adapter, _output) = FindOutput(factory, screen);
+        try
+        {
+            D3D11.D3D11CreateDevice(_adapter, Vortice.Direct3D.DriverType.Unknown, DeviceCreationFlags.BgraSupport, null,
+                out ID3D11Device device, out ID3D11DeviceContext context).CheckError();
+            _device = device!;
+            _context = context!;
+            _duplication = _output.DuplicateOutput(_device);
+        }
+        catch
+        {
+            _context?.Dispose();
+            _device?.Dispose();
+            _output.Dispose();
+            _adapter.Dispose();
+            throw;
+        }
+        _surfaces = Enumerable.Range(0, 4).Select(_ => new CpuSurface(this)).ToArray();
+    }
+
     /// <summary>
     /// All three empty, for example (0, 0, false), means the acquired frame carries no new desktop
     /// image, only pointer data.

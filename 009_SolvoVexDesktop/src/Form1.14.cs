@@ -240,7 +240,7 @@ public sealed partial class Form1 : Form
 		DotNetHostBridgeSession? bridge,
 		CancellationToken ct)
 	{
-		private readonly ControlInputApplicationGate inputGate = new ControlInputApplicationGate();
+		private readonly ControlInputApplicationGate inputGate = new ControlInputApplicationGate(injector.Apply);
 		private int diagnosticClicks, diagnosticReleases;
 		private int appliedInputReported;
 

@@ -52,9 +52,10 @@ internal sealed class HostDisplaySession(Screen initial, Func<Screen, IRemoteInp
     }
     /// <summary>
     /// Returns null before any selection, for a stale revision, and for a revision already
-    /// acknowledged, so each revision is acknowledged at most once.
+    /// acknowledged, so each revision is acknowledged at most once. A screen no longer in the
+    /// snapshot reports index 0, as in Inventory.
     /// </summary>
-    internal DisplayControlPacket? Acknowledge(int revision, long sequence) { lock (_gate) { if (revision == 0 || revision != _revision || revision == _acknowledged) return null; _acknowledged = revision; return new(DisplayControlKind.Ready, Array.FindIndex(_screens, s => s.DeviceName == _selected.DeviceName), revision, 0, sequence); } }
+    internal DisplayControlPacket? Acknowledge(int revision, long sequence) { lock (_gate) { if (revision == 0 || revision != _revision || revision == _acknowledged) return null; _acknowledged = revision; return new(DisplayControlKind.Ready, Math.Max(0, Array.FindIndex(_screens, s => s.DeviceName == _selected.DeviceName)), revision, 0, sequence); } }
     internal IRemoteInputSink InputSink() => new InputAdapter(this);
     /// <summary>
     /// Everything runs under the session lock, so a switch cannot swap the sink in the middle of an

@@ -125,6 +125,29 @@ internal sealed class ControlInputApplicationGate(Action<ControlEvent> apply)
 {
     private readonly Action<ControlEvent> _apply = apply;
     private InputBlockReason? _blockedReason;
+
+    /// <summary>
+    /// Applies one event. A refusal by Windows does not end the session: the first one reports
+    /// Blocked (on the secure desktop, or Windows rejected the input), and the first success after
+    /// it reports Resumed.
+    /// </summary>
+    public InputApplicationResult Apply(ControlEvent input)
+    {
+        try
+        {
+            _apply(input);
+        }
+        catch (Exception error) when (error is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            var reason = error is InvalidOperationException ? InputBlockReason.SecureDesktop : InputBlockReason.WindowsRejected;
+            var transition = _blockedReason is null ? InputApplicationTransition.Blocked : InputApplicationTransition.None;
+            _blockedReason = reason;
+            return new(false, transition, reason);
+        }
+        var resumed = _blockedReason is not null;
+        _blockedReason = null;
+        return new(true, resumed ? InputApplicationTransition.Resumed : InputApplicationTransition.None, null);
+    }
 }
 
 /// <summary>

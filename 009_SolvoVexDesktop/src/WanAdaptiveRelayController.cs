@@ -11,8 +11,8 @@ internal readonly record struct WanRelayControllerSnapshot(
 /// <summary>
 /// Maps send timings and drop counts to a congestion level through a pressure score held in 0..12.
 /// A hard-pressure sample adds 8, a soft one adds 2 and a calm one subtracts 1. The level is
-/// Degraded at 8 or more and Constrained at 2 or more. One hard sample from 0 goes straight to
-/// Degraded, while leaving Degraded from 12 takes 5 calm samples and reaching Healthy takes 11.
+/// Severe at 8 or more and Constrained at 2 or more. One hard sample from 0 goes straight to
+/// Severe, while leaving Severe from 12 takes 5 calm samples and reaching Healthy takes 11.
 /// </summary>
 internal sealed class WanAdaptiveRelayController
 {
@@ -81,7 +81,7 @@ internal sealed class WanAdaptiveRelayController
                     ? Math.Min(12, _pressureScore + 2)
                     : Math.Max(0, _pressureScore - 1);
             var next = _pressureScore >= 8
-                ? WanCongestionLevel.Degraded
+                ? WanCongestionLevel.Severe
                 : _pressureScore >= 2
                     ? WanCongestionLevel.Constrained
                     : WanCongestionLevel.Healthy;
