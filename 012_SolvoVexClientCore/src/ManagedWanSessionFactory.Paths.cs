@@ -38,7 +38,8 @@ public static partial class ManagedWanSessionFactory
             or ManagedWanTransportMode.OrderedBridgeRelay;
         bool direct = mode is ManagedWanTransportMode.DirectOnly or ManagedWanTransportMode.DirectUdpOnly
             or ManagedWanTransportMode.DirectTcpOnly or ManagedWanTransportMode.OrderedBridgeDirect
-            or ManagedWanTransportMode.OrderedBridgeTcpOnly or ManagedWanTransportMode.OrderedBridgeUdpOnly;
+            or ManagedWanTransportMode.OrderedBridgeTcpOnly or ManagedWanTransportMode.OrderedBridgeUdpOnly
+            or ManagedWanTransportMode.Lan or ManagedWanTransportMode.LanApi or ManagedWanTransportMode.BridgeLan;
         if (!relay && !direct) return null;
         long started = Environment.TickCount64;
         using ECDiffieHellman exchange = authentication?.CreateExchange(host)
@@ -90,7 +91,9 @@ public static partial class ManagedWanSessionFactory
         CancellationToken cancellationToken)
     {
         bool ordered = mode is ManagedWanTransportMode.OrderedBridgeDirect or ManagedWanTransportMode.OrderedBridgeTcpOnly
-            or ManagedWanTransportMode.OrderedBridgeUdpOnly;
+            or ManagedWanTransportMode.OrderedBridgeUdpOnly or ManagedWanTransportMode.BridgeLan;
+        // The LAN modes are the direct path offering only local-network addresses.
+        bool lan = mode is ManagedWanTransportMode.Lan or ManagedWanTransportMode.LanApi or ManagedWanTransportMode.BridgeLan;
         bool useUdp = mode is not (ManagedWanTransportMode.DirectTcpOnly or ManagedWanTransportMode.OrderedBridgeTcpOnly);
         bool useTcp = mode is not (ManagedWanTransportMode.DirectUdpOnly or ManagedWanTransportMode.OrderedBridgeUdpOnly);
         ManagedRelayParticipantRole role = host ? ManagedRelayParticipantRole.Host : ManagedRelayParticipantRole.Operator;
@@ -106,7 +109,8 @@ public static partial class ManagedWanSessionFactory
         ManagedDirectTcpCandidateSet? tcp = null;
         try
         {
-            List<string> udpCandidates = gathered.SelectMany(entry => entry.Candidates).Distinct().ToList();
+            List<string> udpCandidates = gathered.SelectMany(entry => entry.Candidates).Distinct()
+                .Where(candidate => !lan || IsLocalNetwork(ManagedStunClient.ParseEndpoint(candidate).Address)).ToList();
             if (useTcp)
             {
                 tcp = new ManagedDirectTcpCandidateSet(ParseUdpCandidates(udpCandidates).Select(endpoint => endpoint.Address), listen: host);
@@ -362,6 +366,10 @@ public static partial class ManagedWanSessionFactory
             CryptographicOperations.ZeroMemory(sessionKey);
         }
     }
+
+    private static bool IsLocalNetwork(IPAddress address)
+        => IPAddress.IsLoopback(address) || address.IsIPv6LinkLocal
+            || DeviceDirectoryRules.IsPrivateAddress(address.ToString());
 
     /// <summary>Tells the broker the attempt is over; a failure here changes nothing for the caller.</summary>
     private static async Task AbortQuietlyAsync(Func<CancellationToken, Task> abort)

@@ -166,6 +166,8 @@ public static partial class ManagedWanSessionFactory
         bool allowUntrustedLanCertificate,
         ManagedTransportAuthenticationContext? authentication)
     {
+        // The desktop's default prefers the real-time media paths: the race of Auto.
+        if (mode == ManagedWanTransportMode.ZenvaNixRealtimeMediaPreferred) mode = ManagedWanTransportMode.Auto;
         // Ordered bridge mode tries the direct path first and then relay through the policy, with
         // strict failure handling on both.
         if (mode == ManagedWanTransportMode.OrderedBridgeAuto)

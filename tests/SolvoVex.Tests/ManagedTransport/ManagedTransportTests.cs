@@ -64,6 +64,24 @@ public sealed class ManagedTransportTests : IAsyncLifetime
         }
     }
 
+    [Theory]
+    [InlineData(ManagedWanTransportMode.ZenvaNixRealtimeMediaPreferred)]
+    [InlineData(ManagedWanTransportMode.Lan)]
+    [InlineData(ManagedWanTransportMode.LanApi)]
+    [InlineData(ManagedWanTransportMode.BridgeLan)]
+    public async Task ManagedTransport_DesktopModesConnect(ManagedWanTransportMode mode)
+    {
+        var ct = _timeout.Token;
+        var connecting = ConnectAsync(await StartSessionAsync(ct), mode, null, null, ct);
+        await using var host = (await connecting.Host)!;
+        await using var @operator = (await connecting.Operator)!;
+
+        // The LAN modes are direct only; the default races direct against relay like Auto.
+        if (mode != ManagedWanTransportMode.ZenvaNixRealtimeMediaPreferred) Assert.False(host.IsRelay);
+        await AssertCarriesAsync(host.ViewTransport, @operator.ViewTransport, RandomNumberGenerator.GetBytes(3000), ct);
+        await AssertCarriesAsync(@operator.ControlTransport, host.ControlTransport, RandomNumberGenerator.GetBytes(40), ct);
+    }
+
     [Fact]
     public async Task ManagedTransport_OperatorRefusesHostSignedWithOtherKey()
     {
