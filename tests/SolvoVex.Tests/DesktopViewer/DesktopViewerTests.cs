@@ -1,0 +1,83 @@
+using System.Drawing;
+using SolvoVex.Client.Core;
+using SolvoVex.Contracts;
+using SolvoVex.Desktop;
+using SolvoVex.Video.Contracts;
+using SolvoVex.Video.Jrs5Provider;
+using SolvoVex.Video.Orchestration;
+using SolvoVex.Video.Transport;
+
+namespace SolvoVex.Tests;
+
+public sealed class DesktopViewerTests
+{
+    static readonly NativeVideoRuntimeGate BuiltIn = new(true, true, NativeVideoRuntimeGate.BuiltInBackendId);
+
+    [Fact]
+    public async Task WindowsVideoViewerFactory_ProductSessionDecodesAJrs5Stream()
+    {
+        var dimensions = new VideoDimensions(64, 48);
+        var sent = new List<ViewVideoControlPacket>();
+        await using var session = (await WindowsVideoViewerFactory.TryCreateProductAsync(BuiltIn, null, dimensions, (packet, _) =>
+        {
+            Assert.True(ViewVideoControlPacket.TryDecode(packet.Span, out var control));
+            sent.Add(control!);
+            return ValueTask.CompletedTask;
+        }, CancellationToken.None))!;
+        var viewer = new ViewerProtocolSession(session);
+        // The host arms JRS5 under the same orchestration policy.
+        var host = new HybridVideoOrchestrator(VideoSessionPolicy.Options(true));
+        host.Start();
+        host.ProviderFailed(host.Snapshot.PendingProvider!, host.Snapshot.PendingEpoch);
+        var epoch = host.Snapshot.PendingEpoch;
+        await viewer.DecodeAsync(new ViewVideoControlPacket(ViewVideoControlKind.CapabilityOffer, epoch.Value, 0,
+            Jrs5VideoCodecProvider.CodecId.Value, Jrs5VideoCodecProvider.AdaptiveProfile).Encode(), CancellationToken.None);
+        Assert.Equal(ViewVideoControlKind.CapabilityAccept, Assert.Single(sent).Kind);
+
+        await using var provider = await new Jrs5VideoCodecProviderFactory().CreateAsync();
+        await using var encoder = await provider.CreateEncoderAsync(Jrs5VideoCodecProvider.CodecId,
+            new VideoEncodeOptions(dimensions, 30, 10_000_000, Jrs5VideoCodecProvider.AdaptiveProfile, true, true));
+        var pixels = new byte[64 * 48 * 4];
+        for (var index = 0; index < pixels.Length; index++) pixels[index] = (byte)(index % 4 == 3 ? 255 : index / 4 % 251);
+        var unit = await encoder.EncodeAsync(new VideoFrameSurface(epoch, 1, 0, 33_333, dimensions, VideoPixelFormat.Bgra8, pixels));
+        DecodedViewerPacket decoded = null!;
+        foreach (var fragment in VideoAccessUnitFragmenter.Fragment(unit!, 1200))
+            decoded = await viewer.DecodeAsync(fragment, CancellationToken.None);
+
+        Assert.Equal(ViewerPacketKind.Video, decoded.Kind);
+        Assert.Equal(dimensions, decoded.Surface!.Dimensions);
+        Assert.Equal(pixels, decoded.Surface.CpuPayload.ToArray());
+        Assert.True(session.EvaluationSucceeded);
+    }
+
+    [Fact]
+    public async Task WindowsVideoViewerFactory_NoSessionWhenThePolicyLeavesJrs5Off()
+    {
+        var quickSupport = new NativeVideoRuntimeGate(false, false, NativeVideoRuntimeGate.BuiltInBackendId);
+        Assert.Null(await WindowsVideoViewerFactory.TryCreateProductAsync(quickSupport, null, new VideoDimensions(16, 16),
+            static (_, _) => ValueTask.CompletedTask, CancellationToken.None));
+    }
+
+    [Theory]
+    [InlineData(ViewerScaleMode.Fit, 0, 100, 800, 400)]
+    [InlineData(ViewerScaleMode.Center, 200, 200, 400, 200)]
+    public void ViewerCoordinateMapper_MapsBothWays(ViewerScaleMode mode, int x, int y, int width, int height)
+    {
+        var control = new Size(800, 600);
+        var image = new Size(400, 200);
+
+        // Remote image to control: where the image is drawn.
+        Assert.Equal(new Rectangle(x, y, width, height), ViewerScaleGeometry.ImageRectangle(control, image, mode));
+        // Control to remote: the image's corners and middle, normalised to 0..65535.
+        Assert.True(ViewerScaleGeometry.TryNormalize(control, image, new Point(x, y), mode, out var left, out var top));
+        Assert.Equal((0, 0), (left, top));
+        Assert.True(ViewerScaleGeometry.TryNormalize(control, image, new Point(x + width - 1, y + height - 1), mode,
+            out var right, out var bottom));
+        Assert.Equal((65535, 65535), (right, bottom));
+        Assert.True(ViewerScaleGeometry.TryNormalize(control, image, new Point(400, 300), mode, out var midX, out var midY));
+        Assert.InRange(midX, 32700, 32850);
+        Assert.InRange(midY, 32700, 32950);
+        // Outside the image (the letterbox) nothing is sent.
+        Assert.False(ViewerScaleGeometry.TryNormalize(control, image, new Point(x + width, y - 1), mode, out _, out _));
+    }
+}
