@@ -224,7 +224,7 @@ public sealed partial class Form1 : Form
         var maximum = new System.Windows.Controls.ComboBox
         {
             ItemsSource = new[] { german ? "Originalgröße" : "Original size", "720 px", "1080 px", "1440 px" },
-            SelectedIndex = Array.IndexOf(heights, session.Current.MaximumHeight),
+            SelectedIndex = Math.Max(0, Array.IndexOf(heights, session.Current.MaximumHeight)),
             Margin = new System.Windows.Thickness(0, 4, 0, 16)
         };
         var panel = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
