@@ -207,12 +207,12 @@ sealed class ClipboardFileSession : IDisposable
                 FileOptions.SequentialScan | FileOptions.Asynchronous);
             // The file must still match the size and timestamp captured when the offer was made.
             if (file.Length != local.Offer.Entries[request.Index].Length
-                || file.LastWriteTimeUtc.Ticks != local.Offer.Entries[request.Index].LastWriteUtcTicks
+                || File.GetLastWriteTimeUtc(file.SafeFileHandle).Ticks != local.Offer.Entries[request.Index].LastWriteUtcTicks
                 || (File.GetAttributes(readRoot) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Local clipboard source changed.");
             var handle = new StringBuilder(4096);
             if (GetFinalPathNameByHandle(file.SafeFileHandle, handle, (uint)handle.Capacity, 0) == 0
-                || !Path.GetFullPath(@"\\?\" + handle) .Equals(readRoot, StringComparison.OrdinalIgnoreCase))
+                || !handle.ToString().Equals(@"\\?\" + readRoot, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Local clipboard source changed.");
             byte[] bytes = new byte[request.Count]; file.Seek(request.Offset, SeekOrigin.Begin);
             await _readGate.WaitAsync(_token).ConfigureAwait(false);

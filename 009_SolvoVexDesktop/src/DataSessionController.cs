@@ -226,7 +226,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
     /// </summary>
     private async Task<bool> RequestDownloadAsync(string source, string directory, FileConflictPolicy policy, CancellationToken ct, string[]? selection = null)
     {
-        var request = new FileDownloadRequest(source, directory, RawFile: false, policy, PreferLegacy: false, selection);
+        var request = new FileDownloadRequest(source, directory, DeleteSourceAfterTransfer: false, policy, RawFile: false, selection);
         if (selection is not null && JsonSerializer.SerializeToUtf8Bytes(request).Length > 32768)
             return false;
         var pending = new LegacyDownload(source, directory, ct, selection is null ? null : [.. selection.Select(Path.GetFileName)!]);
@@ -373,20 +373,20 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         IDataSessionPanel panel,
         DataSocketClient client,
         FileManagerPanel? fileManager = null,
-        Func<SessionMediaCommand, Task>? sessionMediaCommandReceived = null,
-        Func<string, Task>? clipboardTextReceived = null,
+        Func<SessionMediaCommand, Task>? onMediaCommand = null,
+        Func<string, Task>? onClipboardText = null,
         bool serveHostTools = false,
-        Action<string, long>? ensureFreeSpace = null,
+        Action<string, long>? transferSpaceCheck = null,
         string? downloadCheckpointDirectory = null)
     {
         _panel = panel;
         _client = client;
         _fileManager = fileManager;
-        _sessionMediaCommandReceived = sessionMediaCommandReceived;
-        _clipboardTextReceived = clipboardTextReceived;
+        _sessionMediaCommandReceived = onMediaCommand;
+        _clipboardTextReceived = onClipboardText;
         // Host tools are never served in quick support, whatever the caller asks.
         _serveHostTools = serveHostTools && !QuickSupportRuntime.Enabled;
-        _ensureFreeSpace = ensureFreeSpace ?? FileSystemSessionService.EnsureFreeSpace;
+        _ensureFreeSpace = transferSpaceCheck ?? FileSystemSessionService.EnsureFreeSpace;
         _downloadCheckpointDirectory = downloadCheckpointDirectory;
         // Clipboard file messages are refused with a cancellation unless the presentation is
         // ready, the capability is granted and the controller is not disposed. Cancel messages
@@ -846,26 +846,30 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         switch (packet.Kind)
         {
             case DataMessageKind.ClipboardText:
+                // Session media commands travel as clipboard text (SendSessionMediaCommandAsync);
+                // they go to their handler and never reach the clipboard.
+                if (SessionMediaCommandCodec.TryDecode(packet.Payload, out var mediaCommand))
+                {
+                    if (_sessionMediaCommandReceived is not null)
+                        await _sessionMediaCommandReceived(mediaCommand).ConfigureAwait(false);
+                    break;
+                }
                 // Clipboard text is validated before it is kept or passed on.
                 _receivedClipboard = SolvoVex.Contracts.ClipboardTextContract.Validate(packet.Payload);
                 await (_clipboardTextReceived?.Invoke(_receivedClipboard) ?? Task.CompletedTask).ConfigureAwait(false);
                 break;
-            case DataMessageKind.SessionMediaCommand:
-                if (SessionMediaCommandCodec.TryDecode(packet.Payload, out var mediaCommand)
-                    && _sessionMediaCommandReceived is not null)
-                {
-                    await _sessionMediaCommandReceived(mediaCommand!).ConfigureAwait(false);
-                }
-                break;
-
-            // These kinds belong to the control channel, so receiving one here throws instead of
-            // being ignored. Kinds not listed in this switch are ignored.
-            case DataMessageKind.FileCancel:
-            case DataMessageKind.ClipboardFileBegin:
+            // Clipboard file offers, reads, data and revokes belong to the clipboard file session.
+            // Kinds not listed in this switch are ignored.
+            case DataMessageKind.ClipboardFileOffer:
+            case DataMessageKind.ClipboardFileRead:
             case DataMessageKind.ClipboardFileData:
-            case DataMessageKind.ClipboardFileEnd:
             case DataMessageKind.ClipboardFileRevoke:
-                throw new InvalidDataException("A data-channel credential attempted to use the control channel message contract.");
+                await ClipboardFiles.ReceiveAsync(packet).ConfigureAwait(false);
+                break;
+            // A sender whose file stream failed or was cancelled ends it with FileCancel.
+            case DataMessageKind.FileCancel:
+                CancelFile(packet.TransferId);
+                break;
 
             case DataMessageKind.FileSystemListRequest:
                 await HandleListRequestAsync(packet).ConfigureAwait(false);
@@ -883,7 +887,6 @@ internal sealed partial class DataSessionController : IAsyncDisposable
                 await HandleRangeRequestAsync(packet).ConfigureAwait(false);
                 break;
             case DataMessageKind.FileRangeResponse:
-            case DataMessageKind.FileRangeEnd:
                 HandleRangeResponse(packet);
                 break;
             case DataMessageKind.HostInformationRequest:

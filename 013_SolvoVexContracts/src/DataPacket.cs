@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Text.Json;
 namespace SolvoVex.Contracts;
 public sealed record DataPacket(long Sequence, DataMessageKind Kind, Guid TransferId, byte[] Payload)
 {
@@ -14,6 +15,14 @@ public sealed record DataPacket(long Sequence, DataMessageKind Kind, Guid Transf
     /// input is rejected. dataPacket is set only when validation passes.
     /// </summary>
     public static bool TryDecode(ReadOnlySpan<byte> packet,out DataPacket? dataPacket){dataPacket=null;if(packet.Length<HeaderLength||packet.Length>MaxPacketLength||BinaryPrimitives.ReadUInt32BigEndian(packet)!=Magic||packet[4]!=Version||BinaryPrimitives.ReadInt32BigEndian(packet.Slice(32))!=packet.Length-HeaderLength)return false;var candidate=new DataPacket(BinaryPrimitives.ReadInt64BigEndian(packet.Slice(24)),(DataMessageKind)packet[5],new Guid(packet.Slice(8,16),bigEndian:true),packet.Slice(HeaderLength).ToArray());return candidate.IsValid()?(dataPacket=candidate)!=null:false;}
+    /// <summary>
+    /// The request or transfer id the packet carries.
+    /// </summary>
+    public Guid Id=>TransferId;
+    /// <summary>
+    /// Reads the JSON payload; a missing value is invalid data.
+    /// </summary>
+    public T Deserialize<T>()=>JsonSerializer.Deserialize<T>(Payload)??throw new InvalidDataException("Data packet payload is missing.");
     /// <summary>
     /// The range test relies on the numeric order of DataMessageKind, so reordering its members
     /// changes which kinds need both capabilities. Host information and search kinds fall through
