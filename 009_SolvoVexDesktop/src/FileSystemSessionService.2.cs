@@ -88,7 +88,7 @@ internal static partial class FileSystemSessionService
                     var target = Path.GetFullPath(Path.Combine(staging, entry.FullName.Replace('/', Path.DirectorySeparatorChar)));
                     if (!target.StartsWith(stagingRoot, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Ein Archiveintrag liegt außerhalb des Ziels.");
-                    foreach (var part in Path.GetRelativePath(staging, target).Split(Path.DirectorySeparatorChar))
+                    foreach (var part in Path.GetRelativePath(staging, target).TrimEnd(Path.DirectorySeparatorChar).Split(Path.DirectorySeparatorChar))
                         FileReceiveCommit.Name(part);
                     if (entry.FullName.EndsWith('/'))
                     {
