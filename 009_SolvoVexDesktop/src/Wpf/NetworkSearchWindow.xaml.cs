@@ -48,7 +48,7 @@ public sealed partial class NetworkSearchWindow : Window
     {
         // Hosts without a locator copy their address instead.
         if (Rows.SelectedItem is HostRow row)
-            Clipboard.SetText(string.IsNullOrWhiteSpace(row.Source.Locator) ? row.Address : row.FormattedLocator);
+            System.Windows.Clipboard.SetText(string.IsNullOrWhiteSpace(row.Source.Locator) ? row.Address : row.FormattedLocator);
     }
 
     private void CloseClick(object sender, RoutedEventArgs e) => Close();

@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Text.Json;
+using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
 using SolvoVex.Desktop;
 
@@ -119,5 +121,34 @@ public sealed class DesktopFileServiceTests : IDisposable
         Assert.Equal("snapshot_not_file", (await snapshots.CreateAsync(_root, default)).Error);
         await snapshots.DisposeAsync();
         Assert.Equal("snapshot_unavailable", (await snapshots.ReadAsync(new FileRangeRequest(snapshot.SnapshotId, 0, 10), default)).Error);
+    }
+
+    [Fact]
+    public async Task WindowsFileTransfer_SendsACompressibleFileThePeerStores()
+    {
+        using var loopback = new ClientCoreLoopbackWebSocket();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        await using var operatorSide = new DataSocketClient(false);
+        await operatorSide.ConnectAsync(loopback.Endpoint("ws/data/operator/s1"), new LeaseCredentials("lease", "token"), timeout.Token);
+        await using var hostSide = new DataSocketClient(await loopback.PeerAsync());
+        var destination = Folder("stored");
+        var payload = Path.Combine(_root, "received.part");
+        FileTransferMetadata? metadata = null;
+        var stored = new TaskCompletionSource<string>();
+        _ = hostSide.ReceiveAsync(packet =>
+        {
+            if (packet.Kind == DataMessageKind.FileStart) metadata = JsonSerializer.Deserialize<FileTransferMetadata>(packet.Payload);
+            else if (packet.Kind == DataMessageKind.FileChunk) using (var file = new FileStream(payload, FileMode.Append)) file.Write(packet.Payload);
+            else if (packet.Kind == DataMessageKind.FileEnd) stored.TrySetResult(FileSystemSessionService.StoreReceived(payload, metadata!));
+            return Task.CompletedTask;
+        }, timeout.Token);
+
+        var source = Path.Combine(Folder("send"), "log.txt");
+        File.WriteAllText(source, string.Concat(Enumerable.Repeat("compressible line\n", 40_000)));
+        await WindowsFileTransfer.SendFileAsync(operatorSide, source, destination, FileConflictPolicy.Fail, null, timeout.Token);
+
+        Assert.Equal(Path.Combine(destination, "log.txt"), await stored.Task.WaitAsync(timeout.Token));
+        Assert.True(metadata!.IsArchive && metadata.Length < metadata.OriginalLength);
+        Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(destination, "log.txt")));
     }
 }
