@@ -187,8 +187,7 @@ internal sealed class CompatibleViewerWindow : Form
 
     private void Enqueue(CompatibleInput input)
     {
-        input.QueuedAt = Stopwatch.GetTimestamp();
-        var queued = _input.Writer.TryWrite(input);
+        var queued = _input.Writer.TryWrite(input with { QueuedAt = Stopwatch.GetTimestamp() });
         _performance?.Queue(_input.Reader.Count, !queued);
         if (!queued)
         {
