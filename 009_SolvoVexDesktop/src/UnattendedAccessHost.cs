@@ -25,7 +25,7 @@ internal static class DeviceDirectoryPublisher
             .Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).Take(8).ToArray();
         // Falls back to "1.5.8" when the assembly carries no version.
         return new(profile.DeviceNote, Environment.MachineName,
-            typeof(Form1).Assembly.GetName().Version?.ToString() ?? "1.5.8",
+            typeof(DeviceDirectoryPublisher).Assembly.GetName().Version?.ToString() ?? "1.5.8",
             lan, profile.DirectoryReadKeyHash, false);
     }
 }

@@ -278,6 +278,20 @@ sealed class BrokerState(WebSocketRelay relay)
         }
     }
 
+    /// <summary>The host lease's locator (normalized) when the request carries a live host lease.</summary>
+    public string? HostLocatorOf(HttpRequest request)
+    {
+        lock (_gate)
+            return Authenticate(request, _hostLeases) is { } lease && HostLocator.TryNormalize(lease.Locator, out var raw) ? raw : null;
+    }
+
+    /// <summary>A host is online while its lease for the locator lives.</summary>
+    public bool IsOnline(string rawLocator)
+    {
+        lock (_gate)
+            return _hostsByLocator.TryGetValue(rawLocator, out var lease) && _hostLeases.ContainsKey(lease.Id) && lease.ExpiresUtc > DateTimeOffset.UtcNow;
+    }
+
     static RemoteRequestState CurrentState(PendingRequest request) =>
         request.State == RemoteRequestState.Pending && request.Info.ExpiresUtc <= DateTimeOffset.UtcNow
             ? RemoteRequestState.Expired

@@ -24,7 +24,7 @@ public static class RdpStandIn
 static class RdpRoutes
 {
     sealed record Challenge(string Locator, string Nonce, DateTimeOffset ExpiresUtc);
-    sealed record Device(Guid Company, string PublicKeySpki, string Name);
+    sealed record Device(Guid Company, string PublicKeySpki, string Name, DeviceDirectoryUpdate? Metadata = null, DateTimeOffset UpdatedUtc = default);
     sealed record Provision(int Port, string ServerIdentity, string[] AllowedUserIds, bool Enabled);
     sealed record RdpLease(string Token, string Locator);
 
@@ -100,10 +100,30 @@ static class RdpRoutes
                 return Error(409, "device_identity_conflict");
             if (body.Operation == "enroll" || body.Operation == "update" && known)
             {
-                devices[locator] = new Device(body.OrganizationId, body.Proof.PublicKeySpki, body.Metadata.DeviceNote);
+                devices[locator] = new Device(body.OrganizationId, body.Proof.PublicKeySpki, body.Metadata.DeviceNote, body.Metadata, DateTimeOffset.UtcNow);
+                return Results.Ok(true);
+            }
+            if (body.Operation == "remove" && known)
+            {
+                devices.TryRemove(locator, out _);
                 return Results.Ok(true);
             }
             return Results.NotFound();
+        });
+
+        // The company directory of SolvoVex hosts (kind "solvovex"), for any member of the company.
+        app.MapPost("api/management/companies/{company:guid}/devices", (HttpRequest request, Guid company, DeviceDirectoryQuery query) =>
+        {
+            if (Profile(request) is not { } profile) return Results.Unauthorized();
+            if (!profile.Organizations.Any(x => x.Id == company)) return Results.StatusCode(403);
+            if (query.Offset < 0 || query.Limit is < 1 or > 100) return Results.BadRequest();
+            var matches = devices.Where(x => x.Value.Company == company && x.Value.Metadata is not null)
+                .Where(x => string.IsNullOrEmpty(query.Search) || x.Value.Name.Contains(query.Search, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(x => x.Value.Name, StringComparer.OrdinalIgnoreCase).ThenBy(x => x.Key, StringComparer.Ordinal).ToArray();
+            var page = matches.Skip(query.Offset).Take(query.Limit).Select(x => new DeviceDirectoryEntry(x.Key, x.Value.Name,
+                x.Value.Metadata!.ComputerName, x.Value.Metadata.LocalAddresses, x.Value.Metadata.ClientVersion, state.IsOnline(x.Key),
+                x.Value.UpdatedUtc, "solvovex")).ToArray();
+            return Results.Ok(new DeviceDirectoryPage(page, query.Offset, matches.Length, "solvovex"));
         });
 
         app.MapPost("api/management/companies/{company:guid}/rdp-hosts", (HttpRequest request, Guid company, RdpProvisionRequest body) =>

@@ -2,7 +2,7 @@
 // It keeps host leases, operator requests and sessions in memory, answers the broker routes that
 // BrokerApiClient calls for the rendezvous (leases, requests, decisions, session status, stop and
 // revocation) and relays the view, control and data WebSockets of a session between its host and
-// its operator. Standalone: dotnet run --project stubs/Broker -- --urls http://127.0.0.1:5080
+// its operator; AccountRoutes adds company sign-in and the device directory. Standalone: dotnet run --project stubs/Broker -- --urls http://127.0.0.1:5080
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -55,6 +55,7 @@ public sealed class StandInBroker : IAsyncDisposable
         app.Lifetime.ApplicationStopping.Register(relay.AbortAll);
         app.UseWebSockets();
         app.MapRdpRoutes(state);
+        app.MapAccountRoutes(state);
 
         app.MapPost("api/host-leases", (CreateHostLeaseRequest body) => state.CreateHostLease(body));
         app.MapPost("api/leases/renew", (HttpRequest request) => state.RenewLease(request));
