@@ -60,8 +60,8 @@ internal sealed class DotNetDesktopBridgeFence(ulong epoch, ulong grant, bool co
         // Malformed input throws, while well-formed input for a frame that is not presented
         // returns false.
         if (frame == 0 || !_emitted.ContainsKey(frame) || !ControlEvent.TryDecode(payload, out var change)
-            || change == null || change.Kind is < ControlEventKind.Pointer or > ControlEventKind.Key
-            && change.Kind != ControlEventKind.Unicode)
+            || change == null || change.Kind is < ControlEventKind.MouseMove or > ControlEventKind.Key
+            or ControlEventKind.SecureAttention)
             throw new InvalidDataException("Invalid bridge input.");
         return !_stopped && _control && frame >= _minimumFrame && frame == _presented
             && _emitted[frame] == _surface;
