@@ -166,6 +166,10 @@ public static partial class ManagedWanSessionFactory
         bool allowUntrustedLanCertificate,
         ManagedTransportAuthenticationContext? authentication)
     {
+        // The pre-logon service's host and the operator of a service session need the same
+        // authenticated reliable channel as a bridge: they take the ordered bridge path.
+        if (mode is ManagedWanTransportMode.PrelogonDirectTls or ManagedWanTransportMode.SecureServiceCombined)
+            mode = ManagedWanTransportMode.OrderedBridgeAuto;
         // Ordered bridge mode tries the direct path first and then relay through the policy, with
         // strict failure handling on both.
         if (mode == ManagedWanTransportMode.OrderedBridgeAuto)

@@ -24,7 +24,11 @@ sealed class BrokerState(WebSocketRelay relay)
     readonly Dictionary<string, PendingRequest> _requests = new(StringComparer.Ordinal);
     readonly Dictionary<string, Session> _sessions = new(StringComparer.Ordinal);
 
-    public IResult CreateHostLease(CreateHostLeaseRequest body)
+    /// <summary>
+    /// A fixed locator (a service host's, from its delegation certificate) takes over the locator
+    /// from an earlier lease; otherwise the lease gets a new random locator.
+    /// </summary>
+    public IResult CreateHostLease(CreateHostLeaseRequest body, string? fixedLocator = null)
     {
         if (string.IsNullOrWhiteSpace(body.PublicKeyFingerprint)) return Results.BadRequest();
         lock (_gate)
@@ -32,9 +36,9 @@ sealed class BrokerState(WebSocketRelay relay)
             string locator, raw;
             do
             {
-                locator = HostLocator.Create();
+                locator = fixedLocator ?? HostLocator.Create();
                 HostLocator.TryNormalize(locator, out raw);
-            } while (_hostsByLocator.ContainsKey(raw));
+            } while (fixedLocator is null && _hostsByLocator.ContainsKey(raw));
             var lease = new HostLease(NewId(), NewToken(), DateTimeOffset.UtcNow + LeaseLifetime, locator);
             _hostLeases[lease.Id] = lease;
             _hostsByLocator[raw] = lease;

@@ -56,7 +56,10 @@ public sealed class StandInBroker : IAsyncDisposable
         app.UseWebSockets();
         app.MapRdpRoutes(state);
 
-        app.MapPost("api/host-leases", (CreateHostLeaseRequest body) => state.CreateHostLease(body));
+        var delegations = new ServiceDelegationRoutes(state);
+        delegations.Map(app);
+        app.MapPost("api/host-leases", (HttpRequest request, CreateHostLeaseRequest body) =>
+            body.HasServiceDelegation ? delegations.CreateLease(request, body) : state.CreateHostLease(body));
         app.MapPost("api/leases/renew", (HttpRequest request) => state.RenewLease(request));
         app.MapPost("api/host-leases/release", (HttpRequest request) => state.ReleaseHostLease(request));
         app.MapPost("api/operator-leases/release", (HttpRequest request) => state.ReleaseOperatorLease(request));
