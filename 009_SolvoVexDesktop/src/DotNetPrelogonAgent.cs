@@ -51,9 +51,9 @@ internal sealed class DotNetPrelogonAgent:IDotNetDesktopBridgeChannel,IAsyncDisp
             // still fails the call.
             DotNetDesktopBridgeWindows.Require(_permitted() && response.Epoch==request.Epoch &&
                 response.Grant==request.Grant && response.Sequence==request.Sequence &&
-                response.Kind==(kind==DotNetDesktopBridgeCommand.Capture ?DotNetDesktopBridgeCommand.Capture:DotNetDesktopBridgeCommand.Acknowledge));
-            // Only Capture returns data. Every other command gets an empty acknowledgement for the
-            // same frame.
+                response.Kind==(kind==DotNetDesktopBridgeCommand.Capture ?DotNetDesktopBridgeCommand.Frame:DotNetDesktopBridgeCommand.Acknowledge));
+            // Only Capture returns data, as a Frame. Every other command gets an empty
+            // acknowledgement for the same frame.
             if(kind!=DotNetDesktopBridgeCommand.Capture)
                 DotNetDesktopBridgeWindows.Require(response.Frame==frame && response.Payload.Length==0);
             return response;

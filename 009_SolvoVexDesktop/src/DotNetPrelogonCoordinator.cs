@@ -102,7 +102,10 @@ internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
         // The host is disposed before the worker is awaited so its RunAsync can return. The
         // exchanges above ensure each is taken only once.
         if(host is not null)await host.DisposeAsync().ConfigureAwait(false);
-        if(worker is not null)await worker.WaitAsync(ct).ConfigureAwait(false);
+        // The worker ends cancelled by the stop above (its delay) or faulted by its host; either
+        // way the host is gone, and only the caller's cancellation escapes.
+        if(worker is not null)try{await worker.WaitAsync(ct).ConfigureAwait(false);}
+            catch(Exception)when(!ct.IsCancellationRequested){}
         _stop?.Dispose();_stop=null;
     }
     public async ValueTask DisposeAsync()

@@ -460,7 +460,7 @@ public sealed partial class Form1 : Form
         }
         try
         {
-            await DotNetPrelogonClient.CommandAsync("disable");
+            await DotNetPrelogonClient.CommandAsync("disable", CancellationToken.None);
             revoked = true;
         }
         catch (Exception ex) when (revoked)
