@@ -28,11 +28,17 @@ public sealed class StandInBroker : IAsyncDisposable
 
     public static Task Main(string[] args) => Build(args).RunAsync();
 
+    /// <summary>The migration notice this broker publishes (and, as its target, confirms).</summary>
+    public MigrationNotice Migration => _app.Services.GetRequiredService<MigrationNotice>();
+
     /// <summary>Starts the stand-in in-process on a free loopback port.</summary>
-    public static async Task<StandInBroker> StartAsync(CancellationToken ct = default)
+    public static Task<StandInBroker> StartAsync(CancellationToken ct = default) => StartAsync(["--urls", "http://127.0.0.1:0"], ct);
+
+    /// <summary>Starts the stand-in in-process with these arguments (e.g. https with a Kestrel certificate).</summary>
+    public static async Task<StandInBroker> StartAsync(string[] arguments, CancellationToken ct = default)
     {
         // No file watchers on appsettings: many in-process instances would use up inotify instances.
-        var app = Build(["--urls", "http://127.0.0.1:0", "--hostBuilder:reloadConfigOnChange", "false"]);
+        var app = Build([.. arguments, "--hostBuilder:reloadConfigOnChange", "false"]);
         await app.StartAsync(ct).ConfigureAwait(false);
         return new StandInBroker(app, new Uri(app.Urls.First().TrimEnd('/') + "/"));
     }
@@ -48,6 +54,9 @@ public sealed class StandInBroker : IAsyncDisposable
         builder.WebHost.UseUrls(urls);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(5));
+        var notice = new MigrationNotice();
+        if (builder.Configuration["migration-notice"] is { Length: > 0 } noticeFile) notice.Envelope = File.ReadAllBytes(noticeFile);
+        builder.Services.AddSingleton(notice);
 
         var app = builder.Build();
         var relay = new WebSocketRelay();
@@ -55,6 +64,7 @@ public sealed class StandInBroker : IAsyncDisposable
         app.Lifetime.ApplicationStopping.Register(relay.AbortAll);
         app.UseWebSockets();
         app.MapRdpRoutes(state);
+        app.MapMigrationRoutes(notice);
 
         app.MapPost("api/host-leases", (CreateHostLeaseRequest body) => state.CreateHostLease(body));
         app.MapPost("api/leases/renew", (HttpRequest request) => state.RenewLease(request));
