@@ -120,7 +120,7 @@ sealed class ClientMigrationCoordinator : IDisposable
             var installation = root + ".update/installation.json";
             if (File.Exists(installation))
             {
-                if (!SecureAttentionPolicy.ProtectedImage(executable) || !SecureAttentionPolicy.ProtectedImage(installation)) return null;
+                if (!SecureAttentionService.ProtectedImage(executable) || !SecureAttentionService.ProtectedImage(installation)) return null;
                 using var stream = new FileStream(installation, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (stream.Length > 16 * 1024) return null;
                 var metadata = JsonSerializer.Deserialize<MigrationInstallation>(stream, ReleaseSecurity.Json);
@@ -285,7 +285,7 @@ sealed class ClientMigrationCoordinator : IDisposable
                 if (!HostProcessOwner.IsRunning(viewer)) continue;
                 var state = await HostProcessChannel.CallAsync(viewer, new(HostProcessCommand.MigrationExit), timeout.Token, 4000);
                 // A process that will not prepare aborts the run before any settings change.
-                if (!state.MigrationPrepared) throw new InvalidOperationException("MIGRATION_BUSY"); acknowledged.Add(state.Pid);
+                if (!state.MigrationExitPrepared) throw new InvalidOperationException("MIGRATION_BUSY"); acknowledged.Add(state.ProcessId);
             }
             foreach (var pid in acknowledged) await WaitForExitAsync(pid, timeout.Token);
             using var profileRunLease = await WaitExclusiveAsync(Path.Combine(WorkRoot, "run.lock"), timeout.Token);
@@ -342,7 +342,7 @@ sealed class ClientMigrationCoordinator : IDisposable
         foreach (var viewer in new[] { true, false })
         {
             var state = await status(viewer, ct);
-            if (state?.MigrationPrepared == true) await wait(state.Pid, ct);
+            if (state?.MigrationExitPrepared == true) await wait(state.ProcessId, ct);
         }
     }
     private static IDisposable? AcquireUpdaterLease()

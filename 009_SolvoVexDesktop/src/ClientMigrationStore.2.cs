@@ -82,7 +82,7 @@ internal static class ClientMigrationStore
         byte[]? settingsBefore = ReadRaw(Path.Combine(root, "client.json"), 64 * 1024);
         // Without client.json, defaults stand in for it. Their broker must still match the source
         // below, and the Settings entry keeps a null Before.
-        JsonObject settings = settingsBefore is null ? JsonSerializer.SerializeToNode(new ClientSettings("https://remote.test.broker.example:8443") with { UiLanguage = SolvoVex.Localization.UiLanguage.CurrentCode }, Json)!.AsObject() : Parse(settingsBefore, 64 * 1024);
+        JsonObject settings = settingsBefore is null ? JsonSerializer.SerializeToNode(new ClientSettings(ClientSettings.DefaultBrokerUrl, false, Language: SolvoVex.Localization.UiLanguage.CurrentCode), Json)!.AsObject() : Parse(settingsBefore, 64 * 1024);
         if (Canonical(settings["brokerUrl"]?.GetValue<string>()) != from) throw new InvalidOperationException("migration_settings_conflict");
         settings["brokerUrl"] = to;
         List<ClientMigrationStoreEntry> entries = [new("Settings", settingsBefore, JsonSerializer.SerializeToUtf8Bytes(settings, Json))];

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using JetUpdater;
 
 namespace SolvoVex.Desktop;
 
@@ -27,3 +28,22 @@ internal sealed record ClientMigrationStoreJournal(
     List<string> RetiredAuthorities,
     List<ClientMigrationStoreEntry> Entries,
     string SourceCompanyHash);
+
+/// <summary>
+/// The migration helper's handoff file (.migration/activation.json): the verified notice, the
+/// executable and user it belongs to, which processes to restart, and how far the helper got
+/// (Pending, Stopping, Committed, Restarting).
+/// </summary>
+internal sealed record ClientMigrationHandoff(
+    int Version,
+    string Executable,
+    string UserSid,
+    byte[] Envelope,
+    string EnvelopeHash,
+    bool HostPresent,
+    bool HostActive,
+    bool ViewerPresent,
+    string Phase);
+
+/// <summary>The updater's record of an installation: "&lt;install&gt;.update/installation.json".</summary>
+internal sealed record MigrationInstallation(string InstallRoot, UpdateTrust Trust, string UserSid, string Language);

@@ -18,7 +18,7 @@ internal sealed record ClientSettings(string BrokerUrl,
     private const string PreviousDnsDefaultBrokerUrl = "https://broker.example";
     public static ClientSettings Load(string initialLanguage = null, string directory = null)
     {
-        using ProfileMigrationScope profile = ClientMigrationStore.AcquireProfileGate(directory);
+        using IDisposable profile = ClientMigrationStore.AcquireProfileGate(directory);
         // This runs outside the try, so its exceptions reach the caller instead of producing
         // defaults.
         ClientMigrationStore.GuardRead(directory);
@@ -41,7 +41,7 @@ internal sealed record ClientSettings(string BrokerUrl,
     }
     public void Save(string directory = null)
     {
-        using ProfileMigrationScope profile = ClientMigrationStore.AcquireProfileGate(directory);
+        using IDisposable profile = ClientMigrationStore.AcquireProfileGate(directory);
         ClientMigrationStore.GuardWrite(directory, BrokerUrl);
         // Save accepts only absolute http or https addresses.
         if (!Uri.TryCreate(BrokerUrl, UriKind.Absolute, out Uri uri)

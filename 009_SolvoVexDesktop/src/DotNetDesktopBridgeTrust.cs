@@ -25,7 +25,7 @@ internal sealed record DotNetDesktopBridgeTrust(string OwnerSid, string Image, b
         // The installation record lives in a sibling directory named after the install root plus
         // ".update".
         var recordPath = Path.Combine(root + ".update", "installation.json");
-        var installation = JsonSerializer.Deserialize<Installation>(ReadProtected(recordPath, 16_384), ReleaseSecurity.Json)
+        var installation = JsonSerializer.Deserialize<MigrationInstallation>(ReadProtected(recordPath, 16_384), ReleaseSecurity.Json)
             ?? throw new InvalidDataException("Missing installation binding.");
         if (!Path.GetFullPath(installation.InstallRoot).TrimEnd(Path.DirectorySeparatorChar).Equals(root, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("Installation path mismatch.");
@@ -71,5 +71,4 @@ internal sealed record DotNetDesktopBridgeTrust(string OwnerSid, string Image, b
         if (stream.Length <= 0 || stream.Length > maximum) throw new InvalidDataException("Bridge metadata exceeds bounds.");
         var payload = new byte[checked((int)stream.Length)]; stream.ReadExactly(payload); return payload;
     }
-    private sealed record Installation(string InstallRoot, UpdateTrust Trust, string UserSid, string Language);
 }

@@ -141,7 +141,7 @@ public sealed partial class Form1 : Form
     /// Quick-support mode uses fixed settings and never reads stored client settings.
     /// </summary>
     private ClientSettings _clientSettings = QuickSupportRuntime.Enabled
-        ? new ClientSettings("https://remote.test.example:8443", false, null, null, null)
+        ? new ClientSettings(ClientSettings.DefaultBrokerUrl, false, null, null, null)
         : ClientSettings.Load();
     private Func<IWin32Window, string, string, MediaLocationChoice> _chooseMediaLocation;
     private readonly SessionPerformanceMetrics _performance = new();
@@ -237,7 +237,7 @@ public sealed partial class Form1 : Form
         Height = 824;
         MinimumSize = new Size(640, 480); StartPosition = FormStartPosition.CenterScreen; KeyPreview = true;
         // A null, empty or whitespace-only override falls back to the built-in broker URL.
-        _brokerUrl = string.IsNullOrWhiteSpace(brokerUrlOverride) ? "https://remote.test.example:8443" : brokerUrlOverride;
+        _brokerUrl = string.IsNullOrWhiteSpace(brokerUrlOverride) ? ClientSettings.DefaultBrokerUrl : brokerUrlOverride;
         _allowUntrustedLanCertificate = allowUnsafePrivateLanTest;
         _webRtcMode = webRtcMode;
         _managedTransportMode = managedTransportMode;

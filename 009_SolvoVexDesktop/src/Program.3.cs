@@ -25,7 +25,7 @@ internal sealed record StartupOptions(
     public static StartupOptions Parse(IEnumerable<string> arguments)
     {
         // The default broker is used when no --broker argument is given.
-        var brokerUrl = QuickSupportRuntime.Enabled ? QuickSupportRuntime.DefaultBrokerUrl : "https://remote.test.example:8443";
+        var brokerUrl = QuickSupportRuntime.Enabled ? QuickSupportRuntime.DefaultBrokerUrl : ClientSettings.DefaultBrokerUrl;
         var allowUnsafe = false;
         string? language = null;
         var webRtcMode = WebRtcEvaluationMode.Disabled;
