@@ -1,11 +1,11 @@
 using System.Collections.Generic;
-using SolvoVex.RdpExtension.Core.Security;
+using JetUpdater;
 
 namespace SolvoVex.RdpExtension.Manager;
 
 /// <summary>
 /// Record equality compares Files by reference, not by list contents.
 /// </summary>
-internal sealed record UpdatePackage(string Root, string Version, long Bytes, IReadOnlyList<UpdateFile> Files, string ManifestJson);
+internal sealed record UpdatePackage(string Root, string Version, long Bytes, IReadOnlyList<ReleaseFile> Files, string ManifestJson);
 
 internal sealed record ManagerInstallationPlan(ManagerInstallMode Mode, string Version, string Change);

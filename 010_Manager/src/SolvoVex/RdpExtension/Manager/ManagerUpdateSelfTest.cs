@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
+using JetUpdater;
 
 namespace SolvoVex.RdpExtension.Manager;
 
@@ -26,7 +27,7 @@ internal static class ManagerUpdateSelfTest
             foreach (string file in new[] { "Service", "Manager" }) foreach (string extension in new[] { "exe", "dll", "deps.json", "runtimeconfig.json" }) names.Add($"{file}/SolvoVex.RdpExtension.{file}.{extension}");
             foreach (string extension in new[] { "exe", "dll", "deps.json", "runtimeconfig.json" }) names.Add($"Agent/SolvoVex.RdpFiles.Agent.{extension}");
             names.AddRange(["runtime/dotnet.exe", "runtime/host/fxr/10.0.12/hostfxr.dll", "runtime/shared/Microsoft.NETCore.App/10.0.12/coreclr.dll", "runtime/shared/Microsoft.NETCore.App/10.0.12/hostpolicy.dll", "runtime/shared/Microsoft.WindowsDesktop.App/10.0.12/PresentationFramework.dll"]);
-            List<UpdateFile> entries = [];
+            List<ReleaseFile> entries = [];
             foreach (string name in names)
             {
                 string file = Path.Combine(fixture, name);
@@ -36,8 +37,8 @@ internal static class ManagerUpdateSelfTest
                 entries.Add(new(name, bytes.LongLength, Convert.ToHexString(SHA256.HashData(bytes))));
             }
 
-            async Task WriteManifest(IEnumerable<UpdateFile> values, string product = "SolvoVexRDPExtension")
-                => await File.WriteAllTextAsync(Path.Combine(fixture, "manifest.json"), JsonSerializer.Serialize(new { Product = product, PackageVersion = "0.1.6", Files = values }));
+            async Task WriteManifest(IEnumerable<ReleaseFile> values, string product = "SolvoVexRDPExtension")
+                => await File.WriteAllTextAsync(Path.Combine(fixture, "manifest.json"), JsonSerializer.Serialize(new { Product = product, Version = "0.1.6", Files = values }));
             await WriteManifest(entries);
             UpdatePackage package = await ManagerUpdate.VerifyAsync(fixture);
             Assert(package.Files.Count == 17, "all components verified");
@@ -72,7 +73,7 @@ internal static class ManagerUpdateSelfTest
             await ExpectInvalid(entries.Where(x => !x.Path.StartsWith("Agent/")), "missing agent");
             await WriteManifest(entries, "OtherProduct");
             try { await ManagerUpdate.VerifyAsync(fixture); throw new Exception("Wrong product accepted"); } catch (InvalidDataException) { checks++; }
-            async Task ExpectInvalid(IEnumerable<UpdateFile> values, string name)
+            async Task ExpectInvalid(IEnumerable<ReleaseFile> values, string name)
             { await WriteManifest(values); try { await ManagerUpdate.VerifyAsync(fixture); throw new Exception("Accepted " + name); } catch (InvalidDataException) { checks++; } }
             // Each path must be rejected: a colon, a backslash, a leading slash, a trailing dot,
             // an empty segment and an unlisted top-level folder.
