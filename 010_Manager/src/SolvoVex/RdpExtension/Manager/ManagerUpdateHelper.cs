@@ -28,7 +28,7 @@ internal static class ManagerUpdateHelper
     {
         var german = language == "de";
         void Report(string english, string deutsch) => Console.WriteLine(german ? deutsch : english);
-        var rolledBack = false;
+        var (rolledBack, prepared) = (false, false);
         try
         {
             if (!int.TryParse(managerId, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _) ||
@@ -39,7 +39,7 @@ internal static class ManagerUpdateHelper
             // The staged copy is verified again (publisher signature, sizes, hashes): this process trusts
             // only the protected stage.
             stage = Path.GetFullPath(stage);
-            var package = await ManagerUpdate.VerifyAsync(Path.Combine(stage, "Package"), new Progress<string>(Console.WriteLine), CancellationToken.None);
+            var package = await ManagerUpdate.VerifyAsync(Path.Combine(stage, "Package"), new ManagerUpdateSelfTest.SynchronousProgress(Console.WriteLine), CancellationToken.None);
             var update = installMode == ManagerInstallMode.Update;
             var work = InstallRoot + ".update";
             var transaction = new DirectoryTransaction(InstallRoot, work, Layout);
@@ -48,6 +48,7 @@ internal static class ManagerUpdateHelper
             if (update)
             {
                 Report("Preparing the service for the update.", "Der Dienst wird auf das Update vorbereitet.");
+                prepared = true;
                 await ControlAsync("PrepareForUpdate");
                 StopService();
             }
@@ -69,7 +70,10 @@ internal static class ManagerUpdateHelper
             {
                 rolledBack = true;
                 Report("Restoring the previous installation.", "Die vorherige Installation wird wiederhergestellt.");
-                StopService();
+                // Recover runs only after this returns, so a service that cannot be stopped (or
+                // was never registered) must not end the rollback here.
+                try { StopService(); }
+                catch (Exception stop) when (stop is InvalidOperationException or System.ServiceProcess.TimeoutException) { Console.Error.WriteLine(stop.GetType().Name); }
                 return Task.CompletedTask;
             });
             await ControlAsync("ResumeAfterUpdate");
@@ -96,13 +100,13 @@ internal static class ManagerUpdateHelper
         }
         catch (Exception exception)
         {
-            if (rolledBack)
+            if (prepared || rolledBack)
             {
-                // The previous files are back: the old service is started and resumed, or a new
-                // registration without files is removed again.
+                // The previous files are in place: the old service is started and resumed, or a
+                // new registration without files is removed again.
                 try
                 {
-                    if (mode == nameof(ManagerInstallMode.Update)) { StartService(); await ControlAsync("ResumeAfterUpdate"); }
+                    if (prepared) { StartService(); await ControlAsync("ResumeAfterUpdate"); }
                     else DeleteService();
                 }
                 catch (Exception restore) when (restore is not OutOfMemoryException) { Console.Error.WriteLine(restore.GetType().Name); }

@@ -145,6 +145,6 @@ internal static class ManagerUpdateSelfTest
     /// Progress&lt;T&gt; would post each report to a captured context or to the thread pool, so
     /// lines could still be in flight when the assertion runs. This class reports inline instead.
     /// </summary>
-    private sealed class SynchronousProgress(Action<string> report) : IProgress<string>
+    internal sealed class SynchronousProgress(Action<string> report) : IProgress<string>
     { public void Report(string value) => report(value); }
 }
