@@ -5,6 +5,7 @@ using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
+using JetUpdater;
 
 namespace SolvoVex.RdpExtension.Setup;
 
@@ -63,7 +64,7 @@ internal static class SelfTest
                 return dir;
             }
             byte[] content = Encoding.UTF8.GetBytes("Synthetic content");
-            PayloadFile file = new("Service/content.txt", content.Length, Convert.ToHexString(SHA256.HashData(content)));
+            ReleaseFile file = new("Service/content.txt", content.Length, Convert.ToHexString(SHA256.HashData(content)));
             using Stream valid = BuildArchive([(file.Path, content, TarEntryType.RegularFile)]);
             string dir = CreateDestination();
             Program.Extract(valid, [file], dir);
