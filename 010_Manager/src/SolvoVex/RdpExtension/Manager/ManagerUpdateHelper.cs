@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
 using JetUpdater;
@@ -50,7 +48,7 @@ internal static class ManagerUpdateHelper
                 Report("Preparing the service for the update.", "Der Dienst wird auf das Update vorbereitet.");
                 prepared = true;
                 await ControlAsync("PrepareForUpdate");
-                StopService();
+                ManagerServiceControl.StopService();
             }
             var inventory = Path.Combine(InstallRoot, Layout.InventoryName);
             var managed = File.Exists(inventory)
@@ -62,9 +60,9 @@ internal static class ManagerUpdateHelper
             transaction.Prepare(release, stage, Encoding.UTF8.GetBytes(package.ManifestJson), managed);
             await transaction.ActivateAsync(() =>
             {
-                if (!update) RegisterService();
+                if (!update) ManagerServiceControl.Register(ServiceExe);
                 CreateDataDirectory();
-                StartService();
+                ManagerServiceControl.StartService();
                 return Task.FromResult(package.Files.All(file => ReleaseSecurity.Matches(ReleaseSecurity.SafePath(InstallRoot, file.Path), file)));
             }, () =>
             {
@@ -72,8 +70,8 @@ internal static class ManagerUpdateHelper
                 Report("Restoring the previous installation.", "Die vorherige Installation wird wiederhergestellt.");
                 // Recover runs only after this returns, so a service that cannot be stopped (or
                 // was never registered) must not end the rollback here.
-                try { StopService(); }
-                catch (Exception stop) when (stop is InvalidOperationException or System.ServiceProcess.TimeoutException) { Console.Error.WriteLine(stop.GetType().Name); }
+                try { ManagerServiceControl.StopService(); }
+                catch (Exception stop) when (stop is System.ComponentModel.Win32Exception or IOException or TimeoutException) { Console.Error.WriteLine(stop.GetType().Name); }
                 return Task.CompletedTask;
             });
             await ControlAsync("ResumeAfterUpdate");
@@ -106,8 +104,8 @@ internal static class ManagerUpdateHelper
                 // new registration without files is removed again.
                 try
                 {
-                    if (prepared) { StartService(); await ControlAsync("ResumeAfterUpdate"); }
-                    else DeleteService();
+                    if (prepared) { ManagerServiceControl.StartService(); await ControlAsync("ResumeAfterUpdate"); }
+                    else ManagerServiceControl.Remove();
                 }
                 catch (Exception restore) when (restore is not OutOfMemoryException) { Console.Error.WriteLine(restore.GetType().Name); }
             }
@@ -137,53 +135,6 @@ internal static class ManagerUpdateHelper
         return response;
     }
 
-    private static void StartService()
-    {
-        using var service = new ServiceController(ExtensionProtocol.ServiceName);
-        if (service.Status != ServiceControllerStatus.Running) service.Start();
-        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
-    }
-
-    private static void StopService()
-    {
-        using var service = new ServiceController(ExtensionProtocol.ServiceName);
-        if (service.Status == ServiceControllerStatus.Stopped) return;
-        if (service.Status != ServiceControllerStatus.StopPending) service.Stop();
-        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
-    }
-
-    /// <summary>
-    /// The ImagePath and account are exactly those ManagerUpdate.CheckInstalled expects of an
-    /// installed service.
-    /// </summary>
-    private static void RegisterService()
-    {
-        var manager = OpenSCManagerW(null, null, 0xF003F);
-        if (manager == 0) throw new System.ComponentModel.Win32Exception();
-        try
-        {
-            var service = CreateServiceW(manager, ExtensionProtocol.ServiceName, "SolvoVex RDP Extension", 0xF01FF, 0x10, 2, 1,
-                $"\"{ServiceExe}\" --service", null, 0, null, @"NT SERVICE\" + ExtensionProtocol.ServiceName, null);
-            if (service == 0) throw new System.ComponentModel.Win32Exception();
-            CloseServiceHandle(service);
-        }
-        finally { CloseServiceHandle(manager); }
-    }
-
-    private static void DeleteService()
-    {
-        var manager = OpenSCManagerW(null, null, 0xF003F);
-        if (manager == 0) throw new System.ComponentModel.Win32Exception();
-        try
-        {
-            var service = OpenServiceW(manager, ExtensionProtocol.ServiceName, 0x10000);
-            if (service == 0) throw new System.ComponentModel.Win32Exception();
-            try { if (!DeleteServiceW(service)) throw new System.ComponentModel.Win32Exception(); }
-            finally { CloseServiceHandle(service); }
-        }
-        finally { CloseServiceHandle(manager); }
-    }
-
     /// <summary>
     /// ProtectedSettingsStore requires the data folder with inheritance cut off and access for the
     /// service, SYSTEM and Administrators only. An existing folder is left as it is.
@@ -200,16 +151,4 @@ internal static class ManagerUpdateHelper
         new DirectoryInfo(ServiceStorage.DirectoryPath).Create(security);
         ServiceStorage.ValidateDirectory(ServiceStorage.DirectoryPath);
     }
-
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint OpenSCManagerW(string? machine, string? database, uint access);
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateServiceW(nint manager, string name, string displayName, uint access, uint type, uint start, uint error,
-        string binaryPath, string? loadOrderGroup, nint tagId, string? dependencies, string? account, string? password);
-    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint OpenServiceW(nint manager, string name, uint access);
-    [DllImport("advapi32.dll", EntryPoint = "DeleteService", SetLastError = true)]
-    private static extern bool DeleteServiceW(nint service);
-    [DllImport("advapi32.dll", SetLastError = true)]
-    private static extern bool CloseServiceHandle(nint handle);
 }
