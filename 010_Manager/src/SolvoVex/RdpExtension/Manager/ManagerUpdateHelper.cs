@@ -107,7 +107,7 @@ internal static class ManagerUpdateHelper
                     if (prepared) { ManagerServiceControl.StartService(); await ControlAsync("ResumeAfterUpdate"); }
                     else ManagerServiceControl.Remove();
                 }
-                catch (Exception restore) when (restore is not OutOfMemoryException) { Console.Error.WriteLine(restore.GetType().Name); }
+                catch (Exception restore) { Console.Error.WriteLine(restore.GetType().Name); }
             }
             Console.Error.WriteLine($"{exception.GetType().Name}: {exception.Message}");
             Console.WriteLine(JsonSerializer.Serialize(new { success = false, failed = true, rolledBack }));
