@@ -234,6 +234,131 @@ internal sealed partial class ProfileProcessOwner : IDisposable
 
 internal static class Program
 {
+    // Switches the code names nowhere else (README, "Desktop (009)").
+    private const string WebRtcSmokeTestArgument = "--webrtc-smoke-test";
+    private const string ReliabilityTestArgument = "--reliability-test";
+    private const string MotionTestArgument = "--motion-test";
+    private const string TrayArgument = "--tray";
+
+    /// <summary>
+    /// The exit-early modes end the process with their own code. Otherwise the options, the leases
+    /// held for the whole run, the admission of this role, and the form in its shell: a host
+    /// process (--host-runtime) runs without a window until it is told to exit, the reliability and
+    /// motion runs in the WinForms shell, everything else in the WPF shell. A bad argument exits
+    /// with 64 after its message, a pending migration or a refused admission with 75.
+    /// </summary>
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        // First, because the probes, the options and Form1's field initialisers read it.
+        QuickSupportRuntime.Initialize(args);
+        if (DotNetPrelogonStartup.TryRun(args, out int exitCode) ||
+            ClientMigrationCoordinator.TryHandleStartup(args, out exitCode) ||
+            DesktopUpdateControl.TryHandleStartup(args, out exitCode)) return exitCode;
+        // A Quick Support package is checked with "--quick-support" beside the probe's switch.
+        var mode = args.Where(argument => !string.Equals(argument, "--quick-support", StringComparison.OrdinalIgnoreCase)).ToArray();
+        if (mode.FirstOrDefault() == PackageSmokeProbe.Argument) return PackageSmokeProbe.Run(mode[1..]);
+        if (mode.FirstOrDefault() == WebRtcSmokeTestArgument) return WebRtcRuntimeSmokeProbe.Run(mode[1..]);
+
+        var settings = QuickSupportRuntime.Enabled ? new ClientSettings(QuickSupportRuntime.DefaultBrokerUrl, false) : ClientSettings.Load();
+        StartupOptions options;
+        try { options = StartupOptions.Parse(args); }
+        catch (InvalidDataException exception)
+        {
+            DesktopMessageBox.Show(exception.Message, "Link2View", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return 64;
+        }
+        options = ClientMigrationCoordinator.ApplyStoredBroker(options, settings, args, QuickSupportRuntime.Enabled);
+        UiLanguage.Use(UiLanguage.Resolve(options.Language ?? settings.Language));
+
+        using var updateLease = AcquireUpdateRunLease();
+        FileStream profileLease;
+        try { profileLease = ClientMigrationCoordinator.AcquireProfileRunLease(ClientMigrationCoordinator.CanRestartCommitted(args)); }
+        catch (IOException exception) when (exception.Message == "MIGRATION_PENDING") { return 75; }
+        using var profileLeaseScope = profileLease;
+        using var migration = new ClientMigrationCoordinator(args);
+
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        UiExceptionRouter.InitializeForCurrentThread();
+
+        bool hostProcess = args.Contains("--host-runtime", StringComparer.OrdinalIgnoreCase);
+        bool autoHost = args.Contains("--auto-host", StringComparer.OrdinalIgnoreCase);
+        bool splitViewer = false;
+        ProfileProcessOwner? owner;
+        try
+        {
+            if (hostProcess)
+            {
+                if (ProfileProcessOwner.HasConflictingHost())
+                {
+                    DesktopMessageBox.Show(ProfileProcessOwner.ConflictText, "Link2View", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return 75;
+                }
+                owner = ProfileProcessOwner.TryAcquire(ProfileProcessOwner.Root, host: true);
+            }
+            else
+            {
+                // PrepareViewer is false after it brought an existing instance forward or on Cancel.
+                if (!QuickSupportRuntime.Enabled && !ProfileProcessOwner.PrepareViewer()) return 0;
+                // A viewer beside a host process of this same image is its split viewer.
+                var host = ProfileProcessOwner.Inspect(ProfileProcessOwner.Root, host: true);
+                splitViewer = !QuickSupportRuntime.Enabled && host.Busy && ProfileProcessOwner.IsOwnImage(host);
+                owner = ProfileProcessOwner.TryAcquire(ProfileProcessOwner.Root, host: false);
+            }
+        }
+        catch (IOException) { owner = null; }
+        if (owner is null)
+        {
+            ShowInstanceConflict();
+            return Environment.ExitCode;
+        }
+        using var ownerScope = owner;
+
+        bool reliability = args.Contains(ReliabilityTestArgument, StringComparer.OrdinalIgnoreCase);
+        bool motion = args.Contains(MotionTestArgument, StringComparer.OrdinalIgnoreCase);
+        bool wpfShell = !hostProcess && !reliability && !motion;
+        using var form = new Form1(reliability, motion, autoHost && !hostProcess,
+            args.Contains(TrayArgument, StringComparer.OrdinalIgnoreCase), options.BrokerUrl,
+            options.AllowUnsafePrivateLanTest, options.WebRtcMode, options.ManagedTransportMode, wpfShell);
+        if (hostProcess)
+        {
+            form.InitializeHostProcess();
+            owner.SetWindowHandle(form.Handle);
+            HostProcessRuntime.LaunchArguments = args;
+            using var serving = new CancellationTokenSource();
+            bool exiting = false;
+            async void Exit()
+            {
+                if (exiting) return;
+                exiting = true;
+                await form.ShutdownHostProcessAsync();
+                serving.Cancel();
+                Application.ExitThread();
+            }
+            form.HostProcessExit += Exit;
+            // An exit is acknowledged first; a migration or update exit only once it was prepared.
+            _ = HostProcessChannel.ServeAsync(viewer: false, form.HandleHostProcessRequestAsync, serving.Token, request =>
+            {
+                if (request.Command == HostProcessCommand.Exit ||
+                    request.Command == HostProcessCommand.MigrationExit && form.MigrationExitPrepared ||
+                    request.Command == HostProcessCommand.UpdateExit && form.UpdateExitPrepared)
+                    form.BeginInvoke((Action)Exit);
+            });
+            // The window is never shown, so its Shown start does not run: the start is asked for
+            // as the viewer asks for it.
+            if (autoHost) _ = form.HandleHostProcessRequestAsync(new HostProcessRequest(HostProcessCommand.Start), CancellationToken.None);
+            Application.Run();
+            return Environment.ExitCode;
+        }
+        owner.SetWindowHandle(form.Handle);
+        if (splitViewer) form.InitializeSplitViewer();
+        if (wpfShell) DesktopApplication.Run(form);
+        else Application.Run(form);
+        return Environment.ExitCode;
+    }
+
     private static void ShowInstanceConflict()
     {
         DesktopMessageBox.Show(QuickSupportRuntime.Text(
