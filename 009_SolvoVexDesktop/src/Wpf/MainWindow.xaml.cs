@@ -9,6 +9,9 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SolvoVex.Branding;
+using Application = System.Windows.Application;
+using MessageBox = System.Windows.MessageBox;
+using Panel = System.Windows.Controls.Panel;
 
 namespace SolvoVex.Desktop.Wpf;
 

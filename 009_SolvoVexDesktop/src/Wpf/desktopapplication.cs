@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Forms.Integration;
 using System.Windows.Threading;
+using Application = System.Windows.Application;
 
 namespace SolvoVex.Desktop.Wpf;
 
