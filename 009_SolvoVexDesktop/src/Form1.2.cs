@@ -504,4 +504,163 @@ public sealed partial class Form1 : Form
             RemoveViewerConnectionProfile();
         }
     }
+
+    // Clipboard exchange. A local change (WM_CLIPBOARDUPDATE or the send button) goes to the viewer's
+    // session while this viewer owns the clipboard, otherwise to the hosted session. Remote text
+    // for the viewer waits until the viewer owns the clipboard and is dropped when the local
+    // clipboard changes first. Every apply records the clipboard sequence it produced, so the
+    // resulting WM_CLIPBOARDUPDATE is not sent back.
+    private const int WmClipboardUpdate = 0x031D;
+    private static readonly IntPtr BroadcastWindow = new(0xffff);
+    private bool _clipboardListenerRegistered, _clipboardPaused;
+    private IDisposable? _viewerClipboardLease;
+    private string? _pendingViewerClipboardText;
+    private uint _lastLocalClipboardSequence, _unpublishedLocalClipboardSequence, _pendingViewerClipboardSequence, _pendingFileSequence;
+    private DataSessionController? _fileClipboardController;
+    private Action<ClipboardFileOffer?>? _fileClipboardHandler;
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool AddClipboardFormatListener(IntPtr window);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool RemoveClipboardFormatListener(IntPtr window);
+
+    [DllImport("user32.dll", EntryPoint = "RegisterWindowMessageW", CharSet = CharSet.Unicode)]
+    private static extern int RegisterClipboardClaimMessage(string name);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool PostMessage(IntPtr window, int message, IntPtr wParam, IntPtr lParam);
+
+    /// <summary>
+    /// The viewer owns the clipboard while its window (or the full-screen viewer) is active and its
+    /// session allows clipboard use. Taking ownership tells every other SolvoVex process, through
+    /// the claim message carrying this process ID, to give up its own viewer ownership; a change
+    /// left unpublished meanwhile is then sent.
+    /// </summary>
+    private void UpdateViewerClipboardOwnership()
+    {
+        var active = ActiveForm is { } form && (ReferenceEquals(form, this) || ReferenceEquals(form, _fullscreenWindow));
+        if (!active || _clipboardPaused || _operatorDataController?.ClipboardAllowed != true)
+        {
+            Interlocked.Exchange(ref _viewerClipboardLease, null)?.Dispose();
+            return;
+        }
+        if (_viewerClipboardLease is not null) return;
+        _viewerClipboardLease = new CancellationTokenSource();
+        PostMessage(BroadcastWindow, ClipboardClaimMessage, Environment.ProcessId, IntPtr.Zero);
+        if (_unpublishedLocalClipboardSequence != 0 && _unpublishedLocalClipboardSequence == NativeFileClipboard.GetClipboardSequenceNumber())
+            _ = PublishLocalClipboardAsync();
+    }
+
+    private void ApplyPendingViewerClipboardIfActive()
+    {
+        if (_pendingViewerClipboardText is not { } text || _viewerClipboardLease is null) return;
+        _pendingViewerClipboardText = null;
+        // A local copy made after the remote text arrived wins over it.
+        if (_pendingViewerClipboardSequence == NativeFileClipboard.GetClipboardSequenceNumber()) SetLocalClipboardText(text);
+        _pendingViewerClipboardSequence = 0;
+    }
+
+    private Task ApplyRemoteViewerClipboardAsync(string text)
+    {
+        if (_clipboardPaused) return Task.CompletedTask;
+        _pendingViewerClipboardText = text;
+        _pendingViewerClipboardSequence = NativeFileClipboard.GetClipboardSequenceNumber();
+        UpdateViewerClipboardOwnership();
+        ApplyPendingViewerClipboardIfActive();
+        return Task.CompletedTask;
+    }
+
+    private Task ApplyRemoteHostClipboardAsync(string text)
+    {
+        SetLocalClipboardText(text);
+        return Task.CompletedTask;
+    }
+
+    private void SetLocalClipboardText(string text)
+    {
+        try
+        {
+            Clipboard.SetText(text);
+            _lastLocalClipboardSequence = NativeFileClipboard.GetClipboardSequenceNumber();
+        }
+        catch (ExternalException exception) { ClientDiagnostics.Exception("clipboard", "apply_failed", exception); }
+    }
+
+    private async Task PublishLocalClipboardAsync()
+    {
+        var sequence = NativeFileClipboard.GetClipboardSequenceNumber();
+        // Our own apply, or a change already sent.
+        if (sequence == _lastLocalClipboardSequence || sequence == _pendingFileSequence) return;
+        var controller = _viewerClipboardLease is not null ? _operatorDataController : _hostDataController;
+        if (controller?.ClipboardAllowed != true || _clipboardPaused && ReferenceEquals(controller, _operatorDataController))
+        {
+            _unpublishedLocalClipboardSequence = sequence;
+            return;
+        }
+        _lastLocalClipboardSequence = sequence;
+        _unpublishedLocalClipboardSequence = 0;
+        try
+        {
+            if (NativeFileClipboard.ReadFileDropList() is { Length: > 0 } files)
+                await controller.ClipboardFiles.PublishAsync(files);
+            else if (Clipboard.ContainsText() && Clipboard.GetText() is { Length: > 0 } text)
+                await controller.SendClipboardTextAsync(text);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            ClientDiagnostics.Exception("clipboard", "publish_failed", exception);
+        }
+    }
+
+    private static async Task SetClipboardEnabledSafelyAsync(DataSessionController controller, bool enabled)
+    {
+        try { await controller.ClipboardFiles.SetEnabledAsync(enabled); }
+        catch (Exception exception) { ClientDiagnostics.Exception("clipboard", "files_toggle_failed", exception); }
+    }
+
+    private async Task SetSessionClipboardAsync(DataSessionController controller, bool enabled)
+    {
+        _clipboardPaused = !enabled;
+        if (!enabled) _pendingViewerClipboardText = null;
+        await SetClipboardEnabledSafelyAsync(controller, enabled);
+        UpdateViewerClipboardOwnership();
+    }
+
+    /// <summary>
+    /// Connects a session's clipboard files to the local clipboard. A trusted session's offers are
+    /// placed on the local clipboard as virtual files, pulled only when pasted; an untrusted
+    /// session (the operator of this host) can only pull what this side offers. setAvailability
+    /// lets the viewer's clipboard ownership follow the session.
+    /// </summary>
+    private void AttachFileClipboard(DataSessionController controller, bool trusted = false, bool setAvailability = true)
+    {
+        DetachFileClipboard();
+        var files = controller.ClipboardFiles;
+        Action<ClipboardFileOffer?> handler = offer => BeginInvoke(() =>
+        {
+            if (!trusted || offer is null || !ReferenceEquals(_fileClipboardController, controller) || !controller.ClipboardAllowed) return;
+            try
+            {
+                NativeFileClipboard.Place(offer, index => new ClipboardReadStream(files, offer, index));
+                _pendingFileSequence = _lastLocalClipboardSequence = NativeFileClipboard.GetClipboardSequenceNumber();
+            }
+            catch (ExternalException exception) { ClientDiagnostics.Exception("clipboard", "files_place_failed", exception); }
+        });
+        files.RemoteChanged += handler;
+        _fileClipboardController = controller;
+        _fileClipboardHandler = handler;
+        if (setAvailability) UpdateViewerClipboardOwnership();
+    }
+
+    private void DetachFileClipboard()
+    {
+        if (Interlocked.Exchange(ref _fileClipboardController, null) is { } controller && _fileClipboardHandler is { } handler)
+            controller.ClipboardFiles.RemoteChanged -= handler;
+        _fileClipboardHandler = null;
+        _pendingFileSequence = 0;
+    }
 }

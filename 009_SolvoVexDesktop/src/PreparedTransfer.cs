@@ -1,24 +1,34 @@
 namespace SolvoVex.Desktop;
 
 /// <summary>
-/// One payload ready to send. OwnsPath marks a temporary archive that disposal deletes; a file
-/// sent as it is never belongs to the transfer.
+/// The owned upload package and display naming for one local file/folder.
 /// </summary>
-internal sealed record PreparedTransfer(string PayloadPath, string DisplayName, bool Archive, string? RootName, long OriginalLength, bool OwnsPath) : IDisposable
+internal sealed record PreparedTransfer(
+    string PayloadPath,
+    string DisplayName,
+    bool IsArchive,
+    string RootName,
+    long OriginalLength,
+    bool DeletePayloadAfterSend) : IDisposable
 {
+    /// <summary>
+    /// Only a payload this package owns is deleted, and a missing file is not an error. Delete
+    /// failures are swallowed so that Dispose never throws.
+    /// </summary>
     public void Dispose()
     {
-        if (OwnsPath) { try { File.Delete(PayloadPath); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+        if (DeletePayloadAfterSend)
+        {
+            try { File.Delete(PayloadPath); } catch { }
+        }
     }
 }
-
-/// <summary>
-/// The parts of one transfer; BatchId is set only when a directory is split into several parts.
-/// </summary>
 internal sealed record PreparedTransferBatch(Guid? BatchId, IReadOnlyList<PreparedTransfer> Parts) : IDisposable
 {
     public void Dispose()
     {
+        // Part disposal never throws, so every part gets its cleanup attempt even if an earlier
+        // delete fails.
         foreach (var part in Parts) part.Dispose();
     }
 }

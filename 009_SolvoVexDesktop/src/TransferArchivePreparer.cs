@@ -61,7 +61,7 @@ internal static class TransferArchivePreparer
             // sent as is and is not owned, so it must not be deleted.
             if (info.Length > 0 && await IsCompressionWorthwhileAsync(fullPath, info.Length, ct).ConfigureAwait(false))
                 return await CreateArchiveAsync(fullPath, isDirectory: false, info.Name, originalLength: info.Length, ct).ConfigureAwait(false);
-            return new PreparedTransfer(fullPath, info.Name, Archive: false, null, info.Length, OwnsPath: false);
+            return new PreparedTransfer(fullPath, info.Name, IsArchive: false, null, info.Length, DeletePayloadAfterSend: false);
         }
         if (!Directory.Exists(fullPath))
             throw new FileNotFoundException("Datei oder Verzeichnis wurde nicht gefunden.", fullPath);
@@ -359,10 +359,10 @@ internal static class TransferArchivePreparer
             return new PreparedTransfer(
                 archivePath,
                 rootName + ".zip",
-                Archive: true,
+                IsArchive: true,
                 rootName,
                 originalLength,
-                OwnsPath: true);
+                DeletePayloadAfterSend: true);
         }
         catch
         {
@@ -419,10 +419,10 @@ internal static class TransferArchivePreparer
             return new PreparedTransfer(
                 archivePath,
                 $"{rootName}.part{partNumber:D4}.zip",
-                Archive: true,
+                IsArchive: true,
                 rootName,
                 originalLength,
-                OwnsPath: true);
+                DeletePayloadAfterSend: true);
         }
         catch
         {

@@ -26,7 +26,7 @@ internal static class WindowsFileTransfer
         {
             var part = batch.Parts[index];
             await using var stream = MappedDriveAccess.Run(part.PayloadPath, () => new FileStream(part.PayloadPath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true));
-            var metadata = new FileTransferMetadata(part.DisplayName, stream.Length, destinationDirectory, part.Archive, part.RootName,
+            var metadata = new FileTransferMetadata(part.DisplayName, stream.Length, destinationDirectory, part.IsArchive, part.RootName,
                 part.OriginalLength, batch.BatchId, index, batch.Parts.Count, conflictPolicy);
             await client.SendStreamAsync(stream, metadata, transferId, progress, ct).ConfigureAwait(false);
         }
