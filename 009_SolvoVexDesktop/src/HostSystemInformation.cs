@@ -48,22 +48,6 @@ namespace SolvoVex.Desktop;
         IReadOnlyList<string> ScannedNetworks,
         IReadOnlyList<SolvoVexDiscoveredHost> Hosts,
         string? Error = null);
-    internal sealed record HostMemoryInformation(long TotalBytes, long AvailableBytes);
-    internal sealed record HostDriveInformation(string Name, string Label, string MediaType, string FileSystem, long TotalBytes, long FreeBytes);
-    /// <summary>
-    /// DhcpEnabled is null when the platform does not report it.
-    /// </summary>
-    internal sealed record HostNetworkAdapterInformation(
-        string Name,
-        string Description,
-        string InterfaceType,
-        long SpeedBitsPerSecond,
-        IReadOnlyList<string> Addresses,
-        IReadOnlyList<string> Gateways,
-        IReadOnlyList<string> DnsServers,
-        string MacAddress,
-        bool? DhcpEnabled);
-    internal sealed record HostDisplayInformation(string DeviceName, int Width, int Height, int BitsPerPixel, bool Primary);
     /// <summary>
     /// The host-tools request names the contract version the requester speaks; only 1 exists.
     /// </summary>
@@ -113,7 +97,7 @@ namespace SolvoVex.Desktop;
                 try
                 {
                     if (drive.IsReady)
-                        drives.Add(new(drive.Name, drive.VolumeLabel, drive.DriveType.ToString(), drive.DriveFormat, drive.TotalSize, drive.AvailableFreeSpace));
+                        drives.Add(new(drive.Name, drive.VolumeLabel, drive.DriveFormat, drive.DriveType.ToString(), "", drive.TotalSize, drive.AvailableFreeSpace));
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
             }
@@ -129,13 +113,14 @@ namespace SolvoVex.Desktop;
                 var information = Read(() =>
                 {
                     var properties = adapter.GetIPProperties();
-                    return new HostNetworkAdapterInformation(adapter.Name, adapter.Description, adapter.NetworkInterfaceType.ToString(), adapter.Speed,
+                    return new HostNetworkAdapterInformation(adapter.Name, adapter.Description, adapter.NetworkInterfaceType.ToString(),
+                        adapter.OperationalStatus.ToString(), adapter.Speed,
+                        string.Join("-", adapter.GetPhysicalAddress().GetAddressBytes().Select(value => value.ToString("X2"))),
+                        Read<bool?>(() => properties.GetIPv4Properties()?.IsDhcpEnabled),
                         [.. properties.UnicastAddresses.Select(address => address.Address.AddressFamily == AddressFamily.InterNetwork
                             ? $"{address.Address}/{address.PrefixLength}" : address.Address.ToString())],
                         [.. properties.GatewayAddresses.Select(gateway => gateway.Address.ToString())],
-                        [.. properties.DnsAddresses.Select(server => server.ToString())],
-                        string.Join("-", adapter.GetPhysicalAddress().GetAddressBytes().Select(value => value.ToString("X2"))),
-                        Read<bool?>(() => properties.GetIPv4Properties()?.IsDhcpEnabled));
+                        [.. properties.DnsAddresses.Select(server => server.ToString())]);
                 });
                 if (information is not null) adapters.Add(information);
             }

@@ -151,4 +151,14 @@ public sealed class DesktopFileServiceTests : IDisposable
         Assert.True(metadata!.IsArchive && metadata.Length < metadata.OriginalLength);
         Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(Path.Combine(destination, "log.txt")));
     }
+
+    [Fact]
+    public void HostInformation_IsCollectedEvenWhereSourcesFail()
+    {
+        var information = HostSystemInformationCollector.Collect();
+        Assert.Equal(Environment.MachineName, information.ComputerName);
+        Assert.Equal(Environment.ProcessorCount, information.LogicalProcessorCount);
+        Assert.NotEmpty(information.Drives);
+        Assert.Equal("", information.Bios);
+    }
 }
