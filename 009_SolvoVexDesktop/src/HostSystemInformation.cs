@@ -97,7 +97,7 @@ namespace SolvoVex.Desktop;
                 try
                 {
                     if (drive.IsReady)
-                        drives.Add(new(drive.Name, drive.VolumeLabel, drive.DriveFormat, drive.DriveType.ToString(), "", drive.TotalSize, drive.AvailableFreeSpace));
+                        drives.Add(new(drive.Name, drive.VolumeLabel, drive.DriveFormat, drive.DriveType.ToString(), drive.DriveType.ToString(), drive.TotalSize, drive.AvailableFreeSpace));
                 }
                 catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
             }
@@ -113,8 +113,7 @@ namespace SolvoVex.Desktop;
                 var information = Read(() =>
                 {
                     var properties = adapter.GetIPProperties();
-                    return new HostNetworkAdapterInformation(adapter.Name, adapter.Description, adapter.NetworkInterfaceType.ToString(),
-                        adapter.OperationalStatus.ToString(), adapter.Speed,
+                    return new HostNetworkAdapterInformation(adapter.Name, adapter.Description, adapter.NetworkInterfaceType.ToString(), adapter.OperationalStatus.ToString(), adapter.Speed,
                         string.Join("-", adapter.GetPhysicalAddress().GetAddressBytes().Select(value => value.ToString("X2"))),
                         Read<bool?>(() => properties.GetIPv4Properties()?.IsDhcpEnabled),
                         [.. properties.UnicastAddresses.Select(address => address.Address.AddressFamily == AddressFamily.InterNetwork
