@@ -74,7 +74,7 @@ public sealed partial class Form1 : WinForms.Form
                     || !controller.ClipboardAllowed
                         ? Task.CompletedTask
                         : ApplyRemoteHostClipboardAsync(text)),
-                allowUntrustedLanCertificate: true,
+                serveHostTools: true,
                 transferSpaceCheck: _hostTransferSpaceCheck);
             AttachFileClipboard(controller, setAvailability: false);
             // Published before connecting so StopHostCoreAsync can take and dispose it while
