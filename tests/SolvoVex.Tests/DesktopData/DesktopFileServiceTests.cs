@@ -161,4 +161,23 @@ public sealed class DesktopFileServiceTests : IDisposable
         Assert.NotEmpty(information.Drives);
         Assert.Equal("", information.Bios);
     }
+
+    [Fact]
+    public void Execute_RenamesWithoutOverwriteAndDeletesALinkedFolderWithoutFollowingIt()
+    {
+        var folder = Folder("ops");
+        var outside = Folder("outside");
+        File.WriteAllText(Path.Combine(outside, "keep.txt"), "keep");
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(folder, "b.txt"), "b");
+        var rename = new FileSystemOperationRequest(FileSystemOperationKind.Rename, Path.Combine(folder, "a.txt"), Path.Combine(folder, "b.txt"));
+        Assert.False(FileSystemSessionService.Execute(rename).Success);
+        Assert.True(FileSystemSessionService.Execute(rename with { TargetPath = Path.Combine(folder, "c.txt") }).Success);
+        var tree = Directory.CreateDirectory(Path.Combine(folder, "tree")).FullName;
+        Directory.CreateSymbolicLink(Path.Combine(tree, "link"), outside);
+        Assert.True(FileSystemSessionService.Execute(new FileSystemOperationRequest(FileSystemOperationKind.Delete, tree)).Success);
+        Assert.False(Directory.Exists(tree));
+        Assert.Equal("keep", File.ReadAllText(Path.Combine(outside, "keep.txt")));
+        Assert.Equal(["b.txt", "c.txt"], Directory.EnumerateFileSystemEntries(folder).Select(Path.GetFileName).Order());
+    }
 }
