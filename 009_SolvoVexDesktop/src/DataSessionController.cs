@@ -864,7 +864,10 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             case DataMessageKind.ClipboardFileRead:
             case DataMessageKind.ClipboardFileData:
             case DataMessageKind.ClipboardFileRevoke:
-                await ClipboardFiles.ReceiveAsync(packet).ConfigureAwait(false);
+                // A reply the send gate refuses (presentation not ready yet, capability withdrawn)
+                // ends that message only, not the session.
+                try { await ClipboardFiles.ReceiveAsync(packet).ConfigureAwait(false); }
+                catch (OperationCanceledException) when (!_lifetime.IsCancellationRequested) { }
                 break;
             // A sender whose file stream failed or was cancelled ends it with FileCancel.
             case DataMessageKind.FileCancel:
