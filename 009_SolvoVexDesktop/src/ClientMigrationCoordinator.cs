@@ -120,7 +120,7 @@ sealed class ClientMigrationCoordinator : IDisposable
             var installation = root + ".update/installation.json";
             if (File.Exists(installation))
             {
-                if (!SecureAttentionPolicy.ProtectedImage(executable) || !SecureAttentionPolicy.ProtectedImage(installation)) return null;
+                if (!SecureAttentionService.ProtectedImage(executable) || !SecureAttentionService.ProtectedImage(installation)) return null;
                 using var stream = new FileStream(installation, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (stream.Length > 16 * 1024) return null;
                 var metadata = JsonSerializer.Deserialize<MigrationInstallation>(stream, ReleaseSecurity.Json);
