@@ -39,6 +39,150 @@ public sealed partial class Form1 : Form
 	private IScreenCaptureSource CreateDesktopAwareCaptureOnUiThread(Screen selected, HostSecureAttentionSession? sas) =>
 		Invoke(() => CreateDesktopAwareCapture(selected, sas));
 
+	// Host workflow state: the broker lease and its loops, the running session and its channels.
+	private LeaseCredentials? _hostLease;
+	private BrokerApiClient? _hostBroker;
+	private Task? _hostWorkflow;
+	private long _hostWorkflowGeneration;
+	private Task? _hostLeaseRenewal;
+	private Task? _hostDirectoryPublisher;
+	private DirectHostListener? _directHostListener;
+	private string? _activeHostSession;
+	private IWebRtcDesktopSession? _activeHostWebRtcSession;
+	private ManagedWanSession? _activeHostManagedWanSession;
+	private HostSecureAttentionSession? _hostSecureAttention;
+	private DataSessionController? _hostDataController;
+	private bool _hostRegistrationConflict;
+	private bool _hostStartRetryable;
+	private bool _prelogonManaged;
+
+	/// <summary>
+	/// The screen chosen at start, found again among the current monitors by device name; the
+	/// primary one when it is gone.
+	/// </summary>
+	private static Screen SelectCaptureScreen(Screen chosen) =>
+		Screen.AllScreens.FirstOrDefault(screen => screen.DeviceName == chosen.DeviceName) ?? Screen.PrimaryScreen ?? chosen;
+
+	private IRemoteInputSink CreateDisplayInputSink(Screen screen) => new WindowsInputInjector(screen, () => _prelogonManaged);
+
+	/// <summary>
+	/// True while this Windows session is disconnected into the background; sharing then waits or
+	/// yields its lease.
+	/// </summary>
+	private bool ObserveConsoleOwnership() => _consolePolicy.Observe() == UserHostConsoleState.DisconnectedBackground;
+
+	/// <summary>
+	/// Captures on a thread of its own into the single-slot queue, encodes the latest frame as JRS4
+	/// packets (and as JRS5 when negotiated, until the viewer shows it), sends them on the view
+	/// socket and answers the viewer's feedback on the same socket.
+	/// </summary>
+	private async Task RunHostFramePipelineAsync(
+		IScreenCaptureSource capture,
+		VideoDimensions captureDimensions,
+		ViewSocketClient socket,
+		ScreenQualityMode quality,
+		SessionMediaCaptureController mediaCapture,
+		string transportMode,
+		CancellationToken ct,
+		HostDisplaySession? displays,
+		HostSecureAttentionSession? sas,
+		bool jrs5Video,
+		DotNetHostBridgeSession? bridge,
+		bool screenSettings,
+		bool jrs5Resize)
+	{
+		using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct);
+		using var pipeline = new AdaptiveScreenPipeline { QualityMode = quality, WanAdaptiveEnabled = transportMode.Contains("relay", StringComparison.Ordinal) };
+		using var queue = new LatestCapturedFrameQueue();
+		var metrics = new HostPipelineMetrics();
+		var wan = pipeline.WanAdaptiveEnabled ? new WanAdaptiveRelayController() : null;
+		var control = new HostFramePipelineControl(this, socket, screenSettings, bridge, displays, capture, linked, pipeline, queue, metrics, wan,
+			new ScreenSettingsPacket(1, 0, quality, 0));
+		if (jrs5Video)
+			control.RoyaltyFreeVideo = await RoyaltyFreeVideoHostSession.CreateAsync(captureDimensions, 20_000_000, control.SendPacketAsync, linked.Token).ConfigureAwait(false);
+		await using var video = control.RoyaltyFreeVideo;
+		if (video is not null) video.AllowResize = jrs5Resize;
+		if (displays is not null) await control.SendFrameAsync(displays.Inventory.Encode(), linked.Token).ConfigureAwait(false);
+		BeginInvoke(new Action(control.AppendCaptureStatus));
+		var producer = Task.Factory.StartNew(control.ProduceFrames, linked.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+		var feedback = EndCaptureOnFeedbackExitAsync(socket.ReceiveFramesAsync(packet => control.HandleViewControlAsync(packet), linked.Token), linked);
+		var notifications = sas?.SendNotificationsAsync(control.SendFrameAsync, linked.Token) ?? Task.CompletedTask;
+		long sequence = 0, shown = Stopwatch.GetTimestamp();
+		try
+		{
+			while (!linked.IsCancellationRequested)
+			{
+				var queued = await queue.ReadAsync(linked.Token).ConfigureAwait(false);
+				using var frame = queued.Frame;
+				if (queued.RequiresKeyFrame || Interlocked.Exchange(ref control.ForceJrs4Recovery, 0) != 0) pipeline.ForceKeyFrame();
+				if (video is not null)
+					await video.SendFrameAsync(HostBgra(frame.Bitmap), new VideoDimensions(frame.Bitmap.Width, frame.Bitmap.Height), null, linked.Token).ConfigureAwait(false);
+				if (video is null || video.ShouldSendJrs4Visuals)
+				{
+					var encodeStarted = Stopwatch.GetTimestamp();
+					var packets = pipeline.Encode(frame, DateTimeOffset.UtcNow);
+					metrics.RecordEncode(encodeStarted);
+					foreach (var packet in packets)
+					{
+						var bytes = packet.Encode();
+						var sendStarted = Stopwatch.GetTimestamp();
+						await socket.SendFrameAsync(bytes, linked.Token).ConfigureAwait(false);
+						metrics.RecordSend(sendStarted, bytes.Length, packet.Regions.Count > 0, packet.Kind == ScreenPacketKind.KeyFrame);
+						if (wan?.ObserveSend(Stopwatch.GetElapsedTime(sendStarted), bytes.Length, queue.DroppedCount) == true)
+							pipeline.WanJpegQuality = wan.JpegQuality;
+						sequence = packet.Sequence;
+					}
+				}
+				sas?.FramePresented(frame, sequence);
+				if (displays?.Acknowledge(frame.DisplayRevision, sequence) is { } acknowledged)
+					await control.SendFrameAsync(acknowledged.Encode(), linked.Token).ConfigureAwait(false);
+				// The status line is refreshed once a second.
+				if (Stopwatch.GetElapsedTime(shown) >= TimeSpan.FromSeconds(1))
+				{
+					shown = Stopwatch.GetTimestamp();
+					var snapshot = metrics.Snapshot(queue.DroppedCount);
+					BeginInvoke(new Action(() => control.ShowPerformance(snapshot)));
+				}
+			}
+		}
+		catch (System.Threading.Channels.ChannelClosedException closed) when (closed.InnerException is not null)
+		{
+			// The capture thread's failure, not the closed queue, is what the caller reports.
+			System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(closed.InnerException);
+		}
+		catch (System.Threading.Channels.ChannelClosedException)
+		{
+		}
+		finally
+		{
+			linked.Cancel();
+			try { await Task.WhenAll(producer, feedback, notifications).ConfigureAwait(false); }
+			catch (Exception) when (linked.IsCancellationRequested) { }
+			BeginInvoke(new Action(ClearHostPerformanceStatus));
+		}
+	}
+
+	/// <summary>
+	/// The frame as tightly packed BGRA, the JRS5 encoder's input.
+	/// </summary>
+	private static byte[] HostBgra(System.Drawing.Bitmap bitmap)
+	{
+		var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height),
+			System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+		try
+		{
+			var rowBytes = bitmap.Width * 4;
+			var pixels = new byte[rowBytes * bitmap.Height];
+			for (var row = 0; row < bitmap.Height; row++)
+				System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + row * data.Stride, pixels, row * rowBytes, rowBytes);
+			return pixels;
+		}
+		finally
+		{
+			bitmap.UnlockBits(data);
+		}
+	}
+
 	private void ClearHostPerformanceStatus() => _hostPerformanceStatus.Text = "";
 
 	private void ShowVideoEnded(Exception ex) =>

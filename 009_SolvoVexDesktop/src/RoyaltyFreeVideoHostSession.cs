@@ -54,6 +54,17 @@ public sealed class RoyaltyFreeVideoHostSession : IAsyncDisposable
     /// </summary>
     public bool ShouldSendJrs4Visuals => Volatile.Read(ref _visible) == 0 || Volatile.Read(ref _failed) != 0;
 
+    /// <summary>
+    /// Lets a recovery frame change the stream size, when the viewer negotiated it.
+    /// </summary>
+    public bool AllowResize
+    {
+        set
+        {
+            if (_encoder is IJrs5RecoveryResize resize) resize.AllowRecoveryResize = value;
+        }
+    }
+
     public string PerformanceText => $"JRS5: {_metrics.ToDisplayText()}";
 
     /// <summary>
