@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -86,7 +87,8 @@ public sealed class DirectHostListener : IAsyncDisposable
     }
 
     /// <summary>
-    /// The viewer's channel of this kind, or null when none arrives within the timeout.
+    /// The viewer's channel of this kind, or null when none arrives within the timeout or the
+    /// session is revoked meanwhile.
     /// </summary>
     public async Task<IDesktopWebSocketTransport?> WaitForChannelAsync(
         string sessionId,
@@ -94,12 +96,18 @@ public sealed class DirectHostListener : IAsyncDisposable
         TimeSpan timeout,
         CancellationToken cancellationToken)
     {
-        var slot = _channels.GetOrAdd((sessionId, channel), static _ => NewSlot());
+        var key = (sessionId, channel);
+        var slot = _channels.GetOrAdd(key, static _ => NewSlot());
+        // The slot keeps its channel so a revocation can cut it; one that has ended is not handed
+        // out again.
+        if (slot.Task.IsCompletedSuccessfully && slot.Task.Result.State != WebSocketState.Open)
+        {
+            _channels.TryRemove(new(key, slot));
+            slot = _channels.GetOrAdd(key, static _ => NewSlot());
+        }
         try
         {
-            var transport = await slot.Task.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
-            _channels.TryRemove(new((sessionId, channel), slot));
-            return transport;
+            return await slot.Task.WaitAsync(timeout, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception error) when (error is TimeoutException || (error is OperationCanceledException && !cancellationToken.IsCancellationRequested))
         {

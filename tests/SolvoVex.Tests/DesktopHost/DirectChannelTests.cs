@@ -28,6 +28,10 @@ public sealed class DirectChannelTests
         var received = await viewer.ReceiveAsync(buffer, CancellationToken.None);
         Assert.Equal((3, WebSocketMessageType.Binary, true), (received.Count, received.MessageType, received.EndOfMessage));
         Assert.Equal(new byte[] { 1, 2, 3 }, buffer[..3]);
+        // Revoking the channel cuts the one in use.
+        listener.RevokeChannel("s1", DirectChannelKind.View);
+        Assert.Equal(WebSocketState.Aborted, host.State);
+        await Assert.ThrowsAnyAsync<IOException>(async () => await viewer.ReceiveAsync(buffer, CancellationToken.None));
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using SolvoVex.Client.Core;
+using SolvoVex.Contracts;
 using SolvoVex.Desktop;
 using SolvoVex.Video.Contracts;
 
@@ -70,5 +71,30 @@ public sealed class RoyaltyFreeVideoHostSessionTests
         await Task.WhenAll(viewerLoop, hostLoop).ContinueWith(_ => { });
         await hostSocket.DisposeAsync();
         await viewerSocket.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task HostSession_RefusesAForeignAcceptAndStopsJrs5WhenTheViewerFallsBack()
+    {
+        var dimensions = new VideoDimensions(32, 32);
+        var sent = new List<ViewVideoControlPacket>();
+        await using var host = await RoyaltyFreeVideoHostSession.CreateAsync(dimensions, 10_000_000, (packet, _) =>
+        {
+            if (ViewVideoControlPacket.TryDecode(packet.Span, out var control)) sent.Add(control!);
+            return ValueTask.CompletedTask;
+        }, CancellationToken.None);
+        var offer = Assert.Single(sent);
+        ReadOnlyMemory<byte> Accept(ulong epoch) =>
+            new ViewVideoControlPacket(ViewVideoControlKind.CapabilityAccept, epoch, 0, offer.CodecId, offer.Profile).Encode();
+
+        await Assert.ThrowsAsync<InvalidDataException>(async () => await host.ProcessControlAsync(Accept(offer.Epoch + 1), CancellationToken.None));
+        await host.ProcessControlAsync(Accept(offer.Epoch), CancellationToken.None);
+        Assert.True(await host.SendFrameAsync(new byte[32 * 32 * 4], dimensions, null, CancellationToken.None));
+
+        await host.ProcessControlAsync(new ViewVideoControlPacket(ViewVideoControlKind.RecoveryRequest, offer.Epoch, 0,
+            ScreenPacket.ContractVersion, "", ViewVideoRecoveryReason.DecoderFailure).Encode(), CancellationToken.None);
+
+        Assert.True(host.ShouldSendJrs4Visuals);
+        Assert.False(await host.SendFrameAsync(new byte[32 * 32 * 4], dimensions, null, CancellationToken.None));
     }
 }
