@@ -2,7 +2,7 @@
 // It keeps host leases, operator requests and sessions in memory, answers the broker routes that
 // BrokerApiClient calls for the rendezvous (leases, requests, decisions, session status, stop and
 // revocation) and relays the view, control and data WebSockets of a session between its host and
-// its operator. Standalone: dotnet run --project stubs/Broker -- --urls http://127.0.0.1:5080
+// its operator; AccountRoutes adds company sign-in and the device directory. Standalone: dotnet run --project stubs/Broker -- --urls http://127.0.0.1:5080
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -28,11 +28,17 @@ public sealed class StandInBroker : IAsyncDisposable
 
     public static Task Main(string[] args) => Build(args).RunAsync();
 
+    /// <summary>The migration notice this broker publishes (and, as its target, confirms).</summary>
+    public MigrationNotice Migration => _app.Services.GetRequiredService<MigrationNotice>();
+
     /// <summary>Starts the stand-in in-process on a free loopback port.</summary>
-    public static async Task<StandInBroker> StartAsync(CancellationToken ct = default)
+    public static Task<StandInBroker> StartAsync(CancellationToken ct = default) => StartAsync(["--urls", "http://127.0.0.1:0"], ct);
+
+    /// <summary>Starts the stand-in in-process with these arguments (e.g. https with a Kestrel certificate).</summary>
+    public static async Task<StandInBroker> StartAsync(string[] arguments, CancellationToken ct = default)
     {
         // No file watchers on appsettings: many in-process instances would use up inotify instances.
-        var app = Build(["--urls", "http://127.0.0.1:0", "--hostBuilder:reloadConfigOnChange", "false"]);
+        var app = Build([.. arguments, "--hostBuilder:reloadConfigOnChange", "false"]);
         await app.StartAsync(ct).ConfigureAwait(false);
         return new StandInBroker(app, new Uri(app.Urls.First().TrimEnd('/') + "/"));
     }
@@ -48,6 +54,9 @@ public sealed class StandInBroker : IAsyncDisposable
         builder.WebHost.UseUrls(urls);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(5));
+        var notice = new MigrationNotice();
+        if (builder.Configuration["migration-notice"] is { Length: > 0 } noticeFile) notice.Envelope = File.ReadAllBytes(noticeFile);
+        builder.Services.AddSingleton(notice);
 
         var app = builder.Build();
         var relay = new WebSocketRelay();
@@ -55,8 +64,13 @@ public sealed class StandInBroker : IAsyncDisposable
         app.Lifetime.ApplicationStopping.Register(relay.AbortAll);
         app.UseWebSockets();
         app.MapRdpRoutes(state);
+        app.MapAccountRoutes(state);
+        app.MapMigrationRoutes(notice);
 
-        app.MapPost("api/host-leases", (CreateHostLeaseRequest body) => state.CreateHostLease(body));
+        var delegations = new ServiceDelegationRoutes(state);
+        delegations.Map(app);
+        app.MapPost("api/host-leases", (HttpRequest request, CreateHostLeaseRequest body) =>
+            body.HasServiceDelegation ? delegations.CreateLease(request, body) : state.CreateHostLease(body));
         app.MapPost("api/leases/renew", (HttpRequest request) => state.RenewLease(request));
         app.MapPost("api/host-leases/release", (HttpRequest request) => state.ReleaseHostLease(request));
         app.MapPost("api/operator-leases/release", (HttpRequest request) => state.ReleaseOperatorLease(request));
