@@ -20,6 +20,8 @@ public class ScreenFrameDecoder<TSurface, TImage> : IDisposable
     where TImage : class, IDisposable
 {
     private IScreenFrameBackend<TSurface, TImage> _backend;
+    /// <summary>Starts with no surface, awaiting a keyframe.</summary>
+    public ScreenFrameDecoder(IScreenFrameBackend<TSurface, TImage> backend) { _backend = backend; Reset(); }
     public TSurface? Surface { get; private set; }
     public RemoteCursorState Cursor { get; private set; }
     public long LastFrameSequence { get; private set; }
