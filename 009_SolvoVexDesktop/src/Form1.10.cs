@@ -450,21 +450,21 @@ public sealed partial class Form1 : Form
         var actions = new[]
         {
             new ViewerAction("\uE7F4", SolvoVex.Localization.UiLanguage.Text("viewer.selectDisplay"), UiCommand.From(ShowRemoteDisplays, () => _displaySelection is { Pending: false, Displays.Length: > 1 })),
-            ViewerToolbarAction("\uE8B7", "viewer.fileManagerTip", OpenFileManagerFromViewer, () => !_viewerTransition && _operatorDataController is not null),
-            ViewerToolbarTaskAction("\uE946", "viewer.hostInfoTip", ShowRemoteHostInformationAsync, () => !_viewerTransition && _operatorDataController?.RemoteHostToolsSupported == true),
-            ViewerToolbarTaskAction("\uE721", "viewer.networkSearchTip", ShowSolvoVexNetworkSearchAsync, () => !_viewerTransition && _operatorDataController?.RemoteHostToolsSupported == true),
-            ViewerToolbarAction("\uE740", "viewer.fullscreenTip", ToggleFullscreen, null),
-            ViewerToolbarAction("\uE7C9", "viewer.altTabTip", () => SendRemoteShortcut(0x12, 0x09), () => _inputTransmitter is not null),
-            ViewerToolbarAction("\uE782", "viewer.ctrlEscTip", () => SendRemoteShortcut(0x11, 0x1B), () => _inputTransmitter is not null),
-            ViewerToolbarAction("\uE7BA", "viewer.sasTip", SendSecureAttention, null),
-            ViewerToolbarAction("\uE722", "viewer.screenshotViewerTip", SaveViewerScreenshot, null),
-            ViewerToolbarTaskAction("\uE8CE", "viewer.screenshotHostTip", SaveHostScreenshotAsync, () => !_viewerTransition && _operatorDataController is not null),
-            ViewerToolbarTaskAction("\uE714", "viewer.recordViewerTip", () => ToggleViewerRecordingAsync(recordingButton, toolTip), null),
-            ViewerToolbarTaskAction("\uE8B9", "viewer.recordHostTip", () => ToggleHostRecordingAsync(hostRecordingButton, toolTip), () => !_viewerTransition && _operatorDataController is not null),
-            ViewerToolbarTaskAction("\uE713", "viewer.settingsTip", OpenMediaSettingsAsync, null),
-            ViewerToolbarTaskAction("\uE790", "desktop.quality", ShowScreenSettingsAsync, () => !_viewerTransition && _viewerScreenSettings is { Pending: false }),
-            ViewerToolbarAction("\uE8A3", "viewer.scaleTip", () => { viewport.SizeMode = viewport.SizeMode == PictureBoxSizeMode.Zoom ? PictureBoxSizeMode.CenterImage : PictureBoxSizeMode.Zoom; viewport.Invalidate(); viewport.Focus(); }, null),
-            ViewerToolbarAction("\uE8BB", "viewer.exitTip", () => _wpfViewer?.Close(), null)
+            Action("\uE8B7", "viewer.fileManagerTip", OpenFileManagerFromViewer, () => !_viewerTransition && _operatorDataController is not null),
+            Action("\uE946", "viewer.hostInfoTip", ShowRemoteHostInformationAsync, () => !_viewerTransition && _operatorDataController?.RemoteHostToolsSupported == true),
+            Action("\uE721", "viewer.networkSearchTip", ShowSolvoVexNetworkSearchAsync, () => !_viewerTransition && _operatorDataController?.RemoteHostToolsSupported == true),
+            Action("\uE740", "viewer.fullscreenTip", ToggleFullscreen, null),
+            Action("\uE7C9", "viewer.altTabTip", () => SendRemoteShortcut(0x12, 0x09), () => _inputTransmitter is not null),
+            Action("\uE782", "viewer.ctrlEscTip", () => SendRemoteShortcut(0x11, 0x1B), () => _inputTransmitter is not null),
+            Action("\uE7BA", "viewer.sasTip", SendSecureAttention, null),
+            Action("\uE722", "viewer.screenshotViewerTip", SaveViewerScreenshot, null),
+            Action("\uE8CE", "viewer.screenshotHostTip", SaveHostScreenshotAsync, () => !_viewerTransition && _operatorDataController is not null),
+            Action("\uE714", "viewer.recordViewerTip", () => ToggleViewerRecordingAsync(recordingButton, toolTip), null),
+            Action("\uE8B9", "viewer.recordHostTip", () => ToggleHostRecordingAsync(hostRecordingButton, toolTip), () => !_viewerTransition && _operatorDataController is not null),
+            Action("\uE713", "viewer.settingsTip", OpenMediaSettingsAsync, null),
+            Action("\uE790", "desktop.quality", ShowScreenSettingsAsync, () => !_viewerTransition && _viewerScreenSettings is { Pending: false }),
+            Action("\uE8A3", "viewer.scaleTip", () => { viewport.SizeMode = viewport.SizeMode == PictureBoxSizeMode.Zoom ? PictureBoxSizeMode.CenterImage : PictureBoxSizeMode.Zoom; viewport.Invalidate(); viewport.Focus(); }, null),
+            Action("\uE8BB", "viewer.exitTip", () => _wpfViewer?.Close(), null)
         };
         // While the application is closing, the exit question is skipped. Otherwise it defaults to
         // No.
