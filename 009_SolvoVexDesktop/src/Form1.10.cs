@@ -456,7 +456,7 @@ public sealed partial class Form1 : Form
             Action("\uE740", "viewer.fullscreenTip", ToggleFullscreen, null),
             Action("\uE7C9", "viewer.altTabTip", () => SendRemoteShortcut(0x12, 0x09), () => _inputTransmitter is not null),
             Action("\uE782", "viewer.ctrlEscTip", () => SendRemoteShortcut(0x11, 0x1B), () => _inputTransmitter is not null),
-            Action("\uE7BA", "viewer.sasTip", SendSecureAttention, null),
+            Action("\uE7BA", "viewer.sasTip", RequestSecureAttention, null),
             Action("\uE722", "viewer.screenshotViewerTip", SaveViewerScreenshot, null),
             Action("\uE8CE", "viewer.screenshotHostTip", SaveHostScreenshotAsync, () => !_viewerTransition && _operatorDataController is not null),
             Action("\uE714", "viewer.recordViewerTip", () => ToggleViewerRecordingAsync(recordingButton, toolTip), null),

@@ -37,6 +37,36 @@ public sealed partial class Form1 : Form
         /// </summary>
         public async ValueTask DisposeAsync() { _lifetime.Cancel(); await _sender.ConfigureAwait(false); if (ReferenceEquals(_owner._serviceViewerPresentation, this)) _owner._serviceViewerPresentation = null; _lifetime.Dispose(); _serialization.Dispose(); }
         private Task RevokeControlAsync() { RevokeControl(); return Task.CompletedTask; }
+        /// <summary>
+        /// Sends the newest paint acknowledgement the presentation state still accepts, then
+        /// confirms it on the UI thread. A send failure ends the session with Failure set.
+        /// </summary>
+        private async Task SendAsync()
+        {
+            try
+            {
+                await foreach (var ack in _acks.Reader.ReadAllAsync(Token).ConfigureAwait(false))
+                {
+                    await _serialization.WaitAsync(Token).ConfigureAwait(false);
+                    try
+                    {
+                        if (!_state.CanSend(ack)) continue;
+                        await _send(ack.Encode(), Token).ConfigureAwait(false);
+                        await _owner.InvokeOnUiAsync(() => { ConfirmPresentation(ack); return Task.CompletedTask; }).ConfigureAwait(false);
+                    }
+                    finally { _serialization.Release(); }
+                }
+            }
+            catch (OperationCanceledException) when (Token.IsCancellationRequested) { }
+            catch (Exception exception)
+            {
+                Failure = exception;
+                ClientDiagnostics.Exception("service_viewer", "acknowledgement_failed", exception);
+                _lifetime.Cancel();
+            }
+        }
+        /// <summary>The first frame of the service session arrived.</summary>
+        public void ReportFirstFrame() => ClientDiagnostics.Event("service_viewer", "first_frame", ("presented", HasPresented));
     }
     /// <summary>
     /// WPF view model over the WinForms controls. It reads their state by polling instead of

@@ -164,7 +164,7 @@ public sealed partial class Form1 : Form
 
         Button secureAttentionButton = ViewerToolbarButton("\uE7BA", UiLanguage.Text("viewer.sasTip"), toolTip);
         secureAttentionButton.Name = "ViewerSecureAttentionButton";
-        secureAttentionButton.Click += (_, _) => SendSecureAttention();
+        secureAttentionButton.Click += (_, _) => RequestSecureAttention();
 
         Button fullscreenButton = ViewerToolbarButton(
             fullscreen ? "\uE73F" : "\uE740",

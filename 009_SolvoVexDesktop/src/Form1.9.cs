@@ -272,23 +272,6 @@ public sealed partial class Form1 : Form
         }
     }
 
-    private async void SendSecureAttention()
-    {
-        if (_viewerTransition) return;
-        if (_viewerSecureAttention is null) { _viewerStatusOverride = UiLanguage.Text("viewer.sasUnsupported"); return; }
-        try
-        {
-            // The send is abandoned when the viewer is cancelled or when the SAS timeout elapses,
-            // whichever happens first.
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(_viewer.CancellationToken);
-            timeout.CancelAfter(TimeSpan.FromSeconds(SecurityHotkeyResult.Timeout));
-            // The viewer session generation is sent as a uint.
-            await _viewerSecureAttention.SendAsync((uint)_viewerSessionGeneration, timeout.Token);
-            _viewerStatusOverride = UiLanguage.Text("viewer.sasSent");
-        }
-        catch (Exception exception) { ClientDiagnostics.Exception("viewer_sas", "failed", exception); _viewerStatusOverride = UiLanguage.Text("viewer.sasFailed"); }
-    }
-
     /// <summary>
     /// Each transport maps to its bridge counterpart. Lan and LanApi share BridgeLan, and every
     /// other mode, including Auto, falls back to BridgeAuto.

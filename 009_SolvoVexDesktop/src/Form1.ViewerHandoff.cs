@@ -171,7 +171,7 @@ public sealed partial class Form1
             {
                 await _owner.InvokeOnUiAsync(() =>
                 {
-                    _state.UserSessionHandoff(epoch, preserveAutomaticContinuity: true);
+                    _state.UserSessionHandoff(epoch, allowUnpainted: true);
                     _input?.PauseForServiceFence();
                     while (_acks.Reader.TryRead(out _)) { }
                     recovery.ToService = toService;

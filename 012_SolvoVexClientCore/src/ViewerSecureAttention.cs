@@ -12,6 +12,7 @@ public sealed class ViewerSecureAttention
     private System.Int32 _request;
     private System.Int64 _presented, _ready, _deadline;
     private System.Boolean _failed;
+    private System.Boolean _disabled;
     public ViewerSecureAttention(System.Func<System.Int32, System.Boolean> request, System.Action resume, System.Threading.CancellationToken lifetime, System.Boolean resetPresentationOnRequest)
     {
         this.request = request;
@@ -27,7 +28,7 @@ public sealed class ViewerSecureAttention
     /// Once _failed is set nothing clears it, so after any failure this instance refuses every
     /// later request.
     /// </summary>
-    public System.Boolean CanRequest => !_failed && !Pending && Status is SecureAttentionStatus.Available or SecureAttentionStatus.Ready && !lifetime.IsCancellationRequested;
+    public System.Boolean CanRequest => !_failed && !_disabled && !Pending && Status is SecureAttentionStatus.Available or SecureAttentionStatus.Ready && !lifetime.IsCancellationRequested;
     public async System.Threading.Tasks.Task RequestAsync()
     {
         if (!CanRequest) throw new InvalidOperationException("Secure attention unavailable.");
@@ -66,6 +67,11 @@ public sealed class ViewerSecureAttention
     /// Max keeps the presented sequence from moving backwards on out-of-order reports.
     /// </summary>
     public void Presented(System.Int64 sequence) { _presented = Math.Max(_presented, sequence); Complete(); }
+    /// <summary>
+    /// Disabled when the session's control is withdrawn: requests are refused and a pending one
+    /// fails.
+    /// </summary>
+    public void SetEnabled(System.Boolean enabled) { _disabled = !enabled; if (_disabled && Pending) Fail(new InvalidOperationException("Control revoked.")); }
     public void ResetPresentationForServiceFence() { _presented = 0; _ready = 0; }
     private void Complete()
     {
