@@ -3,6 +3,7 @@ using SolvoVex.Contracts;
 using SolvoVex.Desktop.Wpf;
 using SolvoVex.Localization;
 using System.Net;
+using System.Net.Http;
 
 namespace SolvoVex.Desktop;
 

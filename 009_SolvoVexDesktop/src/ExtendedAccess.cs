@@ -15,3 +15,8 @@ internal static class ExtendedAccess
             throw new InvalidOperationException(UiLanguage.Text("extended.notLicensed"));
     }
 }
+
+/// <summary>The extended features Require gates; no caller names one yet.</summary>
+internal enum ExtendedFeature
+{
+}

@@ -254,9 +254,9 @@ public sealed partial class Form1 : Form
                 "--setup-onboarding",
                 StringComparer.OrdinalIgnoreCase))
         {
-            await OpenSettingsAsync(2);
+            await ShowSettingsAsync(2);
             // The second settings page is skipped if the first one led to application close.
-            if (!_applicationClosing) await OpenSettingsAsync(3);
+            if (!_applicationClosing) await ShowSettingsAsync(3);
         }
         else if (_startInTray && (!_autoStartHost || _hostCancellation is not null || (_remoteHost?.Active ?? false)))
             HideWpfToTray();

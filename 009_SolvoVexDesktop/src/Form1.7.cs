@@ -283,7 +283,7 @@ public sealed partial class Form1
             : null;
     }
 
-    private Task OpenMediaSettingsAsync() => OpenSettingsAsync(null);
+    private Task OpenMediaSettingsAsync() => ShowSettingsAsync(null);
 
     private void ApplyLanguage()
     {
