@@ -118,6 +118,19 @@ public sealed partial class Form1 : Form
 
     private async void DeviceDirectoryClicked(object? sender, EventArgs e) => await OpenDeviceDirectoryAsync();
 
+    /// <summary>
+    /// The key-protected directory of the broker; choosing an online device connects to it. The key
+    /// is not copied while an operator session shares the clipboard.
+    /// </summary>
+    private async Task OpenDeviceDirectoryAsync()
+    {
+        using var window = new DeviceDirectoryWindow(_brokerUrl, _allowUntrustedLanCertificate, canCopy: () => _operatorDataController is null);
+        if (window.ShowDialog(_fullscreenWindow ?? (IWin32Window)this) != DialogResult.OK || window.SelectedLocator is not { } locator || _operatorCancellation is not null)
+            return;
+        _operatorCode.Text = HostLocator.Format(locator);
+        await StartOperatorAsync(false);
+    }
+
     private void EditProfileClicked(object? sender, EventArgs e) => EditViewerConnectionProfile();
 
     private void RemoveProfileClicked(object? sender, EventArgs e) => RemoveViewerConnectionProfile();

@@ -133,6 +133,34 @@ public sealed partial class Form1 : Form
             }
         }
     }
+
+    /// <summary>
+    /// While the host lease lives, keeps this device's entry in the broker's key-protected directory
+    /// and its company host record current: at once, then every five minutes. Failures wait for the
+    /// next round.
+    /// </summary>
+    private async Task PublishDeviceDirectoryLoopAsync(BrokerApiClient broker, LeaseCredentials lease, CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                await broker.UpdateDeviceDirectoryAsync(lease, DeviceDirectoryPublisher.Capture(_unattendedProfile), ct).ConfigureAwait(false);
+                ClientDiagnostics.Event("directory", "published");
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (Exception exception)
+            {
+                ClientDiagnostics.Exception("directory", "publish_failed", exception);
+            }
+            await SyncCompanyHostAsync(ct).ConfigureAwait(false);
+            try { await Task.Delay(TimeSpan.FromMinutes(5), ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
 }
 
 internal static class DesktopUpdateControl

@@ -6,7 +6,12 @@ using SolvoVex.Contracts;
 
 namespace SolvoVex.Client.Core;
 
-public sealed record ViewerConnectionProfile(string ProfileId, string Name, string Target);
+public sealed record ViewerConnectionProfile(string ProfileId, string Name, string Target)
+{
+    /// <summary>A host locator in its grouped form (XXXX-XXXX-XXXX), an IP endpoint as stored.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string DisplayTarget => HostLocator.TryNormalize(Target, out _) ? HostLocator.Format(Target) : Target;
+}
 
 /// <summary>
 /// A connection target is a host locator, kept in its 12-character raw form, or a direct IPv4
