@@ -27,7 +27,7 @@ internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
             DotNetPrelogonState? state;
             try
             {
-                using DotNetPrelogonStore store=new(_owner.Image,_owner.OwnerSid);
+                DotNetPrelogonStore store=new(_owner.Image,_owner.OwnerSid);
                 state=store.Load();
             }catch{state=null;}
             uint console=DotNetDesktopBridgeWindows.ConsoleSession;

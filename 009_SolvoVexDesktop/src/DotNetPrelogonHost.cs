@@ -164,7 +164,7 @@ internal sealed partial class DotNetPrelogonHost
             var monitor = authority.MonitorAsync(token => broker.Status(
                 lease, session, token), stop.Token);
             var shutdown = ShutdownAsync();
-            var cleanup = CleanupAsync();
+            var cleanup = CleanupAsync(stop.Token);
             var tasks = new[] { receive, capture, input, notification, monitor,
                 shutdown, cleanup };
             try
