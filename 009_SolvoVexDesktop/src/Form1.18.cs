@@ -134,33 +134,3 @@ public sealed partial class Form1 : Form
         }
     }
 }
-
-internal static class DesktopUpdateControl
-{
-    /// <summary>
-    /// Returns 13 when pinging a host that is not closing, 10 when busy, unprepared for an exit or
-    /// unreachable, otherwise 11 if active and 12 if idle.
-    /// </summary>
-    internal static async Task<int> RunAsync(bool exit, bool ping = false)
-    {
-        try
-        {
-            HostProcessState state = await HostProcessChannel.CallAsync(false, new(exit ? HostProcessCommand.BeginUpdate : HostProcessCommand.State), cancellationTimeoutMilliseconds: 5000);
-            if (ping && !state.Closing)
-            {
-                return 13;
-            }
-
-            if (state.UpdateBusy || (exit && !state.UpdatePrepared))
-            {
-                return 10;
-            }
-
-            return state.Active ? 11 : 12;
-        }
-        catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException)
-        {
-            return 10;
-        }
-    }
-}

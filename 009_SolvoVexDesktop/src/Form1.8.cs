@@ -65,6 +65,55 @@ public sealed partial class Form1 : Form
         }
     }
     /// <summary>
+    /// The host process's tray Exit: the start shuts the host down and ends the process.
+    /// </summary>
+    internal event Action? HostProcessExit;
+    private bool _isHostProcess;
+    private bool _isSplitViewer;
+    private bool _migrationExitPrepared;
+    private bool _hostRefreshBusy;
+    private int _hostCommandsRunning;
+    private int _hostCommandSequence;
+    private DateTime _nextHostRefresh;
+    private HostProcessState? _remoteHost;
+    private HostInstanceLease? _hostInstanceLease;
+    private Task? _viewerProcessServer;
+    private System.Windows.Forms.Timer? _hostIdleMemoryTimer;
+    private System.Windows.Forms.Timer? _splitViewerLifetimeTimer;
+
+    /// <summary>
+    /// The split viewer's host commands, with its screen and quality choice. The answer replaces
+    /// the shown host state, and the sequence step discards a status poll that overlapped it. False
+    /// when the host process cannot be reached.
+    /// </summary>
+    private async Task<bool> SendHostCommandAsync(HostProcessCommand command)
+    {
+        Interlocked.Increment(ref _hostCommandsRunning);
+        try
+        {
+            var state = await HostProcessChannel.CallAsync(false,
+                new HostProcessRequest(command, _screenPicker.SelectedIndex, _qualityPicker.SelectedIndex),
+                _processChannelLifetime.Token, 30000);
+            _hostCommandSequence++;
+            _remoteHost = state;
+            ApplyRemoteHostState();
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or OperationCanceledException or
+            UnauthorizedAccessException or Win32Exception)
+        {
+            _hostCommandSequence++;
+            ClientDiagnostics.Warning("host_process", "command_failed", ("command", command), ("type", ex.GetType().Name));
+            if (!_applicationClosing)
+                _hostStatus.Text = QuickSupportRuntime.Text("Hostprozess nicht erreichbar", "Host process unavailable");
+            return false;
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _hostCommandsRunning);
+        }
+    }
+    /// <summary>
     /// This counter is nonzero while any host command is in flight. It is read volatile because
     /// status refreshes compare it from async continuations.
     /// </summary>

@@ -17,6 +17,9 @@ namespace SolvoVex.Desktop;
 /// </summary>
 internal static class PackageSmokeProbe
 {
+    /// <summary>The switch: "--package-smoke-test MARKER" runs Run([MARKER]) and exits with its code.</summary>
+    internal const string Argument = "--package-smoke-test";
+
     public static int Run(string[] arguments)
     {
         if (arguments.Length != 1)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -123,15 +124,48 @@ public static class UpdaterProgram
         var managed = File.Exists(inventory)
             ? File.ReadAllLines(inventory).Skip(1).Select(line => line.Split(" *", 2)).Where(parts => parts.Length == 2).Select(parts => parts[1]).ToArray()
             : [];
+        // A desktop running from this installation is asked first, through its update control: a busy
+        // one (10) defers the update; an active or idle one (11, 12) has prepared to exit, and the
+        // activation below waits for it.
+        if (await AskDesktopAsync(installRoot, "ping", ct) == 13 && await AskDesktopAsync(installRoot, "exit", ct) == 10)
+            return $"deferred: the desktop is busy (sequence {release.Sequence} not applied)";
         transaction.Prepare(release, staging, envelope, managed);
         var payload = release.Files.Where(file => file.Path.StartsWith(prefix, StringComparison.Ordinal)).ToArray();
-        await UnderActivationAsync(update, transaction, () => transaction.ActivateAsync(() => Task.FromResult(
-            payload.All(file => ReleaseSecurity.Matches(ReleaseSecurity.SafePath(installRoot, file.Path[prefix.Length..]), file)))), ct);
+        await UnderActivationAsync(update, transaction, () => transaction.ActivateAsync(async () =>
+            payload.All(file => ReleaseSecurity.Matches(ReleaseSecurity.SafePath(installRoot, file.Path[prefix.Length..]), file))
+            && await DesktopSelfTestAsync(installRoot, update, ct)), ct);
         // The desktop accepts an installed source that is the release's next source.
         if (release.NextSource is { } next)
             ReleaseSecurity.AtomicWrite(recordPath, JsonSerializer.SerializeToUtf8Bytes(installation with { Trust = installation.Trust with { Source = next } }, ReleaseSecurity.Json));
         DirectoryTransaction.DeleteTree(downloads);
         return $"installed sequence {release.Sequence}";
+    }
+
+    /// <summary>
+    /// Runs the installed desktop's "--update-control ping|exit" and returns its exit code (13 a host
+    /// runs, 10 busy, 11 active, 12 idle); null when the installation holds no desktop to ask.
+    /// </summary>
+    private static async Task<int?> AskDesktopAsync(string installRoot, string mode, CancellationToken ct)
+    {
+        var desktop = Path.Combine(installRoot, "SolvoVex.Desktop.exe");
+        if (!OperatingSystem.IsWindows() || !File.Exists(desktop)) return null;
+        using var process = Process.Start(new ProcessStartInfo(desktop) { UseShellExecute = false, ArgumentList = { "--update-control", mode } })!;
+        await process.WaitForExitAsync(ct);
+        return process.ExitCode;
+    }
+
+    /// <summary>
+    /// The health check's run of the installed desktop's package self-test ("--package-smoke-test
+    /// MARKER", 0 when the package works); true when the installation holds no desktop to run.
+    /// </summary>
+    private static async Task<bool> DesktopSelfTestAsync(string installRoot, string update, CancellationToken ct)
+    {
+        var desktop = Path.Combine(installRoot, "SolvoVex.Desktop.exe");
+        if (!OperatingSystem.IsWindows() || !File.Exists(desktop)) return true;
+        using var process = Process.Start(new ProcessStartInfo(desktop)
+            { UseShellExecute = false, ArgumentList = { "--package-smoke-test", Path.Combine(update, "package-smoke-test.txt") } })!;
+        await process.WaitForExitAsync(ct);
+        return process.ExitCode == 0;
     }
 
     /// <summary>

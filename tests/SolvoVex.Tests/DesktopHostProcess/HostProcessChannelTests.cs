@@ -27,6 +27,25 @@ public sealed class DesktopHostProcessChannelTests
     }
 
     [Fact]
+    public async Task UpdateControlAnswersWithTheHostProcessState()
+    {
+        using var stop = new CancellationTokenSource();
+        var busy = false;
+        var server = HostProcessChannel.ServeAsync(viewer: false, (request, _) => Task.FromResult(State(0) with
+        {
+            UpdateBusy = busy,
+            UpdateExitPrepared = request.Command == HostProcessCommand.UpdateExit && !busy,
+        }), stop.Token);
+
+        Assert.Equal(13, await DesktopUpdateControl.RunAsync(exit: false, ping: true));
+        Assert.Equal(11, await DesktopUpdateControl.RunAsync(exit: true));
+        busy = true;
+        Assert.Equal(10, await DesktopUpdateControl.RunAsync(exit: true));
+        stop.Cancel();
+        await server;
+    }
+
+    [Fact]
     public async Task CallWithoutAServerTimesOut()
     {
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
