@@ -132,7 +132,7 @@ internal sealed partial class DotNetPrelogonHost
                 }
             };
             using var pipeline = new AdaptiveScreenPipeline {
-                QualityMode = ScreenQualityMode.Adaptive,
+                QualityMode = ScreenQualityMode.Automatic,
                 WanAdaptiveEnabled = true,
             };
             // This flag is shared by the receive callback and the capture loop. Interlocked keeps
@@ -144,7 +144,7 @@ internal sealed partial class DotNetPrelogonHost
                     out var packet) || packet is null)
                     throw new InvalidDataException(
                         "Unexpected prelogon view command.");
-                if (packet.Kind == ViewVideoControlKind.Drain)
+                if (packet.Kind == ViewVideoControlKind.FramePresented)
                     await bridge.AcknowledgeAsync(packet, false, stop.Token)
                         .ConfigureAwait(false);
                 else if (packet.Kind == ViewVideoControlKind.RecoveryRequest)
@@ -164,7 +164,7 @@ internal sealed partial class DotNetPrelogonHost
             var monitor = authority.MonitorAsync(token => broker.Status(
                 lease, session, token), stop.Token);
             var shutdown = ShutdownAsync();
-            var cleanup = CleanupAsync();
+            var cleanup = CleanupAsync(stop.Token);
             var tasks = new[] { receive, capture, input, notification, monitor,
                 shutdown, cleanup };
             try
@@ -249,7 +249,7 @@ internal sealed partial class DotNetPrelogonHost
                 {
                     await control.ConnectAsync(new Uri(
                         "wss://prelogon.invalid/control"), lease,
-                        ct: stop.Token).ConfigureAwait(false);
+                        cancellationToken: stop.Token).ConfigureAwait(false);
                     await control.ReceiveAsync(async packet =>
                     {
                         // Unnegotiated text ends the input task, and with it the session.
@@ -266,7 +266,7 @@ internal sealed partial class DotNetPrelogonHost
                             return;
                         await bridge.InputAsync(packet, stop.Token)
                             .ConfigureAwait(false);
-                    }, stop.Token, video: packet =>
+                    }, stop.Token, presentationBarrier: packet =>
                         bridge.AcknowledgeAsync(
                             packet, true, stop.Token)).ConfigureAwait(false);
                     // When the control channel closes, input rights are revoked. Waiting forever

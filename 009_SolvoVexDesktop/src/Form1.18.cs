@@ -133,34 +133,32 @@ public sealed partial class Form1 : Form
             }
         }
     }
-}
 
-internal static class DesktopUpdateControl
-{
     /// <summary>
-    /// Returns 13 when pinging a host that is not closing, 10 when busy, unprepared for an exit or
-    /// unreachable, otherwise 11 if active and 12 if idle.
+    /// While the host lease lives, keeps this device's entry in the broker's key-protected directory
+    /// and its company host record current: at once, then every five minutes. Failures wait for the
+    /// next round.
     /// </summary>
-    internal static async Task<int> RunAsync(bool exit, bool ping = false)
+    private async Task PublishDeviceDirectoryLoopAsync(BrokerApiClient broker, LeaseCredentials lease, CancellationToken ct)
     {
-        try
+        while (!ct.IsCancellationRequested)
         {
-            HostProcessState state = await HostProcessChannel.CallAsync(false, new(exit ? HostProcessCommand.BeginUpdate : HostProcessCommand.State), cancellationTimeoutMilliseconds: 5000);
-            if (ping && !state.Closing)
+            try
             {
-                return 13;
+                await broker.UpdateDeviceDirectoryAsync(lease, DeviceDirectoryPublisher.Capture(_unattendedProfile), ct).ConfigureAwait(false);
+                ClientDiagnostics.Event("directory", "published");
             }
-
-            if (state.UpdateBusy || (exit && !state.UpdatePrepared))
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
-                return 10;
+                return;
             }
-
-            return state.Active ? 11 : 12;
-        }
-        catch (Exception exception) when (exception is IOException or OperationCanceledException or UnauthorizedAccessException)
-        {
-            return 10;
+            catch (Exception exception)
+            {
+                ClientDiagnostics.Exception("directory", "publish_failed", exception);
+            }
+            await SyncCompanyHostAsync(ct).ConfigureAwait(false);
+            try { await Task.Delay(TimeSpan.FromMinutes(5), ct).ConfigureAwait(false); }
+            catch (OperationCanceledException) { return; }
         }
     }
 }
