@@ -209,13 +209,14 @@ public sealed class CompatibleRemoteClient : IDisposable
         var subtypes = new int[count];
         for (var i = 0; i < count; i++)
             subtypes[i] = (int)await _wire.U32Async(ct).ConfigureAwait(false);
-        // Certificate-checked TLS only; anonymous TLS is not offered by the platform's TLS.
-        var chosen = new[] { X509Plain, X509Vnc, X509None, Plain }.FirstOrDefault(subtypes.Contains);
+        // Certificate-checked TLS first; anonymous TLS is not offered by the platform's TLS, so
+        // without a certificate the plain subtypes follow.
+        var chosen = new[] { X509Plain, X509Vnc, X509None, Plain, SecurityVnc, SecurityNone }.FirstOrDefault(subtypes.Contains);
         if (chosen == 0) throw new CompatibleAuthenticationException("compatible.authFailed");
         var reply = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(reply, (uint)chosen);
         await WriteAsync(reply, ct).ConfigureAwait(false);
-        if (chosen == Plain) return chosen;
+        if (chosen is Plain or SecurityVnc or SecurityNone) return chosen;
         if (await _wire.ByteAsync(ct).ConfigureAwait(false) != 1) throw new CompatibleAuthenticationException("compatible.authFailed");
         var tls = new SslStream(_stream, false, validation);
         await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions { TargetHost = host }, ct).ConfigureAwait(false);
