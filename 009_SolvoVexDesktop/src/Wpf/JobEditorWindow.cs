@@ -51,6 +51,44 @@ public partial class JobEditorWindow : Window {
     private readonly CancellationTokenSource _lifetime;
 
     /// <summary>
+    /// Edits a copy of job; lists, saving and activation go through service. Times show in the
+    /// same invariant format ReadTime accepts.
+    /// </summary>
+    internal JobEditorWindow(Form1 runtime, DistributionService service, DistributionJob job) {
+        _runtime = runtime;
+        _service = service;
+        _job = DistributionValidation.Clone(job);
+        _targets = new ObservableCollection<DistributionTarget>(_job.Targets);
+        _sources = new ObservableCollection<string>(_job.Sources);
+        _lifetime = new CancellationTokenSource();
+        _token = _lifetime.Token;
+        InitializeComponent();
+        DialogWindows.Prepare(this);
+        JobName.Text = _job.Name;
+        Category.Text = _job.Category;
+        Destination.Text = _job.Destination;
+        Immediately.IsChecked = _job.StartUtc <= DateTimeOffset.Now;
+        StartTime.Text = _job.StartUtc.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+        HasDeadline.IsChecked = _job.DeadlineUtc is not null;
+        Deadline.Text = (_job.DeadlineUtc ?? _job.StartUtc.AddDays(7)).ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss", CultureInfo.InvariantCulture);
+        RetryMinutes.Text = _job.RetryMinutes.ToString(CultureInfo.InvariantCulture);
+        MaxRetries.Text = _job.MaxRetries.ToString(CultureInfo.InvariantCulture);
+        // The index is the policy's value (ReadJob casts it back); Cancel is not offered.
+        Conflict.ItemsSource = new[] { "Fail", "Skip", "Replace", "KeepBoth" }.Select(UiLanguage.TranslateKnown).ToArray();
+        Conflict.SelectedIndex = (byte)_job.Conflict;
+        Targets.ItemsSource = _targets;
+        Sources.ItemsSource = _sources;
+        RefreshLists();
+        UpdateSources();
+        LanguageText.Instance.PropertyChanged += LanguageChanged;
+        // The shared LanguageText would otherwise keep the window alive; pending work stops with it.
+        Closed += (_, _) => {
+            LanguageText.Instance.PropertyChanged -= LanguageChanged;
+            try { _lifetime.Cancel(); } catch (ObjectDisposedException) { }
+        };
+    }
+
+    /// <summary>
     /// A click that arrives while another action is running is dropped, not queued. The tabs stay
     /// disabled until the action ends, whether it succeeds or fails.
     /// </summary>
