@@ -60,6 +60,12 @@ public sealed class CompatibleRemoteClientTests
         }
         Assert.StartsWith("x:10 y:20", location);
         Assert.False(run.IsFaulted, run.Exception?.ToString());
+
+        // A wrong password ends in the localized authentication failure.
+        using var second = new TcpClient();
+        await second.ConnectAsync(endpoint[0], int.Parse(endpoint[1]), timeout.Token);
+        await Assert.ThrowsAsync<CompatibleAuthenticationException>(() => CompatibleRemoteClient.ConnectAsync(second.GetStream(), endpoint[0], true,
+            (_, _, _) => Task.FromResult<CompatibleCredentials?>(new("", "wrong-pw")), null, timeout.Token));
     }
 
     [Fact]
