@@ -269,9 +269,9 @@ public sealed partial class Form1 : Form
             IScreenCaptureSource capture = bridge is not null ? new DotNetHostBridgeSession.CaptureSource(
                 bridge, screen, displays) :
                 displays is not null ? new HostDisplaySession.CaptureSource(displays,
-                new DesktopAwareScreenCaptureSource(screen, captureSource!, () => _prelogonManaged, () => Volatile.Read(ref _hostWorkflowGeneration)),
+                new DesktopAwareScreenCaptureSource(screen, captureSource!, () => _prelogonManaged, () => SecureCaptureEpoch(sas)),
                 nextScreen => VideoEvaluationRuntime.Enabled ? new GdiScreenCaptureSource(nextScreen) : ScreenCaptureFactory.Create(nextScreen)) :
-                new DesktopAwareScreenCaptureSource(screen, captureSource!, () => _prelogonManaged, () => Volatile.Read(ref _hostWorkflowGeneration));
+                new DesktopAwareScreenCaptureSource(screen, captureSource!, () => _prelogonManaged, () => SecureCaptureEpoch(sas));
             try
             {
                 ClientDiagnostics.Event("host_view", "pipeline_start", ("source", capture.Name));
