@@ -5,7 +5,7 @@ namespace SolvoVex.Desktop;
 
 /// <summary>
 /// One captured monitor image with its damage, cursor and provenance. Dispose releases the bitmap
-/// and then hands the capture surface back to its source once.
+/// when the frame owns it and then hands the capture surface back to its source, once.
 /// </summary>
 internal sealed class CapturedScreenFrame(
     Bitmap bitmap,
@@ -13,7 +13,7 @@ internal sealed class CapturedScreenFrame(
     IReadOnlyList<ScreenMoveRectangle> moveRectangles,
     bool hasNativeDamage,
     RemoteCursorState cursor,
-    bool forceFullFrameOnChange,
+    bool ownsBitmap,
     Action? release,
     bool isIdle,
     bool securityScreen,
@@ -34,7 +34,7 @@ internal sealed class CapturedScreenFrame(
     /// <summary>
     /// A dropped frame of this kind means the viewer needs a full frame on the next change.
     /// </summary>
-    public bool ForceFullFrameOnChange { get; } = forceFullFrameOnChange;
+    public bool ForceFullFrameOnChange { get; init; }
     /// <summary>
     /// The source returned its last image again without new desktop content.
     /// </summary>
@@ -55,7 +55,7 @@ internal sealed class CapturedScreenFrame(
     public void Dispose()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
-        try { Bitmap.Dispose(); }
+        try { if (ownsBitmap) Bitmap.Dispose(); }
         finally { Interlocked.Exchange(ref _release, null)?.Invoke(); }
     }
 }
