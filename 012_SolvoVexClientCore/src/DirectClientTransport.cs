@@ -55,7 +55,10 @@ public sealed class DirectClientTransport : IDesktopWebSocketTransport
 
     public async Task ConnectAsync(Uri endpoint, CancellationToken cancellationToken)
     {
-        if (_handshake is null || _state != WebSocketState.None) throw new InvalidOperationException("The direct channel is already connected.");
+        // An open channel (admitted by the listener, or connected before it is handed to a socket
+        // client, which connects again) has nothing left to do.
+        if (_state == WebSocketState.Open) return;
+        if (_handshake is null || _state != WebSocketState.None) throw new WebSocketException(WebSocketError.InvalidState);
         _state = WebSocketState.Connecting;
         _client = new TcpClient { NoDelay = true };
         await _client.ConnectAsync(endpoint.Host, endpoint.Port, cancellationToken).ConfigureAwait(false);

@@ -20,8 +20,11 @@ public sealed class RoyaltyFreeVideoHostSessionTests
         await viewer.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
         var host = await listener.AcceptTcpClientAsync();
         listener.Stop();
-        return (new ViewSocketClient(new DirectClientTransport(host.GetStream())),
-            new ViewSocketClient(new DirectClientTransport(viewer.GetStream())), new Pair(host, viewer));
+        var hostSocket = new ViewSocketClient(new DirectClientTransport(host.GetStream()));
+        var viewerSocket = new ViewSocketClient(new DirectClientTransport(viewer.GetStream()));
+        // As on the host, the view socket connects over the channel that is already open.
+        await hostSocket.ConnectAsync(new Uri("wss://localhost/ws/view/host/s1"), new("lease", "token"));
+        return (hostSocket, viewerSocket, new Pair(host, viewer));
     }
 
     sealed record Pair(TcpClient A, TcpClient B) : IDisposable
