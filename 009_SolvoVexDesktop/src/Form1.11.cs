@@ -84,6 +84,7 @@ public sealed partial class Form1 : Form
         catch { try { lifetime.Cancel(); } catch (ObjectDisposedException) { } }
     }
     private static readonly int ClipboardClaimMessage = RegisterClipboardClaimMessage("SolvoVex.ClipboardOwner.v1");
+    private const int ReliabilityIterations = 20;
     private static readonly TimeSpan ReliabilityFirstFrameTimeout = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan ReliabilityInterIterationDelay = TimeSpan.FromMilliseconds(3200);
     private static readonly TimeSpan MotionDuration = TimeSpan.FromMinutes(10);
@@ -295,5 +296,5 @@ public sealed partial class Form1 : Form
         }
     }
 
-    private readonly partial record struct SessionPerformanceSnapshot(double FramesPerSecond, double MegabitsPerSecond, long TransportAboveBestMilliseconds, double UiQueueP95Milliseconds, double ParseP95Milliseconds, double ComposeP95Milliseconds, long? LastInputResponseMilliseconds);
+    private readonly record struct SessionPerformanceSnapshot(double FramesPerSecond, double MegabitsPerSecond, long TransportAboveBestMilliseconds, double UiQueueP95Milliseconds, double ParseP95Milliseconds, double ComposeP95Milliseconds, long? LastInputResponseMilliseconds);
 }

@@ -15,37 +15,6 @@ namespace SolvoVex.Desktop;
 
 public sealed partial class Form1
 {
-    /// <summary>Transient quality shown by the viewer.</summary>
-    private readonly partial struct SessionPerformanceSnapshot : IEquatable<SessionPerformanceSnapshot>
-    {
-        /// <summary>
-        /// Compares the backing fields. EqualityComparer&lt;double&gt;.Default treats NaN as equal
-        /// to NaN, so an unchanged NaN metric keeps snapshots equal.
-        /// </summary>
-        public bool Equals(SessionPerformanceSnapshot other) =>
-            EqualityComparer<double>.Default.Equals(dio, other.dio) &&
-            EqualityComparer<double>.Default.Equals(dip, other.dip) &&
-            EqualityComparer<long>.Default.Equals(diq, other.diq) &&
-            EqualityComparer<double>.Default.Equals(dir, other.dir) &&
-            EqualityComparer<double>.Default.Equals(dis, other.dis) &&
-            EqualityComparer<double>.Default.Equals(dit, other.dit) &&
-            EqualityComparer<long?>.Default.Equals(diu, other.diu);
-
-        public void Deconstruct(out double FramesPerSecond, out double MegabitsPerSecond,
-            out long TransportAboveBestMilliseconds, out double UiQueueP95Milliseconds,
-            out double ParseP95Milliseconds, out double ComposeP95Milliseconds,
-            out long? LastInputResponseMilliseconds)
-        {
-            FramesPerSecond = this.FramesPerSecond;
-            MegabitsPerSecond = this.MegabitsPerSecond;
-            TransportAboveBestMilliseconds = this.TransportAboveBestMilliseconds;
-            UiQueueP95Milliseconds = this.UiQueueP95Milliseconds;
-            ParseP95Milliseconds = this.ParseP95Milliseconds;
-            ComposeP95Milliseconds = this.ComposeP95Milliseconds;
-            LastInputResponseMilliseconds = this.LastInputResponseMilliseconds;
-        }
-    }
-
     /// <summary>
     /// Picture box that takes focus, draws the remote pointer, and can host a GPU child view over
     /// the image.

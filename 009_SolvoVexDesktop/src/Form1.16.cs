@@ -59,11 +59,9 @@ public sealed partial class Form1 : Form
                             if (recovery is null || recovery.Forbidden) return;
                             await InvokeOnUiAsync(() =>
                             {
-                                _status.Text = recovery.ToService
+                                _operatorStatus.Text = recovery.ToService
                                     ? UiLanguage.Text("nativeControl.status.reconnectingService")
                                     : UiLanguage.Text("nativeControl.status.reconnectingDevice");
-                                _label.Text = _status.Text;
-                                UpdateNativeMenus();
                                 return Task.CompletedTask;
                             }).ConfigureAwait(false);
                             // The previous attempt is ended before the delay and the new
@@ -159,7 +157,7 @@ public sealed partial class Form1 : Form
                                 // Integer division truncates. For example, 45,300 ms elapsed shows
                                 // (120,000 - 45,300) / 1000 = 74 s. Math.Max keeps the figure from
                                 // going negative if time passes after the timeout check.
-                                _label.Text = UiLanguage.Format("nativeControl.status.acceptanceCountdown", Math.Max(0L, (120_000L - (Environment.TickCount64 - requestedAt)) / 1000L));
+                                _operatorStatus.Text = UiLanguage.Text("nativeControl.status.acceptanceCountdown", Math.Max(0L, (120_000L - (Environment.TickCount64 - requestedAt)) / 1000L));
                                 return Task.CompletedTask;
                             });
                             await Task.Delay(100, ct).ConfigureAwait(false);

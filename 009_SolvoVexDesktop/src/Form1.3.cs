@@ -408,8 +408,12 @@ public sealed partial class Form1 : Form
         // Continuations run asynchronously, so the awaiting poll loop is never resumed inline
         // inside the completion callback.
         var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        BeginInvoke(new Action(() => Task.Run(() => DesktopMessageBox.Show(this, UiLanguage.Text("hostRequest.directBody"), UiLanguage.Text("hostRequest.directTitle"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
-            .ContinueWith(task => { if (task.IsCompletedSuccessfully) completion.TrySetResult(task.Result); else if (task.Exception is not null) completion.TrySetException(task.Exception); else completion.TrySetCanceled(); }, TaskScheduler.Current)));
+        // The box is owned by the form, so it is shown on the UI thread.
+        BeginInvoke(new Action(() =>
+        {
+            try { completion.TrySetResult(DesktopMessageBox.Show(this, UiLanguage.Text("hostRequest.directBody"), UiLanguage.Text("hostRequest.directTitle"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes); }
+            catch (Exception exception) { completion.TrySetException(exception); }
+        }));
         ct.Register(() => completion.TrySetCanceled(ct));
         return completion.Task;
     }

@@ -322,7 +322,8 @@ public sealed partial class Form1 : Form
             {
                 BeginInvoke(new Action(() =>
                 {
-                    _qualityPicker.Enabled = false;
+                    // The picker follows the host: usable again once the host has stopped.
+                    _qualityPicker.Enabled = _hostCancellation is null;
                     RunInfoChangedTransition(() => { _hostStatus.Visible = true; });
                 }));
             }
@@ -573,7 +574,7 @@ public sealed partial class Form1 : Form
         catch (Exception ex)
         {
             ClientDiagnostics.Exception("control_input", "receiver_failed", ex);
-            BeginInvoke(new Action(() => _qualityPicker.Enabled = false));
+            BeginInvoke(new Action(() => _qualityPicker.Enabled = _hostCancellation is null));
         }
         finally
         {

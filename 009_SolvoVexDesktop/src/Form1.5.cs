@@ -706,6 +706,58 @@ public sealed partial class Form1 : Form
         Close();
     }
 
+    /// <summary>
+    /// Runs the action on the UI thread and waits for it; on the UI thread it runs inline.
+    /// </summary>
+    private void InvokeOnUi(Action action)
+    {
+        if (InvokeRequired) Invoke(action);
+        else action();
+    }
+
+    /// <summary>
+    /// Starts the asynchronous action on the UI thread and returns its task.
+    /// </summary>
+    private Task InvokeOnUiAsync(Func<Task> action) =>
+        InvokeRequired ? Invoke(action) : action();
+
+    /// <summary>
+    /// Application teardown: the viewer first, then the host, without touching the pre-logon
+    /// setting a deliberate host stop changes.
+    /// </summary>
+    private async Task StopAllAsync()
+    {
+        CancelHostRecovery();
+        await StopOperatorAsync();
+        await StopHostCoreAsync();
+    }
+
+    /// <summary>
+    /// Renews the broker lease at half of its remaining time (at least once a second) until
+    /// cancelled. A failed renewal ends the loop with its exception, which the caller observes.
+    /// </summary>
+    private static async Task RenewLeaseLoopAsync(BrokerApiClient broker, LeaseCredentials lease, DateTimeOffset expiresUtc, CancellationToken ct)
+    {
+        while (true)
+        {
+            var wait = (expiresUtc - DateTimeOffset.UtcNow) / 2;
+            await Task.Delay(wait < TimeSpan.FromSeconds(1) ? TimeSpan.FromSeconds(1) : wait, ct).ConfigureAwait(false);
+            expiresUtc = (await broker.RenewLeaseAsync(lease, ct).ConfigureAwait(false)).ExpiresUtc;
+        }
+    }
+
+    private void CopyHostCode()
+    {
+        try { Clipboard.SetText(_hostCode.Text); }
+        catch (ExternalException exception) { ClientDiagnostics.Exception("host", "copy_id_failed", exception); }
+    }
+
+    private static string DescribeConnectionError(Exception error) =>
+        ConnectionMessages.Describe(ConnectionFailurePolicy.Classify(error) ?? ConnectionFailure.Unknown);
+
+    private static string FriendlyCaptureError(Exception error) =>
+        QuickSupportRuntime.Text("Bildschirmübertragung unterbrochen: ", "Screen transmission interrupted: ") + error.Message;
+
     private static async Task FinishDetachedCleanupAsync(
         IReadOnlyCollection<Task> cleanup,
         CancellationTokenSource? cancellation,

@@ -682,7 +682,8 @@ public sealed partial class Form1 : Form
             // The title shows how many iterations connected out of the planned total.
             Text = $"Link2View – Zuverlässigkeitstest beendet ({results.Count(x => x.Result == "CONNECTED")}/{ReliabilityIterations})";
             await Task.Delay(500);
-            Close();
+            // Close alone would count as a user close and hide the window to the tray.
+            ExitApplicationFromTray();
         }
     }
 

@@ -78,14 +78,14 @@ public sealed partial class Form1 : Form
             // Stopping is timed in finally, so stop time and report are written on success, error,
             // timeout and runner failure alike.
             var stopTimer = Stopwatch.StartNew();
-            await StopOperatorAsync(manual: true, shutdown: true);
+            await StopOperatorAsync(true, true);
             stopMs = stopTimer.ElapsedMilliseconds;
             var resultsPath = Path.Combine(AppContext.BaseDirectory, "motion-results.json");
             File.WriteAllText(resultsPath, JsonSerializer.Serialize(new MotionResult(result, firstFrameMs, stopMs, samples.Count, detail, samples), new JsonSerializerOptions { WriteIndented = true }));
             Text = "Link2View – Motion-Dauerlauf beendet (" + result + ")";
             // The short delay keeps the final title visible before the form closes.
             await Task.Delay(500);
-            Close();
+            ExitApplicationFromTray();
         }
     }
 

@@ -189,6 +189,21 @@ public sealed partial class Form1 : Form
     /// </summary>
     private string _wpfLocalPort = "11433", _wpfRemotePort = "1433";
     private System.Windows.Rect _wpfBounds = System.Windows.Rect.Empty;
+    private System.Windows.WindowState _wpfWindowState;
+    private Wpf.MainWindow? _wpfWindow;
+    private bool _usesWpfShell;
+    private bool _wpfStarted;
+    private Task? _wpfStop;
+    /// <summary>
+    /// Set once teardown begins; timers, refreshes and recovery read it from any thread.
+    /// </summary>
+    private volatile bool _applicationClosing;
+    private bool _exitRequestedFromTray;
+    private ToolStripMenuItem? _trayIdItem;
+    private ToolStripMenuItem? _trayLanItem;
+    private ToolStripMenuItem? _trayJobs;
+    private System.Windows.Forms.Timer? _trayRecoveryTimer;
+    private int _trayRecoveryRemaining;
 
     /// <summary>
     /// The public constructor turns WebRTC evaluation off, prefers realtime media for managed WAN

@@ -57,6 +57,10 @@ public partial class InputDialog : Window
     void AcceptClick(object sender, RoutedEventArgs e) { try { _accept(); DialogResult = true; } catch (Exception exception) when (exception is System.IO.InvalidDataException or System.IO.IOException or System.ArgumentException or System.UnauthorizedAccessException) { ErrorText.Text = exception.Message; } }
     void BrowseClick(object sender, RoutedEventArgs e) => _browse?.Invoke();
     /// <summary>
+    /// A PasswordBox does not bind its text, so the secret is copied to its field as it is typed.
+    /// </summary>
+    void PasswordChanged(object sender, RoutedEventArgs e) { if (sender is System.Windows.Controls.PasswordBox { Tag: InputField field } box) field.Value = box.Password; }
+    /// <summary>
     /// Closes as accepted without running validation.
     /// </summary>
     void SecondaryClick(object sender, RoutedEventArgs e) { _secondary?.Invoke(); DialogResult = true; }
