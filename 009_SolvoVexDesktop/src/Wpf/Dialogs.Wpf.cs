@@ -5,6 +5,11 @@ using System.Windows.Data;
 using SolvoVex.Localization;
 using SolvoVex.Contracts;
 using Microsoft.Win32;
+using Application = System.Windows.Application;
+using Binding = System.Windows.Data.Binding;
+using Clipboard = System.Windows.Clipboard;
+using DataGrid = System.Windows.Controls.DataGrid;
+using MessageBox = System.Windows.MessageBox;
 
 namespace SolvoVex.Desktop.Wpf;
 
