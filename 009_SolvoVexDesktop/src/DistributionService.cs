@@ -23,8 +23,8 @@ internal interface IDistributionTransport
 /// <summary>
 /// Runs the jobs that ExtendedDistribution's records describe. The whole state lives in one
 /// protected record (distribution/jobs.bin under the profile root, the file the broker migration
-/// rewrites); the scheduler holds distribution/scheduler while it runs, so only one process
-/// delivers and a migration waits for it.
+/// rewrites), read again for every change; each scheduler pass holds distribution/scheduler, so
+/// only one process delivers at a time and a migration is refused while a pass runs.
 /// </summary>
 internal sealed class DistributionService : IAsyncDisposable
 {
@@ -38,7 +38,6 @@ internal sealed class DistributionService : IAsyncDisposable
     DistributionState _state;
     long _revision;
     Task? _scheduler;
-    InterprocessFileLock? _schedulerLock;
 
     public event Action? Changed;
 
@@ -118,18 +117,28 @@ internal sealed class DistributionService : IAsyncDisposable
     public void DeleteJob(Guid id, bool removeLogs)
     {
         Cancel(r => r.Definition.Id == id);
+        List<Guid> removed = [];
         Change(state =>
         {
             state.Jobs.RemoveAll(x => x.Id == id);
             foreach (var run in state.Runs.Where(r => r.Definition.Id == id)) Interrupt(run);
-            if (removeLogs) state.Runs.RemoveAll(r => r.Definition.Id == id);
+            if (removeLogs) removed = state.Runs.Where(r => r.Definition.Id == id).Select(r => r.Id).ToList();
+            state.Runs.RemoveAll(r => removed.Contains(r.Id));
         });
+        foreach (var run in removed) DeleteParts(run);
     }
 
     public void DeleteRun(Guid id)
     {
         Cancel(r => r.Id == id);
         Change(state => state.Runs.RemoveAll(r => r.Id == id));
+        DeleteParts(id);
+    }
+
+    void DeleteParts(Guid run)
+    {
+        try { if (Directory.Exists(RunFolder(run))) Directory.Delete(RunFolder(run), true); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { ClientDiagnostics.Exception("distribution", "parts_delete_failed", exception); }
     }
 
     /// <summary>Ends the job's scheduled and running deliveries; their results stay as Interrupted.</summary>
@@ -181,7 +190,7 @@ internal sealed class DistributionService : IAsyncDisposable
         }
         catch
         {
-            try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            DeleteParts(run.Id);
             throw;
         }
         run.State = definition.State = "Geplant";
@@ -211,21 +220,10 @@ internal sealed class DistributionService : IAsyncDisposable
         return copy;
     }
 
-    /// <summary>
-    /// Starts the scheduler when this process can take the scheduler lock; another instance already
-    /// delivering keeps it. Results left running by an ended process wait for their next attempt.
-    /// </summary>
+    /// <summary>Starts the scheduler: one pass now, then one every five seconds until disposal.</summary>
     public void Start()
     {
         if (_scheduler is not null) return;
-        var gate = Path.Combine(_root, "distribution", "scheduler");
-        Directory.CreateDirectory(Path.GetDirectoryName(gate)!);
-        if (!InterprocessFileLock.TryAcquire(gate, out _schedulerLock)) return;
-        Change(state =>
-        {
-            foreach (var run in state.Runs.Where(r => r.State == "Läuft"))
-                foreach (var result in run.Results.Where(x => x.State is "Läuft" or "Prüfen")) result.State = "Wartet";
-        });
         _scheduler = Task.Run(async () =>
         {
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(5));
@@ -239,15 +237,21 @@ internal sealed class DistributionService : IAsyncDisposable
     }
 
     /// <summary>
-    /// One scheduler pass: a run whose deadline passed before it started is marked Start missed,
-    /// every due waiting result of an active run is delivered, and a run whose results all ended
-    /// takes its final state (Succeeded only when every target succeeded).
+    /// One scheduler pass, skipped while another process (or a migration) holds the scheduler lock.
+    /// Results another pass left running were cut off with it and wait again; a run whose deadline
+    /// passed before it started is marked Start missed, every due waiting result of an active run
+    /// is delivered, and a run whose results all ended takes its final state (Succeeded only when
+    /// every target succeeded).
     /// </summary>
     internal async Task RunDueAsync(DateTimeOffset now, CancellationToken ct)
     {
+        if (!InterprocessFileLock.TryAcquire(Path.Combine(_root, "distribution", "scheduler"), out var scheduler)) return;
+        using var held = scheduler;
         List<(DistributionRun Run, DistributionResult Result)> due = [];
         Change(state =>
         {
+            foreach (var result in state.Runs.Where(r => r.State == "Läuft").SelectMany(r => r.Results).Where(x => x.State is "Läuft" or "Prüfen"))
+                result.State = "Wartet";
             foreach (var run in state.Runs.Where(r => DistributionValidation.Active(r.State) && !_running.ContainsKey(r.Id)))
             {
                 if (run.State == "Geplant" && run.Definition.DeadlineUtc is { } deadline && deadline <= now)
@@ -394,7 +398,7 @@ internal sealed class DistributionService : IAsyncDisposable
             using var profile = ClientMigrationStore.AcquireProfileGate(_root);
             ClientMigrationStore.GuardWrite(_root);
             using var record = _store.Acquire();
-            var working = DistributionValidation.Clone(_state);
+            var working = Load();
             change(working);
             var bytes = JsonSerializer.SerializeToUtf8Bytes(working, DistributionValidation.Json);
             try { _store.Write(bytes); } finally { CryptographicOperations.ZeroMemory(bytes); }
@@ -408,7 +412,6 @@ internal sealed class DistributionService : IAsyncDisposable
     {
         _lifetime.Cancel();
         if (_scheduler is not null) { try { await _scheduler.ConfigureAwait(false); } catch (OperationCanceledException) { } }
-        _schedulerLock?.Dispose();
         _lifetime.Dispose();
     }
 }

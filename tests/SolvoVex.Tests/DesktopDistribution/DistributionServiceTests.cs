@@ -105,7 +105,7 @@ public sealed class DistributionServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task A_run_whose_deadline_passed_before_its_start_is_marked_missed()
+    public async Task No_pass_runs_while_the_scheduler_lock_is_held_and_a_deadline_passed_before_the_start_is_a_missed_start()
     {
         var file = Path.Combine(_folder, "setup.msi");
         File.WriteAllText(file, "installer");
@@ -114,6 +114,10 @@ public sealed class DistributionServiceTests : IDisposable
         job.StartUtc = DateTimeOffset.UtcNow.AddMinutes(1);
         job.DeadlineUtc = job.StartUtc.AddMinutes(1);
         await service.ActivateAsync(service.Save(job), CancellationToken.None);
+        // The broker migration holds this lock while it rewrites the state.
+        using (InterprocessFileLock.Acquire(Path.Combine(_folder, "profile", "distribution", "scheduler")))
+            await service.RunDueAsync(job.StartUtc.AddMinutes(2), CancellationToken.None);
+        Assert.Equal("Geplant", service.Snapshot().Jobs[0].State);
         await service.RunDueAsync(job.StartUtc.AddMinutes(2), CancellationToken.None);
         Assert.Equal("Start verpasst", service.Snapshot().Jobs[0].State);
     }
