@@ -1,3 +1,4 @@
+using SolvoVex.Branding;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
 using System.IO.Pipes;

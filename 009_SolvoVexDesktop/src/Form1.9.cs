@@ -1,3 +1,4 @@
+using SolvoVex.Branding;
 using System.Text;
 using System.Text.Json;
 using SolvoVex.Contracts;

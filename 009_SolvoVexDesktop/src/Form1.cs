@@ -194,6 +194,8 @@ public sealed partial class Form1 : Form
     private bool _usesWpfShell;
     private bool _wpfStarted;
     private Task? _wpfStop;
+    private ViewerConnectionProfile? _wpfSelectedConnection;
+    private Control[]? _wpfAdapterControls;
     /// <summary>
     /// Set once teardown begins; timers, refreshes and recovery read it from any thread.
     /// </summary>
