@@ -244,7 +244,7 @@ public sealed partial class Form1 : Form
         // Balance is the fallback when the picker holds no QualityChoice.
         var quality = _qualityPicker.SelectedItem is QualityChoice choice
             ? choice.Mode
-            : ScreenQualityMode.Balance;
+            : ScreenQualityMode.Balanced;
         try
         {
             ClientDiagnostics.Event("host_view", "connect_start", ("quality", quality));

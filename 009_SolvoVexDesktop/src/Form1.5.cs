@@ -746,6 +746,16 @@ public sealed partial class Form1 : Form
         }
     }
 
+    /// <summary>
+    /// Applies a change to the host information area in one layout pass.
+    /// </summary>
+    private void RunInfoChangedTransition(Action change)
+    {
+        SuspendLayout();
+        try { change(); }
+        finally { ResumeLayout(true); }
+    }
+
     private void CopyHostCode()
     {
         try { Clipboard.SetText(_hostCode.Text); }

@@ -308,11 +308,11 @@ public sealed partial class Form1
         QualityChoice? selected = _qualityPicker.SelectedItem as QualityChoice;
         // No selection falls back to Auto. Every mode that can be selected must appear in the
         // rebuilt list, because First throws when nothing matches.
-        ScreenQualityMode selectedMode = selected?.Mode ?? ScreenQualityMode.Auto;
+        ScreenQualityMode selectedMode = selected?.Mode ?? ScreenQualityMode.Automatic;
         _qualityPicker.Items.Clear();
         _qualityPicker.Items.AddRange(
         [
-            new QualityChoice(UiLanguage.Text("desktop.qualityAuto"), ScreenQualityMode.Auto),
+            new QualityChoice(UiLanguage.Text("desktop.qualityAuto"), ScreenQualityMode.Automatic),
             new QualityChoice(UiLanguage.Text("desktop.qualitySharp"), ScreenQualityMode.Sharp),
             new QualityChoice(UiLanguage.Text("desktop.qualityBalanced"), ScreenQualityMode.Balanced),
             new QualityChoice(UiLanguage.Text("desktop.qualityFast"), ScreenQualityMode.Fast),

@@ -172,6 +172,11 @@ public sealed partial class Form1 : Form
     private Func<CancellationToken, Task>? _hostLogoffHandoff;
     private readonly CancellationTokenSource _processChannelLifetime = new();
     private Task _hostRecoveryTask = Task.CompletedTask;
+    private CancellationTokenSource? _hostRecoveryCancellation;
+    private bool _hostSessionEnding;
+    private QuickSupportIdentity? _quickSupportIdentity;
+    private CancellationTokenSource? _hostTunnelCancellation;
+    private string? _revokedHostTunnelSession;
     private Action<string, long> _hostTransferSpaceCheck = FileSystemSessionService.EnsureFreeSpace;
     private readonly SolvoVexButton _tunnelStart = new(SolvoVexButtonStyle.Secondary) { Name = "TunnelStartButton" };
     /// <summary>
@@ -354,8 +359,8 @@ public sealed partial class Form1 : Form
         _qualityPicker.Font = new Font("Segoe UI", 10);
         _qualityPicker.Items.AddRange(new object[]
         {
-            new QualityChoice("Automatisch (empfohlen)", ScreenQualityMode.Automatic), new QualityChoice("Scharf – Text und Programmcode", ScreenQualityMode.ReadableText),
-            new QualityChoice("Ausgewogen", ScreenQualityMode.Balanced), new QualityChoice("Schnell – viel Bewegung", ScreenQualityMode.Responsive)
+            new QualityChoice("Automatisch (empfohlen)", ScreenQualityMode.Automatic), new QualityChoice("Scharf – Text und Programmcode", ScreenQualityMode.Sharp),
+            new QualityChoice("Ausgewogen", ScreenQualityMode.Balanced), new QualityChoice("Schnell – viel Bewegung", ScreenQualityMode.Fast)
         });
         _qualityPicker.SelectedIndex = 0;
 

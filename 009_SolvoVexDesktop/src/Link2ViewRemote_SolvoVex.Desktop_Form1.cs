@@ -128,7 +128,7 @@ public sealed partial class Form1 : WinForms.Form
                 case SessionMediaCommand.Screenshot:
                 {
                     var directory = ResolveMediaDirectory(
-                        forVideo: false,
+                        video: false,
                         this,
                         UiLanguage.Text("media.hostScreenshotTitle"));
                     // Without a target directory no capture is requested and the status stays
@@ -142,7 +142,7 @@ public sealed partial class Form1 : WinForms.Form
                 case SessionMediaCommand.RecordingStart:
                 {
                     var directory = ResolveMediaDirectory(
-                        forVideo: true,
+                        video: true,
                         this,
                         UiLanguage.Text("media.hostVideoTitle"));
                     if (directory is null) return;

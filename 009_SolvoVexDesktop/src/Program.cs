@@ -34,17 +34,17 @@ internal static class PackageSmokeProbe
             {
                 throw new InvalidDataException("Link2View-Icon fehlt oder ist ungueltig.");
             }
-            // Round-trips an idle packet with no regions through the JRS4 codec.
+            // Round-trips an idle packet (no regions, only the pointer) through the JRS4 codec.
             if (!ScreenPacket.TryDecode(new ScreenPacket(
-                    FrameSequence: 1,
-                    PassiveSequence: 1,
-                    Kind: ScreenPacketKind.Idle,
-                    Width: 800,
-                    Height: 600,
+                    Sequence: 1,
+                    CapturedUnixMilliseconds: 1,
+                    Kind: ScreenPacketKind.Cursor,
+                    DesktopWidth: 800,
+                    DesktopHeight: 600,
                     Regions: [],
-                    PointerX: 10,
-                    PointerY: 20,
-                    PointerVisible: true).Encode(),
+                    CursorX: 10,
+                    CursorY: 20,
+                    CursorVisible: true).Encode(),
                 out _))
             {
                 throw new InvalidDataException("JRS4-Selbsttest fehlgeschlagen.");
