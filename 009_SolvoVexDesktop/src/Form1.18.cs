@@ -109,7 +109,7 @@ public sealed partial class Form1 : Form
             // After a removal the stored company is replaced by Next, so a queued company can be
             // synced on a later call.
             bool saved = account.TrySaveHostCompany(company, operation != "remove" ? company with { Registered = true } : company.Next);
-            ClientDiagnostics.Event("account", "host_sync_ok", new("operation", operation));
+            ClientDiagnostics.Event("account", "host_sync_ok", ("operation", operation));
             // True only when the state was saved and no queued company remains after a removal;
             // false means another pass is needed.
             return saved && (operation != "remove" || company.Next is null);

@@ -756,6 +756,22 @@ public sealed partial class Form1 : Form
         finally { ResumeLayout(true); }
     }
 
+    /// <summary>
+    /// The broker's WebSocket address for a channel path: wss for an https broker, ws otherwise.
+    /// </summary>
+    private Uri ToWebSocketUri(string path) => new UriBuilder(_brokerUrl)
+    {
+        Scheme = new Uri(_brokerUrl).Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
+        Path = path
+    }.Uri;
+
+    /// <summary>
+    /// A fingerprint for a party without a listener certificate, in the certificate fingerprint's
+    /// form (hex of 32 bytes); it is fresh for each lease or request.
+    /// </summary>
+    private static string CreateFingerprint() =>
+        Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+
     private void CopyHostCode()
     {
         try { Clipboard.SetText(_hostCode.Text); }
