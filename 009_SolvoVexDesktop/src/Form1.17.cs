@@ -51,7 +51,7 @@ public sealed partial class Form1 : Form
         // WebRTC is tried only for plain operator sessions. Service, bridge and authenticated
         // sessions always need the managed channel.
         if (!secureDesktopBridge && authentication is null && !serviceSession
-            && _webRtcMode != WebRtcEvaluationMode.Off)
+            && _webRtcMode != WebRtcEvaluationMode.Disabled)
         {
             ClientDiagnostics.Event("webrtc_transport", "attempt_started",
                 ("role", "operator"), ("mode", WebRtcEvaluationRuntime.ToLogValue(_webRtcMode)),

@@ -172,7 +172,7 @@ public sealed partial class Form1 : Form
                     || (ex is OperationCanceledException && !recoveryToken.IsCancellationRequested);
                 _hostStatus.Text = UiLanguage.Text("desktop.hostStartFailed", DescribeConnectionError(ex));
                 if (previousFixedLease && !HostReconnecting)
-                    RequestHostRecovery(Volatile.Read(ref _hostWorkflowGeneration), throttled: true);
+                    RequestHostRecovery(Volatile.Read(ref _hostWorkflowGeneration), registrationConflict: true);
             }
         }
     }

@@ -25,7 +25,7 @@ public sealed partial class Form1 : Form
         await using var mediaCapture = new SessionMediaCaptureController();
         IWebRtcDesktopSession? webRtc = null;
         if (!secureDesktopBridge && authentication is null &&
-            _webRtcMode != WebRtcEvaluationMode.Off && _hostLease is not null)
+            _webRtcMode != WebRtcEvaluationMode.Disabled && _hostLease is not null)
         {
             ClientDiagnostics.Event(
                 "webrtc_transport",
@@ -92,7 +92,7 @@ public sealed partial class Form1 : Form
         await using var managedLifetime = managedWan;
         await using var webRtcLifetime = webRtc;
         if (QuickSupportRuntime.Enabled && managedWan is null) throw new InvalidOperationException("Der verschlüsselte Schnellhilfe-Kanal ist nicht verfügbar.");
-        try { screen = await OnProcessThreadAsync(() => SelectCaptureScreen(screen), linked.Token); }
+        try { screen = await OnProcessThreadAsync(() => Task.FromResult(SelectCaptureScreen(screen)), linked.Token); }
         catch { throw; }
         // These registrations let RevokeControlAsync cut the control channel of the running
         // session. The finally clears them with CompareExchange, so a newer session's registration
