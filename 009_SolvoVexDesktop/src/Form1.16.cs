@@ -59,11 +59,9 @@ public sealed partial class Form1 : Form
                             if (recovery is null || recovery.Forbidden) return;
                             await InvokeOnUiAsync(() =>
                             {
-                                _status.Text = recovery.ToService
+                                _operatorStatus.Text = recovery.ToService
                                     ? UiLanguage.Text("nativeControl.status.reconnectingService")
                                     : UiLanguage.Text("nativeControl.status.reconnectingDevice");
-                                _label.Text = _status.Text;
-                                UpdateNativeMenus();
                                 return Task.CompletedTask;
                             }).ConfigureAwait(false);
                             // The previous attempt is ended before the delay and the new
@@ -159,7 +157,7 @@ public sealed partial class Form1 : Form
                                 // Integer division truncates. For example, 45,300 ms elapsed shows
                                 // (120,000 - 45,300) / 1000 = 74 s. Math.Max keeps the figure from
                                 // going negative if time passes after the timeout check.
-                                _label.Text = UiLanguage.Format("nativeControl.status.acceptanceCountdown", Math.Max(0L, (120_000L - (Environment.TickCount64 - requestedAt)) / 1000L));
+                                _operatorStatus.Text = UiLanguage.Format("nativeControl.status.acceptanceCountdown", Math.Max(0L, (120_000L - (Environment.TickCount64 - requestedAt)) / 1000L));
                                 return Task.CompletedTask;
                             });
                             await Task.Delay(100, ct).ConfigureAwait(false);
@@ -338,5 +336,162 @@ public sealed partial class Form1 : Form
             // newer workflow's state.
             if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishTunnel(tunnelFailure));
         }
+    }
+
+    // The operator (viewer) side's state: one workflow at a time, replaced as a whole by StopOperatorAsync.
+    private CancellationTokenSource? _operatorCancellation;
+    private BrokerApiClient? _operatorBroker;
+    private Task? _operatorWorkflow;
+    private TcpListener? _operatorTunnelListener;
+    private Task? _operatorLeaseRenewal;
+    private CancellationTokenSource? _operatorAttemptRenewal;
+    private Uri? _operatorDirectEndpointOverride;
+    private string? _operatorDiscoveredFingerprint;
+    private ViewerRecoveryCredential? _viewerRecovery;
+    private OperatorControlTransmitter? _inputTransmitter;
+    private DataSessionController? _operatorDataController;
+    private ViewerDisplaySelection? _displaySelection;
+    private ViewerSecureAttention? _viewerSecureAttention;
+    private ViewerScreenSettings? _viewerScreenSettings;
+    private ViewerScreenSettings? _restoredScreenSettings;
+    private ServiceViewerPaintSession? _serviceViewerPresentation;
+    private Func<bool>? _viewerPeerRevoked;
+    private SolvoVex.Desktop.Wpf.ViewerWindow? _wpfViewer;
+    private Form? _fullscreenWindow;
+    private FocusablePictureBox? _fullscreenViewer;
+    private bool _viewerTransition;
+    private bool _viewerWindowInternalClose;
+    private bool _viewerWindowIsFullscreen;
+    private long _lastRemoteFrameTicks;
+    private int _copyAvailabilityReported;
+    private int _inputQueuedReported;
+    private string? _viewerRecordingPath;
+
+    /// <summary>
+    /// Starts one operator connection to the host ID typed in: the broker request (authenticated
+    /// with the password remembered for that host, else asking the host's user), then the
+    /// workflow. With nameOnly the session is a TCP tunnel from the local port to the remote port
+    /// instead of a viewer.
+    /// </summary>
+    private async Task StartOperatorAsync(bool nameOnly)
+    {
+        if (_operatorCancellation is not null) return;
+        if (!HostLocator.TryNormalize(_operatorCode.Text, out var locator))
+        {
+            _operatorStatus.Text = UiLanguage.Text("savedConnections.invalidTarget");
+            return;
+        }
+        TcpListener? tunnelListener = null;
+        if (nameOnly)
+        {
+            tunnelListener = new TcpListener(IPAddress.Loopback, (int)_tunnelLocalPort.Value);
+            try { tunnelListener.Start(); }
+            catch (SocketException exception)
+            {
+                ClientDiagnostics.Exception("tunnel", "listen_failed", exception);
+                _operatorStatus.Text = UiLanguage.Text("tunnel.transportFailed");
+                return;
+            }
+        }
+        var cancellation = new CancellationTokenSource();
+        var ct = cancellation.Token;
+        var generation = Interlocked.Increment(ref _operatorWorkflowGeneration);
+        var broker = new BrokerApiClient(_brokerUrl, _allowUntrustedLanCertificate);
+        _operatorCancellation = cancellation;
+        _operatorBroker = broker;
+        _operatorTunnelListener = tunnelListener;
+        _operatorRequest.Enabled = false;
+        _operatorStop.Enabled = _operatorStop.Visible = true;
+        _operatorStatus.Text = UiLanguage.Text("desktop.transportBuilding");
+        ManagedOperatorHandshake? handshake = null;
+        try
+        {
+            var capabilities = nameOnly ? RemoteCapability.TcpTunnel
+                : RemoteCapability.View | RemoteCapability.Control | RemoteCapability.Clipboard | RemoteCapability.File;
+            SavedViewerCredential? saved = null;
+            try { saved = nameOnly ? null : _viewerCredentialStore.Get(locator); }
+            catch (Exception exception) when (exception is IOException or InvalidDataException or CryptographicException)
+            {
+                ClientDiagnostics.Exception("viewer", "credential_store_rejected", exception);
+            }
+            UnattendedAuthenticationEnvelope? envelope = null;
+            PendingViewerCredential? pending = null;
+            RemoteCapability? maximum = null;
+            var serviceChallenge = false;
+            if (saved is not null)
+            {
+                // The remembered password authenticates only to the host key it was saved for.
+                var challenge = await broker.WaitForHostChallengeAsync(locator, saved.HostKeyFingerprint, ct).ConfigureAwait(false);
+                capabilities = UnattendedAccessCrypto.SelectAuthenticationCapabilities(challenge, capabilities);
+                handshake = new ManagedOperatorHandshake(challenge);
+                serviceChallenge = challenge.HasServiceDelegation;
+                envelope = handshake.Encrypt(broker, challenge, locator, capabilities, saved.Password, saved.HostKeyFingerprint, false);
+                pending = new PendingViewerCredential(locator, saved.HostKeyFingerprint, saved.Password, true, true);
+                maximum = serviceChallenge ? capabilities : null;
+                Interlocked.Exchange(ref _viewerRecovery,
+                    new ViewerRecoveryCredential(locator, saved.HostKeyFingerprint, capabilities, saved.Password))?.Dispose();
+            }
+            var created = await broker.CreateOperatorRequestAsync(locator, CreateFingerprint(), capabilities, null!, envelope, ct,
+                !nameOnly && !serviceChallenge, !nameOnly && capabilities.HasFlag(RemoteCapability.SecureAttention),
+                !nameOnly && !serviceChallenge && NativeVideoRuntimeGate.Evaluate().UsesBuiltInJrs5,
+                !nameOnly && !serviceChallenge, false, !nameOnly && !serviceChallenge, false).ConfigureAwait(false);
+            var lease = new LeaseCredentials(created.OperatorLeaseId, created.OperatorLeaseToken);
+            StartOperatorRenewal(broker, lease,
+                created.OperatorLeaseExpiresUtc == default ? created.ExpiresUtc.AddMinutes(3) : created.OperatorLeaseExpiresUtc, ct);
+            // The workflow owns the handshake from here and disposes it.
+            var workflowHandshake = handshake;
+            handshake = null;
+            _operatorWorkflow = WorkflowAsync(broker, lease, workflowHandshake, pending, created.RequestId, maximum,
+                tunnelListener, (int)_tunnelRemotePort.Value, generation, ct);
+            await _operatorWorkflow;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            ClientDiagnostics.Exception("viewer", "start_failed", exception);
+            if (IsCurrentOperatorWorkflow(generation, ct)) await FinishTunnel(DescribeConnectionError(exception));
+        }
+        finally { handshake?.Dispose(); }
+    }
+
+    /// <summary>A fingerprint of this viewer (machine and user) the host is shown with the request.</summary>
+    private static string CreateFingerprint()
+        => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + "\n" + Environment.UserName)));
+
+    private static string DescribeConnectionError(Exception exception)
+        => ConnectionFailurePolicy.Classify(exception) is { } failure ? ConnectionMessages.Describe(failure) : exception.Message;
+
+    /// <summary>
+    /// Ends the current operator workflow, viewer or tunnel alike, and says how it ended: the
+    /// failure, or that it ended normally.
+    /// </summary>
+    private async Task FinishTunnel(string? failure)
+    {
+        await StopOperatorAsync(waitForWorkflow: false);
+        _operatorRequest.Enabled = true;
+        _operatorStatus.Text = failure is null
+            ? UiLanguage.Text("desktop.connectionEndedReady")
+            : UiLanguage.Text("desktop.sessionEndedReady", failure);
+    }
+
+    /// <summary>Runs the action on the UI thread, at once when already there.</summary>
+    private void InvokeOnUi(Action action)
+    {
+        if (IsDisposed) return;
+        if (InvokeRequired) BeginInvoke(action);
+        else action();
+    }
+
+    /// <summary>Runs the step on the UI thread and completes with it.</summary>
+    private Task InvokeOnUiAsync(Func<Task> step)
+    {
+        if (!InvokeRequired) return step();
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        BeginInvoke(async () =>
+        {
+            try { await step(); done.TrySetResult(); }
+            catch (Exception exception) { done.TrySetException(exception); }
+        });
+        return done.Task;
     }
 }

@@ -13,11 +13,21 @@ namespace SolvoVex.Desktop;
 
 public sealed partial class Form1 : Form
 {
-    private async Task CaptureAndConnectOperatorAsync(long generation, WorkflowLease lease,
-        BrokerClient broker, string sessionId, OperatorGrant grant,
-        DirectOperatorTransport? directTransport, RemoteCapability capabilities,
-        bool serviceSession, bool secureDesktopBridge, ServiceViewerAuthentication? authentication,
-        ViewerCapabilityAuthority? authority, bool jrs5Video, bool displaySwitch,
+    /// <summary>The viewer's channels of one approved session, inside its session authority.</summary>
+    private Task RunViewerChannelsAsync(BrokerApiClient broker, LeaseCredentials lease, string sessionId, string grant,
+        RemoteCapability capabilities, DirectTransportSession? directTransport, long generation, CancellationToken ct,
+        bool displaySwitch, bool secureAttention, bool jrs5Video, bool serviceSession, Action? userSessionHandoff,
+        ManagedTransportAuthenticationContext? authentication, bool secureDesktopBridge, SessionAuthority? authority,
+        bool screenSettings, bool jrs5Resize)
+        => CaptureAndConnectOperatorAsync(generation, lease, broker, sessionId, grant, directTransport, capabilities,
+            serviceSession, secureDesktopBridge, authentication, authority, jrs5Video, displaySwitch, screenSettings,
+            jrs5Resize, secureAttention, userSessionHandoff, ct);
+
+    private async Task CaptureAndConnectOperatorAsync(long generation, LeaseCredentials lease,
+        BrokerApiClient broker, string sessionId, string grant,
+        DirectTransportSession? directTransport, RemoteCapability capabilities,
+        bool serviceSession, bool secureDesktopBridge, ManagedTransportAuthenticationContext? authentication,
+        SessionAuthority? authority, bool jrs5Video, bool displaySwitch,
         bool screenSettings, bool jrs5Resize, bool secureAttention, Action? userSessionHandoff,
         CancellationToken ct)
     {
@@ -203,7 +213,7 @@ public sealed partial class Form1 : Form
                     ? await WindowsVideoViewerFactory.TryCreateProductAsync(
                         NativeVideoRuntimeGate.Evaluate(), null,
                         new VideoDimensions(8192, 8192),
-                        (packet, token) => viewer.SendFrameAsync(packet, token), ct)
+                        (packet, token) => new ValueTask(viewer.SendFrameAsync(packet, token)), ct)
                         .ConfigureAwait(false) : null;
                 try
                 {

@@ -165,6 +165,7 @@ public enum RemoteRequestState
     Denied = 2,
     Expired = 3,
     Revoked = 4,
+    Rejected = 5,
 }
 
 public enum ScreenPacketKind : byte
