@@ -168,6 +168,10 @@ public static partial class ManagedWanSessionFactory
     {
         // The desktop's default prefers the real-time media paths: the race of Auto.
         if (mode == ManagedWanTransportMode.ZenvaNixRealtimeMediaPreferred) mode = ManagedWanTransportMode.Auto;
+        // The pre-logon service's host and the operator of a service session need the same
+        // authenticated reliable channel as a bridge: they take the ordered bridge path.
+        if (mode is ManagedWanTransportMode.PrelogonDirectTls or ManagedWanTransportMode.SecureServiceCombined)
+            mode = ManagedWanTransportMode.OrderedBridgeAuto;
         // Ordered bridge mode tries the direct path first and then relay through the policy, with
         // strict failure handling on both.
         if (mode == ManagedWanTransportMode.OrderedBridgeAuto)
