@@ -5,9 +5,6 @@ using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
 using SolvoVex.Desktop;
 using SolvoVex.Video.Contracts;
-using SolvoVex.Video.Jrs5Provider;
-using SolvoVex.Video.Orchestration;
-using SolvoVex.Video.Transport;
 
 namespace SolvoVex.Tests;
 
@@ -16,39 +13,38 @@ public sealed class DesktopViewerTests
     static readonly NativeVideoRuntimeGate BuiltIn = new(true, true, NativeVideoRuntimeGate.BuiltInBackendId);
 
     [Fact]
-    public async Task WindowsVideoViewerFactory_ProductSessionDecodesAJrs5Stream()
+    public async Task WindowsVideoViewerFactory_ProductSessionDecodesTheHostSessionsJrs5Stream()
     {
         var dimensions = new VideoDimensions(64, 48);
-        var sent = new List<ViewVideoControlPacket>();
+        using var stop = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var toViewer = new Queue<byte[]>();
+        var toHost = new Queue<byte[]>();
+        await using var host = await RoyaltyFreeVideoHostSession.CreateAsync(dimensions, 10_000_000, (packet, _) =>
+        {
+            toViewer.Enqueue(packet.ToArray());
+            return ValueTask.CompletedTask;
+        }, stop.Token);
         await using var session = (await WindowsVideoViewerFactory.TryCreateProductAsync(BuiltIn, null, dimensions, (packet, _) =>
         {
-            Assert.True(ViewVideoControlPacket.TryDecode(packet.Span, out var control));
-            sent.Add(control!);
+            toHost.Enqueue(packet.ToArray());
             return ValueTask.CompletedTask;
-        }, CancellationToken.None))!;
+        }, stop.Token))!;
         var viewer = new ViewerProtocolSession(session);
-        // The host arms JRS5 under the same orchestration policy.
-        var host = new HybridVideoOrchestrator(VideoSessionPolicy.Options(true));
-        host.Start();
-        host.ProviderFailed(host.Snapshot.PendingProvider!, host.Snapshot.PendingEpoch);
-        var epoch = host.Snapshot.PendingEpoch;
-        await viewer.DecodeAsync(new ViewVideoControlPacket(ViewVideoControlKind.CapabilityOffer, epoch.Value, 0,
-            Jrs5VideoCodecProvider.CodecId.Value, Jrs5VideoCodecProvider.AdaptiveProfile).Encode(), CancellationToken.None);
-        Assert.Equal(ViewVideoControlKind.CapabilityAccept, Assert.Single(sent).Kind);
-
-        await using var provider = await new Jrs5VideoCodecProviderFactory().CreateAsync();
-        await using var encoder = await provider.CreateEncoderAsync(Jrs5VideoCodecProvider.CodecId,
-            new VideoEncodeOptions(dimensions, 30, 10_000_000, Jrs5VideoCodecProvider.AdaptiveProfile, true, true));
         var pixels = new byte[64 * 48 * 4];
         for (var index = 0; index < pixels.Length; index++) pixels[index] = (byte)(index % 4 == 3 ? 255 : index / 4 % 251);
-        var unit = await encoder.EncodeAsync(new VideoFrameSurface(epoch, 1, 0, 33_333, dimensions, VideoPixelFormat.Bgra8, pixels));
-        DecodedViewerPacket decoded = null!;
-        foreach (var fragment in VideoAccessUnitFragmenter.Fragment(unit!, 1200))
-            decoded = await viewer.DecodeAsync(fragment, CancellationToken.None);
 
-        Assert.Equal(ViewerPacketKind.Video, decoded.Kind);
-        Assert.Equal(dimensions, decoded.Surface!.Dimensions);
-        Assert.Equal(pixels, decoded.Surface.CpuPayload.ToArray());
+        VideoFrameSurface? shown = null;
+        // The offer goes to the viewer, its accept back to the host; then the host's frame is shown.
+        for (var round = 0; shown is null && round < 100; round++)
+        {
+            while (toViewer.TryDequeue(out var packet))
+                shown ??= (await viewer.DecodeAsync(packet, stop.Token)).Surface;
+            while (toHost.TryDequeue(out var packet)) await host.ProcessControlAsync(packet, stop.Token);
+            if (shown is null) await host.SendFrameAsync(pixels, dimensions, null, stop.Token);
+        }
+
+        Assert.Equal(dimensions, shown!.Dimensions);
+        Assert.Equal(pixels, shown.CpuPayload.ToArray());
         Assert.True(session.EvaluationSucceeded);
     }
 
