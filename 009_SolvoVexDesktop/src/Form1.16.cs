@@ -494,4 +494,45 @@ public sealed partial class Form1 : Form
         });
         return done.Task;
     }
+
+    /// <summary>Mouse input over a viewer control goes to the remote computer; keys come through the message filter.</summary>
+    private void AttachViewerInput(PictureBox viewer)
+    {
+        viewer.MouseMove += ViewerMouseMove;
+        viewer.MouseDown += ViewerMouseDown;
+        viewer.MouseUp += ViewerMouseUp;
+        viewer.MouseWheel += ViewerMouseWheel;
+    }
+
+    private void DetachViewerInput(PictureBox viewer)
+    {
+        viewer.MouseMove -= ViewerMouseMove;
+        viewer.MouseDown -= ViewerMouseDown;
+        viewer.MouseUp -= ViewerMouseUp;
+        viewer.MouseWheel -= ViewerMouseWheel;
+    }
+
+    /// <summary>Remote input was withdrawn: no viewer forwards input and the keyboard is disarmed.</summary>
+    private void DetachViewerInput()
+    {
+        DetachViewerInput(_viewer);
+        if (_fullscreenViewer is { } fullscreen) DetachViewerInput(fullscreen);
+        _viewerKeyboardArmed = false;
+    }
+
+    /// <summary>
+    /// Focus on any other control of the window, now or added later, disarms the viewer keyboard,
+    /// so keys typed there stay local.
+    /// </summary>
+    private void AttachViewerKeyboardDisarmHandlers(Control root)
+    {
+        void Attach(Control control)
+        {
+            if (control is FocusablePictureBox) return;
+            control.GotFocus += (_, _) => _viewerKeyboardArmed = false;
+            AttachViewerKeyboardDisarmHandlers(control);
+        }
+        foreach (Control child in root.Controls) Attach(child);
+        root.ControlAdded += (_, e) => { if (e.Control is { } added) Attach(added); };
+    }
 }

@@ -265,14 +265,14 @@ public sealed partial class Form1 : Form
                 return;
             if (scope.decoded.Kind == ViewerPacketKind.Video)
             {
-                var frame = new na();
-                frame.dtn = scope;
-                frame.surface = frame.dtn.decoded.Surface;
+                var frame = new VideoFrameScope();
+                frame.packet = scope;
+                frame.surface = frame.packet.decoded.Surface;
                 // A video packet that produced no surface is dropped without touching the UI.
                 if (frame.surface is null)
                     return;
                 frame.decodedAt = Stopwatch.GetTimestamp();
-                await channels.transport.start.form.InvokeOnUiAsync(frame.dto).ConfigureAwait(false);
+                await channels.transport.start.form.InvokeOnUiAsync(frame.PresentAsync).ConfigureAwait(false);
                 return;
             }
             // The flags are reset before the UI step, so recovery is sent only if it is requested
@@ -280,12 +280,26 @@ public sealed partial class Form1 : Form
             scope.requestJrs4Recovery = false;
             scope.recoverySequence = 0;
             scope.queuedAt = Stopwatch.GetTimestamp();
-            await channels.transport.start.form.InvokeOnUiAsync(scope.dtm).ConfigureAwait(false);
+            await channels.transport.start.form.InvokeOnUiAsync(scope.PresentScreenAsync).ConfigureAwait(false);
             if (scope.requestJrs4Recovery)
             {
                 await channels.transport.SendJrs4RecoveryAsync(
                     scope.recoverySequence, channels.transport.start.ct).ConfigureAwait(false);
             }
+        }
+    }
+    /// <summary>A decoded JRS5 surface on its way to the UI thread.</summary>
+    private sealed class VideoFrameScope
+    {
+        public ReceivedPacketScope packet = null!;
+        public SolvoVex.Video.Contracts.VideoFrameSurface? surface;
+        public long decodedAt;
+        internal Task PresentAsync()
+        {
+            var start = packet.receiver.channels.transport.start;
+            if (surface is not null && start.form.IsCurrentOperatorWorkflow(start.generation, start.ct))
+                start.form.DisplayVideoSurface(surface);
+            return Task.CompletedTask;
         }
     }
     private sealed class ClipboardScope
@@ -316,6 +330,25 @@ public sealed partial class Form1 : Form
             if (receiver.channels.transport.start.form.IsCurrentOperatorWorkflow(
                     receiver.channels.transport.start.generation, receiver.channels.transport.start.ct))
                 receiver.channels.displays.Receive(displayPacket);
+            return Task.CompletedTask;
+        }
+        /// <summary>
+        /// On the UI thread: applies a JRS4 screen packet, shown unless JRS5 is what is visible, and
+        /// asks for a key frame when the framebuffer could not apply it.
+        /// </summary>
+        internal Task PresentScreenAsync()
+        {
+            var form = receiver.channels.transport.start.form;
+            if (!form.IsCurrentOperatorWorkflow(receiver.channels.transport.start.generation, receiver.channels.transport.start.ct)
+                || decoded.Screen is not { } screen)
+                return Task.CompletedTask;
+            var applied = form.DisplayScreenPacket(screen, receiver.protocol.ShouldPresent(screen));
+            if (applied) receiver.servicePaint?.Applied(screen.Sequence);
+            if (receiver.protocol.ShouldRequestRecovery(screen, applied, form._remoteFramebuffer.AwaitingKeyFrame))
+            {
+                requestJrs4Recovery = true;
+                recoverySequence = form._remoteFramebuffer.LastFrameSequence;
+            }
             return Task.CompletedTask;
         }
         internal Task ReceiveSecureAttention()
