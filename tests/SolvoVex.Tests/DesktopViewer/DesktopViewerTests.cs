@@ -116,4 +116,39 @@ public sealed class DesktopViewerTests
         }, CancellationToken.None);
         return session;
     }
+
+    [Fact]
+    public async Task ViewerDisplaySelection_SwitchIsPendingUntilTheNewDisplaysFirstFrame()
+    {
+        var sent = new List<DisplayControlPacket>();
+        var resets = 0;
+        var selection = new ViewerDisplaySelection((bytes, _) =>
+        {
+            Assert.True(DisplayControlPacket.TryDecode(bytes, out var packet));
+            sent.Add(packet!);
+            return Task.CompletedTask;
+        }, () => 0, () => resets++, CancellationToken.None);
+        selection.Receive(new DisplayControlPacket(DisplayControlKind.Inventory, 0, 0, 0, 0,
+            [new RemoteDisplay(0, 1920, 1080, true), new RemoteDisplay(1, 1280, 1024, false)]));
+
+        await selection.SelectAsync(1, 42);
+        Assert.Equal((DisplayControlKind.Select, 1, 1, 42L), (sent[0].Kind, sent[0].Selection, sent[0].Request, sent[0].InputFence));
+        Assert.True(selection.Pending);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => selection.SelectAsync(0, 43));
+        // A Ready for another request changes nothing; the right one waits for the first frame.
+        selection.Receive(new DisplayControlPacket(DisplayControlKind.Ready, 1, 7, 0, 9));
+        Assert.False(selection.LifecycleCapture);
+        selection.Receive(new DisplayControlPacket(DisplayControlKind.Ready, 1, 1, 0, 9));
+        Assert.True(selection.LifecycleCapture && selection.Pending);
+        Assert.Equal(1, resets);
+        selection.OnFirstFrame();
+        Assert.False(selection.Pending);
+        Assert.Equal(1, selection.Selection);
+
+        // A rejected switch ends without changing the display.
+        await selection.SelectAsync(0, 50);
+        selection.Receive(new DisplayControlPacket(DisplayControlKind.Rejected, 0, 2));
+        Assert.False(selection.Pending);
+        Assert.Equal(1, selection.Selection);
+    }
 }
