@@ -151,4 +151,17 @@ public sealed class DesktopViewerTests
         Assert.False(selection.Pending);
         Assert.Equal(1, selection.Selection);
     }
+
+    [Fact]
+    public void ViewerRecoveryCredential_RetriesOnlyAfterAShownFrameAndNeverOnceForbidden()
+    {
+        using var recovery = new ViewerRecoveryCredential("ABCDEFGHJKLM", new string('A', 64), RemoteCapability.View, "Secret-password-1");
+
+        Assert.Equal(0, recovery.RetryDelay(ConnectionFailure.Transport, stopped: false));
+        recovery.Presented();
+        Assert.Equal(1000, recovery.RetryDelay(ConnectionFailure.Transport, stopped: false));
+        Assert.Equal(0, recovery.RetryDelay(ConnectionFailure.Transport, stopped: true));
+        recovery.Forbid();
+        Assert.Equal(0, recovery.RetryDelay(ConnectionFailure.Transport, stopped: false));
+    }
 }
