@@ -253,10 +253,7 @@ public sealed partial class Form1 : Form
                         {
                             await InvokeOnUiAsync(() =>
                             {
-                                _progress.Visible = true;
-                                _progress.Style = ProgressBarStyle.Marquee;
-                                _progress.MarqueeAnimationSpeed = 24;
-                                _sendFile.Enabled = false;
+                                _operatorStatus.Text = UiLanguage.Text("sessionTools.waiting");
                                 return Task.CompletedTask;
                             });
                             if (!IsCurrentOperatorWorkflow(generation, ct)) return;
@@ -266,7 +263,7 @@ public sealed partial class Form1 : Form
                             data = null;
                             dataController = new DataSessionController(
                                 _operatorTools, _fileManager, dataSocket, null, SetStatusAsync, false);
-                            dataController.PresentationReady = () => _viewerSurface.HasFirstFrame;
+                            dataController.PresentationReady = () => _viewer.Image is not null;
                             AttachFileClipboard(dataController, trusted: true);
                             // The download peer is pinned only when authentication supplies a host
                             // fingerprint and untrusted LAN certificates are not allowed.
@@ -396,20 +393,6 @@ public sealed partial class Form1 : Form
                                         }
                                         using var diagnosticId = ViewerLatencyDiagnostics.OpenId(frame);
                                     }
-                                    // A shield packet suspends dimming for the manual monitor. A
-                                    // signature packet refreshes the last-seen time. Any other
-                                    // packet clears the shield flag.
-                                    if (BrightnessDimming.IsShieldPacket(frame))
-                                    {
-                                        _viewerShieldActive = true;
-                                        InvokeOnUi(() => SuspendDimmingForManualMonitor());
-                                    }
-
-                                    if (BrightnessDimming.HasSignature(frame))
-                                        Interlocked.Exchange(ref _viewerShieldLastPacketTicks,
-                                            Environment.TickCount64);
-                                    else if (!BrightnessDimming.IsShieldPacket(frame))
-                                        _viewerShieldActive = false;
                                 }, servicePaint?.Token ?? firstFrameTimeout.Token);
                                 // An authenticated close by the peer without a handoff request
                                 // means recovery must not reconnect.
@@ -536,7 +519,7 @@ public sealed partial class Form1 : Form
                                 if (comparison is not null && IsHandleCreated && !IsDisposed)
                                     BeginInvoke(() =>
                                     {
-                                        _transferSummaryStatus.Text = comparison.UserStatus;
+                                        _operatorStatus.Text = comparison.UserStatus;
                                     });
                             }
                             catch (Exception exception)
