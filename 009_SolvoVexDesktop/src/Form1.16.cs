@@ -458,6 +458,13 @@ public sealed partial class Form1 : Form
     private static string CreateFingerprint()
         => Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Environment.MachineName + "\n" + Environment.UserName)));
 
+    /// <summary>A broker WebSocket route (ws/…): wss for an https broker, ws for http.</summary>
+    private Uri ToWebSocketUri(string path) => new UriBuilder(_brokerUrl)
+    {
+        Scheme = new Uri(_brokerUrl).Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
+        Path = path
+    }.Uri;
+
     private static string DescribeConnectionError(Exception exception)
         => ConnectionFailurePolicy.Classify(exception) is { } failure ? ConnectionMessages.Describe(failure) : exception.Message;
 
