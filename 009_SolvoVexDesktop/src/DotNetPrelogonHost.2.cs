@@ -38,10 +38,16 @@ internal sealed partial class DotNetPrelogonHost : IAsyncDisposable
                 await Task.Delay(TimeSpan.FromSeconds(1), run.Token).ConfigureAwait(false);
             }
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (_disposed.IsCancellationRequested && !ct.IsCancellationRequested)
         {
-            // Disposed, the lease is released below; a lost lease ends the host with its failure.
+            // Disposed: the lease is released below.
+        }
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
+        {
+            // A lost lease or a timed-out call ends the host as failed, so that the coordinator
+            // replaces it.
             if (renewal.IsFaulted) await renewal.ConfigureAwait(false);
+            throw new IOException("The pre-logon host stopped.", ex);
         }
         finally
         {

@@ -116,7 +116,7 @@ internal sealed partial class DotNetPrelogonHost
                 caps.HasFlag(RemoteCapability.Control)
                 ? new HostSecureAttentionSession(stop.Token, sasCall) : null;
             if (sas != null) await sas.InitializeAsync(
-                restore: true).ConfigureAwait(false);
+                desktopReady: true).ConfigureAwait(false);
             var descriptor = await openAgent(caps.HasFlag(RemoteCapability.Control),
                 stop.Token).ConfigureAwait(false);
             await using var bridge = new DotNetHostBridgeSession(descriptor, sas,
