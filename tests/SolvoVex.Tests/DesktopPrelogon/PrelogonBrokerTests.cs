@@ -9,45 +9,81 @@ using SolvoVex.Desktop;
 namespace SolvoVex.Tests.DesktopPrelogon;
 
 /// <summary>
-/// The pre-logon service's broker adapter against the stand-in broker on HTTPS loopback (service
-/// delegation requires a trusted HTTPS broker: the stand-in's certificate is trusted for the test).
+/// The stand-in broker on HTTPS loopback with its certificate trusted for the tests (service
+/// delegation requires a trusted HTTPS broker).
 /// </summary>
-public sealed class PrelogonBrokerTests : IAsyncLifetime
+public sealed class TrustedStandInBroker : IAsyncLifetime
 {
-    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
     WebApplication _app = null!;
     X509Certificate2 _certificate = null!;
-    BrokerApiClient _client = null!;
-    string _authority = "";
+    internal string Authority { get; private set; } = "";
 
     public async Task InitializeAsync()
     {
-        (_app, _authority) = await RdpExtensionTestKit.StartBrokerAsync();
+        (_app, Authority) = await RdpExtensionTestKit.StartBrokerAsync();
         X509Certificate2? presented = null;
         using (var probe = new HttpClient(new SocketsHttpHandler { SslOptions = new SslClientAuthenticationOptions
                { RemoteCertificateValidationCallback = (_, certificate, _, _) => (presented = new X509Certificate2(certificate!)) is not null } }))
-            await probe.GetAsync(_authority, _timeout.Token);
+            await probe.GetAsync(Authority);
         _certificate = presented!;
-        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        store.Add(_certificate);
-        _client = new BrokerApiClient(_authority);
+        using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            store.Open(OpenFlags.ReadWrite);
+            store.Add(_certificate);
+        }
+        // The platform rereads the user's root store only every few seconds.
+        for (var attempt = 0; attempt < 100; attempt++)
+        {
+            using var client = new BrokerApiClient(Authority);
+            try { await client.GetManagedTransportConfigurationAsync(CancellationToken.None); break; }
+            catch (HttpRequestException) { await Task.Delay(200); }
+        }
+    }
+
+    /// <summary>
+    /// Runs a self-contained test body again when the platform briefly refuses the certificate:
+    /// the user's root store is shared with other test runs on the machine, and the platform
+    /// rereads it when they change it.
+    /// </summary>
+    internal static async Task RunAsync(Func<Task> body)
+    {
+        for (var attempt = 1; ; attempt++)
+        {
+            try { await body(); return; }
+            catch (HttpRequestException ex) when (ex.InnerException is System.Security.Authentication.AuthenticationException && attempt < 5)
+            {
+                await Task.Delay(1000);
+            }
+        }
     }
 
     public async Task DisposeAsync()
     {
-        _client.Dispose();
         using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
             store.Open(OpenFlags.ReadWrite);
             store.Remove(_certificate);
         }
         await _app.DisposeAsync();
+    }
+}
+
+/// <summary>
+/// The pre-logon service's broker adapter against the stand-in broker.
+/// </summary>
+public sealed class PrelogonBrokerTests(TrustedStandInBroker standIn) : IClassFixture<TrustedStandInBroker>, IDisposable
+{
+    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
+    readonly BrokerApiClient _client = new(standIn.Authority);
+
+    public void Dispose()
+    {
+        _client.Dispose();
         _timeout.Dispose();
     }
 
     [Fact]
-    public async Task PrelogonBroker_RegistersListsDecidesAndRenewsWithItsDelegation()
+    public Task PrelogonBroker_RegistersListsDecidesAndRenewsWithItsDelegation() => TrustedStandInBroker.RunAsync(async () =>
     {
         var ct = _timeout.Token;
         using var root = RSA.Create(3072);
@@ -74,10 +110,10 @@ public sealed class PrelogonBrokerTests : IAsyncLifetime
         var renewed = await broker.Renew(lease, ct);
         Assert.True(renewed.ExpiresUtc > DateTimeOffset.UtcNow);
         Assert.Empty(await broker.Requests(lease, ct));
-    }
+    });
 
     [Fact]
-    public async Task PrelogonBroker_RegistrationIsRefusedForACertificateTheBrokerDidNotEnroll()
+    public Task PrelogonBroker_RegistrationIsRefusedForACertificateTheBrokerDidNotEnroll() => TrustedStandInBroker.RunAsync(async () =>
     {
         var ct = _timeout.Token;
         using var root = RSA.Create(3072);
@@ -87,7 +123,7 @@ public sealed class PrelogonBrokerTests : IAsyncLifetime
         var other = Issue(root, otherDelegate, state.Locator, state.Authority);
         using var broker = new DotNetPrelogonBroker(state.Authority);
         await Assert.ThrowsAsync<HttpRequestException>(() => broker.Register(state with { Certificate = other }, otherDelegate, ct));
-    }
+    });
 
     /// <summary>Enrols a new service delegation as DotNetPrelogonProvisioning does and returns its stored binding.</summary>
     async Task<DotNetPrelogonState> EnrolledStateAsync(RSA root, RSA delegateKey, CancellationToken ct)
