@@ -17,3 +17,10 @@ internal enum DotNetDesktopBridgeCommand : byte
     ReleaseInput,
     Failure,
 }
+
+/// <summary>
+/// The setting a viewer's bridge-settings request names (the top byte of its packed value).
+/// </summary>
+internal enum DotNetBridgeSettingCode : byte
+{
+}

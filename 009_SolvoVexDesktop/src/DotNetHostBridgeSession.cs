@@ -124,18 +124,53 @@ internal sealed class DotNetHostBridgeSession(IDotNetDesktopBridgeChannel channe
     }
 
     /// <summary>
+    /// Control ends without waiting: the agent's revoke runs on, and a failure is only reported.
+    /// </summary>
+    internal void Revoke() => _ = RevokeAsync().ContinueWith(task => DotNetDesktopBridgeDiagnostics.Failure(89, task.Exception!.GetBaseException()),
+        CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
+
+    /// <summary>
+    /// Tells the viewer that the signed-in user logs off and the session moves to the pre-logon
+    /// service, while the session still may.
+    /// </summary>
+    internal Task SendLogoffHandoffAsync(Func<byte[], CancellationToken, Task> send, Func<bool> permitted,
+        CancellationToken cancellationToken) => SendHandoffAsync(ViewVideoControlKind.LogoffServiceHandoff, send, permitted, cancellationToken);
+
+    /// <summary>
     /// Tells the viewer that the session moves to the signed-in user's host, while the session
     /// still may.
     /// </summary>
-    internal async Task SendUserHandoffAsync(Func<byte[], CancellationToken, Task> send, Func<bool> permitted,
+    internal Task SendUserHandoffAsync(Func<byte[], CancellationToken, Task> send, Func<bool> permitted,
+        CancellationToken cancellationToken) => SendHandoffAsync(ViewVideoControlKind.UserSessionHandoff, send, permitted, cancellationToken);
+
+    private async Task SendHandoffAsync(ViewVideoControlKind kind, Func<byte[], CancellationToken, Task> send, Func<bool> permitted,
         CancellationToken cancellationToken)
     {
         ulong epoch, last;
         lock (_gate) { epoch = _epoch; last = _emitted.Count == 0 ? 0 : (ulong)_emitted.Keys.Last(); }
         if (epoch == 0 || !permitted()) return;
-        await send(new ViewVideoControlPacket(ViewVideoControlKind.UserSessionHandoff, epoch, last, "jrs4").Encode(),
+        await send(new ViewVideoControlPacket(kind, epoch, last, "jrs4").Encode(),
             cancellationToken).ConfigureAwait(false);
     }
 
     public ValueTask DisposeAsync() => channel.DisposeAsync();
+
+    /// <summary>
+    /// The host's capture source while a bridge is open: frames of the selected display (the
+    /// display session's choice, else the given screen) come from the agent.
+    /// </summary>
+    internal sealed class CaptureSource(DotNetHostBridgeSession owner, Screen screen, HostDisplaySession? displays) : IScreenCaptureSource
+    {
+        private long _generation;
+        public string Name => "desktop-bridge";
+        public CapturedScreenFrame Capture(CancellationToken cancellationToken = default)
+        {
+            var current = displays?.Current ?? (screen, 0);
+            var index = Math.Max(0, Array.FindIndex(Screen.AllScreens, s => s.DeviceName == current.Screen.DeviceName));
+            var frame = owner.CaptureAsync(index, ++_generation, cancellationToken).GetAwaiter().GetResult();
+            frame.DisplayRevision = current.Revision;
+            return frame;
+        }
+        public void Dispose() { }
+    }
 }

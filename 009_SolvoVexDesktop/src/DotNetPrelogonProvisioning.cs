@@ -194,7 +194,7 @@ internal static class DotNetPrelogonClient
             return false;
         }
     }
-    static async Task<NamedPipeClientStream> Connect(CancellationToken ct)
+    internal static async Task<NamedPipeClientStream> Connect(CancellationToken ct)
     {
         var image = DotNetDesktopBridgeWindows.Image;
         // The service image and process are checked before connecting.
