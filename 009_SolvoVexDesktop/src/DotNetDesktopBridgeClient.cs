@@ -24,7 +24,7 @@ internal sealed partial class DotNetDesktopBridgeClient : IDotNetDesktopBridgeCh
     internal static async Task<DotNetDesktopBridgeClient> OpenAsync(Stream stream, ulong epoch, bool control, CancellationToken ct)
     {
         var grant = BitConverter.ToUInt64(RandomNumberGenerator.GetBytes(8)) & 0x7FFFFFFFFFFFFFFF;
-        DotNetDesktopBridgeWindows.Require(grant != 0 && epoch != 0);
+        DotNetDesktopBridgeWindows.Require(grant != 0);
         var hello = new DotNetDesktopBridgePacket(DotNetDesktopBridgeCommand.Hello, epoch, grant, 1, 0, [1, control ? (byte)1 : (byte)0, 1]);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(10));
