@@ -707,21 +707,6 @@ public sealed partial class Form1 : Form
     }
 
     /// <summary>
-    /// Runs the action on the UI thread and waits for it; on the UI thread it runs inline.
-    /// </summary>
-    private void InvokeOnUi(Action action)
-    {
-        if (InvokeRequired) Invoke(action);
-        else action();
-    }
-
-    /// <summary>
-    /// Starts the asynchronous action on the UI thread and returns its task.
-    /// </summary>
-    private Task InvokeOnUiAsync(Func<Task> action) =>
-        InvokeRequired ? Invoke(action) : action();
-
-    /// <summary>
     /// Application teardown: the viewer first, then the host, without touching the pre-logon
     /// setting a deliberate host stop changes.
     /// </summary>
@@ -756,30 +741,11 @@ public sealed partial class Form1 : Form
         finally { ResumeLayout(true); }
     }
 
-    /// <summary>
-    /// The broker's WebSocket address for a channel path: wss for an https broker, ws otherwise.
-    /// </summary>
-    private Uri ToWebSocketUri(string path) => new UriBuilder(_brokerUrl)
-    {
-        Scheme = new Uri(_brokerUrl).Scheme == Uri.UriSchemeHttps ? "wss" : "ws",
-        Path = path
-    }.Uri;
-
-    /// <summary>
-    /// A fingerprint for a party without a listener certificate, in the certificate fingerprint's
-    /// form (hex of 32 bytes); it is fresh for each lease or request.
-    /// </summary>
-    private static string CreateFingerprint() =>
-        Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
-
     private void CopyHostCode()
     {
         try { Clipboard.SetText(_hostCode.Text); }
         catch (ExternalException exception) { ClientDiagnostics.Exception("host", "copy_id_failed", exception); }
     }
-
-    private static string DescribeConnectionError(Exception error) =>
-        ConnectionMessages.Describe(ConnectionFailurePolicy.Classify(error) ?? ConnectionFailure.Unknown);
 
     private static string FriendlyCaptureError(Exception error) =>
         QuickSupportRuntime.Text("Bildschirmübertragung unterbrochen: ", "Screen transmission interrupted: ") + error.Message;
