@@ -231,8 +231,8 @@ public sealed partial class Form1 : Form
 	private sealed class HostAuthorityRevocation(
 		Func<RemoteCapability> capabilities,
 		HostSecureAttentionSession? sas,
-		TransportRouter? managedWan,
-		HostWebRtcSession? webRtc,
+		ManagedWanSession? managedWan,
+		IWebRtcDesktopSession? webRtc,
 		DotNetHostBridgeSession? bridge)
 	{
 		private int authorityControlRevoked;
