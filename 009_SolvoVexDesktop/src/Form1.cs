@@ -177,6 +177,16 @@ public sealed partial class Form1 : Form
     private QuickSupportIdentity? _quickSupportIdentity;
     private CancellationTokenSource? _hostTunnelCancellation;
     private string? _revokedHostTunnelSession;
+    private PersistentDeviceIdentityMetadata? _persistentDeviceIdentity;
+    private HostServiceDelegationCertificate? _prelogonCertificate;
+    /// <summary>
+    /// The data-session panels, made on first use: the host's, the viewer's, and the viewer's file
+    /// manager.
+    /// </summary>
+    private SessionToolsPanel? _hostTools;
+    private SessionToolsPanel? _operatorTools;
+    private FileManagerPanel? _fileManager;
+    private long _operatorWorkflowGeneration;
     private Action<string, long> _hostTransferSpaceCheck = FileSystemSessionService.EnsureFreeSpace;
     private readonly SolvoVexButton _tunnelStart = new(SolvoVexButtonStyle.Secondary) { Name = "TunnelStartButton" };
     /// <summary>
