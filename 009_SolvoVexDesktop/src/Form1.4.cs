@@ -634,4 +634,39 @@ public sealed partial class Form1 : Form
             }
         }
     }
+
+    /// <summary>
+    /// As RevokeControlAsync, for the data exchange: the auxiliary hosts the button also stands
+    /// for end, the local channels and the host's data session are cut, then the broker is told.
+    /// </summary>
+    private async Task RevokeDataAsync()
+    {
+        var generation = Volatile.Read(ref _hostWorkflowGeneration);
+        var broker = _hostBroker;
+        var lease = _hostLease;
+        var session = _activeHostSession;
+        _dataStop.Enabled = false;
+        _dataStop.Visible = false;
+        foreach (var auxiliary in _auxiliaryHosts.Values) auxiliary.Cancel();
+        if (broker is null || lease is null || session is null)
+        {
+            return;
+        }
+
+        _activeHostWebRtcSession?.RevokeChannel(DirectChannelKind.Data);
+        _activeHostManagedWanSession?.RevokeChannel(DirectChannelKind.Data);
+        _directHostListener?.RevokeChannel(session, DirectChannelKind.Data);
+        try
+        {
+            if (_hostDataController is { } controller) await controller.RevokeAuthorityAsync();
+            await broker.RevokeDataAsync(lease, session, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            if (generation == Volatile.Read(ref _hostWorkflowGeneration))
+            {
+                _hostStatus.Text = UiLanguage.Text("desktop.dataEnded", ex.Message);
+            }
+        }
+    }
 }
