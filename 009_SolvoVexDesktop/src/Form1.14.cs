@@ -325,7 +325,7 @@ public sealed partial class Form1 : Form
 			if (bridge is not null &&
 				ViewVideoControlPacket.TryDecode(packet.Span, out var bridgeControl) &&
 				bridgeControl is not null &&
-				bridgeControl.Kind == ViewVideoControlKind.Acknowledge) {
+				bridgeControl.Kind == ViewVideoControlKind.FramePresented) {
 				await bridge.AcknowledgeAsync(bridgeControl, false, linked.Token).ConfigureAwait(false);
 				return;
 			}

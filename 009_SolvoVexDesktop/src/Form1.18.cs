@@ -66,7 +66,7 @@ public sealed partial class Form1 : Form
         catch (Exception exception)
         {
             ClientDiagnostics.Exception("secure_attention", "request_failed", exception);
-            await StopOperatorAsync(clearOwners: true, autoRestart: true);
+            await StopOperatorAsync();
             DesktopMessageBox.Show(this, UiLanguage.Text("viewer.sasFailed"), UiLanguage.Text("viewer.sasTitle"), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
     }
