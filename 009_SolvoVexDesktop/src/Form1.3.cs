@@ -344,6 +344,22 @@ public sealed partial class Form1 : Form
         AuthenticateUnattendedRequest(request, out operatorCommitment, out _);
 
     /// <summary>
+    /// The host's half of an authenticated (unattended) connection: the device key signs the
+    /// handshake the operator committed to in its request. Null for a request without one.
+    /// </summary>
+    private ManagedTransportAuthenticationContext? CreateHostHandshake(RemoteRequestInfo request)
+    {
+        if (!AuthenticateUnattendedRequest(request, out var commitment) || commitment is null
+            || _persistentDeviceIdentity is not { } identity)
+            return null;
+        return ManagedTransportAuthenticationContext.ForHost(identity.PublicKeySpki, transcript =>
+        {
+            using var key = _persistentDeviceIdentityStore.OpenPrivateKey(identity);
+            return ManagedHandshakeCrypto.Sign(key, transcript);
+        }, commitment);
+    }
+
+    /// <summary>
     /// Returns true only when the profile is configured, the envelope targets this device key,
     /// decryption succeeds for this locator, capability set and current time, and the password
     /// verifies. Both out values stay at their defaults unless the password is accepted. Exceptions
