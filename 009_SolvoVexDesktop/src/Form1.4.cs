@@ -456,9 +456,9 @@ public sealed partial class Form1 : Form
         using var injector = displays?.InputSink() ?? new WindowsInputInjector(
             screen,
             () => _prelogonManaged);
-        var inputGate = new ControlInputApplicationGate(injector.Apply);
-        int appliedInputReported = 0;
-        int diagnosticClicks = 0, diagnosticReleases = 0;
+        // Input goes through HostInputApplication: the secure attention session, the bridge and the
+        // application gate in that order, text only when negotiated.
+        var application = new HostInputApplication(this, injector, textInput, sas, bridge, ct);
         try
         {
             await socket.ConnectAsync(
@@ -466,104 +466,9 @@ public sealed partial class Form1 : Form
                 _hostLease,
                 ct);
             await socket.ReceiveAsync(
-                async value =>
-                {
-                    // Canonical input state is reset before every message, including pings and
-                    // settings packets.
-                    WindowsDesktopInput.ResetCanonicalState();
-                    if (value.Type == ControlType.BridgeSettingsRequest)
-                    {
-                        // WheelDelta carries two packed fields: the top 8 bits are the setting
-                        // code and the low 24 bits are its value. For example, 0x03000010 gives
-                        // code 3 and value 16. The request is consumed here even when there is no
-                        // bridge, so it never reaches the injector.
-                        if (bridge is not null)
-                            WindowsDesktopInput.SetBridgeSettings(
-                                (DotNetBridgeSettingCode)((value.WheelDelta >> 24) & 0xff),
-                                value.WheelDelta & 0xffffff,
-                                value.X,
-                                value.Y);
-                        return;
-                    }
-                    if (value.Type == ControlType.BridgeSettingsQuery)
-                    {
-                        return;
-                    }
-                    if (value.Type is ControlType.Start or ControlType.Enter or ControlType.LockDesktop)
-                    {
-                        _qualityPicker.Enabled = false;
-                    }
-                    if (value.Type == ControlType.Ping)
-                    {
-                        return;
-                    }
-                    // Diagnostic clicks alternate strictly. WheelDelta 0 is a press and any other
-                    // value is a release. A press is simulated only after every earlier press has
-                    // been released, and a release only while a press is pending. TraceId caps
-                    // each count, so at most TraceId presses and TraceId releases happen per
-                    // receiver.
-                    if (value.Type == ControlType.Diagnostic)
-                    {
-                        if (value.WheelDelta == 0)
-                        {
-                            if (diagnosticClicks < value.TraceId &&
-                                diagnosticReleases == diagnosticClicks)
-                            {
-                                diagnosticClicks++;
-                                WindowsDesktopInput.Simulate(ControlType.Click, value.X, value.Y);
-                            }
-                        }
-                        else if (diagnosticReleases < value.TraceId &&
-                            diagnosticReleases < diagnosticClicks)
-                        {
-                            diagnosticReleases++;
-                            WindowsDesktopInput.Simulate(
-                                ControlType.Click,
-                                value.X,
-                                value.Y,
-                                MouseButtonCode.Left,
-                                MouseClickAction.Up);
-                        }
-                        return;
-                    }
-                    // Messages that carry a TraceId wait until the gate's connection is ready
-                    // before being applied.
-                    if (value.TraceId != 0)
-                    {
-                        inputGate.WaitForConnection(value);
-                    }
-                    inputGate.WaitUntilCurrent();
-                    // The SAS session sees input first. Input it consumes is not forwarded to the
-                    // bridge or the injector.
-                    bool enteredSas = sas is not null && sas.Apply(value);
-                    if (!enteredSas)
-                    {
-                        WindowsDesktopInput.SetBridgePreserveStreaming(
-                            value.Type == ControlType.LockDesktop);
-                        // Logout always goes through the local injector, even with a bridge.
-                        // Bridge application uses CancellationToken.None, so an input already
-                        // started is not cut off halfway by session cancellation.
-                        if (bridge is null || value.Type == ControlType.Logout)
-                            inputGate.Apply(value);
-                        else
-                            await bridge.ApplyAsync(
-                                    value,
-                                    JrsFrameDecoder.PayloadPool,
-                                    cancellationToken: CancellationToken.None)
-                                .ConfigureAwait(false);
-                    }
-                },
+                application.ApplyAsync,
                 ct,
-                bridge is null ? null : async packet =>
-                {
-                    // Text packets are dropped unless text input was granted, and they are
-                    // validated before reaching the bridge.
-                    if (!textInput)
-                        return;
-                    DotNetHostBridge.ValidateText(packet);
-                    await bridge.ApplyTextAsync(packet, CancellationToken.None)
-                        .ConfigureAwait(false);
-                });
+                bridge is null ? null : application.AcknowledgeAsync);
         }
         catch (OperationCanceledException)
         {
@@ -574,7 +479,11 @@ public sealed partial class Form1 : Form
         catch (Exception ex)
         {
             ClientDiagnostics.Exception("control_input", "receiver_failed", ex);
-            BeginInvoke(new Action(() => _qualityPicker.Enabled = _hostCancellation is null));
+            BeginInvoke(new Action(() =>
+            {
+                _qualityPicker.Enabled = _hostCancellation is null;
+                application.ShowControlEnded(ex);
+            }));
         }
         finally
         {
