@@ -170,6 +170,31 @@ public sealed partial class Form1 : Form
 
     private bool Pending(RemoteRequestInfo x) => !_seenRequests.Contains(x.RequestId);
 
+    /// <summary>
+    /// Completes when the broker lists a request not seen yet: a new viewer replaces the running
+    /// session or tunnel. Polls as the consent watcher does; a failed poll is tried again, the
+    /// token ends it.
+    /// </summary>
+    private async Task WaitForReplacementRequestAsync(CancellationToken ct)
+    {
+        while (true)
+        {
+            await Task.Delay(750, ct).ConfigureAwait(false);
+            if (_hostBroker is not { } broker || _hostLease is not { } lease) continue;
+            try
+            {
+                if ((await broker.GetHostRequestsAsync(lease, ct).ConfigureAwait(false)).Any(Pending)) return;
+            }
+            catch (Exception exception) when (exception is HttpRequestException or IOException) { }
+        }
+    }
+
+    private async Task WaitForReplacementRequestAsync(CancellationToken ct, string sessionId, ManagedWanSession? managedWan)
+    {
+        await WaitForReplacementRequestAsync(ct).ConfigureAwait(false);
+        ClientDiagnostics.Event("host", "replacement_request", ("session", sessionId), ("path", managedWan is null ? "relay" : "managed"));
+    }
+
     // Loads the account's organizations, asking for a login when the stored session is no longer authorized.
     private async Task<OrganizationInfo[]> RestoreOrganizationSessionAsync()
     {

@@ -257,7 +257,7 @@ public sealed partial class Form1 : Form
             _hostLogoffHandoff = bridge is not null && continuityAllowed is not null
                 ? async gate =>
                 {
-                    try { await bridge.StartContinuityAsync(continuityAllowed, gate); }
+                    try { await SendLogoffHandoffAsync(bridge, socket, continuityAllowed, gate); }
                     catch (Exception ex) { ClientDiagnostics.Warning("desktop_bridge", "continuity_start_failed", ("type", ex.GetType().Name)); }
                 } : null;
             ClientDiagnostics.Event("host_view", "capture_factory_start", ("ui_thread", !InvokeRequired));
