@@ -187,6 +187,40 @@ public sealed partial class Form1 : Form
     private SessionToolsPanel? _operatorTools;
     private FileManagerPanel? _fileManager;
     private long _operatorWorkflowGeneration;
+    // Viewer presentation: the last presented RFV surface (epoch and sequence), the local numbering
+    // of the uploaded surfaces, the JRS5 bitmap drawn into, the refresh the timer owes, and the last
+    // image kept across a reconnect.
+    private ulong _rfvPresentationEpoch;
+    private ulong _rfvPresentationSequence;
+    private long _rfvLocalGeneration;
+    private long _rfvLocalSequence;
+    private long _rfvPendingReceivedAt;
+    private System.Drawing.Bitmap? _jrs5PresentationBitmap;
+    private System.Drawing.Bitmap? _retainedViewerImage;
+    private Rectangle _viewerDirtyBounds;
+    private bool _viewerRefreshPending;
+    private bool _viewerFullRefresh;
+    private bool _viewerNewImageSeen;
+    private bool _viewerViewDirect;
+    private bool _viewerDisconnectConfirmed;
+    private bool _mainMinimizedForViewer;
+    private bool _hostRecordingRequested;
+    private Label? _viewerEvaluationStatus;
+    private int _lastNormalizedX;
+    private int _lastNormalizedY;
+    private long _lastMouseMoveTicks;
+    // The viewer's tool windows (WinForms and WPF) and the runs that fill them, one at a time.
+    private Form? _fileManagerWindow;
+    private HostInformationWindow? _hostInformationWindow;
+    private SolvoVexNetworkSearchWindow? _networkSearchWindow;
+    private Wpf.FileManagerWindow? _wpfFiles;
+    private Wpf.ReportWindow? _wpfInformation;
+    private Wpf.NetworkSearchWindow? _wpfNetwork;
+    private bool _closingWpfFiles;
+    private int _hostInformationRequestRunning;
+    private int _networkSearchRunning;
+    private CompatibleRemoteClient? _compatibleClient;
+    private CompatibleViewerWindow? _compatibleWindow;
     private Action<string, long> _hostTransferSpaceCheck = FileSystemSessionService.EnsureFreeSpace;
     private readonly SolvoVexButton _tunnelStart = new(SolvoVexButtonStyle.Secondary) { Name = "TunnelStartButton" };
     /// <summary>
