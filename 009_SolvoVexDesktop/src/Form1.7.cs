@@ -549,6 +549,17 @@ public sealed partial class Form1
         }
     }
 
+    /// <summary>The remote button for a local one; null for buttons the wire has no code for.</summary>
+    private static ControlMouseButton? ToButton(MouseButtons button) => button switch
+    {
+        MouseButtons.Left => ControlMouseButton.Left,
+        MouseButtons.Right => ControlMouseButton.Right,
+        MouseButtons.Middle => ControlMouseButton.Middle,
+        MouseButtons.XButton1 => ControlMouseButton.X1,
+        MouseButtons.XButton2 => ControlMouseButton.X2,
+        _ => null
+    };
+
     private void ViewerMouseUp(object? sender, MouseEventArgs e)
     {
         if (sender is PictureBox viewer && TryMap(viewer, e.Location, out int x, out int y) &&
