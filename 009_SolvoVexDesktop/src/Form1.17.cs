@@ -317,7 +317,10 @@ public sealed partial class Form1 : Form
                                 ct) : null;
                             _displaySelection = displays;
                             sasViewer = secureAttention
-                            ? new ViewerSecureAttention(SupportsInput, RequestRemoteSecureAttention,
+                            // The request goes out on the control channel, which holds other input
+                            // until the host has shown the secure desktop.
+                            ? new ViewerSecureAttention(request => _inputTransmitter?.RequestSecureAttention(request) == true,
+                                () => _inputTransmitter?.ResumeAfterDisplaySwitch(),
                                 ct, serviceSession || secureDesktopBridge) : null;
                             if (servicePaint is not null) servicePaint.SecureAttention = sasViewer;
                             _viewerSecureAttention = sasViewer;
