@@ -13,6 +13,7 @@ public sealed class ViewerScreenSettings
 	private readonly object _gate = new();
 	private uint _request;
 	private TaskCompletionSource<ScreenSettingsPacket>? _pending;
+	private bool _detached;
 
 	public ViewerScreenSettings(Func<byte[], CancellationToken, Task> send, CancellationToken lifetime)
 	{
@@ -31,6 +32,7 @@ public sealed class ViewerScreenSettings
 		lock (_gate)
 		{
 			if (_pending is not null) throw new InvalidOperationException("Screen settings are still being applied.");
+			if (_detached) throw new InvalidOperationException("Screen settings are no longer available.");
 			// checked makes a wrap past uint.MaxValue throw instead of reaching 0, which marks
 			// unsolicited settings.
 			packet = new ScreenSettingsPacket(1, checked(++_request), quality, height).Encode();
@@ -48,6 +50,14 @@ public sealed class ViewerScreenSettings
 			lock (_gate)
 				if (_pending == completion) _pending = null;
 		}
+	}
+
+	/// <summary>The session lost control (as ViewerDisplaySelection.Detach): a pending change ends, none is sent any more.</summary>
+	public void Detach()
+	{
+		TaskCompletionSource<ScreenSettingsPacket>? pending;
+		lock (_gate) { _detached = true; pending = _pending; _pending = null; }
+		pending?.TrySetCanceled();
 	}
 
 	public void Receive(ReadOnlySpan<byte> bytes)
