@@ -222,6 +222,13 @@ public enum ViewVideoControlKind : byte
     FramePresentationCancel = 11,
     FramePresentationClose = 12,
     FramePresentationRequest = PresentationFence,
+    // Names the desktop's viewer uses for the same kinds.
+    KeyframeRequest = RecoveryRequest,
+    PictureIntraRequest = RecoveryRequest,
+    Fence = PresentationFence,
+    SessionMigration = UserSessionHandoff,
+    Migration = UserSessionHandoff,
+    SecureDesktopHandoff = LogoffServiceHandoff,
 }
 
 public enum ViewVideoRecoveryReason : byte
