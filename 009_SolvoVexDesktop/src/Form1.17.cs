@@ -317,10 +317,12 @@ public sealed partial class Form1 : Form
                                 ct) : null;
                             _displaySelection = displays;
                             sasViewer = secureAttention
-                            // The request goes out on the control channel, which holds other input
-                            // until the host has shown the secure desktop.
-                            ? new ViewerSecureAttention(request => _inputTransmitter?.RequestSecureAttention(request) == true,
-                                () => _inputTransmitter?.ResumeAfterDisplaySwitch(),
+                            // The request goes out on the control channel (through the service paint
+                            // session when there is one), which holds other input until the host has
+                            // shown the secure desktop (as Form1.Session's ViewReceiveScope does).
+                            ? new ViewerSecureAttention(
+                                request => servicePaint?.RequestSecureAttention(request) ?? _inputTransmitter?.RequestSecureAttention(request) == true,
+                                () => { if (servicePaint is null) _inputTransmitter?.ResumeAfterDisplaySwitch(); else servicePaint.SecureAttentionReady(); },
                                 ct, serviceSession || secureDesktopBridge) : null;
                             if (servicePaint is not null) servicePaint.SecureAttention = sasViewer;
                             _viewerSecureAttention = sasViewer;
