@@ -337,6 +337,10 @@ public sealed partial class Form1 : Form
         _trayIcon.Dispose();
     }
 
+    // The distribution runner, made on first use; its deliveries go through each target's broker.
+    private DistributionService? _distribution;
+    internal DistributionService Distribution => _distribution ??= new(new BrokerDistributionTransport(_viewerCredentialStore, _allowUntrustedLanCertificate));
+
     private void DistributionChanged()
     {
         // The handle can be destroyed between the check and BeginInvoke. That exception is ignored
