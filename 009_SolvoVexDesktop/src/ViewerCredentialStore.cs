@@ -14,7 +14,9 @@ internal sealed record SavedViewerCredential(string HostLocator, string HostKeyF
 internal sealed class ViewerCredentialStore
 {
     private const int MaximumBytes = 256 * 1024;
-    private readonly IProtectedRecordStore _store = new WindowsProtectedRecordStore(
+    private readonly IProtectedRecordStore _store;
+
+    internal ViewerCredentialStore(IProtectedRecordStore? store = null) => _store = store ?? new WindowsProtectedRecordStore(
         Path.Combine(UnattendedAccessProfileStore.SolvoVexLocalDirectory(), "viewer-credentials.bin"));
 
     public SavedViewerCredential? Get(string locator)

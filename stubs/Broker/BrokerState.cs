@@ -39,10 +39,27 @@ sealed class BrokerState(WebSocketRelay relay)
                 locator = fixedLocator ?? HostLocator.Create();
                 HostLocator.TryNormalize(locator, out raw);
             } while (fixedLocator is null && _hostsByLocator.ContainsKey(raw));
-            var lease = new HostLease(NewId(), NewToken(), DateTimeOffset.UtcNow + LeaseLifetime, locator);
+            var lease = new HostLease(NewId(), NewToken(), DateTimeOffset.UtcNow + LeaseLifetime, locator)
+                { PublicKeySpki = body.PersistentDevice?.PublicKeySpki ?? body.TemporaryHostPublicKeySpki };
             _hostLeases[lease.Id] = lease;
             _hostsByLocator[raw] = lease;
             return Results.Ok(new CreateHostLeaseResponse(lease.Id, locator, lease.Token, lease.ExpiresUtc));
+        }
+    }
+
+    /// <summary>
+    /// An unattended challenge for the host's key, valid one minute; 404 for a host that gave no key.
+    /// The stand-in does not remember the nonce: the host checks the envelope's binding itself.
+    /// </summary>
+    public IResult CreateUnattendedChallenge(UnattendedAuthenticationChallengeRequest body)
+    {
+        if (!HostLocator.TryNormalize(body.HostLocator, out var raw)) return Results.BadRequest();
+        lock (_gate)
+        {
+            if (!_hostsByLocator.TryGetValue(raw, out var host) || host.ExpiresUtc <= DateTimeOffset.UtcNow || host.PublicKeySpki is not { } spki)
+                return Results.NotFound();
+            return Results.Ok(new UnattendedAuthenticationChallengeResponse(NewId(), NewToken(), spki,
+                UnattendedAccessCrypto.PublicKeyFingerprint(spki), DateTimeOffset.UtcNow.AddMinutes(1)));
         }
     }
 
@@ -331,6 +348,7 @@ sealed class BrokerState(WebSocketRelay relay)
         : Lease(id, token, expiresUtc)
     {
         public string Locator { get; } = locator;
+        public string? PublicKeySpki { get; init; }
     }
 
     sealed class OperatorLease(string id, string token, DateTimeOffset expiresUtc, string requestId)

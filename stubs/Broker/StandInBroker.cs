@@ -1,7 +1,7 @@
 // Stand-in for the outside SolvoVex broker, for tests and local runs on loopback only.
 // It keeps host leases, operator requests and sessions in memory, answers the broker routes that
-// BrokerApiClient calls for the rendezvous (leases, requests, decisions, session status, stop and
-// revocation) and relays the view, control and data WebSockets of a session between its host and
+// BrokerApiClient calls for the rendezvous (leases, unattended challenges, requests, decisions, session
+// status, stop and revocation) and relays the view, control and data WebSockets of a session between its host and
 // its operator; AccountRoutes adds company sign-in and the device directory. Standalone: dotnet run --project stubs/Broker -- --urls http://127.0.0.1:5080
 using System.Net;
 using Microsoft.AspNetCore.Builder;
@@ -74,6 +74,8 @@ public sealed class StandInBroker : IAsyncDisposable
         app.MapPost("api/leases/renew", (HttpRequest request) => state.RenewLease(request));
         app.MapPost("api/host-leases/release", (HttpRequest request) => state.ReleaseHostLease(request));
         app.MapPost("api/operator-leases/release", (HttpRequest request) => state.ReleaseOperatorLease(request));
+        app.MapPost("api/unattended-authentication/wait-challenges", (UnattendedAuthenticationChallengeRequest body) => state.CreateUnattendedChallenge(body));
+        app.MapPost("api/unattended-authentication/challenges", (UnattendedAuthenticationChallengeRequest body) => state.CreateUnattendedChallenge(body));
         app.MapPost("api/operator-requests", (CreateOperatorRequest body) => state.CreateOperatorRequest(body));
         app.MapGet("api/operator-requests/{id}", (HttpRequest request, string id) => state.GetOperatorDecision(request, id));
         app.MapGet("api/host-requests", (HttpRequest request) => state.GetHostRequests(request));
