@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Authentication;
+using System.Security.Cryptography;
 using System.Text.Json;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
@@ -44,7 +45,7 @@ internal sealed class BrokerDistributionTransport(ViewerCredentialStore credenti
     /// <summary>
     /// Each source goes as its parts in order under one transfer id, into the job's destination
     /// with its conflict rule; the host stores every part and answers the last one of a source
-    /// with its result, which confirms the source (within two minutes, as an upload waits).
+    /// with its result, which confirms the source's parts (within two minutes, as an upload waits).
     /// </summary>
     internal static async Task SendPartsAsync(DataSocketClient client, DistributionJob job, IReadOnlyList<DistributionPart> parts, Action<DistributionPart> sent, CancellationToken ct)
     {
@@ -64,10 +65,13 @@ internal sealed class BrokerDistributionTransport(ViewerCredentialStore credenti
                 var completion = pending[transferId] = new(TaskCreationOptions.RunContinuationsAsynchronously);
                 foreach (var part in source)
                 {
-                    await using (var stream = new FileStream(part.File, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true))
-                        await client.SendStreamAsync(stream, new FileTransferMetadata(part.Name, part.Length, job.Destination, part.Archive, part.Root,
+                    await using var stream = new FileStream(part.File, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
+                    // A staged part that changed since it was hashed is not sent.
+                    if (!Convert.ToHexString(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false)).Equals(part.Hash, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("Staged part changed.");
+                    stream.Position = 0;
+                    await client.SendStreamAsync(stream, new FileTransferMetadata(part.Name, part.Length, job.Destination, part.Archive, part.Root,
                             part.OriginalLength, part.BatchId, part.Index, part.Count, job.Conflict), transferId, null, ct).ConfigureAwait(false);
-                    if (part.Index < part.Count - 1) sent(part);
                 }
                 // A data channel that ends first leaves no result to wait for.
                 if (await Task.WhenAny(completion.Task, receive).WaitAsync(TimeSpan.FromMinutes(2), ct).ConfigureAwait(false) != completion.Task)
@@ -77,7 +81,7 @@ internal sealed class BrokerDistributionTransport(ViewerCredentialStore credenti
                 }
                 var result = await completion.Task.ConfigureAwait(false);
                 if (!result.Success) throw new IOException(result.Error);
-                sent(source.Last());
+                foreach (var part in source) sent(part);
             }
         }
         finally
