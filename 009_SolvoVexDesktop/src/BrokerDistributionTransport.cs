@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Security.Authentication;
-using System.Security.Cryptography;
 using System.Text.Json;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
@@ -66,10 +65,6 @@ internal sealed class BrokerDistributionTransport(ViewerCredentialStore credenti
                 foreach (var part in source)
                 {
                     await using var stream = new FileStream(part.File, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, useAsync: true);
-                    // A staged part that changed since it was hashed is not sent.
-                    if (!Convert.ToHexString(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false)).Equals(part.Hash, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException("Staged part changed.");
-                    stream.Position = 0;
                     await client.SendStreamAsync(stream, new FileTransferMetadata(part.Name, part.Length, job.Destination, part.Archive, part.Root,
                             part.OriginalLength, part.BatchId, part.Index, part.Count, job.Conflict), transferId, null, ct).ConfigureAwait(false);
                 }
