@@ -340,6 +340,35 @@ public sealed partial class Form1 : Form
     // The distribution runner, made on first use; its deliveries go through each target's broker.
     private DistributionService? _distribution;
     internal DistributionService Distribution => _distribution ??= new(new BrokerDistributionTransport(_viewerCredentialStore, _allowUntrustedLanCertificate));
+    private ExtendedWindow? _extendedWindow;
+
+    /// <summary>
+    /// The extended window (tunnel, jobs and runs, runtime diagnostics): one at a time, shown again
+    /// when already open.
+    /// </summary>
+    private void OpenExtended()
+    {
+        if (_applicationClosing) return;
+        if (_extendedWindow is { } open) { open.Activate(); return; }
+        var window = new ExtendedWindow(this, Distribution);
+        _extendedWindow = window;
+        window.Closed += (_, _) => { if (ReferenceEquals(_extendedWindow, window)) _extendedWindow = null; };
+        window.Show();
+    }
+
+    /// <summary>
+    /// The runtime diagnostics the extended window shows and exports: this process's recent log,
+    /// and a split viewer's host process's after it.
+    /// </summary>
+    internal async Task<string> ExportRuntimeDiagnosticsAsync(CancellationToken ct)
+    {
+        var local = ClientDiagnostics.CompactExport();
+        if (!_isSplitViewer) return local;
+        var host = await HostProcessChannel.CallAsync(false,
+            new HostProcessRequest(HostProcessCommand.Diagnostics, _screenPicker.SelectedIndex, _qualityPicker.SelectedIndex),
+            ct, 30000);
+        return local + Environment.NewLine + host.Diagnostics;
+    }
 
     private void DistributionChanged()
     {
