@@ -356,6 +356,32 @@ public sealed partial class Form1 : Form
         window.Show();
     }
 
+    /// <summary>The broker the extended window's targets and account directory use: this client's.</summary>
+    internal string ExtendedBroker => _brokerUrl;
+
+    /// <summary>The saved connections as distribution targets on this client's broker.</summary>
+    internal IEnumerable<DistributionTarget> ExtendedSavedTargets() =>
+        _viewerConnectionProfileStore.List().Select(profile => new DistributionTarget
+        {
+            Name = profile.Name,
+            Target = profile.Target,
+            Broker = _brokerUrl,
+        });
+
+    /// <summary>The tunnel target the extended window starts with: the ID in the viewer field.</summary>
+    internal string CreateExtendedTarget() => _operatorCode.Text;
+
+    /// <summary>A tunnel from the extended window: the viewer's tunnel start with its target and ports.</summary>
+    internal Task StartExtendedTunnel(string target, int localPort, int remotePort)
+    {
+        _operatorCode.Text = target;
+        _tunnelLocalPort.Value = localPort;
+        _tunnelRemotePort.Value = remotePort;
+        return StartOperatorAsync(true);
+    }
+
+    internal Task StopExtendedTunnel() => RequestOperatorStopAsync();
+
     /// <summary>
     /// The runtime diagnostics the extended window shows and exports: this process's recent log,
     /// and a split viewer's host process's after it.
