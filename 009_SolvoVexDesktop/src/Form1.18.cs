@@ -71,6 +71,16 @@ public sealed partial class Form1 : Form
         }
     }
 
+    /// <summary>The company directory learns the changed settings (SyncCompanyHostAsync's job); false means another pass is needed.</summary>
+    private Task<bool> SynchronizeDirectorySettingsAsync() => SyncCompanyHostAsync(CancellationToken.None);
+
+    /// <summary>
+    /// Writes the client settings. The file is rewritten whole, so no field of an older version (a
+    /// legacy secret among them) survives a save; clearLegacySecrets names the callers that count
+    /// on it.
+    /// </summary>
+    private void SaveClientSettings(bool clearLegacySecrets) => _clientSettings.Save();
+
     private async Task<bool> SyncCompanyHostAsync(CancellationToken ct)
     {
         if (_unattendedProfileError is not null || _unattendedProfile.FixedHostLocator is null)
