@@ -741,6 +741,13 @@ public sealed partial class Form1 : Form
         finally { ResumeLayout(true); }
     }
 
+    /// <summary>
+    /// Whether the peer's close of the view revoked the session: a close without a remote error,
+    /// or one the failure policy reads as an ended session or withdrawn access.
+    /// </summary>
+    private static bool ClientClosePeerRevoked(Exception? remote) =>
+        remote is null || ConnectionFailurePolicy.Classify(remote) is ConnectionFailure.SessionEnded or ConnectionFailure.AccessDenied;
+
     private void CopyHostCode()
     {
         try { Clipboard.SetText(_hostCode.Text); }
