@@ -356,6 +356,37 @@ public sealed partial class Form1 : Form
         window.Show();
     }
 
+    /// <summary>
+    /// The remote displays as a menu at the pointer; choosing one asks the host to switch, with
+    /// the input sent so far as its fence (input is held back while the switch is pending).
+    /// </summary>
+    private void ShowRemoteDisplays()
+    {
+        if (_displaySelection is not { Pending: false } selection || selection.Displays.Length < 2) return;
+        var menu = new ContextMenuStrip();
+        foreach (var display in selection.Displays)
+        {
+            var item = new ToolStripMenuItem($"{display.Index + 1}: {display.Width} × {display.Height}")
+            {
+                Checked = display.Index == selection.Selection,
+            };
+            item.Click += async (_, _) =>
+            {
+                var transmitter = _inputTransmitter;
+                var fence = transmitter?.PauseForDisplaySwitch() ?? 0;
+                try { await selection.SelectAsync(display.Index, fence); }
+                catch (Exception exception) when (exception is InvalidOperationException or IOException or OperationCanceledException)
+                {
+                    ClientDiagnostics.Warning("viewer", "display_switch_failed", ("type", exception.GetType().Name));
+                }
+                finally { transmitter?.ResumeAfterDisplaySwitch(); }
+            };
+            menu.Items.Add(item);
+        }
+        menu.Closed += (_, _) => BeginInvoke(menu.Dispose);
+        menu.Show(Cursor.Position);
+    }
+
     /// <summary>The broker the extended window's targets and account directory use: this client's.</summary>
     internal string ExtendedBroker => _brokerUrl;
 
