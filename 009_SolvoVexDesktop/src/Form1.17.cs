@@ -524,7 +524,7 @@ public sealed partial class Form1 : Form
                                 if (comparison is not null && IsHandleCreated && !IsDisposed)
                                     BeginInvoke(() =>
                                     {
-                                        _operatorStatus.Text = comparison.UserStatus;
+                                        _operatorStatus.Text = comparison.ToDisplayText();
                                     });
                             }
                             catch (Exception exception)

@@ -78,3 +78,47 @@ internal sealed class VideoEvaluationProcessSampler
         return (seconds, cpu, Math.Max(0L, process.WorkingSet64));
     }
 }
+
+/// <summary>
+/// Keeps each role's last evaluation measurement per mode as JSON in the diagnostics folder
+/// (video-evaluation/ROLE-MODE.json); once both a JRS4 and a JRS5 measurement of the role are
+/// there, saving one also writes and returns their comparison (ROLE-comparison.json).
+/// </summary>
+internal static class VideoEvaluationLog
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+
+    internal static VideoEvaluationComparison? Save(string role, VideoEvaluationMode mode, EvaluationMetricSnapshot metrics,
+        VideoEvaluationProcessSampler sampler, int width, int height, string transport, bool comparable)
+    {
+        var (seconds, cpu, workingSet) = sampler.Snapshot();
+        var measurement = new VideoEvaluationMeasurement(1, role, mode.ToString(), DateTimeOffset.UtcNow, seconds,
+            metrics.FramesPerSecond, metrics.MegabitsPerSecond, metrics.StageP95Milliseconds, cpu, workingSet,
+            width, height, transport, comparable, metrics.Traffic);
+        var folder = Path.Combine(ClientDiagnostics.FolderPath, "video-evaluation");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, $"{role}-{mode}.json"), JsonSerializer.Serialize(measurement, Json));
+        var jrs4 = Read(folder, role, VideoEvaluationMode.Jrs4);
+        var jrs5 = Read(folder, role, VideoEvaluationMode.Jrs5);
+        if (jrs4 is not { Comparable: true } || jrs5 is not { Comparable: true }) return null;
+        var comparison = new VideoEvaluationComparison(1, role, DateTimeOffset.UtcNow, jrs4, jrs5,
+            -Reduction(jrs4.FramesPerSecond, jrs5.FramesPerSecond),
+            Reduction(jrs4.MegabitsPerSecond, jrs5.MegabitsPerSecond),
+            Reduction(jrs4.StageP95Milliseconds, jrs5.StageP95Milliseconds),
+            Reduction(jrs4.ProcessCpuPercent, jrs5.ProcessCpuPercent),
+            Reduction(jrs4.WorkingSetBytes, jrs5.WorkingSetBytes),
+            jrs4.Width == jrs5.Width && jrs4.Height == jrs5.Height,
+            string.Equals(jrs4.Transport, jrs5.Transport, StringComparison.Ordinal));
+        File.WriteAllText(Path.Combine(folder, $"{role}-comparison.json"), JsonSerializer.Serialize(comparison, Json));
+        return comparison;
+    }
+
+    private static VideoEvaluationMeasurement? Read(string folder, string role, VideoEvaluationMode mode)
+    {
+        var path = Path.Combine(folder, $"{role}-{mode}.json");
+        return File.Exists(path) ? JsonSerializer.Deserialize<VideoEvaluationMeasurement>(File.ReadAllText(path), Json) : null;
+    }
+
+    /// <summary>How much lower the JRS5 value is than the JRS4 one, in percent of JRS4 (0 when JRS4 is 0).</summary>
+    private static double Reduction(double jrs4, double jrs5) => jrs4 == 0 ? 0 : (jrs4 - jrs5) / jrs4 * 100;
+}
