@@ -367,62 +367,9 @@ public sealed partial class Form1 : WinForms.Form
                         .DistinctBy(endpoint => endpoint.AbsoluteUri)
                         .Take(8)
                         .ToArray()
-                        .Select(endpoint => (Func<CancellationToken, Task<IDesktopWebSocketTransport?>>)(async candidateCancellation =>
-                        {
-                            var challenge = Convert.FromBase64String(direct.CertificateChallenge);
-                            var transport = new DesktopWebSocketTransport(_allowUntrustedLanCertificate);
-                            try
-                            {
-                                await transport.ConnectAsync(
-                                    ToDirectWebSocketUri(endpoint, sessionId, channel),
-                                    direct.PublicKeySha384,
-                                    direct.CertificateChallenge,
-                                    candidateCancellation,
-                                    (action, pair, nonce) =>
-                                    {
-                                        // The signed transcript binds the fixed context label, the
-                                        // key hash, the challenge, the pair, the session id and
-                                        // the action. A signature therefore only matches this
-                                        // exact session, channel pairing and action.
-                                        var transcript = DirectAuthority.CreateTranscript(
-                                            "link2view-direct-channel-v2",
-                                            direct.PublicKeySha384,
-                                            challenge,
-                                            pair,
-                                            sessionId,
-                                            action);
-                                        var signature = DirectAuthority.SignTranscript(direct.PrivateKeyPkcs8, transcript);
-                                        // The connector role sends the full typed request. Any
-                                        // other role answers with just the signature and nonce.
-                                        var message = direct.DirectRole == DirectChannelRole.Connector
-                                            ? new DirectChannelSignatureRequest
-                                            {
-                                                SessionId = sessionId,
-                                                Role = direct.DirectRole.Value,
-                                                Channel = channel,
-                                                Action = action,
-                                                Nonce = nonce,
-                                                Signature = signature,
-                                            }
-                                            : (object)new { signature, nonce };
-                                        return Task.FromResult(JsonSerializer.Serialize(message));
-                                    }).ConfigureAwait(false);
-                                return transport;
-                            }
-                            catch (Exception exception) when (exception is InvalidOperationException
-                                or IOException
-                                or System.Net.WebSockets.WebSocketException
-                                or OperationCanceledException
-                                or TimeoutException
-                                or System.Security.Cryptography.CryptographicException)
-                            {
-                                // The listed failures reject only this candidate. Its transport is
-                                // disposed and null lets the race continue with the others.
-                                await transport.DisposeAsync();
-                                ClientDiagnostics.Warning("hybrid_transport", "direct_candidate_rejected", ("channel", channel));
-                                return null;
-                            }
-                        })),
+                        // Each candidate is the product's direct channel (DirectClientTransport: the host
+                        // certificate's fingerprint, then the session token), as Form1.14's factory makes it.
+                        .Select(new DirectWebSocketTransportFactory(direct, sessionId, channel).Create),
                     cancellationToken)
                 .ConfigureAwait(false);
             if (connected is not null)
