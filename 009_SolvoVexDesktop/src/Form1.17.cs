@@ -368,35 +368,50 @@ public sealed partial class Form1 : Form
                             var nextWanViewerDiagnosticAt = Environment.TickCount64 + 5000;
                             try
                             {
+                                // Each packet goes through Form1.Session's receive scope, which
+                                // decodes it and presents screens, video, display and secure-
+                                // attention packets on the UI thread.
+                                var receiver = new ViewReceiveScope
+                                {
+                                    servicePaint = servicePaint, sasViewer = sasViewer!, protocol = protocol,
+                                    providerLatencyDiagnostics = providerLatencyDiagnostics,
+                                    viewerLatencyDiagnostics = viewerLatencyDiagnostics,
+                                    firstFrameTimeout = firstFrameTimeout,
+                                    nextWanViewerDiagnosticAt = nextWanViewerDiagnosticAt,
+                                    channels = new ViewChannelScope
+                                    {
+                                        dataController = dataController!, transmitter = transmitter!,
+                                        liveScreenSettings = liveScreenSettings!, displays = displays!,
+                                        royaltyFreeVideo = royaltyFreeVideo!,
+                                        transport = new ViewTransportScope
+                                        {
+                                            managedWan = managedWan, socket = viewer, webRtc = webRtc,
+                                            start = new ViewStartScope
+                                            {
+                                                form = this, generation = generation, ct = ct,
+                                                capabilities = capabilities, serviceSession = serviceSession,
+                                                secureDesktopBridge = secureDesktopBridge, jrs5Video = jrs5Video
+                                            }
+                                        }
+                                    }
+                                };
                                 await viewer.ReceiveFramesAsync(async frame =>
                                 {
-                                    // This is evaluated before ProcessAsync, so the metrics side
-                                    // channel is read only for frames whose second byte carries
-                                    // the product-media marker and that the protocol already owned
-                                    // when they arrived.
-                                    var recognizedProductMedia = frame.Length >= 2 && frame.Span[1] == 0x05
-                                        && protocol.ShouldOwnProductMedia();
-                                    await protocol.ProcessAsync(frame).ConfigureAwait(false);
-                                    if (protocol.ShouldOwnProductMedia())
+                                    await receiver.ReceiveAsync(frame).ConfigureAwait(false);
+                                    var t = Stopwatch.GetTimestamp();
+                                    // The last-frame timestamp is read by the display selection.
+                                    Interlocked.Exchange(ref _lastRemoteFrameTicks, t);
+                                    // When display lifecycle capture is on, it claims the first
+                                    // frame. firstFrameReceived is then already true, so the block
+                                    // below, with its service first-frame report, is skipped for
+                                    // that frame.
+                                    if (displays?.LifecycleCapture == true && !firstFrameReceived)
+                                    { firstFrameReceived = true; displays.OnFirstFrame(); }
+                                    if (!firstFrameReceived)
                                     {
-                                        if (recognizedProductMedia) ProcessVideoMetricsSideChannel(frame);
-                                        var t = Stopwatch.GetTimestamp();
-                                        // The last-frame timestamp is read by the display
-                                        // selection.
-                                        Interlocked.Exchange(ref _lastRemoteFrameTicks, t);
-                                        // When display lifecycle capture is on, it claims the
-                                        // first frame. firstFrameReceived is then already true, so
-                                        // the block below, with its service first-frame report, is
-                                        // skipped for that frame.
-                                        if (displays?.LifecycleCapture == true && !firstFrameReceived)
-                                        { firstFrameReceived = true; displays.OnFirstFrame(); }
-                                        if (!firstFrameReceived)
-                                        {
-                                            firstFrameReceived = true;
-                                            servicePaint?.ReportFirstFrame();
-                                            Interlocked.Exchange(ref _copyAvailabilityReported, 0);
-                                        }
-                                        using var diagnosticId = ViewerLatencyDiagnostics.OpenId(frame);
+                                        firstFrameReceived = true;
+                                        servicePaint?.ReportFirstFrame();
+                                        Interlocked.Exchange(ref _copyAvailabilityReported, 0);
                                     }
                                 }, servicePaint?.Token ?? firstFrameTimeout.Token);
                                 // An authenticated close by the peer without a handoff request

@@ -337,6 +337,77 @@ public sealed partial class Form1 : Form
 
     private bool IsCurrentHostWorkflow(long generation, CancellationToken ct) => !ct.IsCancellationRequested && generation == Volatile.Read(ref _hostWorkflowGeneration);
 
+    /// <summary>
+    /// An unattended request for files alone or for a tunnel alone (an AuxiliaryConnection: a
+    /// distribution delivery or an automatic tunnel) is served beside the main session: approved
+    /// only when its password checks out, then run in the background under _auxiliaryHosts, which
+    /// the data stop button ends. Any other request is left to the main path (false).
+    /// </summary>
+    private async Task<bool> TryStartAuxiliaryHostAsync(RemoteRequestInfo request, BrokerApiClient broker, LeaseCredentials lease, long generation, CancellationToken ct)
+    {
+        var capabilities = request.RequestedCapabilities;
+        if (request.UnattendedAuthentication is null || capabilities is not (RemoteCapability.File or RemoteCapability.TcpTunnel))
+            return false;
+        var approve = AuthenticateUnattendedRequest(request);
+        var authentication = approve ? CreateHostHandshake(request) : null;
+        var decision = await broker.DecideAsync(lease, request.RequestId, approve, capabilities, ct);
+        _seenRequests.Add(request.RequestId);
+        if (decision.SessionId is not { } sessionId) return true;
+        if (!IsCurrentHostWorkflow(generation, ct))
+        {
+            await StopLateSessionAsync(broker, lease, sessionId);
+            return true;
+        }
+        var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _auxiliaryHosts[sessionId] = lifetime;
+        await InvokeOnUiAsync(() =>
+        {
+            _dataStop.Enabled = _dataStop.Visible = true;
+            return Task.CompletedTask;
+        });
+        _auxiliaryTasks[sessionId] = Task.Run(() => RunAuxiliaryHostAsync(broker, lease, sessionId, decision.Capabilities, authentication, lifetime));
+        return true;
+    }
+
+    /// <summary>
+    /// One auxiliary session over its own managed channel: a tunnel whose ports the password
+    /// already authorised, or a data session that stores and lists files as the main one does.
+    /// </summary>
+    private async Task RunAuxiliaryHostAsync(BrokerApiClient broker, LeaseCredentials lease, string sessionId,
+        RemoteCapability capabilities, ManagedTransportAuthenticationContext? authentication, CancellationTokenSource lifetime)
+    {
+        ManagedWanSession? transport = null;
+        try
+        {
+            transport = await ManagedWanSessionFactory.ConnectHostAsync(broker, lease, sessionId, capabilities, lifetime.Token,
+                _managedTransportMode, _allowUntrustedLanCertificate, authentication).ConfigureAwait(false)
+                ?? throw new IOException(UiLanguage.Text("extended.hostUnavailable"));
+            if (capabilities == RemoteCapability.TcpTunnel)
+                await new TcpTunnelSession(transport.DataTransport, true, (_, token) => Task.FromResult(!token.IsCancellationRequested))
+                    .RunAsync(null, 0, null, lifetime.Token).ConfigureAwait(false);
+            else
+            {
+                await using var controller = new DataSessionController(new BackgroundDataPanel(),
+                    new DataSocketClient(transport.DataTransport), transferSpaceCheck: _hostTransferSpaceCheck);
+                await controller.ConnectAsync(ToWebSocketUri("ws/data/host/" + sessionId), lease, capabilities, lifetime.Token).ConfigureAwait(false);
+                await controller.WaitAsync(lifetime.Token).ConfigureAwait(false);
+            }
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            ClientDiagnostics.Exception("host", "auxiliary_failed", exception);
+        }
+        finally
+        {
+            _auxiliaryHosts.TryRemove(sessionId, out _);
+            lifetime.Dispose();
+            if (transport is not null) try { await transport.DisposeAsync().ConfigureAwait(false); } catch { }
+            await StopLateSessionAsync(broker, lease, sessionId).ConfigureAwait(false);
+            _auxiliaryTasks.TryRemove(sessionId, out _);
+        }
+    }
+
     private bool AuthenticateUnattendedRequest(RemoteRequestInfo request) =>
         AuthenticateUnattendedRequest(request, out _);
 

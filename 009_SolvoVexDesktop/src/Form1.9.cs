@@ -406,6 +406,39 @@ public sealed partial class Form1 : Form
         }
     }
 
+    /// <summary>
+    /// The tunnel saved as automatic for the target (extended window) runs beside a first viewer
+    /// session, over its own AuxiliaryConnection with the viewer's unattended credential, until
+    /// the viewer ends; AutomaticTunnelStatus shows it. Without a credential or such a preference
+    /// nothing runs, and a failure ends only the tunnel.
+    /// </summary>
+    private async Task RunAutomaticTunnelAsync(SavedViewerCredential? credential, string target, CancellationToken ct)
+    {
+        if (credential is null || Distribution.TunnelFor(target) is not { Automatic: true } tunnel) return;
+        var status = "";
+        _autoTunnelStatus = () => status;
+        try
+        {
+            await using var connection = await AuxiliaryConnection.ConnectAsync(
+                _brokerUrl, _allowUntrustedLanCertificate, credential, RemoteCapability.TcpTunnel, ct).ConfigureAwait(false);
+            var listener = new TcpListener(IPAddress.Loopback, tunnel.LocalPort);
+            listener.Start();
+            try
+            {
+                await new TcpTunnelSession(connection.Transport.DataTransport).RunAsync(listener, tunnel.RemotePort,
+                    () => status = UiLanguage.Text("tunnel.connected", tunnel.LocalPort, tunnel.RemotePort), ct).ConfigureAwait(false);
+            }
+            finally { listener.Stop(); }
+            status = "";
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { status = ""; }
+        catch (Exception exception)
+        {
+            ClientDiagnostics.Exception("tunnel", "automatic_failed", exception);
+            status = UiLanguage.Text("tunnel.transportFailed");
+        }
+    }
+
     private async Task RunHostTunnelAsync(
         BrokerApiClient broker, LeaseCredentials lease, string sessionId, bool unattended, long generation, CancellationToken ct,
         ManagedTransportAuthenticationContext? authentication = null)
