@@ -2,7 +2,7 @@ namespace SolvoVex.Desktop;
 
 /// <summary>
 /// The signed-in host's way to a bridge: through the pre-logon service of this installation
-/// (DotNetPrelogonClient's checked pipe), so it comes into the build with DotNetPrelogonProvisioning.cs.
+/// (DotNetPrelogonClient's checked pipe).
 /// </summary>
 internal sealed partial class DotNetDesktopBridgeClient
 {

@@ -115,6 +115,10 @@ public sealed partial class Form1 : Form
 				var queued = await queue.ReadAsync(linked.Token).ConfigureAwait(false);
 				using var frame = queued.Frame;
 				if (queued.RequiresKeyFrame || Interlocked.Exchange(ref control.ForceJrs4Recovery, 0) != 0) pipeline.ForceKeyFrame();
+				// A bridge frame is retained at the agent (behind a presentation fence for a new
+				// desktop surface) before it is encoded, as the pre-logon host does.
+				if (bridge is not null && !await bridge.PrepareAsync(frame, control.SendFrameAsync, linked.Token).ConfigureAwait(false))
+					continue;
 				if (video is not null)
 					await video.SendFrameAsync(HostBgra(frame.Bitmap), new VideoDimensions(frame.Bitmap.Width, frame.Bitmap.Height), null, linked.Token).ConfigureAwait(false);
 				if (video is null || video.ShouldSendJrs4Visuals)
@@ -124,6 +128,9 @@ public sealed partial class Form1 : Form
 					metrics.RecordEncode(encodeStarted);
 					foreach (var packet in packets)
 					{
+						// Non-delta packets are reported to the bridge with their sequence.
+						if (bridge is not null && packet.Kind != ScreenPacketKind.Delta)
+							await bridge.EmittedAsync(frame, packet.Sequence, linked.Token).ConfigureAwait(false);
 						var bytes = packet.Encode();
 						var sendStarted = Stopwatch.GetTimestamp();
 						await socket.SendFrameAsync(bytes, linked.Token).ConfigureAwait(false);
