@@ -376,7 +376,11 @@ public sealed partial class Form1 : Form
     private async Task StartOperatorAsync(bool nameOnly)
     {
         if (_operatorCancellation is not null) return;
-        if (!HostLocator.TryNormalize(_operatorCode.Text, out var locator))
+        // A typed IPv4 endpoint (viewer only) is discovered first: the product's direct service,
+        // or a standard remote-screen server for the compatible viewer.
+        Uri? directIp = null;
+        if (!HostLocator.TryNormalize(_operatorCode.Text, out var locator)
+            && (nameOnly || !ViewerConnectionTarget.TryParseDirectIpEndpoint(_operatorCode.Text, out directIp)))
         {
             _operatorStatus.Text = UiLanguage.Text("savedConnections.invalidTarget");
             return;
@@ -406,6 +410,26 @@ public sealed partial class Form1 : Form
         ManagedOperatorHandshake? handshake = null;
         try
         {
+            string? discoveryProof = null;
+            _operatorDirectEndpointOverride = null;
+            _operatorDiscoveredFingerprint = null;
+            if (directIp is not null)
+            {
+                var discovered = await CompatibleIpDiscovery.ResolveAsync(directIp, ct).ConfigureAwait(false);
+                if (!discovered.IsSolvoVex)
+                {
+                    _operatorWorkflow = RunCompatibleViewerAsync(discovered.Endpoint, generation, ct);
+                    await _operatorWorkflow;
+                    return;
+                }
+                // The session then runs over this endpoint only, to the certificate discovery saw,
+                // and the proof lets the host's listener recognise the request.
+                if (!HostLocator.TryNormalize(discovered.Discovery!.HostLocator, out locator))
+                    throw new InvalidDataException(UiLanguage.Text("extended.requiresHost"));
+                discoveryProof = discovered.Discovery.Proof;
+                _operatorDirectEndpointOverride = discovered.Endpoint;
+                _operatorDiscoveredFingerprint = discovered.Fingerprint;
+            }
             var capabilities = nameOnly ? RemoteCapability.TcpTunnel
                 : RemoteCapability.View | RemoteCapability.Control | RemoteCapability.Clipboard | RemoteCapability.File;
             SavedViewerCredential? saved = null;
@@ -431,7 +455,7 @@ public sealed partial class Form1 : Form
                 Interlocked.Exchange(ref _viewerRecovery,
                     new ViewerRecoveryCredential(locator, saved.HostKeyFingerprint, capabilities, saved.Password))?.Dispose();
             }
-            var created = await broker.CreateOperatorRequestAsync(locator, CreateFingerprint(), capabilities, null!, envelope, ct,
+            var created = await broker.CreateOperatorRequestAsync(locator, CreateFingerprint(), capabilities, discoveryProof!, envelope, ct,
                 !nameOnly && !serviceChallenge, !nameOnly && capabilities.HasFlag(RemoteCapability.SecureAttention),
                 !nameOnly && !serviceChallenge && NativeVideoRuntimeGate.Evaluate().UsesBuiltInJrs5,
                 !nameOnly && !serviceChallenge, false, !nameOnly && !serviceChallenge, false).ConfigureAwait(false);
@@ -452,6 +476,77 @@ public sealed partial class Form1 : Form
             if (IsCurrentOperatorWorkflow(generation, ct)) await FinishTunnel(DescribeConnectionError(exception));
         }
         finally { handshake?.Dispose(); }
+    }
+
+    /// <summary>
+    /// A standard remote-screen (RFB) server at a typed IP endpoint: the compatible viewer, after
+    /// the user confirms an unencrypted session and gives the server's credentials
+    /// (CompatibleCredentialDialog), until the window or the session ends.
+    /// </summary>
+    private async Task RunCompatibleViewerAsync(Uri endpoint, long generation, CancellationToken ct)
+    {
+        string? failure = null;
+        try
+        {
+            var performance = new CompatiblePerformance();
+            var tcp = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
+            await tcp.ConnectAsync(IPAddress.Parse(endpoint.Host), endpoint.Port, ct);
+            CompatibleRemoteClient client;
+            try
+            {
+                client = await CompatibleRemoteClient.ConnectAsync(tcp.GetStream(), endpoint.Host, true,
+                    (userName, confirmOnly, token) => InvokeOnUiResult(() =>
+                    {
+                        using var dialog = new CompatibleCredentialDialog(userName, confirmOnly, confirmOnly);
+                        return !token.IsCancellationRequested && dialog.ShowDialog(this) == DialogResult.OK
+                            ? confirmOnly ? new CompatibleCredentials("", "") : dialog.Credentials : null;
+                    }), performance, ct);
+            }
+            catch { tcp.Dispose(); throw; }
+            _compatibleClient = client;
+            if (!IsCurrentOperatorWorkflow(generation, ct)) return;
+            await InvokeOnUiAsync(() =>
+            {
+                var created = new CompatibleViewerWindow(() => _ = RequestOperatorStopAsync(), performance);
+                _compatibleWindow = created;
+                created.Show(this);
+                created.Connected(client.Encrypted, client.UnencryptedLan);
+                created.AttachTools(client);
+                _operatorStatus.Text = UiLanguage.Text(client.StatusTextKey);
+                return Task.CompletedTask;
+            });
+            var window = _compatibleWindow!;
+            var input = window.SendInputAsync(client, ct);
+            await client.RunAsync(snapshot =>
+            {
+                var bitmap = new Bitmap(snapshot.Width, snapshot.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+                var data = bitmap.LockBits(new Rectangle(0, 0, snapshot.Width, snapshot.Height),
+                    System.Drawing.Imaging.ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                System.Runtime.InteropServices.Marshal.Copy(snapshot.Pixels, 0, data.Scan0, snapshot.Pixels.Length);
+                bitmap.UnlockBits(data);
+                InvokeOnUi(() => { if (window.IsDisposed) bitmap.Dispose(); else window.Present(bitmap); });
+            }, ct);
+            await input;
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            ClientDiagnostics.Exception("compatible", "session_failed", exception);
+            failure = exception is CompatibleAuthenticationException ? exception.Message : DescribeConnectionError(exception);
+        }
+        if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishTunnel(failure));
+    }
+
+    /// <summary>Runs the function on the UI thread and completes with its result.</summary>
+    private Task<T> InvokeOnUiResult<T>(Func<T> function)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        InvokeOnUi(() =>
+        {
+            try { done.TrySetResult(function()); }
+            catch (Exception exception) { done.TrySetException(exception); }
+        });
+        return done.Task;
     }
 
     /// <summary>A fingerprint of this viewer (machine and user) the host is shown with the request.</summary>
