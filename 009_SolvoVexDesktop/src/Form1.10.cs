@@ -526,7 +526,8 @@ public sealed partial class Form1 : Form
             SizeMode = PictureBoxSizeMode.CenterImage,
             BackColor = System.Drawing.Color.Black,
             TabStop = true,
-            Image = _viewer.Image
+            Image = _viewer.Image,
+            CanControlPointer = () => _inputTransmitter is not null
         };
         // Registering the viewport lets viewer transitions swap its image together with the main
         // viewer.

@@ -285,7 +285,7 @@ public sealed partial class Form1 : Form
         _mediaSettings = new SolvoVexIconButton("\uE713") { Name = "MainSettingsButton" };
         _operatorStatus = new Label { AutoSize = true, Text = SolvoVex.Localization.UiLanguage.Text("desktop.operatorReady") };
         _performanceStatus = new Label { AutoSize = true, Text = "" };
-        _viewer = new FocusablePictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.CenterImage, BackColor = Color.Black, TabStop = true };
+        _viewer = new FocusablePictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.CenterImage, BackColor = Color.Black, TabStop = true, CanControlPointer = () => _inputTransmitter is not null };
         _trayIcon = new NotifyIcon { Text = "Link2View" };
         _mainToolTip = new ToolTip { ShowAlways = true };
         _chooseMediaLocation = ShowMediaLocationDialog;
