@@ -108,12 +108,29 @@ public sealed partial class Form1 : Form
 		var feedback = EndCaptureOnFeedbackExitAsync(socket.ReceiveFramesAsync(packet => control.HandleViewControlAsync(packet), linked.Token), linked);
 		var notifications = sas?.SendNotificationsAsync(control.SendFrameAsync, linked.Token) ?? Task.CompletedTask;
 		long sequence = 0, shown = Stopwatch.GetTimestamp();
+		// The viewer's screen settings (JRQ1): the current ones are answered once as request 0,
+		// each newer request with the quality and height it applies from the next frame on.
+		uint? answered = null;
+		var maximumHeight = 0;
 		try
 		{
 			while (!linked.IsCancellationRequested)
 			{
 				var queued = await queue.ReadAsync(linked.Token).ConfigureAwait(false);
-				using var frame = queued.Frame;
+				using var captured = queued.Frame;
+				// A requested screenshot or a running recording takes the host's own frame.
+				mediaCapture.OfferFrame(captured.Bitmap);
+				if (screenSettings && Volatile.Read(ref control.RequestedSettings) is { } requested && requested.Request != answered)
+				{
+					answered = requested.Request;
+					pipeline.QualityMode = requested.Quality;
+					maximumHeight = requested.MaximumHeight;
+					pipeline.ForceKeyFrame();
+					await control.SendFrameAsync(new ScreenSettingsPacket(2, requested.Request, requested.Quality, requested.MaximumHeight).Encode(),
+						linked.Token).ConfigureAwait(false);
+				}
+				using var scaled = HostScreenScaling.Resize(captured, maximumHeight);
+				var frame = scaled ?? captured;
 				if (queued.RequiresKeyFrame || Interlocked.Exchange(ref control.ForceJrs4Recovery, 0) != 0) pipeline.ForceKeyFrame();
 				// A bridge frame is retained at the agent (behind a presentation fence for a new
 				// desktop surface) before it is encoded, as the pre-logon host does.
