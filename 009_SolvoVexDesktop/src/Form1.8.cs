@@ -182,6 +182,27 @@ public sealed partial class Form1 : Form
     internal void InitializeSplitViewer()
     {
         _isSplitViewer = true;
+        ServeViewerProcess();
+        _splitViewerLifetimeTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        // While the WPF window is open this polls the host, at most once per second. Otherwise it
+        // exits once nothing keeps the viewer alive.
+        _splitViewerLifetimeTimer.Tick += async (_, _) =>
+        {
+            if (_applicationClosing) return;
+            if (_wpfWindow is not null)
+                RefreshRemoteHost();
+            else if (CanExitSplitViewer())
+                await ExitWpfAsync();
+        };
+        _splitViewerLifetimeTimer.Start();
+    }
+
+    /// <summary>
+    /// The viewer's end of the channel, in a split viewer and in a viewer without a host process
+    /// (the migration helper asks every viewer it finds running).
+    /// </summary>
+    internal void ServeViewerProcess()
+    {
         _ = Handle;
         _viewerProcessServer = HostProcessChannel.ServeAsync(viewer: true, (request, ct) =>
             OnProcessThreadAsync(() =>
@@ -204,18 +225,6 @@ public sealed partial class Form1 : Form
                 !_migrationExitPrepared) return;
             BeginInvoke(async () => await ExitWpfAsync());
         });
-        _splitViewerLifetimeTimer = new System.Windows.Forms.Timer { Interval = 1000 };
-        // While the WPF window is open this polls the host, at most once per second. Otherwise it
-        // exits once nothing keeps the viewer alive.
-        _splitViewerLifetimeTimer.Tick += async (_, _) =>
-        {
-            if (_applicationClosing) return;
-            if (_wpfWindow is not null)
-                RefreshRemoteHost();
-            else if (CanExitSplitViewer())
-                await ExitWpfAsync();
-        };
-        _splitViewerLifetimeTimer.Start();
     }
 
     private bool CanExitSplitViewer()

@@ -15,9 +15,27 @@ internal sealed partial class ProfileProcessOwner
     /// read, or whose process started at another time (a reused PID), is busy with nothing known
     /// about it, so it never counts as this same image.
     /// </summary>
-    internal static Owner Inspect(string root, bool host)
+    internal static Owner Inspect(string root, bool host) => InspectPath(LockPath(root, host));
+
+    /// <summary>Who holds the session's host lock (HostInstanceLease), read as a role's lease is.</summary>
+    internal static Owner InspectHostSession(string root) => InspectPath(HostSessionPath(root));
+
+    /// <summary>The session's host lock, written with the same owner record as a role's lease.</summary>
+    internal static ProfileProcessOwner? TryAcquireHostSession(string root)
     {
-        var path = LockPath(root, host);
+        if (!InterprocessFileLock.TryAcquire(HostSessionPath(root), out var lease)) return null;
+        try { return new ProfileProcessOwner(lease!); }
+        catch { lease!.Dispose(); throw; }
+    }
+
+    private static string HostSessionPath(string root)
+    {
+        using var process = Process.GetCurrentProcess();
+        return Path.Combine(root, $"host-session-{process.SessionId}");
+    }
+
+    private static Owner InspectPath(string path)
+    {
         if (!FileBusy(path + ".lock")) return new(false);
         try
         {
