@@ -179,30 +179,14 @@ public sealed partial class Form1 : Form
         });
     }
 
-    internal void InitializeSplitViewer()
-    {
-        _isSplitViewer = true;
-        ServeViewerProcess();
-        _splitViewerLifetimeTimer = new System.Windows.Forms.Timer { Interval = 1000 };
-        // While the WPF window is open this polls the host, at most once per second. Otherwise it
-        // exits once nothing keeps the viewer alive.
-        _splitViewerLifetimeTimer.Tick += async (_, _) =>
-        {
-            if (_applicationClosing) return;
-            if (_wpfWindow is not null)
-                RefreshRemoteHost();
-            else if (CanExitSplitViewer())
-                await ExitWpfAsync();
-        };
-        _splitViewerLifetimeTimer.Start();
-    }
-
     /// <summary>
-    /// The viewer's end of the channel, in a split viewer and in a viewer without a host process
-    /// (the migration helper asks every viewer it finds running).
+    /// The viewer's end of the channel and, in a split viewer, its host process's lifetime. A viewer
+    /// without a host process (split false) only serves the channel: the migration helper asks every
+    /// viewer it finds running.
     /// </summary>
-    internal void ServeViewerProcess()
+    internal void InitializeSplitViewer(bool split = true)
     {
+        _isSplitViewer = split;
         _ = Handle;
         _viewerProcessServer = HostProcessChannel.ServeAsync(viewer: true, (request, ct) =>
             OnProcessThreadAsync(() =>
@@ -225,6 +209,19 @@ public sealed partial class Form1 : Form
                 !_migrationExitPrepared) return;
             BeginInvoke(async () => await ExitWpfAsync());
         });
+        if (!split) return;
+        _splitViewerLifetimeTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+        // While the WPF window is open this polls the host, at most once per second. Otherwise it
+        // exits once nothing keeps the viewer alive.
+        _splitViewerLifetimeTimer.Tick += async (_, _) =>
+        {
+            if (_applicationClosing) return;
+            if (_wpfWindow is not null)
+                RefreshRemoteHost();
+            else if (CanExitSplitViewer())
+                await ExitWpfAsync();
+        };
+        _splitViewerLifetimeTimer.Start();
     }
 
     private bool CanExitSplitViewer()

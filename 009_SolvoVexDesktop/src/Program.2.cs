@@ -353,9 +353,8 @@ internal static class Program
             return Environment.ExitCode;
         }
         owner.SetWindowHandle(form.Handle);
-        // Every viewer answers on its channel (the migration helper asks it); a split one also follows its host process.
-        if (splitViewer) form.InitializeSplitViewer();
-        else if (wpfShell && !QuickSupportRuntime.Enabled) form.ServeViewerProcess();
+        // Every viewer but Quick Support's answers on its channel; a split one also follows its host process.
+        if (splitViewer || wpfShell && !QuickSupportRuntime.Enabled) form.InitializeSplitViewer(splitViewer);
         if (wpfShell) DesktopApplication.Run(form);
         else Application.Run(form);
         return Environment.ExitCode;

@@ -2,8 +2,8 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text.Json;
 using JetUpdater;
+using SolvoVex.Desktop;
 using SolvoVex.Stubs.Broker;
 
 namespace SolvoVex.Tests;
@@ -22,13 +22,6 @@ public sealed class DesktopMigrationCheckTests : IAsyncLifetime
         var key = RSA.Create();
         key.ImportFromPem(File.ReadAllText(Path.Combine(Path.GetDirectoryName(source)!, "Data", "desktop-development-key.pem")));
         return key;
-    }
-
-    /// <summary>The anchor the desktop embeds for migration notices.</summary>
-    private static UpdateTrust EmbeddedTrust()
-    {
-        using var stream = System.Reflection.Assembly.Load("SolvoVex.Desktop").GetManifestResourceStream("SolvoVex.BrokerMigrationTrust.json")!;
-        return JsonSerializer.Deserialize<UpdateTrust>(stream, ReleaseSecurity.Json)!;
     }
 
     public async Task InitializeAsync()
@@ -53,7 +46,8 @@ public sealed class DesktopMigrationCheckTests : IAsyncLifetime
         _certificate.Dispose();
     }
 
-    private BrokerMigrationClient Client() => new(EmbeddedTrust(), new HttpClientHandler
+    /// <summary>The check's trust as the coordinator loads it: no installation record here, so the embedded anchor.</summary>
+    private BrokerMigrationClient Client() => new(ClientMigrationCoordinator.LoadTrust()!, new HttpClientHandler
     {
         AllowAutoRedirect = false,
         ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint == _certificate.Thumbprint,
@@ -104,5 +98,21 @@ public sealed class DesktopMigrationCheckTests : IAsyncLifetime
         var candidate = await client.DiscoverAsync(_from.BaseAddress.ToString(), 0, CancellationToken.None);
 
         await Assert.ThrowsAsync<InvalidDataException>(() => client.VerifyTargetAsync(candidate!, CancellationToken.None));
+    }
+}
+
+/// <summary>"--migration-trust-probe HASH": 0 for the embedded anchor's SHA-256 (a valid anchor), 3 otherwise.</summary>
+public sealed class DesktopMigrationTrustProbeTests
+{
+    [Fact]
+    public void TrustProbeAcceptsOnlyTheEmbeddedAnchorsHash()
+    {
+        using var stream = typeof(ClientMigrationCoordinator).Assembly.GetManifestResourceStream(ClientMigrationCoordinator.TrustResource)!;
+        var hash = Convert.ToHexString(SHA256.HashData(stream));
+
+        Assert.True(ClientMigrationCoordinator.TryHandleStartup(["--migration-trust-probe", hash], out var exitCode));
+        Assert.Equal(0, exitCode);
+        Assert.True(ClientMigrationCoordinator.TryHandleStartup(["--migration-trust-probe", new string('0', 64)], out exitCode));
+        Assert.Equal(3, exitCode);
     }
 }
