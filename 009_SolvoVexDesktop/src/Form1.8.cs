@@ -179,9 +179,14 @@ public sealed partial class Form1 : Form
         });
     }
 
-    internal void InitializeSplitViewer()
+    /// <summary>
+    /// The viewer's end of the channel and, in a split viewer, its host process's lifetime. A viewer
+    /// without a host process (split false) only serves the channel: the migration helper asks every
+    /// viewer it finds running.
+    /// </summary>
+    internal void InitializeSplitViewer(bool split = true)
     {
-        _isSplitViewer = true;
+        _isSplitViewer = split;
         _ = Handle;
         _viewerProcessServer = HostProcessChannel.ServeAsync(viewer: true, (request, ct) =>
             OnProcessThreadAsync(() =>
@@ -204,6 +209,7 @@ public sealed partial class Form1 : Form
                 !_migrationExitPrepared) return;
             BeginInvoke(async () => await ExitWpfAsync());
         });
+        if (!split) return;
         _splitViewerLifetimeTimer = new System.Windows.Forms.Timer { Interval = 1000 };
         // While the WPF window is open this polls the host, at most once per second. Otherwise it
         // exits once nothing keeps the viewer alive.

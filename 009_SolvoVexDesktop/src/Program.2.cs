@@ -353,7 +353,8 @@ internal static class Program
             return Environment.ExitCode;
         }
         owner.SetWindowHandle(form.Handle);
-        if (splitViewer) form.InitializeSplitViewer();
+        // Every viewer but Quick Support's answers on its channel; a split one also follows its host process.
+        if (splitViewer || wpfShell && !QuickSupportRuntime.Enabled) form.InitializeSplitViewer(splitViewer);
         if (wpfShell) DesktopApplication.Run(form);
         else Application.Run(form);
         return Environment.ExitCode;
