@@ -298,7 +298,16 @@ public sealed partial class Form1 : Form
         {
             var start = packet.receiver.channels.transport.start;
             if (surface is not null && start.form.IsCurrentOperatorWorkflow(start.generation, start.ct))
+            {
+                var presentStarted = Stopwatch.GetTimestamp();
                 start.form.DisplayVideoSurface(surface);
+                packet.receiver.providerLatencyDiagnostics.Record(0, packet.receivedPacket.Length,
+                    Stopwatch.GetElapsedTime(packet.receivedTimestamp, decodedAt).TotalMilliseconds,
+                    Stopwatch.GetElapsedTime(decodedAt, presentStarted).TotalMilliseconds,
+                    Stopwatch.GetElapsedTime(presentStarted).TotalMilliseconds);
+                if (start.form._performance.Record(packet.receivedPacket.Length, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true) is { } line)
+                    start.form._performanceStatus.Text = line;
+            }
             return Task.CompletedTask;
         }
     }
@@ -342,7 +351,17 @@ public sealed partial class Form1 : Form
             if (!form.IsCurrentOperatorWorkflow(receiver.channels.transport.start.generation, receiver.channels.transport.start.ct)
                 || decoded.Screen is not { } screen)
                 return Task.CompletedTask;
+            var composeStarted = Stopwatch.GetTimestamp();
             var applied = form.DisplayScreenPacket(screen, receiver.protocol.ShouldPresent(screen));
+            // The stages (queued for the UI, parsed, composed) and the packet go to the viewer's
+            // performance line and its pipeline diagnostics.
+            var uiQueue = Stopwatch.GetElapsedTime(queuedAt, composeStarted);
+            var compose = Stopwatch.GetElapsedTime(composeStarted);
+            form._performance.RecordStages(uiQueue, decoded.ParseElapsed, compose);
+            receiver.viewerLatencyDiagnostics.Record(screen.Sequence, receivedPacket.Length,
+                uiQueue.TotalMilliseconds, decoded.ParseElapsed.TotalMilliseconds, compose.TotalMilliseconds);
+            if (form._performance.Record(receivedPacket.Length, screen.CapturedUnixMilliseconds, applied) is { } line)
+                form._performanceStatus.Text = line;
             if (applied) receiver.servicePaint?.Applied(screen.Sequence);
             if (receiver.protocol.ShouldRequestRecovery(screen, applied, form._remoteFramebuffer.AwaitingKeyFrame))
             {
