@@ -532,6 +532,8 @@ public sealed partial class Form1 : Form
         // Registering the viewport lets viewer transitions swap its image together with the main
         // viewer.
         _fullscreenViewer = viewport;
+        // A completed paint of the viewport is what confirms a service session's presentation.
+        viewport.FramePresentationCompleted += clip => _serviceViewerPresentation?.PaintCompleted(viewport, clip);
         AttachViewerInput(viewport);
         var toolTip = new ToolTip();
         var recordingButton = new Button();
