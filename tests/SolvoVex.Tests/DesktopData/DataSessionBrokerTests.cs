@@ -96,6 +96,12 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
         await _operator.UploadAsync(source, host, FileConflictPolicy.Fail);
         Assert.Equal("quarterly", File.ReadAllText(Path.Combine(host, "report.txt")));
         await Assert.ThrowsAsync<IOException>(() => _operator.UploadAsync(source, host, FileConflictPolicy.Fail));
+        // An offered clipboard file reaches the host (pulling it reads the source's final path, on Windows only).
+        var offered = new TaskCompletionSource<ClipboardFileOffer?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _host!.ClipboardFiles.RemoteChanged += offer => offered.TrySetResult(offer);
+        await _operator.ClipboardFiles.PublishAsync([source]);
+        Assert.Equal(new ClipboardFileEntry("report.txt", false, 9, File.GetLastWriteTimeUtc(source).Ticks),
+            Assert.Single((await offered.Task.WaitAsync(ct))!.Entries));
 
         var listed = await _operator.RemoteConflictsAsync(host, ["report.txt", "absent.txt"], ct);
         Assert.Equal(9, Assert.Single(listed).Value.Length);
@@ -136,6 +142,8 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
         var whole = Folder("whole");
         Assert.Null(await _operator.DownloadFileAsync(Path.Combine(host, "docs"), whole, FileConflictPolicy.Fail, ct));
         Assert.Equal("beta", File.ReadAllText(Path.Combine(whole, "docs", "b.txt")));
+        // The host refuses a snapshot of a relative path, and the download ends before it begins.
+        await Assert.ThrowsAsync<InvalidDataException>(() => _operator.DownloadFileAsync("a.txt", whole, FileConflictPolicy.Fail, ct));
 
         // A file goes through ResumableFileDownload, whose checkpoints need Windows (WindowsIdentity,
         // DPAPI); the snapshot and the ranges it reads with the controller's requests cross here.
