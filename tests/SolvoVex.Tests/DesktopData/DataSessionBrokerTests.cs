@@ -10,8 +10,8 @@ namespace SolvoVex.Tests;
 /// <summary>
 /// An operator's and a host's DataSessionController joined over the stand-in broker's data socket,
 /// each with a BackgroundDataPanel and no file manager panel, as Form1 joins them. The controller
-/// names FileManagerPanel, a WinForms UserControl, so off Windows the WinForms stand-in is loaded
-/// in its place; no WinForms code runs on these paths.
+/// names FileManagerPanel, a WinForms UserControl, and the tests carry no WinForms, so the WinForms
+/// stand-in is loaded in its place; no WinForms code runs on these paths.
 /// </summary>
 public sealed class DataSessionBrokerTests : IAsyncLifetime
 {
@@ -24,7 +24,7 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
     DataSessionController? _host, _operator;
 
     static DataSessionBrokerTests() => AssemblyLoadContext.Default.Resolving += static (context, name) =>
-        name.Name == "System.Windows.Forms" && !OperatingSystem.IsWindows()
+        name.Name == "System.Windows.Forms"
             ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "winforms-stand-in", "System.Windows.Forms.dll"))
             : null;
 
