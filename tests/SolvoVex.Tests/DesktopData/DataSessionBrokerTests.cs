@@ -19,6 +19,7 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
     readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
     readonly string _root = Directory.CreateTempSubdirectory("solvovex-session-").FullName;
     readonly TaskCompletionSource<string> _hostClipboard = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    readonly TaskCompletionSource<SessionMediaCommand> _hostMedia = new(TaskCreationOptions.RunContinuationsAsynchronously);
     StandInBroker _broker = null!;
     BrokerApiClient _client = null!;
     DataSessionController? _host, _operator;
@@ -53,6 +54,7 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
         var request = await _client.CreateOperatorRequestAsync(created.HostLocator, "operator-fingerprint", Data, null!, ct);
         var sessionId = (await _client.DecideAsync(hostLease, request.RequestId, true, Data, ct)).SessionId!;
         _host = new DataSessionController(new BackgroundDataPanel(), new DataSocketClient(false),
+            onMediaCommand: command => { _hostMedia.TrySetResult(command); return Task.CompletedTask; },
             onClipboardText: text => { _hostClipboard.TrySetResult(text); return Task.CompletedTask; }, serveHostTools: true);
         _operator = new DataSessionController(new BackgroundDataPanel(), new DataSocketClient(false),
             downloadCheckpointDirectory: Path.Combine(_root, "checkpoints"));
@@ -81,11 +83,14 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
         .GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(_operator, [request, _timeout.Token])!;
 
     [Fact]
-    public async Task ClipboardTextCrossesAndTheHostFolderIsUploadedToListedDownloadedRenamedAndDeleted()
+    public async Task ClipboardTextAndAMediaCommandCrossAndTheHostFolderIsUploadedToListedDownloadedRenamedAndDeleted()
     {
         var ct = _timeout.Token;
         await ConnectAsync();
-        await _operator!.SendClipboardTextAsync("über den Broker", ct);
+        // A media command travels as clipboard text but never reaches the host's clipboard.
+        await _operator!.SendSessionMediaCommandAsync(SessionMediaCommand.Screenshot, ct);
+        await _operator.SendClipboardTextAsync("über den Broker", ct);
+        Assert.Equal(SessionMediaCommand.Screenshot, await _hostMedia.Task.WaitAsync(ct));
         Assert.Equal("über den Broker", await _hostClipboard.Task.WaitAsync(ct));
         Assert.Equal(Environment.MachineName, (await _operator.RequestHostInformationAsync(ct)).ComputerName);
 
