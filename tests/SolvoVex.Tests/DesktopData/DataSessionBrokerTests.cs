@@ -1,5 +1,4 @@
 using System.Reflection;
-using System.Runtime.Loader;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
 using SolvoVex.Desktop;
@@ -10,8 +9,8 @@ namespace SolvoVex.Tests;
 /// <summary>
 /// An operator's and a host's DataSessionController joined over the stand-in broker's data socket,
 /// each with a BackgroundDataPanel and no file manager panel, as Form1 joins them. The controller
-/// names FileManagerPanel, a WinForms UserControl, and the tests carry no WinForms, so the WinForms
-/// stand-in is loaded in its place; no WinForms code runs on these paths.
+/// names FileManagerPanel, a WinForms UserControl: the WinForms stand-in takes its place
+/// (DesktopPlatformSetup); no WinForms code runs on these paths.
 /// </summary>
 public sealed class DataSessionBrokerTests : IAsyncLifetime
 {
@@ -23,11 +22,6 @@ public sealed class DataSessionBrokerTests : IAsyncLifetime
     StandInBroker _broker = null!;
     BrokerApiClient _client = null!;
     DataSessionController? _host, _operator;
-
-    static DataSessionBrokerTests() => AssemblyLoadContext.Default.Resolving += static (context, name) =>
-        name.Name == "System.Windows.Forms"
-            ? context.LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "winforms-stand-in", "System.Windows.Forms.dll"))
-            : null;
 
     public async Task InitializeAsync()
     {

@@ -9,10 +9,9 @@ using SolvoVex.Stubs.Broker;
 namespace SolvoVex.Tests.DesktopDistribution;
 
 /// <summary>
-/// The operator side of a distribution through the stand-in broker. The host is played with the
-/// client core's host side (lease with its key, unattended envelope, managed channel, data socket)
-/// and the desktop's password check, because the desktop's own host (DataSessionController) needs
-/// WinForms: it keeps what arrives and answers each source's last part.
+/// The operator side of a distribution through the stand-in broker, to a host made of the
+/// desktop's classes as Form1 serves an auxiliary request: the lease with its key, the password
+/// check of the unattended envelope, the managed channel and a DataSessionController on it.
 /// </summary>
 public sealed class BrokerDistributionTransportTests : IAsyncLifetime
 {
@@ -20,7 +19,6 @@ public sealed class BrokerDistributionTransportTests : IAsyncLifetime
     readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
     readonly string _folder = Directory.CreateTempSubdirectory("distribution-transport-").FullName;
     readonly RSA _identity = RSA.Create(2048);
-    readonly List<(FileTransferMetadata Metadata, byte[] Bytes)> _received = [];
     StandInBroker _broker = null!;
     BrokerApiClient _client = null!;
 
@@ -70,26 +68,13 @@ public sealed class BrokerDistributionTransportTests : IAsyncLifetime
     {
         await using var session = await ManagedWanSessionFactory.ConnectHostAsync(_client, lease, sessionId, capabilities, ct,
             authentication: ManagedTransportAuthenticationContext.ForHost(_identity, commitment));
-        await using var data = new DataSocketClient(session!.DataTransport);
-        await data.ConnectAsync(new Uri(_broker.BaseAddress, $"ws/data/host/{sessionId}"), lease, ct);
-        FileTransferMetadata? metadata = null;
-        var bytes = new MemoryStream();
+        await using var controller = new DataSessionController(new BackgroundDataPanel(), new DataSocketClient(session!.DataTransport));
         try
         {
-            await data.ReceiveAsync(async packet =>
-            {
-                if (packet.Kind == DataMessageKind.FileStart) { metadata = JsonSerializer.Deserialize<FileTransferMetadata>(packet.Payload); bytes = new(); }
-                else if (packet.Kind == DataMessageKind.FileChunk) bytes.Write(packet.Payload);
-                else if (packet.Kind == DataMessageKind.FileEnd)
-                {
-                    lock (_received) _received.Add((metadata!, bytes.ToArray()));
-                    if (metadata!.ArchivePartIndex + 1 >= metadata.ArchivePartCount)
-                        await data.SendJsonAsync(DataMessageKind.FileSystemOperationResult, packet.TransferId, new FileSystemOperationResult(true), ct);
-                }
-            }, ct);
+            await controller.ConnectAsync(new Uri(_broker.BaseAddress, $"ws/data/host/{sessionId}"), lease, capabilities, ct);
+            await controller.WaitAsync(ct);
         }
         catch (Exception) when (ct.IsCancellationRequested) { }
-        catch (IOException) { }
     }
 
     [Fact]
@@ -124,8 +109,7 @@ public sealed class BrokerDistributionTransportTests : IAsyncLifetime
             var run = Assert.Single(service.Snapshot().Runs);
             Assert.Equal(("Erfolgreich", ""), (run.Results[0].State, run.Results[0].Detail));
         }
-        var (metadata, bytes) = Assert.Single(_received);
-        Assert.Equal(("setup.msi", Path.Combine(_folder, "out"), "installer"), (metadata.FileName, metadata.DestinationDirectory, System.Text.Encoding.UTF8.GetString(bytes)));
+        Assert.Equal("installer", File.ReadAllText(Path.Combine(_folder, "out", "setup.msi")));
         hostLifetime.Cancel();
         await host.ContinueWith(_ => { });
     }
