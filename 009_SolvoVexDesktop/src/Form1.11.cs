@@ -172,8 +172,8 @@ public sealed partial class Form1 : Form
 
     /// <summary>
     /// Completes when the broker lists a request not seen yet: a new viewer replaces the running
-    /// session or tunnel. Polls as the consent watcher does; a failed poll is tried again, the
-    /// token ends it.
+    /// session or tunnel, an auxiliary one runs under the host's token beside it. Polls as the
+    /// consent watcher does; a failed poll is tried again, the token ends it.
     /// </summary>
     private async Task WaitForReplacementRequestAsync(CancellationToken ct)
     {
@@ -183,9 +183,13 @@ public sealed partial class Form1 : Form
             if (_hostBroker is not { } broker || _hostLease is not { } lease) continue;
             try
             {
-                if ((await broker.GetHostRequestsAsync(lease, ct).ConfigureAwait(false)).Any(Pending)) return;
+                // An auxiliary request (files or a tunnel alone, unattended) is served beside the
+                // session; any other pending request replaces it.
+                foreach (var request in (await broker.GetHostRequestsAsync(lease, ct).ConfigureAwait(false)).Where(Pending))
+                    if (QuickSupportRuntime.Enabled || !await TryStartAuxiliaryHostAsync(request, broker, lease,
+                            Volatile.Read(ref _hostWorkflowGeneration), _hostCancellation?.Token ?? ct).ConfigureAwait(false)) return;
             }
-            catch (Exception exception) when (exception is HttpRequestException or IOException) { }
+            catch (Exception exception) when (exception is HttpRequestException or IOException or ObjectDisposedException) { }
         }
     }
 

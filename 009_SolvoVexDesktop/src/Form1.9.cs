@@ -414,11 +414,12 @@ public sealed partial class Form1 : Form
     /// </summary>
     private async Task RunAutomaticTunnelAsync(SavedViewerCredential? credential, string target, CancellationToken ct)
     {
-        if (credential is null || Distribution.TunnelFor(target) is not { Automatic: true } tunnel) return;
+        if (credential is null) return;
         var status = "";
         _autoTunnelStatus = () => status;
         try
         {
+            if (Distribution.TunnelFor(target) is not { Automatic: true } tunnel) return;
             await using var connection = await AuxiliaryConnection.ConnectAsync(
                 _brokerUrl, _allowUntrustedLanCertificate, credential, RemoteCapability.TcpTunnel, ct).ConfigureAwait(false);
             var listener = new TcpListener(IPAddress.Loopback, tunnel.LocalPort);
