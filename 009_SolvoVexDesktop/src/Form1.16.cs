@@ -504,7 +504,8 @@ public sealed partial class Form1 : Form
             }
             catch { tcp.Dispose(); throw; }
             _compatibleClient = client;
-            if (!IsCurrentOperatorWorkflow(generation, ct)) return;
+            // A stop that came first found no client to dispose.
+            if (!IsCurrentOperatorWorkflow(generation, ct)) { Interlocked.Exchange(ref _compatibleClient, null)?.Dispose(); return; }
             await InvokeOnUiAsync(() =>
             {
                 var created = new CompatibleViewerWindow(() => _ = RequestOperatorStopAsync(), performance);
