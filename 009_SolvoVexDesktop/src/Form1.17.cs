@@ -397,7 +397,10 @@ public sealed partial class Form1 : Form
                                 };
                                 await viewer.ReceiveFramesAsync(async frame =>
                                 {
+                                    var presented = receiver.presentedFrames;
                                     await receiver.ReceiveAsync(frame).ConfigureAwait(false);
+                                    // What follows is for frames only, not for control packets.
+                                    if (receiver.presentedFrames == presented) return;
                                     var t = Stopwatch.GetTimestamp();
                                     // The last-frame timestamp is read by the display selection.
                                     Interlocked.Exchange(ref _lastRemoteFrameTicks, t);

@@ -114,6 +114,8 @@ public sealed partial class Form1 : Form
         public long nextWanViewerDiagnosticAt;
         public Form1.ViewChannelScope channels = null!;
         public Func<Task>? releaseInput;
+        /// <summary>Screens and video frames handed to the UI, so the caller tells frames from other packets.</summary>
+        public long presentedFrames;
         /// <summary>
         /// The service paint session takes precedence. Without it the transmitter handles the
         /// request, and the result is false when neither exists.
@@ -300,6 +302,7 @@ public sealed partial class Form1 : Form
             if (surface is not null && start.form.IsCurrentOperatorWorkflow(start.generation, start.ct))
             {
                 var presentStarted = Stopwatch.GetTimestamp();
+                packet.receiver.presentedFrames++;
                 start.form.DisplayVideoSurface(surface);
                 packet.receiver.providerLatencyDiagnostics.Record(0, packet.receivedPacket.Length,
                     Stopwatch.GetElapsedTime(packet.receivedTimestamp, decodedAt).TotalMilliseconds,
@@ -342,16 +345,25 @@ public sealed partial class Form1 : Form
             return Task.CompletedTask;
         }
         /// <summary>
-        /// On the UI thread: applies a JRS4 screen packet, shown unless JRS5 is what is visible, and
-        /// asks for a key frame when the framebuffer could not apply it.
+        /// On the UI thread: applies a JRS4 screen packet (or a legacy frame), shown unless JRS5 is
+        /// what is visible, and asks for a key frame when the framebuffer could not apply it.
         /// </summary>
         internal Task PresentScreenAsync()
         {
             var form = receiver.channels.transport.start.form;
-            if (!form.IsCurrentOperatorWorkflow(receiver.channels.transport.start.generation, receiver.channels.transport.start.ct)
-                || decoded.Screen is not { } screen)
+            if (!form.IsCurrentOperatorWorkflow(receiver.channels.transport.start.generation, receiver.channels.transport.start.ct))
+                return Task.CompletedTask;
+            // A legacy JPEG frame is shown whole, unless JRS5 is what is visible.
+            if (decoded.Legacy is { } legacy)
+            {
+                receiver.presentedFrames++;
+                if (receiver.protocol.ShouldPresentLegacy) form.DisplayFrame(legacy);
+                return Task.CompletedTask;
+            }
+            if (decoded.Screen is not { } screen)
                 return Task.CompletedTask;
             var composeStarted = Stopwatch.GetTimestamp();
+            receiver.presentedFrames++;
             var applied = form.DisplayScreenPacket(screen, receiver.protocol.ShouldPresent(screen));
             // The stages (queued for the UI, parsed, composed) and the packet go to the viewer's
             // performance line and its pipeline diagnostics.
