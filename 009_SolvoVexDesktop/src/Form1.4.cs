@@ -562,6 +562,8 @@ public sealed partial class Form1 : Form
             return;
         }
 
+        // A tunnel session is the data exchange as a whole: it ends here.
+        CancelHostTunnel(session);
         _activeHostWebRtcSession?.RevokeChannel(DirectChannelKind.Data);
         _activeHostManagedWanSession?.RevokeChannel(DirectChannelKind.Data);
         _directHostListener?.RevokeChannel(session, DirectChannelKind.Data);
