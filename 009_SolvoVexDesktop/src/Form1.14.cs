@@ -138,10 +138,12 @@ public sealed partial class Form1 : Form
 					continue;
 				if (video is not null)
 					await video.SendFrameAsync(HostBgra(frame.Bitmap), new VideoDimensions(frame.Bitmap.Width, frame.Bitmap.Height), null, linked.Token).ConfigureAwait(false);
-				if (video is null || video.ShouldSendJrs4Visuals)
 				{
 					var encodeStarted = Stopwatch.GetTimestamp();
-					var packets = pipeline.Encode(frame, DateTimeOffset.UtcNow);
+					// While the viewer shows JRS5, JRS4 carries only the pointer it draws over it.
+					var packets = video is null || video.ShouldSendJrs4Visuals
+						? pipeline.Encode(frame, DateTimeOffset.UtcNow)
+						: pipeline.EncodeCursorOnly(frame, DateTimeOffset.UtcNow);
 					metrics.RecordEncode(encodeStarted);
 					foreach (var packet in packets)
 					{
