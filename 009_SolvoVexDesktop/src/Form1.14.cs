@@ -108,6 +108,7 @@ public sealed partial class Form1 : Form
 		var feedback = EndCaptureOnFeedbackExitAsync(socket.ReceiveFramesAsync(packet => control.HandleViewControlAsync(packet), linked.Token), linked);
 		var notifications = sas?.SendNotificationsAsync(control.SendFrameAsync, linked.Token) ?? Task.CompletedTask;
 		long sequence = 0, shown = Stopwatch.GetTimestamp();
+		var evaluation = VideoEvaluationRuntime.Enabled ? new VideoEvaluationProcessSampler() : null;
 		// The viewer's screen settings (JRQ1): the current ones are answered once as request 0,
 		// each newer request with the quality and height it applies from the next frame on.
 		uint? answered = null;
@@ -185,6 +186,21 @@ public sealed partial class Form1 : Form
 			try { await Task.WhenAll(producer, feedback, notifications).ConfigureAwait(false); }
 			catch (Exception) when (linked.IsCancellationRequested) { }
 			BeginInvoke(new Action(ClearHostPerformanceStatus));
+			// The evaluation's host measurement (HostPipelineSnapshot.ToEvaluationSnapshot, or the
+			// JRS5 encoder's), kept beside the viewer's; a JRS5 run compares only if JRS5 was shown.
+			if (evaluation is not null)
+				try
+				{
+					var jrs5 = VideoEvaluationRuntime.Current == VideoEvaluationMode.Jrs5;
+					VideoEvaluationLog.Save("host", VideoEvaluationRuntime.Current,
+						jrs5 && video is not null ? video.MetricsSnapshot : metrics.Snapshot(queue.DroppedCount).ToEvaluationSnapshot(),
+						evaluation, captureDimensions.Width, captureDimensions.Height, transportMode,
+						!jrs5 || video is { ShouldSendJrs4Visuals: false });
+				}
+				catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+				{
+					ClientDiagnostics.Warning("video_evaluation", "host_report_failed", ("type", exception.GetType().Name));
+				}
 		}
 	}
 

@@ -67,6 +67,8 @@ public sealed class RoyaltyFreeVideoHostSession : IAsyncDisposable
 
     public string PerformanceText => $"JRS5: {_metrics.ToDisplayText()}";
 
+    internal EvaluationMetricSnapshot MetricsSnapshot => _metrics.Snapshot();
+
     /// <summary>
     /// Creates the encoder for frames up to the given size and sends the capability offer.
     /// </summary>
