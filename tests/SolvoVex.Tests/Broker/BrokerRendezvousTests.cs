@@ -5,25 +5,9 @@ using SolvoVex.Stubs.Broker;
 
 namespace SolvoVex.Tests;
 
-public sealed class BrokerRendezvousTests : IAsyncLifetime
+public sealed class BrokerRendezvousTests() : StandInBrokerTest(30)
 {
     const RemoteCapability ViewAndControl = RemoteCapability.View | RemoteCapability.Control;
-    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(30));
-    StandInBroker _broker = null!;
-    BrokerApiClient _client = null!;
-
-    public async Task InitializeAsync()
-    {
-        _broker = await StandInBroker.StartAsync(_timeout.Token);
-        _client = new BrokerApiClient(_broker.BaseAddress.ToString());
-    }
-
-    public async Task DisposeAsync()
-    {
-        _client.Dispose();
-        await _broker.DisposeAsync();
-        _timeout.Dispose();
-    }
 
     [Fact]
     public async Task BrokerRendezvous_ApprovedRequestCarriesControlAndScreenUntilStopped()

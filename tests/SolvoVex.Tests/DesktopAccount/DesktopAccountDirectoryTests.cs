@@ -8,24 +8,8 @@ using SolvoVex.Stubs.Broker;
 namespace SolvoVex.Tests.DesktopAccount;
 
 /// <summary>Company sign-in, the company and key-protected device directories, against the stand-in broker.</summary>
-public sealed class DesktopAccountDirectoryTests : IAsyncLifetime
+public sealed class DesktopAccountDirectoryTests() : StandInBrokerTest(30)
 {
-    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(30));
-    StandInBroker _broker = null!;
-    BrokerApiClient _client = null!;
-
-    public async Task InitializeAsync()
-    {
-        _broker = await StandInBroker.StartAsync(_timeout.Token);
-        _client = new BrokerApiClient(_broker.BaseAddress.ToString());
-    }
-
-    public async Task DisposeAsync()
-    {
-        _client.Dispose();
-        await _broker.DisposeAsync();
-        _timeout.Dispose();
-    }
 
     /// <summary>The token store the Windows one stands for here (DPAPI does not run on this machine).</summary>
     sealed class MemoryTokens : IAccountTokenStore

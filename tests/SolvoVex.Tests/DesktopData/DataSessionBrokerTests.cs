@@ -12,30 +12,19 @@ namespace SolvoVex.Tests;
 /// names FileManagerPanel, a WinForms UserControl: the WinForms stand-in takes its place
 /// (DesktopPlatformSetup); no WinForms code runs on these paths.
 /// </summary>
-public sealed class DataSessionBrokerTests : IAsyncLifetime
+public sealed class DataSessionBrokerTests() : StandInBrokerTest(60)
 {
     const RemoteCapability Data = RemoteCapability.Clipboard | RemoteCapability.FileTransfer;
-    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
     readonly string _root = Directory.CreateTempSubdirectory("solvovex-session-").FullName;
     readonly TaskCompletionSource<string> _hostClipboard = new(TaskCreationOptions.RunContinuationsAsynchronously);
     readonly TaskCompletionSource<SessionMediaCommand> _hostMedia = new(TaskCreationOptions.RunContinuationsAsynchronously);
-    StandInBroker _broker = null!;
-    BrokerApiClient _client = null!;
     DataSessionController? _host, _operator;
 
-    public async Task InitializeAsync()
-    {
-        _broker = await StandInBroker.StartAsync(_timeout.Token);
-        _client = new BrokerApiClient(_broker.BaseAddress.ToString());
-    }
-
-    public async Task DisposeAsync()
+    public override async Task DisposeAsync()
     {
         if (_operator is not null) await _operator.DisposeAsync();
         if (_host is not null) await _host.DisposeAsync();
-        _client.Dispose();
-        await _broker.DisposeAsync();
-        _timeout.Dispose();
+        await base.DisposeAsync();
         Directory.Delete(_root, true);
     }
 

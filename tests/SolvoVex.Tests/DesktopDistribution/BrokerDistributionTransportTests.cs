@@ -13,14 +13,11 @@ namespace SolvoVex.Tests.DesktopDistribution;
 /// desktop's classes as Form1 serves an auxiliary request: the lease with its key, the password
 /// check of the unattended envelope, the managed channel and a DataSessionController on it.
 /// </summary>
-public sealed class BrokerDistributionTransportTests : IAsyncLifetime
+public sealed class BrokerDistributionTransportTests() : StandInBrokerTest(60)
 {
     const string Password = "Distribution-Access-2026";
-    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
     readonly string _folder = Directory.CreateTempSubdirectory("distribution-transport-").FullName;
     readonly RSA _identity = RSA.Create(2048);
-    StandInBroker _broker = null!;
-    BrokerApiClient _client = null!;
 
     sealed class MemoryRecord : IProtectedRecordStore
     {
@@ -30,18 +27,10 @@ public sealed class BrokerDistributionTransportTests : IAsyncLifetime
         public void Write(ReadOnlySpan<byte> plaintext) => _data = plaintext.ToArray();
     }
 
-    public async Task InitializeAsync()
+    public override async Task DisposeAsync()
     {
-        _broker = await StandInBroker.StartAsync(_timeout.Token);
-        _client = new BrokerApiClient(_broker.BaseAddress.ToString());
-    }
-
-    public async Task DisposeAsync()
-    {
-        _client.Dispose();
-        await _broker.DisposeAsync();
+        await base.DisposeAsync();
         _identity.Dispose();
-        _timeout.Dispose();
         Directory.Delete(_folder, true);
     }
 

@@ -10,28 +10,12 @@ using SolvoVex.Stubs.Broker;
 
 namespace SolvoVex.Tests;
 
-public sealed class ManagedTransportTests : IAsyncLifetime
+public sealed class ManagedTransportTests() : StandInBrokerTest(60)
 {
     const RemoteCapability Capabilities = RemoteCapability.View | RemoteCapability.Control |
         RemoteCapability.Clipboard | RemoteCapability.File | RemoteCapability.Tunnel;
-    readonly CancellationTokenSource _timeout = new(TimeSpan.FromSeconds(60));
-    StandInBroker _broker = null!;
-    BrokerApiClient _client = null!;
 
     static ManagedTransportTests() => ManagedTransportLoopbackNetwork.EnsureConfigured();
-
-    public async Task InitializeAsync()
-    {
-        _broker = await StandInBroker.StartAsync(_timeout.Token);
-        _client = new BrokerApiClient(_broker.BaseAddress.ToString());
-    }
-
-    public async Task DisposeAsync()
-    {
-        _client.Dispose();
-        await _broker.DisposeAsync();
-        _timeout.Dispose();
-    }
 
     [Theory]
     [InlineData("direct-udp", false, false)]
