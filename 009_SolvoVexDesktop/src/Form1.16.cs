@@ -495,12 +495,18 @@ public sealed partial class Form1 : Form
             try
             {
                 client = await CompatibleRemoteClient.ConnectAsync(tcp.GetStream(), endpoint.Host, true,
-                    (userName, confirmOnly, token) => InvokeOnUiResult(() =>
+                    async (userName, confirmOnly, token) =>
                     {
-                        using var dialog = new CompatibleCredentialDialog(userName, confirmOnly, confirmOnly);
-                        return !token.IsCancellationRequested && dialog.ShowDialog(this) == DialogResult.OK
-                            ? confirmOnly ? new CompatibleCredentials("", "") : dialog.Credentials : null;
-                    }), performance, ct);
+                        CompatibleCredentials? credentials = null;
+                        await InvokeOnUiAsync(() =>
+                        {
+                            using var dialog = new CompatibleCredentialDialog(userName, confirmOnly, confirmOnly);
+                            if (!token.IsCancellationRequested && dialog.ShowDialog(this) == DialogResult.OK)
+                                credentials = confirmOnly ? new CompatibleCredentials("", "") : dialog.Credentials;
+                            return Task.CompletedTask;
+                        });
+                        return credentials;
+                    }, performance, ct);
             }
             catch { tcp.Dispose(); throw; }
             _compatibleClient = client;
@@ -536,18 +542,6 @@ public sealed partial class Form1 : Form
             failure = exception is CompatibleAuthenticationException ? exception.Message : DescribeConnectionError(exception);
         }
         if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishTunnel(failure));
-    }
-
-    /// <summary>Runs the function on the UI thread and completes with its result.</summary>
-    private Task<T> InvokeOnUiResult<T>(Func<T> function)
-    {
-        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-        InvokeOnUi(() =>
-        {
-            try { done.TrySetResult(function()); }
-            catch (Exception exception) { done.TrySetException(exception); }
-        });
-        return done.Task;
     }
 
     /// <summary>A fingerprint of this viewer (machine and user) the host is shown with the request.</summary>
