@@ -922,6 +922,7 @@ internal sealed class FileManagerPanel : UserControl
         private void EnabledChanged(object? sender, EventArgs args) => Update();
         public WpfPane Local { get; }
         public WpfPane Remote { get; }
+        public WpfPane[] Panes => [Local, Remote];
         public ControlValue Status { get; }
         public ICommand CopyRight { get; }
         public ICommand CopyLeft { get; }

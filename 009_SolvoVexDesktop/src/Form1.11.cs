@@ -133,6 +133,19 @@ public sealed partial class Form1 : Form
         await StartOperatorAsync(false);
     }
 
+    /// <summary>
+    /// The company account's devices (WPF CompanyWindow); choosing an online device connects to it
+    /// as in the device directory.
+    /// </summary>
+    private async Task OpenCompanyAsync()
+    {
+        var window = new Wpf.CompanyWindow(_brokerUrl);
+        if (window.ShowDialog() != true || window.SelectedLocator is not { } locator || _operatorCancellation is not null)
+            return;
+        _operatorCode.Text = HostLocator.Format(locator);
+        await StartOperatorAsync(false);
+    }
+
     private void EditProfileClicked(object? sender, EventArgs e) => EditViewerConnectionProfile();
 
     private void RemoveProfileClicked(object? sender, EventArgs e) => RemoveViewerConnectionProfile();

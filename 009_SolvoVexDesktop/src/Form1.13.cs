@@ -90,7 +90,7 @@ public sealed partial class Form1 : Form
             Connect = Action(() => owner.StartOperatorAsync(false), () => owner._operatorRequest.Enabled);
             Disconnect = Action(owner.RequestOperatorStopAsync, () => owner._operatorStop.Enabled);
             StartTunnel = Action(StartTunnelAsync, () => owner._tunnelStart.Enabled && PortsValid);
-            Settings = Action(owner.OpenMediaSettingsAsync); Extended = Sync(owner.OpenExtended); Directory = Action(owner.OpenDeviceDirectoryAsync);
+            Settings = Action(owner.OpenMediaSettingsAsync); Extended = Sync(owner.OpenExtended); Directory = Action(owner.OpenDeviceDirectoryAsync); Company = Action(owner.OpenCompanyAsync);
             CopyId = Sync(owner.CopyHostCode, () => owner._copyHostCode.Enabled);
             Add = Sync(owner.AddViewerConnectionProfile); Edit = Sync(owner.EditViewerConnectionProfile, () => SelectedConnection is not null); Remove = Sync(owner.RemoveViewerConnectionProfile, () => SelectedConnection is not null);
             // Refresh runs once now and then every 150 ms. Background priority lets input and
@@ -115,6 +115,7 @@ public sealed partial class Form1 : Form
         public string JobsStatus => _owner._distribution?.Status ?? UiLanguage.Text("extended.noJobs");
         public string AutomaticTunnelStatus => _owner._autoTunnelStatus();
         public ICommand Directory { get; }
+        public ICommand Company { get; }
         public ICommand CopyId { get; }
         public ICommand Add { get; }
         public ICommand Edit { get; }
