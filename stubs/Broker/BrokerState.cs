@@ -40,7 +40,11 @@ sealed class BrokerState(WebSocketRelay relay)
                 HostLocator.TryNormalize(locator, out raw);
             } while (fixedLocator is null && _hostsByLocator.ContainsKey(raw));
             var lease = new HostLease(NewId(), NewToken(), DateTimeOffset.UtcNow + LeaseLifetime, locator)
-                { PublicKeySpki = body.PersistentDevice?.PublicKeySpki ?? body.TemporaryHostPublicKeySpki };
+            {
+                PublicKeySpki = body.PersistentDevice?.PublicKeySpki ?? body.TemporaryHostPublicKeySpki,
+                CertificateFingerprint = body.PublicKeyFingerprint,
+                DirectEndpoints = body.DirectTransport?.Endpoints is { Count: > 0 } endpoints ? [.. endpoints] : null
+            };
             _hostLeases[lease.Id] = lease;
             _hostsByLocator[raw] = lease;
             return Results.Ok(new CreateHostLeaseResponse(lease.Id, locator, lease.Token, lease.ExpiresUtc));
@@ -136,7 +140,7 @@ sealed class BrokerState(WebSocketRelay relay)
             if (state != RemoteRequestState.Approved || pending.Session is not { } session)
                 return Results.Ok(new RequestDecision(state, null!, null!, pending.Info.ExpiresUtc));
             return Results.Ok(new RequestDecision(RemoteRequestState.Approved, session.Id, session.ViewGrant,
-                session.ExpiresUtc, session.Capabilities, null, session.Decision.DisplaySwitch,
+                session.ExpiresUtc, session.Capabilities, session.OperatorDirect, session.Decision.DisplaySwitch,
                 session.Decision.SecureAttention, session.Decision.Jrs5Video,
                 session.Decision.SecureDesktopBridge, session.Decision.TextInput,
                 session.Decision.ScreenSettings, session.Decision.Jrs5Resize));
@@ -174,13 +178,20 @@ sealed class BrokerState(WebSocketRelay relay)
                 body.Jrs5Video && info.Jrs5Video, body.SecureDesktopBridge && info.SecureDesktopBridge,
                 body.TextInput && info.TextInput, body.ScreenSettings && info.ScreenSettings,
                 body.Jrs5Resize && info.Jrs5Resize);
+            // A lease that advertised a direct listener gives both parties its direct path, with one
+            // session token the host's listener admits and the operator presents.
+            var directToken = NewToken();
             var session = new Session(NewId(), NewToken(), lease.Id, pending.OperatorLeaseId,
-                DateTimeOffset.UtcNow + SessionLifetime, decision);
+                DateTimeOffset.UtcNow + SessionLifetime, decision)
+            {
+                HostDirect = DirectSession(lease, directToken, DirectChannelRole.Acceptor),
+                OperatorDirect = DirectSession(lease, directToken, DirectChannelRole.Connector)
+            };
             _sessions[session.Id] = session;
             pending.State = RemoteRequestState.Approved;
             pending.Session = session;
             return Results.Ok(new HostRequestDecision(RemoteRequestState.Approved, session.Id, session.ExpiresUtc,
-                session.Capabilities, null, decision.DisplaySwitch, decision.SecureAttention, decision.Jrs5Video,
+                session.Capabilities, session.HostDirect, decision.DisplaySwitch, decision.SecureAttention, decision.Jrs5Video,
                 decision.SecureDesktopBridge, decision.TextInput, decision.ScreenSettings, decision.Jrs5Resize));
         }
     }
@@ -204,6 +215,25 @@ sealed class BrokerState(WebSocketRelay relay)
         }
         await relay.CloseAsync(sessionId, null, "session stopped").ConfigureAwait(false);
         return Results.Ok(true);
+    }
+
+    /// <summary>
+    /// The operator commits the session to its direct path with the session's view grant and
+    /// direct session token; any other pair, or a session without a direct path, is refused.
+    /// </summary>
+    public IResult CommitDirect(HttpRequest request, string sessionId, DirectTransportCommit body)
+    {
+        lock (_gate)
+        {
+            if (Authenticate(request, _operatorLeases) is not { } lease) return Results.Unauthorized();
+            if (!_sessions.TryGetValue(sessionId, out var session) || session.ExpiresUtc <= DateTimeOffset.UtcNow ||
+                session.OperatorLeaseId != lease.Id)
+                return Results.NotFound();
+            if (session.OperatorDirect is not { } direct || !Same(body.ViewGrant ?? "", session.ViewGrant) ||
+                !Same(body.SessionToken ?? "", direct.SessionToken))
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
+            return Results.Ok(Info(session));
+        }
     }
 
     public async Task<IResult> RevokeAsync(HttpRequest request, string sessionId, string channel)
@@ -337,6 +367,20 @@ sealed class BrokerState(WebSocketRelay relay)
 
     static string NewToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
+    /// <summary>
+    /// The lease's endpoints and certificate fingerprint with the session token; the challenge and
+    /// the key pair (P-384, PKCS#8, SHA-384 of its SubjectPublicKeyInfo) are fresh for each party.
+    /// </summary>
+    static DirectTransportSession? DirectSession(HostLease lease, string token, DirectChannelRole role)
+    {
+        if (lease.DirectEndpoints is not { } endpoints) return null;
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP384);
+        return new DirectTransportSession(endpoints, lease.CertificateFingerprint, token,
+            Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
+            Convert.ToHexString(SHA384.HashData(key.ExportSubjectPublicKeyInfo())),
+            Convert.ToBase64String(key.ExportPkcs8PrivateKey()), role);
+    }
+
     abstract class Lease(string id, string token, DateTimeOffset expiresUtc)
     {
         public string Id { get; } = id;
@@ -349,6 +393,8 @@ sealed class BrokerState(WebSocketRelay relay)
     {
         public string Locator { get; } = locator;
         public string? PublicKeySpki { get; init; }
+        public string CertificateFingerprint { get; init; } = "";
+        public string[]? DirectEndpoints { get; init; }
     }
 
     sealed class OperatorLease(string id, string token, DateTimeOffset expiresUtc, string requestId)
@@ -376,5 +422,7 @@ sealed class BrokerState(WebSocketRelay relay)
         public DateTimeOffset ExpiresUtc { get; } = expiresUtc;
         public HostDecisionRequest Decision { get; } = decision;
         public RemoteCapability Capabilities { get; set; } = decision.ApprovedCapabilities;
+        public DirectTransportSession? HostDirect { get; init; }
+        public DirectTransportSession? OperatorDirect { get; init; }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for the outside SolvoVex broker, for tests and local runs on loopback only.
 // It keeps host leases, operator requests and sessions in memory, answers the broker routes that
 // BrokerApiClient calls for the rendezvous (leases, unattended challenges, requests, decisions, session
-// status, stop and revocation) and relays the view, control and data WebSockets of a session between its host and
+// status, stop, revocation and the commit of a session's direct path) and relays the view, control and data WebSockets of a session between its host and
 // its operator; AccountRoutes adds company sign-in and the device directory. Standalone: dotnet run --project stubs/Broker -- --urls http://127.0.0.1:5080
 using System.Net;
 using Microsoft.AspNetCore.Builder;
@@ -83,6 +83,8 @@ public sealed class StandInBroker : IAsyncDisposable
             (HttpRequest request, string id, HostDecisionRequest body) => state.Decide(request, id, body));
         app.MapGet("api/sessions/{id}/status", (HttpRequest request, string id) => state.GetSessionStatus(request, id));
         app.MapPost("api/sessions/{id}/stop", (HttpRequest request, string id) => state.StopSessionAsync(request, id));
+        app.MapPost("api/sessions/{id}/direct/commit",
+            (HttpRequest request, string id, DirectTransportCommit body) => state.CommitDirect(request, id, body));
         app.MapPost("api/sessions/{id}/control/revoke",
             (HttpRequest request, string id) => state.RevokeAsync(request, id, "control"));
         app.MapPost("api/sessions/{id}/data/revoke",

@@ -1,6 +1,7 @@
 using System.Net;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
+using SolvoVex.Desktop;
 using SolvoVex.Stubs.Broker;
 
 namespace SolvoVex.Tests;
@@ -55,6 +56,34 @@ public sealed class BrokerRendezvousTests() : StandInBrokerTest(30)
         var ended = await Assert.ThrowsAsync<HttpRequestException>(
             () => _client.GetSessionStatusAsync(operatorLease, sessionId, decision.ViewGrant, ct));
         Assert.Equal(HttpStatusCode.NotFound, ended.StatusCode);
+    }
+
+    [Fact]
+    public async Task BrokerRendezvous_ApprovalCarriesTheHostsDirectPathThatTheViewerCommits()
+    {
+        var ct = _timeout.Token;
+        await using var listener = DirectHostListener.TryStart(0)!;
+        var lease = await _client.CreateHostLeaseAsync(listener.CertificateFingerprint, new DirectTransportAdvertisement(listener.Endpoints), ct);
+        var host = new LeaseCredentials(lease.LeaseId, lease.LeaseToken);
+        var (operatorLease, requestId) = await RequestAsync(lease.HostLocator, ct);
+
+        // The host authorises the approved session on its listener (Form1.3), the viewer connects
+        // with the decision's fingerprint and token (Form1.17) and commits the direct path.
+        var approval = await _client.DecideAsync(host, requestId, true, ViewAndControl, ct);
+        listener.AuthorizeSession(approval.SessionId, approval.DirectTransport!.SessionToken, approval.Capabilities);
+        var decision = await _client.GetOperatorDecisionAsync(operatorLease, requestId, ct);
+        var direct = decision.DirectTransport!;
+        Assert.Equal(listener.CertificateFingerprint, direct.HostCertificateFingerprint);
+        var endpoint = new Uri(direct.Endpoints.Single(endpoint => new Uri(endpoint).Host == "127.0.0.1"));
+        using var view = new DirectClientTransport(endpoint, direct.HostCertificateFingerprint, decision.SessionId, direct.SessionToken, DirectChannelKind.View);
+        await view.ConnectAsync(endpoint, ct);
+        using var hostView = await listener.WaitForChannelAsync(decision.SessionId, DirectChannelKind.View, TimeSpan.FromSeconds(10), ct);
+        Assert.NotNull(hostView);
+        await _client.CommitDirectAsync(operatorLease, decision.SessionId, decision.ViewGrant, direct.SessionToken, ct);
+
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(
+            () => _client.CommitDirectAsync(operatorLease, decision.SessionId, decision.ViewGrant, "wrong-token", ct));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
     }
 
     [Fact]
