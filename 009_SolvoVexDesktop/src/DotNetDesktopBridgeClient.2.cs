@@ -2,7 +2,7 @@ namespace SolvoVex.Desktop;
 
 /// <summary>
 /// The signed-in host's way to a bridge: through the pre-logon service of this installation
-/// (DotNetPrelogonClient's checked pipe).
+/// (DotNetPrelogonClient's checks, on the service's bridge pipe, UacBridgeLauncher).
 /// </summary>
 internal sealed partial class DotNetDesktopBridgeClient
 {
@@ -25,7 +25,7 @@ internal sealed partial class DotNetDesktopBridgeClient
     /// </summary>
     internal static async Task<DotNetDesktopBridgeClient> ConnectAsync(ulong epoch, bool control, CancellationToken ct)
     {
-        var pipe = await DotNetPrelogonClient.Connect(ct).ConfigureAwait(false);
+        var pipe = await DotNetPrelogonClient.Connect(ct, UacBridgeLauncher.PipeName).ConfigureAwait(false);
         try { return await OpenAsync(pipe, epoch, control, ct).ConfigureAwait(false); }
         catch { await pipe.DisposeAsync().ConfigureAwait(false); throw; }
     }

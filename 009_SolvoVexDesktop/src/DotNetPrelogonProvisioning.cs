@@ -16,7 +16,12 @@ internal static class DotNetPrelogonProvisioning
     internal static bool Same(DotNetPrelogonState state, DotNetPrelogonMessage request) =>
         state.Locator == request.Locator && state.RootSpki == request.RootSpki &&
         state.Authority == request.Authority && state.Verifier == request.Verifier;
-    internal static async Task ServeAsync(DotNetDesktopBridgeTrust trust, DotNetPrelogonCoordinator host, CancellationToken ct)
+    /// <summary>
+    /// While an operation quiesces the service, the bridge policy is in maintenance: open bridges
+    /// end and none is admitted until the operation is done.
+    /// </summary>
+    internal static async Task ServeAsync(DotNetDesktopBridgeTrust trust, DotNetPrelogonCoordinator host,
+        DotNetDesktopBridgePolicy bridges, CancellationToken ct)
     {
         DotNetDesktopBridgeWindows.EnsureSystem();
         using var image = new DotNetDesktopBridgeImage(trust.Authorize);
@@ -25,6 +30,7 @@ internal static class DotNetPrelogonProvisioning
         while (!ct.IsCancellationRequested)
         {
             await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
+            var quiescing = false;
             try
             {
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -57,6 +63,7 @@ internal static class DotNetPrelogonProvisioning
                         if (store.Load() is { } current)
                             store.Save(current with { Enabled = false, Revision = checked(current.Revision + 1) });
                     }
+                    bridges.Maintenance(quiescing = true);
                     await host.QuiesceAsync(timeout.Token).ConfigureAwait(false);
                     DotNetDesktopBridgeWindows.Require(Client());
                     await DotNetPrelogonProtocol.Write(pipe, new("ok"), timeout.Token).ConfigureAwait(false);
@@ -67,6 +74,7 @@ internal static class DotNetPrelogonProvisioning
                         request.Operation == "prepare" && request.Locator is not null && request.RootSpki is not null &&
                         request.Authority is not null && request.Verifier is not null);
                     // Running host work is stopped before the stored record is read and replaced.
+                    bridges.Maintenance(quiescing = true);
                     await host.QuiesceAsync(timeout.Token).ConfigureAwait(false);
                     var previous = store.Load();
                     var reuse = false;
@@ -170,6 +178,7 @@ internal static class DotNetPrelogonProvisioning
             }
             finally
             {
+                if (quiescing) bridges.Maintenance(false);
                 // Disconnecting frees the single pipe instance for the next
                 // WaitForConnectionAsync.
                 if (pipe.IsConnected) pipe.Disconnect();
@@ -194,7 +203,7 @@ internal static class DotNetPrelogonClient
             return false;
         }
     }
-    internal static async Task<NamedPipeClientStream> Connect(CancellationToken ct)
+    internal static async Task<NamedPipeClientStream> Connect(CancellationToken ct, string name = DotNetPrelogonProtocol.PipeName)
     {
         var image = DotNetDesktopBridgeWindows.Image;
         // The service image and process are checked before connecting.
@@ -206,7 +215,7 @@ internal static class DotNetPrelogonClient
             DotNetDesktopBridgeWindows.SystemPermitted(process, pid, created, image));
         var pipe = new NamedPipeClientStream(
             ".",
-            DotNetPrelogonProtocol.PipeName,
+            name,
             PipeDirection.InOut,
             PipeOptions.Asynchronous,
             TokenImpersonationLevel.Impersonation);
