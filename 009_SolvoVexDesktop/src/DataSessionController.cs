@@ -1106,7 +1106,15 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             _ = Task.Run(() => ServeSelectionAsync(request, packet.TransferId, cancel));
             return;
         }
-        var source = FileSystemSessionService.ValidateLocalPath(request.SourcePath);
+        // A path refused here, or a file that cannot be read below, is answered under the request's
+        // id, so the operator's wait ends and this session goes on.
+        string source;
+        try { source = FileSystemSessionService.ValidateLocalPath(request.SourcePath); }
+        catch (Exception ex)
+        {
+            await _client.SendJsonAsync(DataMessageKind.FileSystemOperationResult, packet.TransferId, new FileSystemOperationResult(false, ex.Message), _lifetime.Token).ConfigureAwait(false);
+            return;
+        }
         // Raw files, and every download in quick support, are streamed one at a time without
         // awaiting. SendRawDownloadAsync releases the handler slot and the entry itself. The
         // remaining kind is awaited inside this handler.
@@ -1119,7 +1127,11 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             _ = SendRawDownloadAsync(source, packet.TransferId, cancellation);
             return;
         }
-        await WindowsFileTransfer.SendFileAsync(_client, source, request.DestinationDirectory, request.ConflictPolicy, null, _lifetime.Token).ConfigureAwait(false);
+        try { await WindowsFileTransfer.SendFileAsync(_client, source, request.DestinationDirectory, request.ConflictPolicy, null, _lifetime.Token).ConfigureAwait(false); }
+        catch (Exception ex) when (!_lifetime.IsCancellationRequested)
+        {
+            await _client.SendJsonAsync(DataMessageKind.FileSystemOperationResult, packet.TransferId, new FileSystemOperationResult(false, ex.Message), _lifetime.Token).ConfigureAwait(false);
+        }
     }
     private async Task SendRawDownloadAsync(string source, Guid id, CancellationTokenSource cancellation)
     {

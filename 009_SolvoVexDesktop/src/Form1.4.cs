@@ -281,13 +281,14 @@ public sealed partial class Form1 : Form
                     captureBounds.Height);
                 // Task.Run moves the frame pipeline off the UI thread this method starts on.
                 // Otherwise capture and encoding would block the form.
-                await Task.Run(() => RunHostFramePipelineAsync(
+                await Task.Run(() => StartHostFramePipelineAsync(
                     capture,
                     captureDimensions,
                     socket,
                     quality,
                     mediaCapture,
                     selectedTransportMode,
+                    direct,
                     ct,
                     displays,
                     sas,

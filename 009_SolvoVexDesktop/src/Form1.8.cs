@@ -694,13 +694,10 @@ public sealed partial class Form1 : Form
     }
 
     /// <summary>
-    /// Only these German status prefixes count as errors. Any other status text runs until the
-    /// timeout.
+    /// Only the ended-session and ended-screen-transfer texts of the current language, each up to
+    /// its {0}, count as errors. Any other status text runs until the timeout.
     /// </summary>
     private static bool IsReliabilityError(string status) =>
-        status.StartsWith("Anfrage fehlgeschlagen", StringComparison.Ordinal) ||
-        status.StartsWith("Host konnte", StringComparison.Ordinal) ||
-        status.StartsWith("Viewer beendet", StringComparison.Ordinal) ||
-        status.StartsWith("Bildübertragung beendet", StringComparison.Ordinal) ||
-        status.StartsWith("Der Host hat", StringComparison.Ordinal);
+        status.StartsWith(UiLanguage.Text("desktop.sessionEndedReady").Split("{0}")[0], StringComparison.Ordinal) ||
+        status.StartsWith(UiLanguage.Text("desktop.videoEnded").Split("{0}")[0], StringComparison.Ordinal);
 }

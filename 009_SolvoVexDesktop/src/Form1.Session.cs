@@ -309,7 +309,10 @@ public sealed partial class Form1 : Form
                     Stopwatch.GetElapsedTime(decodedAt, presentStarted).TotalMilliseconds,
                     Stopwatch.GetElapsedTime(presentStarted).TotalMilliseconds);
                 if (start.form._performance.Record(packet.receivedPacket.Length, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), true) is { } line)
+                {
                     start.form._performanceStatus.Text = line;
+                    if (start.form._viewerEvaluationStatus is { } badge) badge.Text = VideoEvaluationRuntime.Label + ": " + line;
+                }
             }
             return Task.CompletedTask;
         }
@@ -373,7 +376,10 @@ public sealed partial class Form1 : Form
             receiver.viewerLatencyDiagnostics.Record(screen.Sequence, receivedPacket.Length,
                 uiQueue.TotalMilliseconds, decoded.ParseElapsed.TotalMilliseconds, compose.TotalMilliseconds);
             if (form._performance.Record(receivedPacket.Length, screen.CapturedUnixMilliseconds, applied) is { } line)
+            {
                 form._performanceStatus.Text = line;
+                if (form._viewerEvaluationStatus is { } badge) badge.Text = VideoEvaluationRuntime.Label + ": " + line;
+            }
             if (applied) receiver.servicePaint?.Applied(screen.Sequence);
             if (receiver.protocol.ShouldRequestRecovery(screen, applied, form._remoteFramebuffer.AwaitingKeyFrame))
             {

@@ -191,7 +191,13 @@ public static class UpdaterProgram
                 }
                 catch (IOException)
                 {
-                    await Task.Delay(100, timeout.Token);
+                    // The two minutes ending fail the update like any other error; a cancellation
+                    // through ct stays one.
+                    try { await Task.Delay(100, timeout.Token); }
+                    catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+                    {
+                        throw new TimeoutException("A running desktop did not exit within two minutes.");
+                    }
                 }
             }
             using (run)
