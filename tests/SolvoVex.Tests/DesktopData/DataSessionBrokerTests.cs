@@ -108,6 +108,16 @@ public sealed class DataSessionBrokerTests() : StandInBrokerTest(60)
     }
 
     [Fact]
+    public async Task ADownloadOfAMissingHostFileIsRefusedAndTheHostSessionGoesOn()
+    {
+        var ct = _timeout.Token;
+        await ConnectAsync();
+        var missing = Path.Combine(Folder("host"), "missing.txt");
+        await Assert.ThrowsAsync<IOException>(() => _operator!.DownloadFileAsync(missing, Folder("downloads"), FileConflictPolicy.Fail, ct));
+        Assert.Equal(Environment.MachineName, (await _operator!.RequestHostInformationAsync(ct)).ComputerName);
+    }
+
+    [Fact]
     public async Task ASelectionRoundTripsAndAFolderFallsBackFromASnapshotToTheFullDownload()
     {
         var ct = _timeout.Token;

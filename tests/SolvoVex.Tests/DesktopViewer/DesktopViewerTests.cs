@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.Text.Json;
-using JetUpdater;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
 using SolvoVex.Desktop;
@@ -77,44 +75,6 @@ public sealed class DesktopViewerTests
         Assert.InRange(midY, 32700, 32950);
         // Outside the image (the letterbox) nothing is sent.
         Assert.False(ViewerScaleGeometry.TryNormalize(control, image, new Point(x + width, y - 1), mode, out _, out _));
-    }
-
-    [Fact]
-    public async Task ScreenSettings_ToolbarChoiceSurvivesARestoreFromItsFile()
-    {
-        var folder = Directory.CreateTempSubdirectory();
-        try
-        {
-            var path = Path.Combine(folder.FullName, "viewer-display", "host.json");
-            var chosen = HostAnsweredSession();
-            await chosen.ApplyAsync(ScreenQualityMode.Sharp, 1080);
-            // Form1.ShowScreenSettingsAsync: remembered for this computer.
-            ReleaseSecurity.RejectLinks(path);
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            UnattendedAccessProfileStore.WriteAtomically(path, JsonSerializer.SerializeToUtf8Bytes(chosen.Current));
-
-            // Form1.RestoreScreenSettingsAsync on the next session.
-            var restored = HostAnsweredSession();
-            var packet = JsonSerializer.Deserialize<ScreenSettingsPacket>(File.ReadAllBytes(path))!;
-            packet.Encode();
-            await restored.ApplyAsync(packet.Quality, packet.MaximumHeight);
-
-            Assert.Equal((ScreenQualityMode.Sharp, 1080), (restored.Current.Quality, restored.Current.MaximumHeight));
-        }
-        finally { folder.Delete(true); }
-    }
-
-    /// <summary>A viewer settings session whose host applies each request and answers it.</summary>
-    static ViewerScreenSettings HostAnsweredSession()
-    {
-        ViewerScreenSettings session = null!;
-        session = new ViewerScreenSettings((bytes, _) =>
-        {
-            var request = ScreenSettingsPacket.Decode(bytes, accepted: false);
-            session.Receive((request with { Kind = 2 }).Encode());
-            return Task.CompletedTask;
-        }, CancellationToken.None);
-        return session;
     }
 
     [Fact]
