@@ -18,10 +18,13 @@ internal static void SafePath(string path){var full=Path.GetFullPath(path);for(v
 /// inside root.
 /// </summary>
 internal static string PayloadPath(string root,string relative){if(relative.Length>240||relative.Contains('\\')||relative.Contains(':')||relative.StartsWith('/')||relative.Split('/').Any(x=>x.Length==0||x=="."||x==".."||x.EndsWith('.')||x.EndsWith(' ')||x.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c is not('.'or'_'or'-'))))throw new InvalidDataException("Invalid package path.");string[] allowed=["Service","Manager","Agent","runtime"];if(!allowed.Contains(relative.Split('/')[0]))throw new InvalidDataException("Invalid package component.");if(relative.Split('/').Any(x=>Regex.IsMatch(x,"^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\\.|$)",RegexOptions.IgnoreCase)))throw new InvalidDataException("Reserved package path.");var combined=Path.GetFullPath(Path.Combine(root,relative));if(!combined.StartsWith(Path.GetFullPath(root)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidDataException("Package path escaped root.");return combined;}
-internal static async Task<UpdatePackage> VerifyAsync(string root,IProgress<string>? progress=null,CancellationToken ct=default){
+/// <summary>
+/// The publisher key is the one the service ships unless one is given; only the self-test gives its own.
+/// </summary>
+internal static async Task<UpdatePackage> VerifyAsync(string root,IProgress<string>? progress=null,CancellationToken ct=default,byte[]? publisherKey=null){
     root=Path.GetFullPath(root);if(root.StartsWith(@"\\")||new DriveInfo(Path.GetPathRoot(root)!).DriveType==DriveType.Network)throw new IOException("Select a local package folder.");
     SafePath(root);var manifestPath=Path.Combine(root,"manifest.json");SafePath(manifestPath);
-    ExtensionPackageTrust.VerifyFolder(root);
+    ExtensionPackageTrust.VerifyFolder(root,publisherKey??ExtensionPackageTrust.TrustAnchor());
     if(new FileInfo(manifestPath).Length>16*1024*1024)throw new InvalidDataException("Manifest too large.");
     var json=await File.ReadAllTextAsync(manifestPath,ct);using var document=JsonDocument.Parse(json);var manifest=document.RootElement;
     if(manifest.GetProperty("Product").GetString()!="SolvoVexRDPExtension")throw new InvalidDataException("Not an Extension package.");

@@ -90,6 +90,19 @@ public sealed class RdpExtensionManagerTests
         await Assert.ThrowsAsync<InvalidDataException>(() => ManagerUpdate.VerifyAsync(root));
     }
 
+    [Fact]
+    public async Task ManagerUpdateSelfTestPassesItsChecksUpToItsWindowsSteps()
+    {
+        var output = Directory.CreateTempSubdirectory("rdpext-update-self-test-").FullName;
+
+        var exitCode = await ManagerUpdateSelfTest.RunAsync(output);
+
+        var result = File.ReadAllText(Path.Combine(output, "result.txt"));
+        // Off Windows the run ends at its first Windows step, the helper's runtime\dotnet.exe path; every check before it passed.
+        if (OperatingSystem.IsWindows()) Assert.True(exitCode == 0, result);
+        else Assert.StartsWith("System.InvalidOperationException: structured literal arguments and private host", result);
+    }
+
     [Theory]
     [InlineData("0.1.6.0", "0.1.6", "Repair")]
     [InlineData("0.1.7", "0.1.6", "Downgrade")]

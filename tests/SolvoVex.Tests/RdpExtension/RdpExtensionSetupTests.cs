@@ -2,6 +2,8 @@ using System.Formats.Tar;
 using System.Security.Cryptography;
 using System.Text;
 using JetUpdater;
+using SolvoVex.RdpExtension.Manager;
+using SolvoVex.RdpExtension.Windows;
 using SolvoVex.RdpExtension.Setup;
 using Setup = SolvoVex.RdpExtension.Setup.Program;
 
@@ -32,18 +34,29 @@ public sealed class RdpExtensionSetupTests
     }
 
     [Fact]
-    public void SetupCarriesServiceManagerAndAgentItCanExtract()
+    public async Task SetupCarriesAPackageItsManagerVerifies()
     {
         var assembly = typeof(Setup).Assembly;
         using var list = assembly.GetManifestResourceStream("SolvoVex.RdpExtension.Setup.Payload.json")!;
         var files = System.Text.Json.JsonSerializer.Deserialize<ReleaseFile[]>(list)!;
         var destination = Destination();
-
         using (var archive = assembly.GetManifestResourceStream("SolvoVex.RdpExtension.Setup.Payload.tar.gz")!)
             Setup.Extract(archive, files, destination);
+        var manifestBytes = System.IO.File.ReadAllBytes(Path.Combine(destination, "manifest.json"));
+        var manifest = System.Text.Json.JsonSerializer.Deserialize<ExtensionPackageTrust.PackageManifest>(manifestBytes)!;
 
-        foreach (var dll in new[] { "Service/SolvoVex.RdpExtension.Service.dll", "Manager/SolvoVex.RdpExtension.Manager.dll", "Agent/SolvoVex.RdpFiles.Agent.dll" })
-            Assert.True(System.IO.File.Exists(Path.Combine(destination, Setup.SafeRelativePath(dll))), dll);
+        // Every packed file but the manifest itself, listed with its size and SHA-256.
+        Assert.Equal("SolvoVexRDPExtension", manifest.Product);
+        Assert.Equal(files.Select(x => x.Path).Where(x => x != "manifest.json").Order(), manifest.Files.Select(x => x.Path).Order());
+        Assert.All(manifest.Files, file => Assert.True(ReleaseSecurity.Matches(ReleaseSecurity.SafePath(destination, file.Path), file), file.Path));
+        using (var key = RdpExtensionTestKit.DevelopmentKey())
+            System.IO.File.WriteAllBytes(Path.Combine(destination, "manifest.signature.json"), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
+                new { Signature = Convert.ToBase64String(key.SignData(manifestBytes, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)) }));
+        // runtime/dotnet.exe comes only from a build on Windows; the manager refuses a package without it.
+        if (System.IO.File.Exists(Path.Combine(destination, "runtime", "dotnet.exe")))
+            Assert.Equal(manifest.Files.Length, (await ManagerUpdate.VerifyAsync(destination)).Files.Count);
+        else
+            Assert.Equal("Required user agent or runtime missing.", (await Assert.ThrowsAsync<InvalidDataException>(() => ManagerUpdate.VerifyAsync(destination))).Message);
     }
 
     [Theory]

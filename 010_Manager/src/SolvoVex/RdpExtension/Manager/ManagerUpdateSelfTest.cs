@@ -37,11 +37,22 @@ internal static class ManagerUpdateSelfTest
                 entries.Add(new(name, bytes.LongLength, Convert.ToHexString(SHA256.HashData(bytes))));
             }
 
+            // Each manifest is signed with a throw-away publisher key, which VerifyAsync is given in
+            // place of the one the service ships.
+            using RSA publisher = RSA.Create(3072);
+            byte[] publisherKey = publisher.ExportSubjectPublicKeyInfo();
             async Task WriteManifest(IEnumerable<ReleaseFile> values, string product = "SolvoVexRDPExtension")
-                => await File.WriteAllTextAsync(Path.Combine(fixture, "manifest.json"), JsonSerializer.Serialize(new { Product = product, Version = "0.1.6", Files = values }));
+            {
+                byte[] manifest = JsonSerializer.SerializeToUtf8Bytes(new { Product = product, Version = "0.1.6", Files = values });
+                await File.WriteAllBytesAsync(Path.Combine(fixture, "manifest.json"), manifest);
+                await File.WriteAllBytesAsync(Path.Combine(fixture, "manifest.signature.json"), JsonSerializer.SerializeToUtf8Bytes(new { Signature = Convert.ToBase64String(publisher.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pss)) }));
+            }
             await WriteManifest(entries);
-            UpdatePackage package = await ManagerUpdate.VerifyAsync(fixture);
+            UpdatePackage package = await ManagerUpdate.VerifyAsync(fixture, publisherKey: publisherKey);
             Assert(package.Files.Count == 17, "all components verified");
+            File.Delete(Path.Combine(fixture, "manifest.signature.json"));
+            try { await ManagerUpdate.VerifyAsync(fixture, publisherKey: publisherKey); throw new Exception("Unsigned package accepted"); } catch (FileNotFoundException) { checks++; }
+            await WriteManifest(entries);
             Assert(ManagerUpdate.DetectPackageRoot(fixture) == Path.GetFullPath(fixture), "recognizes package root");
             Assert(ManagerUpdate.DetectPackageRoot(Path.Combine(fixture, "Manager")) == Path.GetFullPath(fixture), "manager subfolder normalizes to package");
             // At this point the fixture is the only child of the output folder. This must run
@@ -72,9 +83,9 @@ internal static class ManagerUpdateSelfTest
             await ExpectInvalid(entries.Where(x => !x.Path.Contains("PresentationFramework")), "missing desktop runtime");
             await ExpectInvalid(entries.Where(x => !x.Path.StartsWith("Agent/")), "missing agent");
             await WriteManifest(entries, "OtherProduct");
-            try { await ManagerUpdate.VerifyAsync(fixture); throw new Exception("Wrong product accepted"); } catch (InvalidDataException) { checks++; }
+            try { await ManagerUpdate.VerifyAsync(fixture, publisherKey: publisherKey); throw new Exception("Wrong product accepted"); } catch (InvalidDataException) { checks++; }
             async Task ExpectInvalid(IEnumerable<ReleaseFile> values, string name)
-            { await WriteManifest(values); try { await ManagerUpdate.VerifyAsync(fixture); throw new Exception("Accepted " + name); } catch (InvalidDataException) { checks++; } }
+            { await WriteManifest(values); try { await ManagerUpdate.VerifyAsync(fixture, publisherKey: publisherKey); throw new Exception("Accepted " + name); } catch (InvalidDataException) { checks++; } }
             // Each path must be rejected: a colon, a backslash, a leading slash, a trailing dot,
             // an empty segment and an unlisted top-level folder.
             foreach (string value in new[] { "Service/a:stream", "Service/a\\b", "/Service/a", "Service/a.", "Service//a", "Other/a" })
