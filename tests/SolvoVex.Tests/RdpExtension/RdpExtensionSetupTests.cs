@@ -45,9 +45,9 @@ public sealed class RdpExtensionSetupTests
         var manifestBytes = System.IO.File.ReadAllBytes(Path.Combine(destination, "manifest.json"));
         var manifest = System.Text.Json.JsonSerializer.Deserialize<ExtensionPackageTrust.PackageManifest>(manifestBytes)!;
 
-        // Every packed file but the manifest itself, listed with its size and SHA-256.
+        // Every packed file but the manifest and a release signature, listed with its size and SHA-256.
         Assert.Equal("SolvoVexRDPExtension", manifest.Product);
-        Assert.Equal(files.Select(x => x.Path).Where(x => x != "manifest.json").Order(), manifest.Files.Select(x => x.Path).Order());
+        Assert.Equal(files.Select(x => x.Path).Where(x => !x.StartsWith("manifest.")).Order(), manifest.Files.Select(x => x.Path).Order());
         Assert.All(manifest.Files, file => Assert.True(ReleaseSecurity.Matches(ReleaseSecurity.SafePath(destination, file.Path), file), file.Path));
         using (var key = RdpExtensionTestKit.DevelopmentKey())
             System.IO.File.WriteAllBytes(Path.Combine(destination, "manifest.signature.json"), System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
