@@ -1112,7 +1112,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         try { source = FileSystemSessionService.ValidateLocalPath(request.SourcePath); }
         catch (Exception ex)
         {
-            await _client.SendJsonAsync(DataMessageKind.FileSystemOperationResult, packet.TransferId, new FileSystemOperationResult(false, ex.Message), _lifetime.Token).ConfigureAwait(false);
+            await SendSelectionErrorAsync(packet.TransferId, ex.Message).ConfigureAwait(false);
             return;
         }
         // Raw files, and every download in quick support, are streamed one at a time without
@@ -1130,7 +1130,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         try { await WindowsFileTransfer.SendFileAsync(_client, source, request.DestinationDirectory, request.ConflictPolicy, null, _lifetime.Token).ConfigureAwait(false); }
         catch (Exception ex) when (!_lifetime.IsCancellationRequested)
         {
-            await _client.SendJsonAsync(DataMessageKind.FileSystemOperationResult, packet.TransferId, new FileSystemOperationResult(false, ex.Message), _lifetime.Token).ConfigureAwait(false);
+            await SendSelectionErrorAsync(packet.TransferId, ex.Message).ConfigureAwait(false);
         }
     }
     private async Task SendRawDownloadAsync(string source, Guid id, CancellationTokenSource cancellation)
