@@ -17,6 +17,28 @@ internal static class DotNetPrelogonProvisioning
         state.Locator == request.Locator && state.RootSpki == request.RootSpki &&
         state.Authority == request.Authority && state.Verifier == request.Verifier;
     /// <summary>
+    /// The pipe's caller (its process, which the caller disposes, and session), permitted and its
+    /// pipe authenticated. Client() is re-run after every wait on the pipe because the client can
+    /// exit in between; the creation time captured here ties each check to one process instance,
+    /// not just the pid.
+    /// </summary>
+    internal static (SafeProcessHandle Process, uint Session, Func<bool> Client) Caller(NamedPipeServerStream pipe,
+        DotNetDesktopBridgeImage image, DotNetDesktopBridgeTrust trust)
+    {
+        var pid = DotNetDesktopBridgeWindows.ClientPid(pipe);
+        var process = DotNetDesktopBridgeWindows.Process(pid);
+        try
+        {
+            var session = DotNetDesktopBridgeWindows.Session(process);
+            var created = DotNetDesktopBridgeWindows.Created(process);
+            bool Client() => DotNetDesktopBridgeWindows.UserPermitted(process, pid, created, image.Path, trust.OwnerSid, session);
+            DotNetDesktopBridgeWindows.Require(Client());
+            DotNetDesktopBridgeWindows.AuthenticatePipe(pipe, process, trust.OwnerSid);
+            return (process, session, Client);
+        }
+        catch { process.Dispose(); throw; }
+    }
+    /// <summary>
     /// While an operation quiesces the service, the bridge policy is in maintenance: open bridges
     /// end and none is admitted until the operation is done.
     /// </summary>
@@ -37,16 +59,8 @@ internal static class DotNetPrelogonProvisioning
                 // This single 30-second budget covers the whole exchange, including both broker
                 // calls.
                 timeout.CancelAfter(TimeSpan.FromSeconds(30));
-                var pid = DotNetDesktopBridgeWindows.ClientPid(pipe);
-                using var process = DotNetDesktopBridgeWindows.Process(pid);
-                var session = DotNetDesktopBridgeWindows.Session(process);
-                var created = DotNetDesktopBridgeWindows.Created(process);
-                // Client() is re-run after every wait on the pipe because the client can exit in
-                // between; the creation time captured here ties each check to one process
-                // instance, not just the pid.
-                bool Client() => DotNetDesktopBridgeWindows.UserPermitted(process, pid, created, image.Path, trust.OwnerSid, session);
-                DotNetDesktopBridgeWindows.Require(Client());
-                DotNetDesktopBridgeWindows.AuthenticatePipe(pipe, process, trust.OwnerSid);
+                var (process, _, Client) = Caller(pipe, image, trust);
+                using var handle = process;
                 // The caller is authorised and the pipe authenticated before any request byte is
                 // read.
                 var request = await DotNetPrelogonProtocol.Read(pipe, timeout.Token).ConfigureAwait(false);

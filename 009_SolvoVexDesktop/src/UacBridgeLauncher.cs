@@ -26,13 +26,8 @@ internal static class UacBridgeLauncher
             try
             {
                 // The caller is checked as on the provisioning pipe, and again with every packet.
-                var pid = DotNetDesktopBridgeWindows.ClientPid(pipe);
-                using var process = DotNetDesktopBridgeWindows.Process(pid);
-                var session = DotNetDesktopBridgeWindows.Session(process);
-                var created = DotNetDesktopBridgeWindows.Created(process);
-                bool Client() => DotNetDesktopBridgeWindows.UserPermitted(process, pid, created, image.Path, trust.OwnerSid, session);
-                DotNetDesktopBridgeWindows.Require(Client());
-                DotNetDesktopBridgeWindows.AuthenticatePipe(pipe, process, trust.OwnerSid);
+                var (process, session, Client) = DotNetPrelogonProvisioning.Caller(pipe, image, trust);
+                using var handle = process;
                 await RelayAsync(pipe, session, policy, Client, async (hello, permitted, token) =>
                 {
                     var agent = await DotNetDesktopBridgeAgentProcess.LaunchAsync(image, session, hello, permitted, token).ConfigureAwait(false);
