@@ -1,32 +1,17 @@
 using System.IO.Pipes;
-using System.Net;
-using System.Net.Sockets;
 using SolvoVex.Contracts;
 using SolvoVex.Desktop;
 
 namespace SolvoVex.Tests.DesktopBridge;
 
 /// <summary>
-/// The signed-in host's bridge client against an agent end over loopback. The agent end here is
-/// the server's own rules without a Windows desktop: the hello check, the fence on every command, a
-/// one-pixel Frame for a Capture, input taken for the presented frame, an Acknowledge of the same
-/// frame, a Failure response on a refused command.
+/// The signed-in host's bridge client against an agent end over a loopback pipe. The agent end
+/// here is the server's own rules without a Windows desktop: the hello check, the fence on every
+/// command, a one-pixel Frame for a Capture, input taken for the presented frame, an Acknowledge of
+/// the same frame, a Failure response on a refused command.
 /// </summary>
 public sealed class DesktopBridgeClientTests
 {
-    static async Task<(Stream Client, Stream Agent, IDisposable Owner)> PairAsync()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var agent = await listener.AcceptTcpClientAsync();
-        listener.Stop();
-        return (client.GetStream(), agent.GetStream(), new Owner(client, agent));
-    }
-
-    sealed class Owner(TcpClient a, TcpClient b) : IDisposable { public void Dispose() { a.Dispose(); b.Dispose(); } }
-
     static async Task<(Stream Client, Stream Server)> PipesAsync()
     {
         var name = "SolvoVex.Tests.Bridge." + Guid.NewGuid().ToString("N");
@@ -74,8 +59,8 @@ public sealed class DesktopBridgeClientTests
     [Fact]
     public async Task Client_SaysHelloAndSequencesCommandsAsTheAgentsFenceRequires_AndRaisesItsRefusal()
     {
-        var (client, agent, owner) = await PairAsync();
-        using var pair = owner;
+        var (client, agent) = await PipesAsync();
+        await using var agentEnd = agent;
         var served = ServeAsync(agent);
         await using (var bridge = await DotNetDesktopBridgeClient.OpenAsync(client, 1, true, CancellationToken.None))
         {
@@ -91,8 +76,8 @@ public sealed class DesktopBridgeClientTests
     [Fact]
     public async Task Client_RefusesAReplyNotBoundToItsRequest()
     {
-        var (client, agent, owner) = await PairAsync();
-        using var pair = owner;
+        var (client, agent) = await PipesAsync();
+        await using var agentEnd = agent;
         _ = ServeAsync(agent, reply => reply with { Sequence = reply.Sequence + 1 });
         await using var bridge = await DotNetDesktopBridgeClient.OpenAsync(client, 1, true, CancellationToken.None);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => bridge.ReleaseInputAsync(CancellationToken.None));
