@@ -103,7 +103,7 @@ internal sealed class DirtyRegionDetector
         _acceptedPixels = null;
         _candidatePixels = null;
         _width = _height = 0;
-        _analysisVersion = 0;
+        _analysisVersion++;
     }
 
     internal void Commit(long version, int width, int height)
