@@ -32,7 +32,7 @@ internal sealed class DotNetDesktopBridgeFence(ulong epoch, ulong grant, bool co
         _emitted.Add(frame, _surface);
         // Capped at 256 entries, and the presented and retained frames are never evicted.
         if (_emitted.Count > 256)
-            _emitted.Remove(_emitted.Keys.First(value => value != _presented && value != _retained));
+            _emitted.Remove(_emitted.Keys.Where(value => value != _presented && value != _retained).Min());
     }
     internal void Retain(ulong frame)
     {

@@ -58,6 +58,18 @@ public sealed class DesktopBridgeFenceTests
     }
 
     [Fact]
+    public void Fence_KeepsTakingInputAfterMoreThan256Frames()
+    {
+        var fence = new DotNetDesktopBridgeFence(1, 9, true);
+        for (ulong frame = 1; frame <= 300; frame++)
+        {
+            fence.Emitted(frame);
+            fence.Presented(frame);
+            Assert.True(fence.AcceptInput(frame, Event(ControlEventKind.Key)));
+        }
+    }
+
+    [Fact]
     public void Policy_AnyChangeVoidsEarlierAdmissions()
     {
         var policy = new DotNetDesktopBridgePolicy();
