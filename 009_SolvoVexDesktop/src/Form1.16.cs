@@ -187,6 +187,7 @@ public sealed partial class Form1 : Form
                             && (decision.DirectTransport is null
                                 || !SecretValue.FixedTimeEquals(_operatorDiscoveredFingerprint, decision.DirectTransport.HostCertificateFingerprint)))
                         {
+                            await StopLateSessionAsync(broker, lease, decision.SessionId);
                             throw new AuthenticationException(UiLanguage.Text("desktop.errorHostKeyMismatch"));
                         }
                         // The copy is taken before pendingCredential is cleared, so the automatic
