@@ -38,10 +38,10 @@ internal sealed class LatestCapturedFrameQueue : IDisposable
                 Interlocked.Increment(ref _dropped);
             }
             _pending = frame; _pendingAt = Stopwatch.GetTimestamp();
+            if (empty) _available.Release();
         }
         // The frame is disposed outside the lock to keep the critical section short.
         previous?.Dispose();
-        if (empty) _available.Release();
         return true;
     }
 
@@ -89,7 +89,12 @@ internal sealed class LatestCapturedFrameQueue : IDisposable
     public void DiscardPending()
     {
         CapturedScreenFrame? frame;
-        lock (_gate) { frame = _pending; _pending = null; }
+        lock (_gate)
+        {
+            frame = _pending; _pending = null;
+            // The slot is empty again, so its signal is taken back unless readers must still wake to see the closed state.
+            if (frame is not null && _completed == 0) _available.Wait(0);
+        }
         frame?.Dispose();
     }
 }
