@@ -46,9 +46,10 @@ internal static class DirectFirstConnectionPolicy
                 return false;
             }
         }
-        // Only the outermost type decides here. An IOException wrapping a SocketException returns
-        // false.
+        // Only the outermost type decides here, except that an IOException wrapping a
+        // SocketException also counts as a connectivity failure.
         return error is SocketException or
+            IOException { InnerException: SocketException } or
             TimeoutException or
             OperationCanceledException or
             HttpRequestException or

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Authentication;
 using SolvoVex.Client.Core;
 
@@ -52,4 +53,15 @@ public sealed class ClientCorePolicyTests
     [Fact]
     public void ManagedWanTransportModeParser_RejectsAnUnknownWord() =>
         Assert.Throws<InvalidDataException>(() => ManagedWanTransportModeParser.Parse("carrier-pigeon"));
+
+    [Fact]
+    public async Task DirectFirstConnectionPolicy_FallsBackToRelayOnlyForConnectivityFailures()
+    {
+        Task<string> Relay(CancellationToken _) => Task.FromResult("relay");
+        // A reset during the direct handshake reaches the caller as an IOException around the socket error.
+        Assert.Equal("relay", await DirectFirstConnectionPolicy.ConnectAsync(
+            _ => throw new IOException("reset", new SocketException((int)SocketError.ConnectionReset)), Relay, CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => DirectFirstConnectionPolicy.ConnectAsync(
+            _ => throw new IOException("reset", new AuthenticationException()), Relay, CancellationToken.None));
+    }
 }
