@@ -126,6 +126,7 @@ public sealed record NativeVideoSignalEnvelope(
             return true;
         }
         catch (JsonException) { return false; }
+        catch (InvalidOperationException) { return false; }
     }
 
     /// <summary>
