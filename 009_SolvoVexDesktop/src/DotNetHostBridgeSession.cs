@@ -70,7 +70,7 @@ internal sealed class DotNetHostBridgeSession(IDotNetDesktopBridgeChannel channe
         lock (_gate)
         {
             _emitted[sequence] = (frame.BridgeFrame, frame.SecureAttentionEpoch, frame.SecurityCapturedAt);
-            while (_emitted.Count > 256) _emitted.Remove(_emitted.Keys.First());
+            while (_emitted.Count > 256) _emitted.Remove(_emitted.Keys.Min());
         }
         return Task.CompletedTask;
     }
