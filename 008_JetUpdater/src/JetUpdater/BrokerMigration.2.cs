@@ -151,7 +151,7 @@ public static class BrokerMigrationSecurity
             }
             return JsonSerializer.Deserialize<T>(bytes,Json)??throw Invalid();
         }
-        catch(JsonException){throw Invalid();}
+        catch(Exception x) when(x is JsonException or InvalidOperationException){throw Invalid();}
     }
     /// <summary>
     /// Every failure gives the same message.
