@@ -146,37 +146,37 @@ public sealed class Jrs5Encoder : IDisposable
         // A forced or periodic recovery still cannot change size while a reference exists.
         if (recovery && _reference is not null && (width != _width || height != _height)) throw new InvalidOperationException("Resolution changes require BeginEpoch before recovery.");
         // A recovery starts from zero, so it never needs the motion reconstruction.
-        var recoveryUsesMotion = _motionActive && !recovery;
+        var leavingMotion = _motionActive && !recovery;
         // ValidateSurface caps the area at 67,108,864 pixels, so this is at most 268,435,456 bytes
         // and fits an int.
         var bytes = checked(width * height * 4);
         EnsureBuffers(bytes);
         var reference = _reference!;
         var working = _working!;
-        if (recoveryUsesMotion && !ReconstructMotionReference(working, width, height)) throw new InvalidOperationException("The active JRS5 motion reference is unavailable.");
+        if (leavingMotion && !ReconstructMotionReference(working, width, height)) throw new InvalidOperationException("The active JRS5 motion reference is unavailable.");
         // After motion frames the reference holds the exact source, while the emitted packets
         // carry only a coarse field. Deltas are therefore taken against the picture rebuilt from
         // that field.
-        var motionRecovery = recoveryUsesMotion ? working : reference;
+        var shownPicture = leavingMotion ? working : reference;
         // Capture rectangles describe change since the previous capture, not since the
         // reconstructed picture, so they are not used here.
-        var recoveryDirtyRectangles = recoveryUsesMotion ? null : dirtyRectangles;
-        var recoveryCopyRectangles = recoveryUsesMotion ? null : copyRectangles;
+        var usableDirtyRectangles = leavingMotion ? null : dirtyRectangles;
+        var usableCopyRectangles = leavingMotion ? null : copyRectangles;
         // A frame with no rectangles is compared tile by tile against the baseline directly, which
         // skips the full copy of reference into working. While motion is active the rectangles are
         // dropped, so leaving motion always takes this path.
-        var noOpSharp = !recovery && recoveryDirtyRectangles is null &&
-            (recoveryCopyRectangles is null || recoveryCopyRectangles.Count == 0);
+        var withoutRectangles = !recovery && usableDirtyRectangles is null &&
+            (usableCopyRectangles is null || usableCopyRectangles.Count == 0);
         // Recovery starts from an all-zero baseline, so every tile is encoded against zero.
         if (recovery) working.AsSpan().Clear();
-        else if (!noOpSharp) reference.CopyTo(working, 0);
-        var baseline = noOpSharp ? motionRecovery : working;
+        else if (!withoutRectangles) reference.CopyTo(working, 0);
+        var baseline = withoutRectangles ? shownPicture : working;
         var updates = new List<Jrs5Update>();
         var estimatedWireBytes = 64;
-        if (!recovery && recoveryCopyRectangles is not null)
+        if (!recovery && usableCopyRectangles is not null)
         {
-            if (recoveryCopyRectangles.Count > 4096) throw new InvalidDataException("Too many JRS5 CopyRect updates.");
-            foreach (var copy in recoveryCopyRectangles)
+            if (usableCopyRectangles.Count > 4096) throw new InvalidDataException("Too many JRS5 CopyRect updates.");
+            foreach (var copy in usableCopyRectangles)
             {
                 ValidateCopy(copy, width, height);
                 // The source is checked in the reference as it stood before this frame, with the
@@ -191,7 +191,7 @@ public sealed class Jrs5Encoder : IDisposable
                 updates.Add(new Jrs5Update(Jrs5UpdateKind.CopyRectangle, copy.X, copy.Y, copy.Width, copy.Height, copy.SourceX, copy.SourceY, []));
             }
         }
-        var selected = SelectTiles(bgra, stride, width, height, baseline, recoveryDirtyRectangles, recovery);
+        var selected = SelectTiles(bgra, stride, width, height, baseline, usableDirtyRectangles, recovery);
         var tilesPerRow = Jrs5Packet.DivideRoundUp(width, _tileSize);
         foreach (var tile in selected)
         {
@@ -217,17 +217,17 @@ public sealed class Jrs5Encoder : IDisposable
                 }
                 estimatedWireBytes = AddToWireBudget(estimatedWireBytes, payload.Length);
                 updates.Add(new Jrs5Update(kind, x, y, tileWidth, tileHeight, -1, -1, payload));
-                if (!noOpSharp) CopyTileFromSurface(bgra, stride, baseline, width, x, y, tileWidth, tileHeight);
+                if (!withoutRectangles) CopyTileFromSurface(bgra, stride, baseline, width, x, y, tileWidth, tileHeight);
                 if (updates.Count > 4096) throw new InvalidDataException("JRS5 update count exceeds the bounded limit.");
             }
         }
         // Any pixel outside the selected tiles that still differs means the dirty rectangles
         // missed a change. This is skipped on the no-rectangle path, where every tile was already
         // compared.
-        if (!noOpSharp && !SurfaceEquals(bgra, stride, baseline, width, height)) throw new InvalidDataException("Dirty rectangles did not cover every changed pixel.");
+        if (!withoutRectangles && !SurfaceEquals(bgra, stride, baseline, width, height)) throw new InvalidDataException("Dirty rectangles did not cover every changed pixel.");
         if (!recovery && updates.Count == 0)
         {
-            if (recoveryUsesMotion)
+            if (leavingMotion)
             {
                 (reference, working) = (working, reference);
                 // Nothing differs from the reconstructed picture, so it becomes the reference and
@@ -241,13 +241,13 @@ public sealed class Jrs5Encoder : IDisposable
         // returned. A null result keeps the number.
         var packet = new Jrs5Packet(Epoch, _sequence + 1, presentationTimestampMicroseconds, durationMicroseconds, recovery ? Jrs5PacketKind.RecoveryFrame : Jrs5PacketKind.DeltaFrame, Jrs5QualityMode.Sharp, width, height, _tileSize, updates);
         packet.Validate();
-        if (recoveryUsesMotion)
+        if (leavingMotion)
         {
             // When leaving motion, a full frame encoded against zero can be smaller than a delta
             // over the coarse picture. Both are sized, and the recovery frame wins ties.
-            var largestQualityTransition = BuildRecoveryCandidate(
+            var recoveryCandidate = BuildRecoveryCandidate(
                 bgra, width, height, stride, presentationTimestampMicroseconds, durationMicroseconds);
-            if (largestQualityTransition.WireBytes <= estimatedWireBytes)
+            if (recoveryCandidate.WireBytes <= estimatedWireBytes)
             {
                 CopySurface(bgra, stride, reference, width, height);
                 _width = width;
@@ -258,17 +258,17 @@ public sealed class Jrs5Encoder : IDisposable
                 _lastRecoveryTimestampMicroseconds = presentationTimestampMicroseconds;
                 _motionActive = false;
                 ClearMotionReference();
-                return largestQualityTransition.Packet;
+                return recoveryCandidate.Packet;
             }
         }
-        if (noOpSharp)
+        if (withoutRectangles)
         {
             // Baseline tiles are updated only here, after the sequence check, validation and the
             // recovery-candidate choice. A throw before this point leaves the reference describing
             // what was last emitted. On this path the baseline is either the reference itself or
             // the reconstructed motion picture.
-            foreach (var noOpUpdate in updates) CopyTileFromSurface(bgra, stride, baseline, width, noOpUpdate.X, noOpUpdate.Y, noOpUpdate.Width, noOpUpdate.Height);
-            if (recoveryUsesMotion) (reference, working) = (working, reference);
+            foreach (var emitted in updates) CopyTileFromSurface(bgra, stride, baseline, width, emitted.X, emitted.Y, emitted.Width, emitted.Height);
+            if (leavingMotion) (reference, working) = (working, reference);
         }
         else (reference, working) = (working, reference);
         _reference = reference; _working = working;
