@@ -61,7 +61,7 @@ public sealed class Jrs5Encoder : IDisposable
     {
         if (epoch == Guid.Empty) throw new ArgumentException("A JRS5 epoch must not be empty.", nameof(epoch));
         // The tile size must be a power of two from 16 to 256.
-        if (tileSize is < 16 or > 256 || (tileSize & (tileSize - 1)) != 0) throw new ArgumentOutOfRangeException(nameof(tileSize));
+        if (tileSize is < Jrs5Packet.MinimumTileSize or > Jrs5Packet.MaximumTileSize || (tileSize & (tileSize - 1)) != 0) throw new ArgumentOutOfRangeException(nameof(tileSize));
         Epoch = epoch;
         _tileSize = tileSize;
     }
@@ -172,10 +172,10 @@ public sealed class Jrs5Encoder : IDisposable
         else if (!withoutRectangles) reference.CopyTo(working, 0);
         var baseline = withoutRectangles ? shownPicture : working;
         var updates = new List<Jrs5Update>();
-        var estimatedWireBytes = 64;
+        var estimatedWireBytes = Jrs5Packet.HeaderLength;
         if (!recovery && usableCopyRectangles is not null)
         {
-            if (usableCopyRectangles.Count > 4096) throw new InvalidDataException("Too many JRS5 CopyRect updates.");
+            if (usableCopyRectangles.Count > Jrs5Packet.MaxUpdates) throw new InvalidDataException("Too many JRS5 CopyRect updates.");
             foreach (var copy in usableCopyRectangles)
             {
                 ValidateCopy(copy, width, height);
@@ -218,7 +218,7 @@ public sealed class Jrs5Encoder : IDisposable
                 estimatedWireBytes = AddToWireBudget(estimatedWireBytes, payload.Length);
                 updates.Add(new Jrs5Update(kind, x, y, tileWidth, tileHeight, -1, -1, payload));
                 if (!withoutRectangles) CopyTileFromSurface(bgra, stride, baseline, width, x, y, tileWidth, tileHeight);
-                if (updates.Count > 4096) throw new InvalidDataException("JRS5 update count exceeds the bounded limit.");
+                if (updates.Count > Jrs5Packet.MaxUpdates) throw new InvalidDataException("JRS5 update count exceeds the bounded limit.");
             }
         }
         // Any pixel outside the selected tiles that still differs means the dirty rectangles
@@ -449,24 +449,24 @@ public sealed class Jrs5Encoder : IDisposable
                 null, null, true, durationMicroseconds);
 
         if (_sequence == ulong.MaxValue) throw new InvalidOperationException("JRS5 sequence exhausted; begin a new epoch.");
-        var width16 = Jrs5Packet.DivideRoundUp(width, 16);
-        var height16 = Jrs5Packet.DivideRoundUp(height, 16);
+        var width16 = Jrs5Packet.DivideRoundUp(width, Jrs5Packet.MotionV2BlockSize);
+        var height16 = Jrs5Packet.DivideRoundUp(height, Jrs5Packet.MotionV2BlockSize);
         // Each 16-pixel block takes three bytes (blue, green, red), so 1920×1080 gives 120×68
         // blocks and 24,480 bytes. Every byte is written below.
-        var payload = GC.AllocateUninitializedArray<byte>(checked(width16 * height16 * 3));
+        var payload = GC.AllocateUninitializedArray<byte>(checked(width16 * height16 * Jrs5Packet.MotionV2BytesPerSample));
         var payloadOffset = 0;
         for (var row = 0; row < height16; row++)
         {
-            var blockY = row * 16;
-            var blockHeight = Math.Min(16, height - blockY);
+            var blockY = row * Jrs5Packet.MotionV2BlockSize;
+            var blockHeight = Math.Min(Jrs5Packet.MotionV2BlockSize, height - blockY);
             // Edge blocks are clipped and the sample positions scale with them. Height 16 samples
             // rows 4 and 12, height 5 samples rows 1 and 3, and height 1 samples row 0 twice.
             var firstY = blockHeight / 4;
             var secondY = Math.Min(blockHeight - 1, (blockHeight * 3) / 4);
             for (var column = 0; column < width16; column++)
             {
-                var blockX = column * 16;
-                var blockWidth = Math.Min(16, width - blockX);
+                var blockX = column * Jrs5Packet.MotionV2BlockSize;
+                var blockWidth = Math.Min(Jrs5Packet.MotionV2BlockSize, width - blockX);
                 var firstX = blockWidth / 4;
                 var secondX = Math.Min(blockWidth - 1, (blockWidth * 3) / 4);
                 // Four bytes sum to at most 1,020, so the rounded average (sum + 2) / 4 never
@@ -525,7 +525,7 @@ public sealed class Jrs5Encoder : IDisposable
         var tilesWide = Jrs5Packet.DivideRoundUp(width, _tileSize);
         var tilesHigh = Jrs5Packet.DivideRoundUp(height, _tileSize);
         var updates = new List<Jrs5Update>(checked(tilesWide * tilesHigh));
-        var wireBytes = 64;
+        var wireBytes = Jrs5Packet.HeaderLength;
         for (var y = 0; y < height; y += _tileSize)
         {
             var tileHeight = Math.Min(_tileSize, height - y);
@@ -575,16 +575,16 @@ public sealed class Jrs5Encoder : IDisposable
         // The field uses 32-pixel blocks, each sampled once at offset 16 and clamped to the last
         // row or column. 1920×1080 gives 60×34 blocks and 4,080 bytes; with height 1000 the last
         // row samples y = 999.
-        var blocksWide = Jrs5Packet.DivideRoundUp(width, MotionContinuityThresholdDivisor);
-        var blocksHigh = Jrs5Packet.DivideRoundUp(height, MotionContinuityThresholdDivisor);
-        var payload = GC.AllocateUninitializedArray<byte>(checked(blocksWide * blocksHigh * 2));
+        var blocksWide = Jrs5Packet.DivideRoundUp(width, Jrs5Packet.MotionBlockSize);
+        var blocksHigh = Jrs5Packet.DivideRoundUp(height, Jrs5Packet.MotionBlockSize);
+        var payload = GC.AllocateUninitializedArray<byte>(checked(blocksWide * blocksHigh * Jrs5Packet.MotionBytesPerBlock));
         var payloadOffset = 0;
         for (var blockY = 0; blockY < blocksHigh; blockY++)
         {
-            var sampleY = Math.Min(height - 1, blockY * MotionContinuityThresholdDivisor + 16);
+            var sampleY = Math.Min(height - 1, blockY * Jrs5Packet.MotionBlockSize + 16);
             for (var blockX = 0; blockX < blocksWide; blockX++)
             {
-                var sampleX = Math.Min(width - 1, blockX * MotionContinuityThresholdDivisor + 16);
+                var sampleX = Math.Min(width - 1, blockX * Jrs5Packet.MotionBlockSize + 16);
                 var pixelOffset = checked(sampleY * stride + sampleX * 4);
                 // RGB565 puts the top 5 bits of red in bits 11–15, the top 6 of green in bits 5–10
                 // and the top 5 of blue in bits 0–4. White packs to 0xFFFF.
@@ -704,7 +704,7 @@ public sealed class Jrs5Encoder : IDisposable
         var totalTiles = (long)tilesWide * tilesHigh;
         // The whole surface must fit the 4,096-update limit. 1920×1080 with 16-pixel tiles needs
         // 8,160 tiles and is rejected; with 32-pixel tiles it needs 2,040.
-        if (totalTiles > 4096) throw new InvalidDataException("Surface needs more tiles than the bounded JRS5 update limit.");
+        if (totalTiles > Jrs5Packet.MaxUpdates) throw new InvalidDataException("Surface needs more tiles than the bounded JRS5 update limit.");
         if (recovery) return [.. Enumerable.Range(0, checked((int)totalTiles))];
         if (dirty is null)
         {
@@ -718,7 +718,7 @@ public sealed class Jrs5Encoder : IDisposable
             }
             return selected;
         }
-        if (dirty.Count > 4096) throw new InvalidDataException("Too many dirty rectangles.");
+        if (dirty.Count > Jrs5Packet.MaxUpdates) throw new InvalidDataException("Too many dirty rectangles.");
         var unique = new HashSet<int>();
         foreach (var rectangle in dirty)
         {
@@ -730,7 +730,7 @@ public sealed class Jrs5Encoder : IDisposable
             var last = (rectangle.X + rectangle.Width - 1) / _tileSize;
             for (var y = rectangle.Y / _tileSize; y <= (rectangle.Y + rectangle.Height - 1) / _tileSize; y++)
                 for (var x = first; x <= last; x++)
-                    if (unique.Add(y * tilesWide + x) && unique.Count > 4096)
+                    if (unique.Add(y * tilesWide + x) && unique.Count > Jrs5Packet.MaxUpdates)
                         throw new InvalidDataException("Dirty rectangles expand beyond the JRS5 update limit.");
         }
         var result = unique.ToArray();
@@ -745,7 +745,7 @@ public sealed class Jrs5Encoder : IDisposable
     /// </summary>
     private static byte[] EncodeTile(ReadOnlySpan<byte> surface, int stride, byte[] baseline, int surfaceWidth, int x, int y, int width, int height)
     {
-        var writer = new ArrayBufferWriter<byte>(Math.Min(width * height * 2, 1_048_576));
+        var writer = new ArrayBufferWriter<byte>(Math.Min(width * height * 2, Jrs5Packet.MaxUpdatePayloadBytes));
         var total = checked(width * height);
         var pixel = 0;
         while (pixel < total)
@@ -774,7 +774,7 @@ public sealed class Jrs5Encoder : IDisposable
                    CountRepeatedChanged(surface, stride, baseline, surfaceWidth, x, y, width, pixel, total) < 3) pixel++;
             WriteRunHeader(writer, LiteralRun, pixel - literalStart);
             for (var literal = literalStart; literal < pixel; literal++) WritePixel(writer, surface, stride, x, y, width, literal);
-            if (writer.WrittenCount > 1_048_576) throw new InvalidDataException("JRS5 tile payload exceeds the bounded limit.");
+            if (writer.WrittenCount > Jrs5Packet.MaxUpdatePayloadBytes) throw new InvalidDataException("JRS5 tile payload exceeds the bounded limit.");
         }
         return writer.WrittenSpan.ToArray();
     }
@@ -784,7 +784,7 @@ public sealed class Jrs5Encoder : IDisposable
         // The second recovery-candidate encoding treats every current pixel as
         // changed against a zero reference. SkipRun therefore means "this exact
         // pixel is zero" and the decoder's existing zeroed tile remains correct.
-        var writer = new ArrayBufferWriter<byte>(Math.Min(width * height * 2, 1_048_576));
+        var writer = new ArrayBufferWriter<byte>(Math.Min(width * height * 2, Jrs5Packet.MaxUpdatePayloadBytes));
         var total = checked(width * height);
         var pixel = 0;
         while (pixel < total)
@@ -815,7 +815,7 @@ public sealed class Jrs5Encoder : IDisposable
             WriteRunHeader(writer, LiteralRun, pixel - literalStart);
             for (var literal = literalStart; literal < pixel; literal++)
                 WritePixel(writer, surface, stride, x, y, width, literal);
-            if (writer.WrittenCount > 1_048_576)
+            if (writer.WrittenCount > Jrs5Packet.MaxUpdatePayloadBytes)
                 throw new InvalidDataException("JRS5 tile payload exceeds the bounded limit.");
         }
         return writer.WrittenSpan.ToArray();
@@ -951,7 +951,7 @@ public sealed class Jrs5Encoder : IDisposable
 
     private static void ValidateSurface(ReadOnlySpan<byte> surface, int width, int height, int stride, long timestamp)
     {
-        if (width is <= 0 or > 16_384 || height is <= 0 or > 16_384 || (long)width * height > 67_108_864 || stride < checked(width * 4) || timestamp < 0)
+        if (width is <= 0 or > Jrs5Packet.MaxDimension || height is <= 0 or > Jrs5Packet.MaxDimension || (long)width * height > Jrs5Packet.MaxPixels || stride < checked(width * 4) || timestamp < 0)
             throw new ArgumentOutOfRangeException(nameof(width), "Invalid JRS5 surface dimensions, stride, or timestamp.");
         // The last row needs only width × 4 bytes, not a full stride.
         if (checked((long)(height - 1) * stride + (long)width * 4) > surface.Length)
@@ -965,9 +965,9 @@ public sealed class Jrs5Encoder : IDisposable
     private static int AddToWireBudget(int currentBytes, int payloadBytes)
     {
         int result;
-        try { result = checked(currentBytes + 32 + payloadBytes); }
+        try { result = checked(currentBytes + Jrs5Packet.UpdateHeaderLength + payloadBytes); }
         catch (OverflowException exception) { throw new InvalidDataException("JRS5 wire length overflowed.", exception); }
-        if (result > 33_554_432) throw new InvalidDataException("JRS5 frame exceeds the bounded packet limit.");
+        if (result > Jrs5Packet.MaxPacketBytes) throw new InvalidDataException("JRS5 frame exceeds the bounded packet limit.");
         return result;
     }
 
