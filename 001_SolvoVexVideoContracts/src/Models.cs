@@ -35,7 +35,7 @@ public sealed record VideoCodecDescriptor(VideoCodecId CodecId, string DisplayNa
     /// <summary>
     /// A default VideoCodecId has a null Value, which this check rejects.
     /// </summary>
-    public VideoCodecDescriptor Validate() => string.IsNullOrWhiteSpace(CodecId.Value) || string.IsNullOrWhiteSpace(DisplayName) || DisplayName.Length > 128 || ContractVersion != 1 || Capabilities is null ? throw new ArgumentException("Invalid video codec descriptor.") : this with { Capabilities = Capabilities.Validate() };
+    public VideoCodecDescriptor Validate() => string.IsNullOrWhiteSpace(CodecId.Value) || string.IsNullOrWhiteSpace(DisplayName) || DisplayName.Length > 128 || ContractVersion != VideoContractVersion.Current || Capabilities is null ? throw new ArgumentException("Invalid video codec descriptor.") : this with { Capabilities = Capabilities.Validate() };
 }
 public sealed class RetainedVideoFrameSurface : IAsyncDisposable
 {

@@ -141,7 +141,7 @@ public sealed record VideoTransportFragment(
             (Flags & ~VideoTransportFragmentFlags.RecoveryFrame) != 0 ||
             FragmentCount is > MaxFragments or 0 ||
             FragmentIndex >= FragmentCount ||
-            AccessUnitLength is <= 0 or > 33_554_432 ||
+            AccessUnitLength is <= 0 or > EncodedVideoAccessUnit.MaxPayloadBytes ||
             Payload.IsEmpty ||
             Payload.Length > MaxFragmentPayloadBytes ||
             Payload.Length > AccessUnitLength)

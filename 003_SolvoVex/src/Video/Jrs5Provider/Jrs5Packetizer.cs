@@ -106,7 +106,7 @@ public sealed class Jrs5Packetizer : IVideoPacketizer
         // The 32 MiB total limit matches TryValidateAccessUnit. The declared payload length must
         // equal the bytes actually present.
         if (epoch == 0 || sequence == 0 || count == 0 || count > MaximumFragments ||
-            index >= count || total is <= 0 or > 32 * 1024 * 1024 ||
+            index >= count || total is <= 0 or > Jrs5Packet.MaxPacketBytes ||
             payload is <= 0 or > MaximumFragmentPayloadBytes ||
             payload != fragment.Length - FragmentHeaderBytes || timestamp < 0 ||
             duration is <= 0 or > 1_000_000)
@@ -124,7 +124,7 @@ public sealed class Jrs5Packetizer : IVideoPacketizer
         packet = null!;
         // Timestamp and duration encoded inside the packet must also match the envelope, not just
         // epoch and sequence.
-        if (accessUnit.Payload.Length <= 32 * 1024 * 1024 &&
+        if (accessUnit.Payload.Length <= Jrs5Packet.MaxPacketBytes &&
             Jrs5Packet.TryDecode(accessUnit.Payload.Span, out packet) && packet is not null &&
             packet.Epoch == Jrs5EpochMap.ToGuid(accessUnit.Epoch) &&
             packet.Sequence == accessUnit.Sequence &&

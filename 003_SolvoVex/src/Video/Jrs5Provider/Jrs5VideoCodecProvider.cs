@@ -16,7 +16,7 @@ public sealed class Jrs5VideoCodecProvider : IVideoCodecProvider
     public static readonly VideoCodecId CodecId = new("jrs5.screen.v2");
     public const string SharpProfile = "sharp-lossless";
     public const string AdaptiveProfile = "adaptive-screen-v1";
-    private static readonly VideoCodecDescriptor Descriptor = new VideoCodecDescriptor(CodecId, "MelteVo Screen Codec 5", 1,
+    private static readonly VideoCodecDescriptor Descriptor = new VideoCodecDescriptor(CodecId, "MelteVo Screen Codec 5", VideoContractVersion.Current,
         new VideoCodecCapabilities([SharpProfile, AdaptiveProfile], new VideoDimensions(8192, 8192), 60, 200_000_000, true, true, true, true, VideoProviderAcceleration.Software)).Validate();
     public IReadOnlyList<VideoCodecDescriptor> Codecs { get; } = [Descriptor];
     /// <summary>
