@@ -32,8 +32,8 @@ internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize, IJr
         // Options are validated before the profile is checked, so invalid options fail first even
         // when the profile is also unsupported.
         _options = options.Validate();
-        if (!string.Equals(options.Profile, "sharp-lossless", StringComparison.Ordinal) &&
-            !string.Equals(options.Profile, "adaptive-screen-v1", StringComparison.Ordinal))
+        if (!string.Equals(options.Profile, Jrs5VideoCodecProvider.SharpProfile, StringComparison.Ordinal) &&
+            !string.Equals(options.Profile, Jrs5VideoCodecProvider.AdaptiveProfile, StringComparison.Ordinal))
         {
             throw new NotSupportedException("JRS5 supports only sharp-lossless and adaptive-screen-v1.");
         }
@@ -65,7 +65,7 @@ internal sealed class Jrs5VideoDecoder : IVideoDecoder, IJrs5RecoveryResize, IJr
             }
             // A sharp-lossless decoder accepts only Sharp quality, even though the packet itself
             // is valid.
-            if (string.Equals(_options.Profile, "sharp-lossless", StringComparison.Ordinal) &&
+            if (string.Equals(_options.Profile, Jrs5VideoCodecProvider.SharpProfile, StringComparison.Ordinal) &&
                 packet.Quality != Jrs5QualityMode.Sharp)
             {
                 throw new InvalidDataException("The sharp-lossless profile rejected a motion-adaptive packet.");

@@ -151,7 +151,7 @@ internal sealed class Jrs5VideoEncoder : IVideoEncoder, IJrs5EncoderDiagnostics,
             // Quality 2 keeps the explicit visually-lossless path. The other
             // modes adapt under the adaptive profile; mode 4 uses divisor 8,
             // the rest use the quarter-pixel threshold selector.
-            if (_screenQuality != 2 && string.Equals(_options.Profile, "adaptive-screen-v1", StringComparison.Ordinal))
+            if (_screenQuality != 2 && string.Equals(_options.Profile, Jrs5VideoCodecProvider.AdaptiveProfile, StringComparison.Ordinal))
             {
                 packet = _encoder.EncodeAdaptive(frame.CpuPayload.Span, frame.Dimensions.Width, frame.Dimensions.Height,
                     checked(frame.Dimensions.Width * 4), frame.PresentationTimestampMicroseconds, _forceRecovery,
@@ -220,8 +220,8 @@ internal sealed class Jrs5VideoEncoder : IVideoEncoder, IJrs5EncoderDiagnostics,
     private static VideoEncodeOptions ValidateOptions(VideoEncodeOptions options)
     {
         options.Validate();
-        if (!string.Equals(options.Profile, "sharp-lossless", StringComparison.Ordinal) &&
-            !string.Equals(options.Profile, "adaptive-screen-v1", StringComparison.Ordinal))
+        if (!string.Equals(options.Profile, Jrs5VideoCodecProvider.SharpProfile, StringComparison.Ordinal) &&
+            !string.Equals(options.Profile, Jrs5VideoCodecProvider.AdaptiveProfile, StringComparison.Ordinal))
             throw new NotSupportedException("JRS5 supports only sharp-lossless and adaptive-screen-v1.");
         return options;
     }
