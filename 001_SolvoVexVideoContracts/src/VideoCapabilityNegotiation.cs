@@ -10,11 +10,11 @@ public sealed record VideoCapabilityOffer(IReadOnlyList<VideoCodecDescriptor> Co
 {
     public VideoCapabilityOffer Validate()
     {
-        if (Codecs is null || Codecs.Count == 0 || Codecs.Count > 32 || Codecs.Any((Func<VideoCodecDescriptor, bool>)(static c => c is null))) throw new ArgumentException("A capability offer must contain 1-32 codecs.");
-        var cs = Codecs.Select((Func<VideoCodecDescriptor, VideoCodecDescriptor>)(static c => c.Validate())).ToArray();
+        if (Codecs is null || Codecs.Count == 0 || Codecs.Count > 32 || Codecs.Any(static c => c is null)) throw new ArgumentException("A capability offer must contain 1-32 codecs.");
+        var cs = Codecs.Select(static c => c.Validate()).ToArray();
         // The negotiator builds a dictionary keyed by codec ID and relies on this check to keep
         // that build from failing on duplicate keys.
-        if (cs.Select((Func<VideoCodecDescriptor, VideoCodecId>)(static c => c.CodecId)).Distinct().Count() != cs.Length) throw new ArgumentException("A capability offer must not contain duplicate codec IDs.");
+        if (cs.Select(static c => c.CodecId).Distinct().Count() != cs.Length) throw new ArgumentException("A capability offer must not contain duplicate codec IDs.");
         return this with { Codecs = cs };
     }
 }
