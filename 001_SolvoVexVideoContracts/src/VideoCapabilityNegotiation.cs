@@ -11,11 +11,11 @@ public sealed record VideoCapabilityOffer(IReadOnlyList<VideoCodecDescriptor> Co
     public VideoCapabilityOffer Validate()
     {
         if (Codecs is null || Codecs.Count == 0 || Codecs.Count > 32 || Codecs.Any(static c => c is null)) throw new ArgumentException("A capability offer must contain 1-32 codecs.");
-        var cs = Codecs.Select(static c => c.Validate()).ToArray();
+        var codecs = Codecs.Select(static c => c.Validate()).ToArray();
         // The negotiator builds a dictionary keyed by codec ID and relies on this check to keep
         // that build from failing on duplicate keys.
-        if (cs.Select(static c => c.CodecId).Distinct().Count() != cs.Length) throw new ArgumentException("A capability offer must not contain duplicate codec IDs.");
-        return this with { Codecs = cs };
+        if (codecs.Select(static c => c.CodecId).Distinct().Count() != codecs.Length) throw new ArgumentException("A capability offer must not contain duplicate codec IDs.");
+        return this with { Codecs = codecs };
     }
 }
 
@@ -49,9 +49,9 @@ public sealed class DefaultVideoCapabilityNegotiator : IVideoCapabilityNegotiato
     public VideoCapabilitySelection? Select(VideoCapabilityOffer local, VideoCapabilityOffer remote, VideoStreamEpoch epoch)
     {
         if (epoch.Value == 0) throw new ArgumentException("Capability negotiation requires an armed video epoch.", nameof(epoch));
-        var l = local.Validate();
+        var validatedLocal = local.Validate();
         var remoteCodecs = remote.Validate().Codecs.ToDictionary(static c => c.CodecId);
-        foreach (var localCodec in l.Codecs)
+        foreach (var localCodec in validatedLocal.Codecs)
             if (remoteCodecs.TryGetValue(localCodec.CodecId, out var remoteCodec))
             {
                 // Profiles match case-insensitively, and the local spelling of the profile is the
