@@ -20,12 +20,12 @@ internal static class UpdateControl
             for (int read; (read = await input.ReadAsync(buffer.AsMemory(), deadline.Token)) != 0;)
             {
                 // Checked before appending, so the buffer never grows past 32768 chars.
-                if (json.Length + read > 32768) throw new InvalidDataException();
+                if (json.Length + read > ExtensionProtocol.MaximumMessageBytes) throw new InvalidDataException();
                 json.Append(buffer, 0, read);
             }
             // UTF-8 can need more bytes than chars: 20000 two-byte chars pass the char check but
             // are 40000 bytes.
-            if (Encoding.UTF8.GetByteCount(json.ToString()) > 32768) throw new InvalidDataException();
+            if (Encoding.UTF8.GetByteCount(json.ToString()) > ExtensionProtocol.MaximumMessageBytes) throw new InvalidDataException();
             stage = "DecodeRequest";
             var rawRequest = json.ToString();
             // A leading byte-order mark is dropped because the JSON reader would reject it.
@@ -45,7 +45,7 @@ internal static class UpdateControl
             // Every failure still writes one JSON response with status 1 and exits 2.
             var category = exception switch { JsonException => "Json", InvalidDataException => "InvalidData", UnauthorizedAccessException => "AccessDenied", OperationCanceledException => "Cancelled", IOException => "IO", _ => "Unexpected" };
             var code = $"UpdateControlFailed:{stage}:{category}:0x{exception.HResult:X8}";
-            await output.WriteAsync(JsonSerializer.Serialize(new ExtensionResponse(1, code), ExtensionProtocol.Json)); return 2;
+            await output.WriteAsync(JsonSerializer.Serialize(new ExtensionResponse(ExtensionProtocol.Version, code), ExtensionProtocol.Json)); return 2;
         }
     }
 }

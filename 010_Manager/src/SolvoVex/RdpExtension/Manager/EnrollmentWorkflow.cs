@@ -46,14 +46,14 @@ internal static class EnrollmentWorkflow
         settings.Validate();
         var configured = await EnrollmentInterruptedException.Run(
             EnrollmentStage.ServiceConfigure,
-            token => callService(new ExtensionRequest(1, "Configure", settings, null), token),
+            token => callService(new ExtensionRequest(ExtensionProtocol.Version, "Configure", settings, null), token),
             ct);
         // Enroll runs only after Configure returned Ok; otherwise the Configure response is
         // returned.
         if (configured.Code != "Ok") return (settings, configured);
         var response = await EnrollmentInterruptedException.Run(
             EnrollmentStage.ServiceEnroll,
-            token => callService(new ExtensionRequest(1, "Enroll", settings, accessToken()), token),
+            token => callService(new ExtensionRequest(ExtensionProtocol.Version, "Enroll", settings, accessToken()), token),
             ct);
         return (settings, response);
     }
@@ -75,6 +75,6 @@ internal static class EnrollmentWorkflow
         ResolveCompany(current.CompanyId, auth.Organizations);
         ct.ThrowIfCancellationRequested();
         // Not wrapped in Run, so cancellation here surfaces as a plain OperationCanceledException.
-        return await callService(new ExtensionRequest(1, "RenameDevice", settings, accessToken()), ct);
+        return await callService(new ExtensionRequest(ExtensionProtocol.Version, "RenameDevice", settings, accessToken()), ct);
     }
 }
