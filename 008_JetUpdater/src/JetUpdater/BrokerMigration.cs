@@ -20,7 +20,7 @@ public sealed class BrokerMigrationClient : IDisposable
     {
         string source = BrokerMigrationSecurity.CanonicalAuthority(fromAuthority);
         // A 404 means no notice is published and yields null.
-        byte[]? bytes = await ReadAsync(new(new(source), "/.well-known/solvovex/migration.json"), 64 * 1024, true, ct);
+        byte[]? bytes = await ReadAsync(new(new(source), BrokerMigrationSecurity.DiscoveryPath), BrokerMigrationSecurity.MaximumEnvelopeBytes, true, ct);
         return bytes is null ? null : new(BrokerMigrationSecurity.Verify(bytes,_trust,_clock.GetUtcNow(),minimumSequence,source), bytes, BrokerMigrationSecurity.EnvelopeHash(bytes));
     }
 
@@ -30,7 +30,7 @@ public sealed class BrokerMigrationClient : IDisposable
         // or altered; 0 is passed as the minimum sequence.
         var migration = BrokerMigrationSecurity.Verify(candidate.Envelope,_trust,_clock.GetUtcNow(),0,candidate.Migration.FromAuthority);
         if (migration != candidate.Migration || BrokerMigrationSecurity.EnvelopeHash(candidate.Envelope) != candidate.EnvelopeHash) throw BrokerMigrationSecurity.Invalid();
-        byte[] body = await ReadAsync(new(new(migration.ToAuthority), "/.well-known/solvovex/migration-ready"), 4096, false, ct) ?? throw BrokerMigrationSecurity.Invalid();
+        byte[] body = await ReadAsync(new(new(migration.ToAuthority), BrokerMigrationSecurity.ReadinessPath), BrokerMigrationSecurity.MaximumReadinessBytes, false, ct) ?? throw BrokerMigrationSecurity.Invalid();
         var ready = BrokerMigrationSecurity.ParseReadiness(body);
         // The target must echo this notice's id, envelope hash and address, and expiry is
         // rechecked after the network round trip.
