@@ -169,7 +169,7 @@ public sealed class ReleasePublication
         var path = ReleaseSecurity.SafePath(
             _root,
             $".incoming/{trust.Product}/{trust.Channel}/{trust.Platform}/{sequence}/release.json");
-        if (new FileInfo(path).Length > 1048576)
+        if (new FileInfo(path).Length > ReleaseSecurity.MaximumManifest)
             throw new InvalidDataException();
         return File.ReadAllBytes(path);
     }
@@ -231,7 +231,7 @@ public sealed class ReleasePublication
     private static void RequireSameEnvelope(string directory, byte[] envelope)
     {
         var path = ReleaseSecurity.SafePath(directory, "release.json");
-        if (!File.Exists(path) || new FileInfo(path).Length > 1048576 ||
+        if (!File.Exists(path) || new FileInfo(path).Length > ReleaseSecurity.MaximumManifest ||
             !File.ReadAllBytes(path).SequenceEqual(envelope))
             throw new InvalidDataException(
                 "Publication metadata differs.");

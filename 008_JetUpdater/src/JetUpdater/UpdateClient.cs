@@ -38,7 +38,7 @@ public sealed class UpdateClient : IDisposable
         using var stream = await response.Content.ReadAsStreamAsync(ct);
         using var output = new MemoryStream();
         // The envelope is capped at 1 MiB before verification.
-        await CopyBoundedAsync(stream, output, 1048576, ct);
+        await CopyBoundedAsync(stream, output, ReleaseSecurity.MaximumManifest, ct);
         var bytes = output.ToArray();
         return (ReleaseSecurity.Verify(
             bytes,

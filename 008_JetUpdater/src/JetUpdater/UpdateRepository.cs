@@ -24,7 +24,7 @@ public sealed class UpdateRepository(string root)
         // rather than returning null.
         var trust=Trusts().SingleOrDefault(t=>t.Product==product&&t.Channel==channel&&t.Platform==platform);if(trust is null)return null;
         string release=product+"/"+channel+"/"+platform, path=ReleaseSecurity.SafePath(directory, release+(sequence is null ? "/current.json" : "/"+sequence+"/release.json"));
-        if(!File.Exists(path)||new FileInfo(path).Length>1048576L)return null;
+        if(!File.Exists(path)||new FileInfo(path).Length>ReleaseSecurity.MaximumManifest)return null;
         // An expired release is still read, so a stale branch is served and mirrored like the rest;
         // clients refuse it themselves.
         byte[] raw=File.ReadAllBytes(path);var m=ReleaseSecurity.Verify(raw, trust, DateTimeOffset.UtcNow, 0L, true);
