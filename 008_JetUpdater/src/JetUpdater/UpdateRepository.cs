@@ -12,7 +12,7 @@ public sealed class UpdateRepository(string root)
         string p=ReleaseSecurity.SafePath(directory, "trust.json");
         if(!File.Exists(p)) return [];
         if(new FileInfo(p).Length>1048576L) throw new InvalidDataException();
-        var t=System.Text.Json.JsonSerializer.Deserialize<UpdateTrust[]>((ReadOnlySpan<byte>)File.ReadAllBytes(p), ReleaseSecurity.Json) ?? [];
+        var t=System.Text.Json.JsonSerializer.Deserialize<UpdateTrust[]>(File.ReadAllBytes(p), ReleaseSecurity.Json) ?? [];
         if (t.Length>32) throw new InvalidDataException();
         foreach(var v in t)ReleaseSecurity.ValidateTrust(v); return t;
     }
