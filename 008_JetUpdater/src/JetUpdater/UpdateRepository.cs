@@ -23,16 +23,16 @@ public sealed class UpdateRepository(string root)
         // SingleOrDefault throws on duplicate trust entries for this product, channel and platform
         // rather than returning null.
         var trust=Trusts().SingleOrDefault(t=>t.Product==product&&t.Channel==channel&&t.Platform==platform);if(trust is null)return null;
-        string release=product+"/"+channel+"/"+platform, path=ReleaseSecurity.SafePath(directory, release+(sequence is null ? "/current.json" : "/"+sequence+"/release.json"));
+        string branch=product+"/"+channel+"/"+platform, path=ReleaseSecurity.SafePath(directory, branch+(sequence is null ? "/current.json" : "/"+sequence+"/release.json"));
         if(!File.Exists(path)||new FileInfo(path).Length>ReleaseSecurity.MaximumManifest)return null;
         // An expired release is still read, so a stale branch is served and mirrored like the rest;
         // clients refuse it themselves.
-        byte[] raw=File.ReadAllBytes(path);var m=ReleaseSecurity.Verify(raw, trust, DateTimeOffset.UtcNow, 0L, true);
+        byte[] raw=File.ReadAllBytes(path);var release=ReleaseSecurity.Verify(raw, trust, DateTimeOffset.UtcNow, 0L, true);
         // The signed manifest's own sequence must match the requested one, refusing a release.json
         // filed under another number.
-        if(sequence is not null&&m.Sequence!=sequence)return null;var files=ReleaseSecurity.SafePath(directory, release+"/"+m.Sequence+"/files");
+        if(sequence is not null&&release.Sequence!=sequence)return null;var files=ReleaseSecurity.SafePath(directory, branch+"/"+release.Sequence+"/files");
         // One missing file or size mismatch rejects the whole release.
-        foreach(var f in m.Files){string pf=ReleaseSecurity.SafePath(files,f.Path);if(!File.Exists(pf)||new FileInfo(pf).Length!=f.Size)return null;}
-        return (m,raw,files);
+        foreach(var f in release.Files){string pf=ReleaseSecurity.SafePath(files,f.Path);if(!File.Exists(pf)||new FileInfo(pf).Length!=f.Size)return null;}
+        return (release,raw,files);
     }
 }
