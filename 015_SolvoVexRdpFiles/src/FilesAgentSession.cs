@@ -17,7 +17,7 @@ public static class FilesAgentSession
         // session.
         using var service = new UserFilesService(validateSession);
         var frames = new FilesFrameReader();
-        var incoming = new byte[34 + 524258];
+        var incoming = new byte[FilesProtocol.MaximumFrame + 4];
         bool hello = false;
         long lastId = 0;
         while (!token.IsCancellationRequested)
