@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using SolvoVex.RdpExtension.Core;
 namespace SolvoVex.RdpExtension.Windows;
 internal static class ServiceDispatcher
 {
@@ -6,13 +7,13 @@ internal static class ServiceDispatcher
     /// <summary>
     /// The table must end with an empty entry. The call blocks this thread until the service stops.
     /// </summary>
-    public static int Run(Func<CancellationToken,Task> run) { _run = run; var entries = new[] { new Entry { Name = "SolvoVexRDPExtension", Main = MainDelegate }, new Entry() }; return StartServiceCtrlDispatcher(entries) ? 0 : Marshal.GetLastWin32Error(); }
+    public static int Run(Func<CancellationToken,Task> run) { _run = run; var entries = new[] { new Entry { Name = ExtensionProtocol.ServiceName, Main = MainDelegate }, new Entry() }; return StartServiceCtrlDispatcher(entries) ? 0 : Marshal.GetLastWin32Error(); }
     private static readonly CancellationTokenSource Stop = new();
     private static readonly ServiceStopSignal StopSignal = new(Stop);
     private static void ServiceMain(int argc, nint argv)
     {
         // Without a handle no status can be reported, so the service just returns.
-        _handle = RegisterServiceCtrlHandler("SolvoVexRDPExtension", ControlDelegate); if (_handle == IntPtr.Zero) return;
+        _handle = RegisterServiceCtrlHandler(ExtensionProtocol.ServiceName, ControlDelegate); if (_handle == IntPtr.Zero) return;
         ExtensionDiagnostics.Current.WriteStartup(typeof(ServiceDispatcher).Assembly.GetName().Version, Environment.ProcessId); Report(2);
         uint exitError = 0;
         try
