@@ -694,7 +694,7 @@ public sealed class Jrs5Encoder : IDisposable
         // both dimensions are.
         _motionCandidatePeakChangedPartsPerMillion = Math.Max(
             _motionCandidatePeakChangedPartsPerMillion,
-            checked((int)Math.Min(1_000_000L, (long)changed * 1_000_000L / total)));
+            checked((int)Math.Min(1_000_000L, changed * 1_000_000L / total)));
     }
 
     private IReadOnlyList<int> SelectTiles(ReadOnlySpan<byte> surface, int stride, int width, int height, byte[] baseline, IReadOnlyList<VideoDamageRectangle>? dirty, bool recovery)
