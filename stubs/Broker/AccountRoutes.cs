@@ -46,8 +46,8 @@ static class AccountRoutes
                 "urn:solvovex:params:oauth:grant-type:account" when form["username"] == AccountStandIn.StandInEmail
                     && form["password"] == AccountStandIn.StandInPassword => Tokens(),
                 "refresh_token" when refreshTokens.TryRemove(form["refresh_token"].ToString(), out _) => Tokens(),
-                "urn:solvovex:params:oauth:grant-type:account" or "refresh_token" => Results.Json(new { error = "invalid_grant" }, statusCode: 400),
-                _ => Results.Json(new { error = "unsupported_grant_type" }, statusCode: 400)
+                "urn:solvovex:params:oauth:grant-type:account" or "refresh_token" => Results.Json(new { error = "invalid_grant" }, statusCode: StatusCodes.Status400BadRequest),
+                _ => Results.Json(new { error = "unsupported_grant_type" }, statusCode: StatusCodes.Status400BadRequest)
             };
         }).DisableAntiforgery();
 

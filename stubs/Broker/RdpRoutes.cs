@@ -92,12 +92,12 @@ static class RdpRoutes
         {
             var profile = Profile(request);
             if (profile is null) return Results.Unauthorized();
-            if (!Administers(profile, body.OrganizationId)) return Results.StatusCode(403);
-            if (!Proven(body.Proof, ManagementProof.Payload(body), body.Signature)) return Error(403, "management_proof_rejected");
+            if (!Administers(profile, body.OrganizationId)) return Results.StatusCode(StatusCodes.Status403Forbidden);
+            if (!Proven(body.Proof, ManagementProof.Payload(body), body.Signature)) return Error(StatusCodes.Status403Forbidden, "management_proof_rejected");
             var locator = Raw(body.Proof.HostLocator);
             var known = devices.TryGetValue(locator, out var device);
             if (known && (device!.PublicKeySpki != body.Proof.PublicKeySpki || device.Company != body.OrganizationId))
-                return Error(409, "device_identity_conflict");
+                return Error(StatusCodes.Status409Conflict, "device_identity_conflict");
             if (body.Operation == "enroll" || body.Operation == "update" && known)
             {
                 devices[locator] = new Device(body.OrganizationId, body.Proof.PublicKeySpki, body.Metadata.DeviceNote, body.Metadata, DateTimeOffset.UtcNow);
@@ -115,7 +115,7 @@ static class RdpRoutes
         app.MapPost("api/management/companies/{company:guid}/devices", (HttpRequest request, Guid company, DeviceDirectoryQuery query) =>
         {
             if (Profile(request) is not { } profile) return Results.Unauthorized();
-            if (!profile.Organizations.Any(x => x.Id == company)) return Results.StatusCode(403);
+            if (!profile.Organizations.Any(x => x.Id == company)) return Results.StatusCode(StatusCodes.Status403Forbidden);
             if (query.Offset < 0 || query.Limit is < 1 or > 100) return Results.BadRequest();
             var matches = devices.Where(x => x.Value.Company == company && x.Value.Metadata is not null)
                 .Where(x => string.IsNullOrEmpty(query.Search) || x.Value.Name.Contains(query.Search, StringComparison.OrdinalIgnoreCase))
@@ -129,11 +129,11 @@ static class RdpRoutes
         app.MapPost("api/management/companies/{company:guid}/rdp-hosts", (HttpRequest request, Guid company, RdpProvisionRequest body) =>
         {
             if (Profile(request) is not { } profile) return Results.Unauthorized();
-            if (!Administers(profile, company)) return Results.StatusCode(403);
+            if (!Administers(profile, company)) return Results.StatusCode(StatusCodes.Status403Forbidden);
             var locator = Raw(body.HostLocator);
             if (!devices.TryGetValue(locator, out var device) || device.Company != company) return Results.NotFound();
             if (!string.Equals(Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(device.PublicKeySpki))), body.DeviceFingerprint, StringComparison.OrdinalIgnoreCase))
-                return Error(409, "device_identity_conflict");
+                return Error(StatusCodes.Status409Conflict, "device_identity_conflict");
             if (body.Port is < 1 or > 65535 || Uri.CheckHostName(body.ServerIdentity) == UriHostNameType.Unknown) return Results.BadRequest();
             provisions[locator] = new Provision(body.Port, body.ServerIdentity, body.AllowedUserIds, body.Enabled);
             return Results.Ok(true);
@@ -141,18 +141,18 @@ static class RdpRoutes
 
         app.MapPost("api/rdp/host-leases", (RdpHostRegistrationRequest body) =>
         {
-            if (!Proven(body.Proof, RdpHostProof.Payload(body), body.Signature)) return Error(403, "rdp_binding_mismatch");
+            if (!Proven(body.Proof, RdpHostProof.Payload(body), body.Signature)) return Error(StatusCodes.Status403Forbidden, "rdp_binding_mismatch");
             var locator = Raw(body.Proof.HostLocator);
             if (!devices.TryGetValue(locator, out var device) || !provisions.TryGetValue(locator, out var provision) || !provision.Enabled)
-                return Error(403, "rdp_device_unavailable");
-            if (device.PublicKeySpki != body.Proof.PublicKeySpki) return Error(409, "device_identity_conflict");
-            if (device.Company != body.OrganizationId || provision.Port != body.Port) return Error(403, "rdp_binding_mismatch");
+                return Error(StatusCodes.Status403Forbidden, "rdp_device_unavailable");
+            if (device.PublicKeySpki != body.Proof.PublicKeySpki) return Error(StatusCodes.Status409Conflict, "device_identity_conflict");
+            if (device.Company != body.OrganizationId || provision.Port != body.Port) return Error(StatusCodes.Status403Forbidden, "rdp_binding_mismatch");
             // A new registration takes over from an earlier RDP lease of the same device.
             foreach (var old in leases.Where(x => x.Value.Locator == locator).Select(x => x.Key).ToArray())
                 leases.TryRemove(old, out _);
             if (state.CreateHostLease(new CreateHostLeaseRequest(Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(device.PublicKeySpki))), ""))
                 is not Ok<CreateHostLeaseResponse> { Value: { } created })
-                return Results.StatusCode(500);
+                return Results.StatusCode(StatusCodes.Status500InternalServerError);
             leases[created.LeaseId] = new RdpLease(created.LeaseToken, locator);
             return Results.Ok(created with { HostLocator = HostLocator.Format(locator), PersistentDevice = true });
         });
@@ -166,11 +166,11 @@ static class RdpRoutes
         // Restores the device's RDP provisioning after an update, signed by the device alone.
         app.MapPost("api/rdp/install-update/reconcile", (RdpMaintenanceRequest body) =>
         {
-            if (!Proven(body.Proof, RdpMaintenanceProof.Payload(body), body.Signature)) return Error(403, "maintenance_proof_rejected");
+            if (!Proven(body.Proof, RdpMaintenanceProof.Payload(body), body.Signature)) return Error(StatusCodes.Status403Forbidden, "maintenance_proof_rejected");
             var locator = Raw(body.Proof.HostLocator);
             if (!devices.TryGetValue(locator, out var device) || device.PublicKeySpki != body.Proof.PublicKeySpki)
-                return Error(409, "maintenance_identity_conflict");
-            if (device.Company != body.OrganizationId) return Error(403, "maintenance_binding_mismatch");
+                return Error(StatusCodes.Status409Conflict, "maintenance_identity_conflict");
+            if (device.Company != body.OrganizationId) return Error(StatusCodes.Status403Forbidden, "maintenance_binding_mismatch");
             var outcome = !provisions.TryGetValue(locator, out var provision) ? "Created"
                 : provision.Enabled && provision.Port == body.Port && provision.ServerIdentity == body.ServerIdentity ? "AlreadyActive"
                 : "Restored";

@@ -34,7 +34,7 @@ sealed class ServiceDelegationRoutes(BrokerState state)
         });
         app.MapPost("api/devices/service-delegation/enroll", (HttpRequest request, HostServiceLeaseRegistration body) =>
         {
-            if (!Answers(request, body, HostServiceDelegationPurpose.Registration, out var locator)) return Results.StatusCode(403);
+            if (!Answers(request, body, HostServiceDelegationPurpose.Registration, out var locator)) return Results.StatusCode(StatusCodes.Status403Forbidden);
             var pinned = _enrolled.GetOrAdd(locator, body.Certificate);
             if (pinned.Payload.RootKeyFingerprint != body.Certificate.Payload.RootKeyFingerprint) return Results.Conflict();
             _enrolled[locator] = body.Certificate;
@@ -49,7 +49,7 @@ sealed class ServiceDelegationRoutes(BrokerState state)
             !_enrolled.TryGetValue(locator, out var enrolled) ||
             HostServiceDelegationCrypto.CertificateDigest(enrolled) != HostServiceDelegationCrypto.CertificateDigest(registration.Certificate) ||
             body.PublicKeyFingerprint != registration.Certificate.Payload.DelegateKeyFingerprint)
-            return Results.StatusCode(403);
+            return Results.StatusCode(StatusCodes.Status403Forbidden);
         return state.CreateHostLease(body, registration.Certificate.Payload.HostLocator);
     }
 
