@@ -146,7 +146,7 @@ public sealed class PipelineLatencyDiagnostics : IDisposable
     private int _count;
     private long _bytes;
     private long _lastSequence;
-    private double _a, _b, _c, _maxA, _maxB, _maxC;
+    private double _firstTotal, _secondTotal, _thirdTotal, _firstMax, _secondMax, _thirdMax;
     private string _role, _firstStage, _secondStage, _thirdStage;
 
     public PipelineLatencyDiagnostics(
@@ -173,12 +173,12 @@ public sealed class PipelineLatencyDiagnostics : IDisposable
         _count++;
         _bytes += bytes;
         _lastSequence = sequence;
-        _a += firstMs;
-        _b += secondMs;
-        _c += thirdMs;
-        _maxA = Math.Max(_maxA, firstMs);
-        _maxB = Math.Max(_maxB, secondMs);
-        _maxC = Math.Max(_maxC, thirdMs);
+        _firstTotal += firstMs;
+        _secondTotal += secondMs;
+        _thirdTotal += thirdMs;
+        _firstMax = Math.Max(_firstMax, firstMs);
+        _secondMax = Math.Max(_secondMax, secondMs);
+        _thirdMax = Math.Max(_thirdMax, thirdMs);
         // Emits the first 12 frames, then only frames where any stage took 250 ms or more, up to
         // 80 samples in all.
         if (_samples < 80 && (_samples < 12 ||
@@ -216,15 +216,15 @@ public sealed class PipelineLatencyDiagnostics : IDisposable
             ("frames", _count),
             ("bytes", _bytes),
             ("last_sequence", _lastSequence),
-            (_firstStage + "_avg_ms", Math.Round(_a / _count, 3)),
-            (_firstStage + "_max_ms", Math.Round(_maxA, 3)),
-            (_secondStage + "_avg_ms", Math.Round(_b / _count, 3)),
-            (_secondStage + "_max_ms", Math.Round(_maxB, 3)),
-            (_thirdStage + "_avg_ms", Math.Round(_c / _count, 3)),
-            (_thirdStage + "_max_ms", Math.Round(_maxC, 3)));
+            (_firstStage + "_avg_ms", Math.Round(_firstTotal / _count, 3)),
+            (_firstStage + "_max_ms", Math.Round(_firstMax, 3)),
+            (_secondStage + "_avg_ms", Math.Round(_secondTotal / _count, 3)),
+            (_secondStage + "_max_ms", Math.Round(_secondMax, 3)),
+            (_thirdStage + "_avg_ms", Math.Round(_thirdTotal / _count, 3)),
+            (_thirdStage + "_max_ms", Math.Round(_thirdMax, 3)));
         _count = 0;
         _bytes = 0;
-        _a = _b = _c = _maxA = _maxB = _maxC = 0;
+        _firstTotal = _secondTotal = _thirdTotal = _firstMax = _secondMax = _thirdMax = 0;
         _windowAt = Stopwatch.GetTimestamp();
     }
     /// <summary>
