@@ -809,12 +809,12 @@ public static partial class ManagedWanSessionFactory
         bool mappingVariance = false;
         foreach (IPAddress bindAddress in candidateAddresses)
         {
-            UdpClient? candidate_socket = null;
+            UdpClient? candidateSocket = null;
             try
             {
                 AddressFamily family = bindAddress.AddressFamily;
-                candidate_socket = CreateBoundUdpSocket(bindAddress);
-                List<IPEndPoint> reflexive_candidates = new(2);
+                candidateSocket = CreateBoundUdpSocket(bindAddress);
+                List<IPEndPoint> reflexiveCandidates = new(2);
                 // Each socket queries up to 2 STUN servers of its own family. A failing server
                 // only loses its own mapping.
                 foreach (IPEndPoint endpoint in stunEndpoints.Where(endpoint =>
@@ -823,13 +823,13 @@ public static partial class ManagedWanSessionFactory
                     try
                     {
                         IPEndPoint mapped = await ManagedStunClient.DiscoverAsync(
-                                candidate_socket,
+                                candidateSocket,
                                 endpoint,
                                 cancellationToken)
                             .ConfigureAwait(false);
-                        if (!reflexive_candidates.Contains(mapped))
+                        if (!reflexiveCandidates.Contains(mapped))
                         {
-                            reflexive_candidates.Add(mapped);
+                            reflexiveCandidates.Add(mapped);
                         }
                     }
                     catch (Exception exception)
@@ -840,29 +840,29 @@ public static partial class ManagedWanSessionFactory
                     }
                 }
 
-                reflexiveCount += reflexive_candidates.Count;
+                reflexiveCount += reflexiveCandidates.Count;
                 // True when one socket got different mapped ports from two STUN servers. That
                 // means the NAT maps per destination, and the reflexive port may not reach the
                 // peer.
-                mappingVariance |= reflexive_candidates
+                mappingVariance |= reflexiveCandidates
                     .Select(endpoint => endpoint.Port)
                     .Distinct()
                     .Skip(1)
                     .Any();
                 IReadOnlyList<string> candidates = ManagedStunClient.GatherCandidates(
-                    candidate_socket,
-                    reflexive_candidates);
+                    candidateSocket,
+                    reflexiveCandidates);
                 // A socket that yields no candidates is dropped rather than returned.
                 if (candidates.Count == 0)
                 {
-                    candidate_socket.Dispose();
+                    candidateSocket.Dispose();
                     continue;
                 }
 
-                result.Add((candidate_socket, candidates));
+                result.Add((candidateSocket, candidates));
                 // Ownership passes to the result list. Nulling the local keeps the finally block
                 // from disposing a socket that is being returned.
-                candidate_socket = null;
+                candidateSocket = null;
             }
             catch (Exception exception)
                 when (exception is SocketException or PlatformNotSupportedException)
@@ -871,7 +871,7 @@ public static partial class ManagedWanSessionFactory
             }
             finally
             {
-                candidate_socket?.Dispose();
+                candidateSocket?.Dispose();
             }
         }
 
@@ -942,12 +942,12 @@ public static partial class ManagedWanSessionFactory
                     .ConfigureAwait(false);
                 // Only the first resolved address of the socket's family is tried per name.
                 // Success returns, and a failure jumps to the next name.
-                foreach (IPEndPoint stun_endpoint in stunEndpoints.Where(candidate =>
+                foreach (IPEndPoint stunEndpoint in stunEndpoints.Where(candidate =>
                     candidate.AddressFamily == socket.Client.AddressFamily))
                 {
                     await ManagedStunClient.DiscoverAsync(
                             socket,
-                            stun_endpoint,
+                            stunEndpoint,
                             budget.Token)
                         .ConfigureAwait(false);
                     return true;
