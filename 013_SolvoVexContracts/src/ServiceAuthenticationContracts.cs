@@ -43,7 +43,7 @@ public static class HostServiceAuthenticationCrypto
         var normalized = ValidateContext(rootChallenge, certificate, expectedRootFingerprint, expectedBrokerAuthority, hostLocator, requestedCapabilities, now);
         var binding = new HostServiceAuthenticationBinding(CurrentVersion, certificate.Payload.DelegateKeyFingerprint, HostServiceDelegationCrypto.CertificateDigest(certificate), certificate.Payload.Generation, requestedCapabilities);
         // Every buffer is zeroed in the finally block, on success or failure.
-        byte[]? publicKeyBytes = null, aesKey = null, nonce = null, plaintext = null, ciphertext = null, tag = null, encryptedKey = null, maximumNonce = null, additionalData = null;
+        byte[]? publicKeyBytes = null, aesKey = null, nonce = null, plaintext = null, ciphertext = null, tag = null, encryptedKey = null, clientNonce = null, additionalData = null;
         try
         {
             publicKeyBytes = Decode(certificate.Payload.DelegatePublicKeySpki, 1024);
@@ -52,9 +52,9 @@ public static class HostServiceAuthenticationCrypto
             // Trailing bytes after the SPKI are rejected, and the key size must lie between 2048
             // and 4096 bits.
             Require(consumed == publicKeyBytes.Length && key.KeySize is >= 2048 and <= 4096);
-            aesKey = RandomNumberGenerator.GetBytes(32); nonce = RandomNumberGenerator.GetBytes(12); maximumNonce = RandomNumberGenerator.GetBytes(24);
+            aesKey = RandomNumberGenerator.GetBytes(32); nonce = RandomNumberGenerator.GetBytes(12); clientNonce = RandomNumberGenerator.GetBytes(24);
             plaintext = JsonSerializer.SerializeToUtf8Bytes(new UnattendedAuthenticationPayload(rootChallenge.ChallengeId, rootChallenge.ChallengeNonce, normalized, expectedRootFingerprint,
-                requestedCapabilities, now.ToUnixTimeSeconds(), Convert.ToBase64String(maximumNonce), password, operatorKeyCommitment), Json);
+                requestedCapabilities, now.ToUnixTimeSeconds(), Convert.ToBase64String(clientNonce), password, operatorKeyCommitment), Json);
             // GCM ciphertext is as long as the plaintext, so this cap keeps it within what the
             // decrypting side will decode.
             Require(plaintext.Length <= MaximumPartBytes);
@@ -69,7 +69,7 @@ public static class HostServiceAuthenticationCrypto
                     Convert.ToBase64String(encryptedKey), Convert.ToBase64String(nonce), Convert.ToBase64String(ciphertext), Convert.ToBase64String(tag)), binding);
         }
         finally
-        { Clear(publicKeyBytes, aesKey, nonce, plaintext, ciphertext, tag, encryptedKey, maximumNonce, additionalData); }
+        { Clear(publicKeyBytes, aesKey, nonce, plaintext, ciphertext, tag, encryptedKey, clientNonce, additionalData); }
     }
 
     public static bool TryDecryptAuthentication(RSA privateLeafKey,
@@ -84,7 +84,7 @@ public static class HostServiceAuthenticationCrypto
         out UnattendedAuthenticationPayload? payload)
     {
         payload = null;
-        byte[]? encryptedKey = null, nonce = null, ciphertext = null, tag = null, aesKey = null, plaintext = null, additionalData = null, leafSpki = null, maximumNonce = null;
+        byte[]? encryptedKey = null, nonce = null, ciphertext = null, tag = null, aesKey = null, plaintext = null, additionalData = null, leafSpki = null, clientNonce = null;
         try
         {
             ArgumentNullException.ThrowIfNull(privateLeafKey);
@@ -136,8 +136,8 @@ public static class HostServiceAuthenticationCrypto
                 && UnattendedAccessCrypto.IsOperatorKeyCommitmentValid(decrypted.OperatorKeyCommitment));
             // Decode only caps the client nonce at 24 bytes, so the next check requires exactly
             // 24.
-            maximumNonce = Decode(decrypted.ClientNonce, 24);
-            Require(maximumNonce.Length == 24);
+            clientNonce = Decode(decrypted.ClientNonce, 24);
+            Require(clientNonce.Length == 24);
             payload = decrypted;
             return true;
         }
@@ -145,7 +145,7 @@ public static class HostServiceAuthenticationCrypto
         {
             return false;
         }
-        finally { Clear(encryptedKey, nonce, ciphertext, tag, aesKey, plaintext, additionalData, leafSpki, maximumNonce); }
+        finally { Clear(encryptedKey, nonce, ciphertext, tag, aesKey, plaintext, additionalData, leafSpki, clientNonce); }
     }
 
     public static bool IsEnvelopeStructurallyValid(HostServiceAuthenticationEnvelope envelope)
