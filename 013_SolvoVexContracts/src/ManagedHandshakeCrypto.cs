@@ -196,7 +196,7 @@ public static class ManagedAuthenticatedEnvelopeCrypto
         try
         {
             using var aes = new AesGcm(key, TagLength);
-            aes.Encrypt(span.Slice(16, 12), plaintext, span.Slice(28, plaintext.Length), span[^16..], additionalData);
+            aes.Encrypt(span.Slice(16, 12), plaintext, span.Slice(HeaderLength, plaintext.Length), span[^TagLength..], additionalData);
             return encoded;
         }
         finally { CryptographicOperations.ZeroMemory(additionalData); }
@@ -224,7 +224,7 @@ public static class ManagedAuthenticatedEnvelopeCrypto
         try
         {
             using var aes = new AesGcm(key, TagLength);
-            aes.Decrypt(encoded.Slice(16, 12), encoded.Slice(28, length), encoded[^16..], buffer, additionalData);
+            aes.Decrypt(encoded.Slice(16, 12), encoded.Slice(HeaderLength, length), encoded[^TagLength..], buffer, additionalData);
             // Outputs are assigned only after the tag verifies.
             plaintext = buffer;
             sequence = received;

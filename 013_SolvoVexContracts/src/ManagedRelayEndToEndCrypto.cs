@@ -75,23 +75,23 @@ public static partial class ManagedRelayEndToEndCrypto
             throw new InvalidDataException("Managed relay encrypted payload length is invalid.");
         // Layout is a 28-byte header, then ciphertext, then a 16-byte tag; a 100-byte payload
         // gives 144 bytes.
-        var encoded = new byte[28 + plaintext.Length + 16];
+        var encoded = new byte[HeaderLength + plaintext.Length + TagLength];
         var span = encoded.AsSpan();
-        BinaryPrimitives.WriteUInt32BigEndian(span, 0x4A524531);
+        BinaryPrimitives.WriteUInt32BigEndian(span, Magic);
         span[4] = Version;
         span[5] = (byte)channel;
         // Header bytes 6..14 hold the sequence, 14..16 the payload length and 16..28 a random
         // nonce.
         BinaryPrimitives.WriteUInt64BigEndian(span[6..14], sequence);
         BinaryPrimitives.WriteUInt16BigEndian(span[14..16], checked((ushort)plaintext.Length));
-        RandomNumberGenerator.Fill(span.Slice(16, 12));
+        RandomNumberGenerator.Fill(span.Slice(16, NonceLength));
         // Session, channel and sequence enter the tag only through this data, so a changed
         // sequence or session fails decryption.
         byte[] aad = AdditionalData(sessionId, channel, sequence);
         try
         {
-            using var aes = new AesGcm(key, 16);
-            aes.Encrypt(span.Slice(16, 12), plaintext, span.Slice(28, plaintext.Length), span[^16..], aad);
+            using var aes = new AesGcm(key, TagLength);
+            aes.Encrypt(span.Slice(16, NonceLength), plaintext, span.Slice(HeaderLength, plaintext.Length), span[^TagLength..], aad);
             return encoded;
         }
         finally { CryptographicOperations.ZeroMemory(aad); }
@@ -105,19 +105,19 @@ public static partial class ManagedRelayEndToEndCrypto
         plaintext = [];
         try { ValidateContext(key, sessionId, expectedChannel); } catch (CryptographicException) { return false; } catch (ArgumentException) { return false; }
         // 44 bytes is a header plus tag with no payload; an empty payload is rejected just below.
-        if (encoded.Length < 44 || !BinaryPrimitives.ReadUInt32BigEndian(encoded).Equals(0x4A524531) ||
+        if (encoded.Length < EnvelopeOverheadLength || !BinaryPrimitives.ReadUInt32BigEndian(encoded).Equals(Magic) ||
             encoded[4] != Version || encoded[5] != (byte)expectedChannel)
             return false;
         int length = BinaryPrimitives.ReadUInt16BigEndian(encoded[14..16]);
         // The total must match the declared length exactly, so trailing bytes are rejected.
-        if (length == 0 || encoded.Length != 28 + length + 16) return false;
+        if (length == 0 || encoded.Length != HeaderLength + length + TagLength) return false;
         sequence = BinaryPrimitives.ReadUInt64BigEndian(encoded[6..14]);
         plaintext = new byte[length];
         byte[] aad = AdditionalData(sessionId, expectedChannel, sequence);
         try
         {
-            using var aes = new AesGcm(key, 16);
-            aes.Decrypt(encoded.Slice(16, 12), encoded.Slice(28, length), encoded[^16..], plaintext, aad);
+            using var aes = new AesGcm(key, TagLength);
+            aes.Decrypt(encoded.Slice(16, NonceLength), encoded.Slice(HeaderLength, length), encoded[^TagLength..], plaintext, aad);
             return true;
         }
         catch (CryptographicException)
