@@ -30,7 +30,7 @@ public static class CompatibleIpDiscovery
         CancellationToken cancellationToken)
     {
         // The dedicated port 52755 is tried first, and the caller's port only as a fallback.
-        var direct = new UriBuilder(endpoint) { Port = 52755 }.Uri;
+        var direct = new UriBuilder(endpoint) { Port = DirectProtocol.DefaultPort }.Uri;
         cancellationToken.ThrowIfCancellationRequested();
         var target = await probe(direct, true, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
@@ -41,7 +41,7 @@ public static class CompatibleIpDiscovery
 
         // If the caller already gave 52755, fall back to 5900 instead of probing the same port
         // twice.
-        var port = endpoint.Port == 52755 ? CompatiblePort : endpoint.Port;
+        var port = endpoint.Port == DirectProtocol.DefaultPort ? CompatiblePort : endpoint.Port;
         var compatible = new UriBuilder(endpoint) { Port = port }.Uri;
         target = await probe(compatible, true, cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
