@@ -50,7 +50,7 @@ public sealed class DataSocketClient : IAsyncDisposable
         var payload = Encoding.UTF8.GetBytes(text);
         // The limit counts UTF-8 bytes, not characters. 1048576 bytes is 1 MiB. Empty text is
         // rejected as well.
-        if (payload.Length > 1048576 || payload.Length == 0)
+        if (payload.Length > DataPacket.MaxClipboardBytes || payload.Length == 0)
         {
             throw new InvalidDataException("Zwischenablage ist leer oder größer als 1 MiB.");
         }
@@ -65,7 +65,7 @@ public sealed class DataSocketClient : IAsyncDisposable
         CancellationToken ct)
     {
         // 107_374_182_400 bytes is 100 GiB (100 × 1024³). Zero-length transfers are refused.
-        if (metadata.Length <= 0 || metadata.Length > 107_374_182_400)
+        if (metadata.Length <= 0 || metadata.Length > DataPacket.MaxFileBytes)
         {
             throw new InvalidDataException("Invalid transfer length.");
         }
@@ -82,7 +82,7 @@ public sealed class DataSocketClient : IAsyncDisposable
             using var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             // Files go out in 64 KiB chunks. A 100 KiB file becomes two FileChunk packets of 65536
             // and 36864 bytes.
-            var buffer = new byte[65536];
+            var buffer = new byte[DataPacket.MaxChunkBytes];
             var sent = 0L;
             while (true)
             {
@@ -189,7 +189,7 @@ public sealed class DataSocketClient : IAsyncDisposable
                 }
                 // The size limit is checked before appending, so the reassembled message never
                 // exceeds 8_388_644 bytes. Non-binary frames are rejected.
-                if (result.MessageType != WebSocketMessageType.Binary || message.Length + result.Count > 8_388_644)
+                if (result.MessageType != WebSocketMessageType.Binary || message.Length + result.Count > DataPacket.MaxPacketLength)
                 {
                     throw new InvalidDataException("Invalid data packet.");
                 }
