@@ -99,7 +99,7 @@ public class ScreenFrameDecoder<TSurface, TImage> : IDisposable
     {
         // At most 16384 per side and 67,108,864 pixels in total (8192 × 8192), plus 512 regions.
         if (packet.Sequence <= 0 || packet.DesktopWidth is <= 0 or > 16384 || packet.DesktopHeight is <= 0 or > 16384 ||
-            (long)packet.DesktopWidth * packet.DesktopHeight > 67108864L || !Enum.IsDefined(packet.Kind) || packet.Regions is null || packet.Regions.Count > 512)
+            (long)packet.DesktopWidth * packet.DesktopHeight > 67108864L || !Enum.IsDefined(packet.Kind) || packet.Regions is null || packet.Regions.Count > ScreenPacket.MaxRegions)
             throw new InvalidDataException("Ungültiges Bildschirm-Paket.");
         if (packet.Kind == ScreenPacketKind.Cursor)
         {
@@ -115,7 +115,7 @@ public class ScreenFrameDecoder<TSurface, TImage> : IDisposable
             // cannot overflow int. Each payload is at most 4,194,304 bytes.
             if (region.X < 0 || region.Y < 0 || region.Width <= 0 || region.Height <= 0 || region.Width > packet.DesktopWidth - region.X ||
                 region.Height > packet.DesktopHeight - region.Y || region.Codec is not (ScreenRegionCodec.Png or ScreenRegionCodec.Jpeg or ScreenRegionCodec.CopyRectangle) ||
-                region.Payload is null || region.Payload.Length is <= 0 or > 4194304) throw new InvalidDataException("Ungültige Bildschirmregion.");
+                region.Payload is null || region.Payload.Length is <= 0 or > ScreenPacket.MaxRegionPayloadBytes) throw new InvalidDataException("Ungültige Bildschirmregion.");
             if (region.Codec == ScreenRegionCodec.CopyRectangle)
             {
                 if (packet.Kind != ScreenPacketKind.Delta || region.Payload.Length != 8) throw new InvalidDataException("Ungültige Copy-Rectangle-Region.");
