@@ -152,7 +152,7 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
             // The fragment payload is the inner datagram length minus 66 bytes, capped at 1386.
             // For example, 1340 leaves 1274 bytes per fragment, and at 1452 both limits meet at
             // 1386.
-            var fragmentBytes = Math.Min(1386, innerDatagramLength - 44 - 22);
+            var fragmentBytes = Math.Min(ManagedTransportFragmentProtocol.MaximumFragmentPayloadLength, innerDatagramLength - ManagedRelayEndToEndCrypto.EnvelopeOverheadLength - ManagedTransportFragmentProtocol.HeaderLength);
             var fragments = ManagedTransportFragmentProtocol.Fragment(channel, messageId, payload.Span, fragmentBytes);
             var completions = new Task[fragments.Count];
             for (var index = 0; index < fragments.Count; index++)
@@ -529,9 +529,9 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
     }
     private async Task<bool> TryProbePathMtuAsync(int targetLength, CancellationToken cancellationToken)
     {
-        var fragmentPayloadBytes = targetLength - 44 - 22;
+        var fragmentPayloadBytes = targetLength - ManagedRelayEndToEndCrypto.EnvelopeOverheadLength - ManagedTransportFragmentProtocol.HeaderLength;
         // 1452 minus 66 gives 1386, the same cap that SendAsync uses.
-        if (fragmentPayloadBytes <= 0 || fragmentPayloadBytes > 1386) return false;
+        if (fragmentPayloadBytes <= 0 || fragmentPayloadBytes > ManagedTransportFragmentProtocol.MaximumFragmentPayloadLength) return false;
         var fragmentPayload = new byte[fragmentPayloadBytes];
         System.Security.Cryptography.RandomNumberGenerator.Fill(fragmentPayload);
         var messageId = Next(_messageIds, _probeChannel);
@@ -569,7 +569,7 @@ public sealed partial class ManagedUdpSession : IAsyncDisposable
         var value = Next(_outgoingSequences, channel);
         // Authenticated sessions stop at 4294967295 sequences per channel and abort, because the
         // keys cannot be renewed on this session.
-        if (_authenticated && value > 4294967295ul) { Abort(); throw new CryptographicException("Authenticated transport key budget exhausted; reconnect required."); }
+        if (_authenticated && value > ManagedAuthenticatedEnvelopeCrypto.MaximumSequence) { Abort(); throw new CryptographicException("Authenticated transport key budget exhausted; reconnect required."); }
         return value;
     }
     private static ulong Next(long[] counters, ManagedRelayChannel channel)
