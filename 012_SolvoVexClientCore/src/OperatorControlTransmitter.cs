@@ -221,7 +221,7 @@ public sealed class OperatorControlTransmitter : IAsyncDisposable
                 finally
                 {
                     // Diagnostics cover only the first 64 clicks and the first 64 button releases.
-                    if (queued.Click is > 0 and <= 64)
+                    if (queued.Click is > 0 and <= InteractionDiagnostics.MaxClicks)
                         InteractionDiagnostics.Write("click_sent",
                             ("click", queued.Click), ("control_sequence", sequence), ("sent", sent),
                             ("queue_ms", InteractionDiagnostics.Milliseconds(queued.At, dequeuedAt)),
