@@ -45,7 +45,7 @@ public class AccountSessionClient : IDisposable
         using var response = await _http.PostAsync("connect/token", form, ct);
         // Only password sign-in failures are mapped to login codes. A failed refresh falls through
         // to EnsureSuccessStatusCode and throws HttpRequestException.
-        if (!response.IsSuccessStatusCode && fields.GetValueOrDefault("grant_type") == "urn:solvovex:params:oauth:grant-type:account")
+        if (!response.IsSuccessStatusCode && fields.GetValueOrDefault("grant_type") == SolvoVex.Contracts.AccountLoginProtocol.GrantType)
         {
             var code = response.StatusCode is System.Net.HttpStatusCode.BadRequest ? "invalid_grant"
                        : response.StatusCode == System.Net.HttpStatusCode.TooManyRequests ? "rate_limited" : "unavailable";
@@ -81,7 +81,7 @@ public class AccountSessionClient : IDisposable
         if (string.IsNullOrWhiteSpace(email) || email.Length > 256 || string.IsNullOrEmpty(password) || password.Length > 256 || code?.Length > 100) throw new AccountLoginException("invalid_grant");
         var fields = new Dictionary<string, string>
         {
-            ["client_id"] = "solvovex-desktop", ["grant_type"] = "urn:solvovex:params:oauth:grant-type:account",
+            ["client_id"] = SolvoVex.Contracts.AccountLoginProtocol.ClientId, ["grant_type"] = SolvoVex.Contracts.AccountLoginProtocol.GrantType,
             ["scope"] = "openid offline_access management", ["username"] = email.Trim(), ["password"] = password, ["code"] = code ?? ""
         };
         AccountTokens tokens;
@@ -113,7 +113,7 @@ public class AccountSessionClient : IDisposable
             }
             var fields = new Dictionary<string, string>
             {
-                ["client_id"] = "solvovex-desktop", ["grant_type"] = "refresh_token", ["scope"] = "openid offline_access management",
+                ["client_id"] = SolvoVex.Contracts.AccountLoginProtocol.ClientId, ["grant_type"] = "refresh_token", ["scope"] = "openid offline_access management",
                 ["refresh_token"] = (_store.Load() ?? throw new InvalidOperationException("Nicht angemeldet.")).RefreshToken
             };
             AccountTokens tokens;
