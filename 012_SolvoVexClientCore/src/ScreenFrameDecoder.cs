@@ -31,7 +31,7 @@ public class ScreenFrameDecoder<TSurface, TImage> : IDisposable
     /// Clearing the sequences and requiring a keyframe means no delta can apply to a surface that
     /// no longer exists.
     /// </summary>
-    public void Reset() { ((IDisposable?)Surface)?.Dispose(); Surface = default; Cursor = new RemoteCursorState(-1, -1, false); LastFrameSequence = LastVisualFrameSequence = 0; AwaitingKeyFrame = true; }
+    public void Reset() { Surface?.Dispose(); Surface = default; Cursor = new RemoteCursorState(-1, -1, false); LastFrameSequence = LastVisualFrameSequence = 0; AwaitingKeyFrame = true; }
     public bool Apply(ScreenPacket packet)
     {
         // Validation runs before the duplicate check, so a malformed packet throws even when it is
@@ -136,5 +136,5 @@ public class ScreenFrameDecoder<TSurface, TImage> : IDisposable
     /// <summary>
     /// Copy rectangles hold a default image, which the null-conditional Dispose skips.
     /// </summary>
-    private sealed class DecodedRegion : IDisposable { public DecodedRegion(ScreenRegion region, TImage image) { Region = region; Image = image; } public ScreenRegion Region { get; } public TImage Image { get; } public void Dispose() => ((IDisposable?)Image)?.Dispose(); }
+    private sealed class DecodedRegion : IDisposable { public DecodedRegion(ScreenRegion region, TImage image) { Region = region; Image = image; } public ScreenRegion Region { get; } public TImage Image { get; } public void Dispose() => Image?.Dispose(); }
 }
