@@ -114,12 +114,10 @@ public sealed class HybridVideoEpochController
             // _awaitingIdr is cleared only by a decodable IDR in ObserveDecodedFrame.
             if (_awaitingIdr && !keyFrame)
             {
-                var dropped = Current(accepted: true) with { RequestNativeKeyFrame = true };
-                return dropped;
+                return Current(accepted: true) with { RequestNativeKeyFrame = true };
             }
 
-            var accepted = Current(accepted: true) with { FrameAccepted = true };
-            return accepted;
+            return Current(accepted: true) with { FrameAccepted = true };
         }
     }
 
@@ -141,8 +139,7 @@ public sealed class HybridVideoEpochController
                 _decodableIdr = true;
             }
 
-            var committed = TryCommit() with { FrameAccepted = true };
-            return committed;
+            return TryCommit() with { FrameAccepted = true };
         }
     }
 
@@ -167,8 +164,7 @@ public sealed class HybridVideoEpochController
             // left unchanged.
             bool stopNative = _mode is HybridVideoMode.NativePending or HybridVideoMode.NativeActive;
             _mode = HybridVideoMode.Stopped;
-            var stopped = Current(accepted: true) with { StopNative = stopNative };
-            return stopped;
+            return Current(accepted: true) with { StopNative = stopNative };
         }
     }
 
@@ -183,8 +179,7 @@ public sealed class HybridVideoEpochController
             _decodableIdr)
         {
             _mode = HybridVideoMode.NativeActive;
-            var committed = Current(accepted: true) with { NativeCommitted = true };
-            return committed;
+            return Current(accepted: true) with { NativeCommitted = true };
         }
         return Current(accepted: true);
     }
@@ -201,13 +196,12 @@ public sealed class HybridVideoEpochController
         _hasSequence = false;
         _awaitingIdr = true;
         _lastSequence = 0;
-        var fallback = Current(accepted: true) with
+        return Current(accepted: true) with
         {
             StopNative = true,
             ResetJrs4Framebuffer = true,
             ForceJrs4KeyFrame = true,
         };
-        return fallback;
     }
 
     private bool IsCurrentNative(ulong epoch) =>

@@ -95,8 +95,7 @@ public sealed class ManagedTransportAuthenticationContext
         // shared key. The lock serializes exports of that shared key.
         lock (sync)
         {
-            var source = exchange!;
-            byte[] pkcs8 = source.ExportPkcs8PrivateKey();
+            byte[] pkcs8 = exchange!.ExportPkcs8PrivateKey();
             ECDiffieHellman copy = ECDiffieHellman.Create();
             try
             {

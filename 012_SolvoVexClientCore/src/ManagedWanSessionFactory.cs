@@ -477,9 +477,8 @@ public static partial class ManagedWanSessionFactory
                 receiveTimeout.CancelAfter(TimeSpan.FromMilliseconds(150));
                 try
                 {
-                    IEnumerable<Task<(UdpClient Socket, IPEndPoint Peer, byte[] Payload)?>> receivers =
-                        sockets.Select(socket => ReceivePunchAsync(socket, key, sessionId, role, receiveTimeout.Token, ordered));
-                    List<Task<(UdpClient Socket, IPEndPoint Peer, byte[] Payload)?>> remaining = receivers.ToList();
+                    List<Task<(UdpClient Socket, IPEndPoint Peer, byte[] Payload)?>> remaining =
+                        sockets.Select(socket => ReceivePunchAsync(socket, key, sessionId, role, receiveTimeout.Token, ordered)).ToList();
                     while (remaining.Count > 0 && !receiveTimeout.IsCancellationRequested)
                     {
                         Task<(UdpClient Socket, IPEndPoint Peer, byte[] Payload)?> completed =
