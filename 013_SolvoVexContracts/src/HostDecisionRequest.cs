@@ -14,7 +14,7 @@ public sealed record HostDecisionRequest(
     // JRS5: host approval of the bounded video transport.
     bool Jrs5Video = false,
     // TRANSITIONAL (SecureDesktop-only). A host operator's explicit approval
-    // of the bounded JRS4-4E secure-desktop bridge.
+    // of the bounded JRS4 secure-desktop bridge.
     bool SecureDesktopBridge = false,
     bool TextInput = false,
     // Omitted-as-false when not requested: a decision with no ScreenSettings

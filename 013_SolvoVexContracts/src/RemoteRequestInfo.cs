@@ -18,7 +18,7 @@ public sealed record RemoteRequestInfo(
     bool SecureAttention = false,
     // JRS5: the operator's client-advertised video transport gate.
     bool Jrs5Video = false,
-    // TRANSITIONAL (SecureDesktop-only). The operator's bounded JRS4-4E
+    // TRANSITIONAL (SecureDesktop-only). The operator's bounded JRS4
     // secure-desktop client selection.
     bool SecureDesktopBridge = false,
     bool TextInput = false,
