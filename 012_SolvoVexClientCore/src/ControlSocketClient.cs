@@ -66,7 +66,7 @@ public sealed class ControlSocketClient : IAsyncDisposable
         cancellationToken = linked.Token;
         // Control events are exactly 28 bytes. The buffer grows to 52 only when presentation
         // barriers are accepted.
-        byte[] buffer = new byte[presentationBarrier == null ? 28 : 52];
+        byte[] buffer = new byte[presentationBarrier == null ? ControlEvent.PacketLength : 52];
         while (_lifetime.Transport.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
         {
             int count = 0; ValueWebSocketReceiveResult result;
@@ -98,7 +98,7 @@ public sealed class ControlSocketClient : IAsyncDisposable
                 continue;
             }
 
-            if (count != 28 ||
+            if (count != ControlEvent.PacketLength ||
                 !ControlEvent.TryDecode(buffer.AsSpan(0, count), out ControlEvent? packet) || packet == null)
                 throw new InvalidDataException("Invalid control packet.");
             await callback(packet).ConfigureAwait(false);
