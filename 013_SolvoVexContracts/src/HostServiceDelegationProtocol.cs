@@ -80,7 +80,7 @@ public static class HostServiceDelegationCrypto
     /// <summary>
     /// The locator must already be in normalized form, so later plain string comparisons are exact.
     /// </summary>
-    private static void ValidateLocator(string value){Require(value!=null&&value.Length==12&&HostLocator.TryNormalize(value,out string? normalized)&&value==normalized);}
+    private static void ValidateLocator(string value){Require(value!=null&&value.Length==HostLocator.RawLength&&HostLocator.TryNormalize(value,out string? normalized)&&value==normalized);}
     private static void ValidateAuthority(string value){Require(value is not null&&value.Length is>0 and<=MaximumAuthorityCharacters&&value.All(c=>c is>='!'and<='~'));Require(Uri.TryCreate(value,UriKind.Absolute,out Uri? uri)&&uri.Scheme==Uri.UriSchemeHttps&&uri.UserInfo.Length==0&&uri.Query.Length==0&&uri.Fragment.Length==0&&uri.AbsolutePath=="/"&&uri.Host.Length>0&&value==uri.GetLeftPart(UriPartial.Authority));}
     /// <summary>
     /// Only uppercase hex is accepted, which matches the output of Convert.ToHexString in

@@ -46,7 +46,7 @@ public static class HostServiceAuthenticationCrypto
         byte[]? publicKeyBytes = null, aesKey = null, nonce = null, plaintext = null, ciphertext = null, tag = null, encryptedKey = null, clientNonce = null, additionalData = null;
         try
         {
-            publicKeyBytes = Decode(certificate.Payload.DelegatePublicKeySpki, 1024);
+            publicKeyBytes = Decode(certificate.Payload.DelegatePublicKeySpki, HostServiceDelegationCrypto.MaximumPublicKeyBytes);
             using var key = RSA.Create();
             key.ImportSubjectPublicKeyInfo(publicKeyBytes, out var consumed);
             // Trailing bytes after the SPKI are rejected, and the key size must lie between 2048
