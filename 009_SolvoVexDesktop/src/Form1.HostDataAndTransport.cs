@@ -368,7 +368,7 @@ public sealed partial class Form1 : WinForms.Form
                         .Take(8)
                         .ToArray()
                         // Each candidate is the product's direct channel (DirectClientTransport: the host
-                        // certificate's fingerprint, then the session token), as Form1.14's factory makes it.
+                        // certificate's fingerprint, then the session token), as Form1.HostFramePipeline's factory makes it.
                         .Select(new DirectWebSocketTransportFactory(direct, sessionId, channel).Create),
                     cancellationToken)
                 .ConfigureAwait(false);

@@ -67,8 +67,8 @@ public sealed class BrokerRendezvousTests() : StandInBrokerTest(30)
         var host = new LeaseCredentials(lease.LeaseId, lease.LeaseToken);
         var (operatorLease, requestId) = await RequestAsync(lease.HostLocator, ct);
 
-        // The host authorises the approved session on its listener (Form1.3), the viewer connects
-        // with the decision's fingerprint and token (Form1.17) and commits the direct path.
+        // The host authorises the approved session on its listener (Form1.HostRequests), the viewer connects
+        // with the decision's fingerprint and token (Form1.ViewerChannels) and commits the direct path.
         var approval = await _client.DecideAsync(host, requestId, true, ViewAndControl, ct);
         listener.AuthorizeSession(approval.SessionId, approval.DirectTransport!.SessionToken, approval.Capabilities);
         var decision = await _client.GetOperatorDecisionAsync(operatorLease, requestId, ct);
