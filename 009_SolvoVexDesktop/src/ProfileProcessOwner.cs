@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace SolvoVex.Desktop;
 
-/// <summary>The reading half of ProfileProcessOwner (Program.2.cs): who holds a role's lease.</summary>
+/// <summary>The reading half of ProfileProcessOwner (Program.cs): who holds a role's lease.</summary>
 internal sealed partial class ProfileProcessOwner
 {
     private const uint QueryLimitedInformation = 0x1000, TokenQuery = 0x0008;

@@ -1,393 +1,516 @@
-using System.Runtime.InteropServices.ComTypes;
-using SolvoVex.Branding;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using SolvoVex.Client.Core;
 using SolvoVex.Contracts;
-using SolvoVex.Desktop.Wpf;
 using SolvoVex.Localization;
-using SolvoVex.Video.Contracts;
-using Vortice.Direct3D11;
-
-[assembly: System.Runtime.Versioning.SupportedOSPlatform("windows")]
+using SolvoVex.Desktop.Wpf;
+using Microsoft.Win32;
+using System.Diagnostics;
+using System.Windows.Forms;
 
 namespace SolvoVex.Desktop;
 
-/// <summary>
-/// Package self-test. It exits 0 with an OK marker, 1 with a FAILED marker, or 64 on wrong usage
-/// without writing anything.
-/// </summary>
-internal static class PackageSmokeProbe
+internal sealed partial class ProfileProcessOwner : IDisposable
 {
-    /// <summary>The switch: "--package-smoke-test MARKER" runs Run([MARKER]) and exits with its code.</summary>
-    internal const string Argument = "--package-smoke-test";
+    internal sealed record Owner(
+        bool Busy,
+        int Pid = 0,
+        long Started = 0,
+        long Window = 0,
+        string? Image = null,
+        string? Version = null,
+        bool Elevated = false);
 
-    public static int Run(string[] arguments)
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern SafeProcessHandle OpenProcess(uint access, bool inherit, int pid);
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool OpenProcessToken(SafeProcessHandle process, uint access, out SafeAccessTokenHandle token);
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool GetTokenInformation(
+        SafeAccessTokenHandle token,
+        int kind,
+        out int value,
+        int size,
+        out int needed);
+    [DllImport("user32.dll")]
+    private static extern uint GetWindowThreadProcessId(nint window, out uint pid);
+    [DllImport("user32.dll")]
+    private static extern bool AllowSetForegroundWindow(uint pid);
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool PostMessage(nint window, int message, nint wParam, nint lParam);
+
+    internal const string ConflictDe =
+        "Ein anderer Link2View-Host verwendet dieses Zugangsprofil. Zuerst den bisherigen Host über Beenden im Infobereich schließen.";
+    internal const string ConflictEn =
+        "Another Link2View host uses this access profile. Close the existing host using Exit in its tray menu first.";
+
+    private readonly InterprocessFileLock _lease;
+    private readonly long _started;
+    internal static string Root => UnattendedAccessProfileStore.SolvoVexLocalDirectory();
+    internal static string OwnVersion =>
+        FileVersionInfo.GetVersionInfo(Environment.ProcessPath!).FileVersion ?? string.Empty;
+    internal static string ConflictText => QuickSupportRuntime.Text(ConflictDe, ConflictEn);
+
+    /// <summary>
+    /// Hashing the user SID keeps the lock name short and path-safe. The first 16 hex characters
+    /// are 8 bytes of the SHA-256 digest. Host and viewer get separate names, so one of each can
+    /// run per user and session.
+    /// </summary>
+    private static string LockPath(string root, bool host)
     {
-        if (arguments.Length != 1)
+        using var user = WindowsIdentity.GetCurrent();
+        using var process = Process.GetCurrentProcess();
+        var userHash = Convert.ToHexString(SHA256.HashData(
+            Encoding.UTF8.GetBytes(user.User!.Value))).Substring(0, 16);
+        string normalized = Path.GetFullPath(root);
+        return Path.Combine(normalized,
+            $"desktop-runtime-{userHash}-{process.SessionId}-{(host ? "host" : "viewer")}");
+    }
+
+    private ProfileProcessOwner(InterprocessFileLock lease)
+    {
+        _lease = lease;
+        using var process = Process.GetCurrentProcess();
+        // The start time is recorded so that a later process reusing this PID is not taken for the
+        // holder.
+        _started = process.StartTime.ToUniversalTime().Ticks;
+        // Owner info is published at once with window 0, so a peer that reads it before the UI
+        // exists gets a refusal from TryActivate rather than a bad handle.
+        SetWindowHandle(nint.Zero);
+    }
+
+    internal static ProfileProcessOwner? TryAcquire(string root, bool host)
+    {
+        if (!InterprocessFileLock.TryAcquire(LockPath(root, host), out var lease))
         {
-            // With no single output path there is nowhere to write a marker.
+            // A failed acquire only means "already running" when the lock file is really held
+            // open. Otherwise it surfaces as an IOException instead of a silent refusal.
+            if (!FileBusy(LockPath(root, host) + ".lock")) throw new IOException("Process admission unavailable.");
+            return null;
+        }
+
+        // The lease is released if construction fails, so it cannot block later starts.
+        try { return new ProfileProcessOwner(lease); }
+        catch { lease.Dispose(); throw; }
+    }
+
+    internal void SetWindowHandle(nint window) => _lease.WriteOwnerInfo(JsonSerializer.Serialize(
+        new Record(Environment.ProcessId, _started, window.ToInt64())));
+
+    /// <summary>
+    /// Opening read/write while sharing only read fails while another handle conflicts. A missing
+    /// file or folder counts as free; access denied counts as busy.
+    /// </summary>
+    private static bool FileBusy(string file)
+    {
+        try
+        {
+            using var stream = new FileStream(file,
+                FileMode.Open, FileAccess.ReadWrite, FileShare.Read);
+            return false;
+        }
+        catch (FileNotFoundException) { return false; }
+        catch (DirectoryNotFoundException) { return false; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return true; }
+    }
+
+    internal static bool PreviousHostBusy(string root)
+    {
+        using var process = Process.GetCurrentProcess();
+        return FileBusy(Path.Combine(root, $"host-session-{process.SessionId}.lock"));
+    }
+
+    private sealed record Record(int Pid, long Started, long Window);
+
+    /// <summary>
+    /// Path (case-insensitive), file version and elevation must all match before a holder counts as
+    /// the same installation.
+    /// </summary>
+    internal static bool IsOwnImage(Owner owner) => owner.Image != null &&
+        string.Equals(owner.Image, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase) &&
+        owner.Version == OwnVersion && owner.Elevated == HostElevation.IsElevated;
+
+    internal static bool HasConflictingHost()
+    {
+        var host = Inspect(Root, host: true);
+        // With a live host lease, only a host from another image conflicts. Without one, the
+        // separate per-session host lock decides.
+        return host.Busy ? !IsOwnImage(host) : PreviousHostBusy(Root);
+    }
+
+    internal static bool TryActivate(Owner owner)
+    {
+        if (owner.Image == null || owner.Window == 0 || owner.Version != OwnVersion ||
+            owner.Elevated != HostElevation.IsElevated) return false;
+        try
+        {
+            using var process = Process.GetProcessById(owner.Pid);
+            // The start-time check guards against PID reuse. The executable is then compared by
+            // content, not only by path.
+            if (process.StartTime.ToUniversalTime().Ticks != owner.Started ||
+                !SameFile(Environment.ProcessPath!, owner.Image)) return false;
+            var ownUi = Path.ChangeExtension(Environment.ProcessPath!, ".dll");
+            var peerUi = Path.ChangeExtension(owner.Image, ".dll");
+            // The sibling .dll must exist on both sides or on neither, and match when present.
+            if (File.Exists(ownUi) != File.Exists(peerUi) ||
+                File.Exists(ownUi) && !SameFile(ownUi, peerUi)) return false;
+
+            var window = new nint(owner.Window);
+            // The recorded handle may be stale, so it must still belong to the recorded PID.
+            if (GetWindowThreadProcessId(window, out var pid) == 0 ||
+                pid != owner.Pid) return false;
+            // This grants the peer foreground rights before the message asks it to come forward.
+            // The return value is ignored.
+            AllowSetForegroundWindow(pid);
+            // This is true once the message is posted; it does not wait for the peer to react.
+            return PostMessage(window, 0x804A, nint.Zero, nint.Zero);
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException or
+                                     System.ComponentModel.Win32Exception or ArgumentException or
+                                     InvalidOperationException) { return false; }
+    }
+
+    private static bool SameFile(string first, string second)
+    {
+        using var left = File.OpenRead(first);
+        using var right = File.OpenRead(second);
+        // Lengths are compared first to skip hashing. Exceptions from File.OpenRead reach the
+        // caller.
+        return left.Length == right.Length &&
+            CryptographicOperations.FixedTimeEquals(SHA256.HashData(left), SHA256.HashData(right));
+    }
+
+    internal static string Notice(Owner owner, bool english) => (english
+        ? "Another Link2View instance uses this access profile."
+        : "Eine andere Link2View-Instanz verwendet dieses Zugangsprofil.") +
+        (Version.TryParse(owner.Version, out var version)
+            ? (english ? "\nRunning version: " : "\nLaufende Version: ") + version : "") +
+        (english
+            ? "\n\nChoose Exit in the existing host's tray menu and close its desktop window. Then choose Retry. Exiting the host ends sharing and active sessions."
+            : "\n\nBeim vorhandenen Hostsymbol im Infobereich Beenden wählen und dessen Oberfläche schließen. Danach Wiederholen wählen. Beim Beenden des Hosts werden die Freigabe und aktive Sitzungen beendet.");
+
+    /// <summary>
+    /// Returns true when the viewer may start. Returns false after activating an existing instance
+    /// or on Cancel.
+    /// </summary>
+    internal static bool PrepareViewer()
+    {
+        // It polls every 40 ms for up to 3 s, since a starting peer may not have published its
+        // window yet. The deadline is never reset, so after the first dialog each Retry checks
+        // once and asks again.
+        long deadline = Environment.TickCount64 + 3000;
+        while (true)
+        {
+            var host = Inspect(Root, true);
+            var viewer = Inspect(Root, false);
+            // An existing viewer is preferred over the host as the activation target.
+            var existing = viewer.Busy ? viewer : host;
+            // Start only with no viewer lease and either a host of this same image or no host at
+            // all.
+            if (!viewer.Busy && (host.Busy && IsOwnImage(host) || !host.Busy && !PreviousHostBusy(Root)))
+                return true;
+            if (TryActivate(existing)) return false;
+            if (Environment.TickCount64 < deadline) { Thread.Sleep(40); continue; }
+            if (DesktopMessageBox.Show(Notice(existing, UiLanguage.CurrentCode == "en"),
+                    "Link2View", MessageBoxButtons.RetryCancel, MessageBoxIcon.Information,
+                    MessageBoxDefaultButton.Button1) != DialogResult.Retry) break;
+        }
+        return false;
+    }
+
+    public void Dispose() => _lease.Dispose();
+}
+
+internal static class Program
+{
+    // Switches the code names nowhere else (README, "Desktop (009)").
+    private const string WebRtcSmokeTestArgument = "--webrtc-smoke-test";
+    private const string ReliabilityTestArgument = "--reliability-test";
+    private const string MotionTestArgument = "--motion-test";
+    private const string TrayArgument = "--tray";
+
+    /// <summary>
+    /// The exit-early modes end the process with their own code. Otherwise the options, the leases
+    /// held for the whole run, the admission of this role, and the form in its shell: a host
+    /// process (--host-runtime) runs without a window until it is told to exit, the reliability and
+    /// motion runs in the WinForms shell, everything else in the WPF shell. A bad argument exits
+    /// with 64 after its message, a pending migration or a refused admission with 75.
+    /// </summary>
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        // First, because the probes, the options and Form1's field initialisers read it.
+        QuickSupportRuntime.Initialize(args);
+        if (DotNetPrelogonStartup.TryRun(args, out int exitCode) ||
+            ClientMigrationCoordinator.TryHandleStartup(args, out exitCode)) return exitCode;
+        // A Quick Support package is checked with "--quick-support" beside the probe's switch.
+        var mode = args.Where(argument => !string.Equals(argument, "--quick-support", StringComparison.OrdinalIgnoreCase)).ToArray();
+        if (mode.FirstOrDefault() == PackageSmokeProbe.Argument) return PackageSmokeProbe.Run(mode[1..]);
+        if (DesktopUpdateControl.TryHandleStartup(args, out exitCode)) return exitCode;
+        if (mode.FirstOrDefault() == WebRtcSmokeTestArgument) return WebRtcRuntimeSmokeProbe.Run(mode[1..]);
+
+        var settings = QuickSupportRuntime.Enabled ? new ClientSettings(QuickSupportRuntime.DefaultBrokerUrl, false) : ClientSettings.Load();
+        StartupOptions options;
+        try { options = StartupOptions.Parse(args); }
+        catch (InvalidDataException exception)
+        {
+            DesktopMessageBox.Show(exception.Message, "Link2View", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 64;
         }
+        options = ClientMigrationCoordinator.ApplyStoredBroker(options, settings, args, QuickSupportRuntime.Enabled);
+        UiLanguage.Use(UiLanguage.Resolve(options.Language ?? settings.Language));
+
+        using var updateLease = AcquireUpdateRunLease();
+        FileStream profileLease;
+        try { profileLease = ClientMigrationCoordinator.AcquireProfileRunLease(ClientMigrationCoordinator.CanRestartCommitted(args)); }
+        catch (IOException exception) when (exception.Message == "MIGRATION_PENDING") { return 75; }
+        using var profileLeaseScope = profileLease;
+        using var migration = new ClientMigrationCoordinator(args);
+
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        UiExceptionRouter.InitializeForCurrentThread();
+
+        bool hostProcess = args.Contains("--host-runtime", StringComparer.OrdinalIgnoreCase);
+        bool autoHost = args.Contains("--auto-host", StringComparer.OrdinalIgnoreCase);
+        bool splitViewer = false;
+        ProfileProcessOwner? owner;
         try
         {
-            var output = Path.GetFullPath(arguments[0]);
-            if (ProductIcon.Shared.Width != 32)
+            if (hostProcess)
             {
-                throw new InvalidDataException("Link2View-Icon fehlt oder ist ungueltig.");
-            }
-            // Round-trips an idle packet (no regions, only the pointer) through the JRS4 codec.
-            if (!ScreenPacket.TryDecode(new ScreenPacket(
-                    Sequence: 1,
-                    CapturedUnixMilliseconds: 1,
-                    Kind: ScreenPacketKind.Cursor,
-                    DesktopWidth: 800,
-                    DesktopHeight: 600,
-                    Regions: [],
-                    CursorX: 10,
-                    CursorY: 20,
-                    CursorVisible: true).Encode(),
-                out _))
-            {
-                throw new InvalidDataException("JRS4-Selbsttest fehlgeschlagen.");
-            }
-            var videoGate = NativeVideoRuntimeGate.Evaluate();
-            // Quick Support packages must leave the video gate disabled, and all other packages
-            // must resolve to built-in JRS5. Either mismatch fails the probe.
-            if (QuickSupportRuntime.Enabled ? videoGate.Enabled : !videoGate.UsesBuiltInJrs5)
-            {
-                throw new InvalidDataException("Unexpected default video policy in package.");
-            }
-            if (!QuickSupportRuntime.Enabled)
-            {
-                var session = WindowsVideoViewerFactory.TryCreateProductAsync(
-                        videoGate,
-                        parameterSets: null,
-                        new VideoDimensions(16, 16),
-                        static (_, _) => ValueTask.CompletedTask,
-                        CancellationToken.None)
-                    .AsTask().GetAwaiter().GetResult()
-                    ?? throw new InvalidDataException("Bundled JRS5 decoder unavailable.");
-                // Creating the session is enough to prove the bundled decoder loads. It is
-                // disposed at once.
-                session.DisposeAsync().AsTask().GetAwaiter().GetResult();
-            }
-            // Touching the type forces the Vortice Direct3D11 assembly to load, so a missing
-            // assembly fails here.
-            _ = typeof(ID3D11Device).Assembly.FullName;
-            DesktopApplication.EnsureResources();
-            var dialog = new InputDialog("Link2View", "WPF package verification", "OK", [], () => { }, true, null, null, null);
-            var root = (System.Windows.FrameworkElement)dialog.Content!;
-            // The dialog is laid out and rendered offscreen at 500x400 to exercise the WPF
-            // resources without showing a window.
-            root.Measure(new System.Windows.Size(500, 400));
-            root.Arrange(new System.Windows.Rect(0, 0, 500, 400));
-            root.UpdateLayout();
-            var bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(500, 400, 96, 96,
-                System.Windows.Media.PixelFormats.Pbgra32);
-            bitmap.Render(root);
-            if (bitmap.PixelWidth != 500)
-            {
-                throw new InvalidDataException("WPF-Paketprüfung fehlgeschlagen.");
-            }
-            dialog.Close();
-            var version = typeof(Program).Assembly.GetName().Version?.ToString() ?? "unknown";
-            if (QuickSupportRuntime.Enabled)
-            {
-                System.Windows.UIElement view = new QuickSupportView();
-                view.Measure(new System.Windows.Size(530, 450));
-                // With no arguments, the startup options must fall back to the built-in default
-                // broker URL.
-                if (view.DesiredSize.Width <= 0
-                    || StartupOptions.Parse([]).BrokerUrl != QuickSupportRuntime.DefaultBrokerUrl)
+                if (ProfileProcessOwner.HasConflictingHost())
                 {
-                    throw new InvalidDataException("Quick Support package initialization failed.");
+                    DesktopMessageBox.Show(ProfileProcessOwner.ConflictText, "Link2View", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    return 75;
                 }
+                owner = ProfileProcessOwner.TryAcquire(ProfileProcessOwner.Root, host: true);
             }
-            File.WriteAllText(output,
-                $"SOLVOVEX_CLIENT_PACKAGE_OK version={version} ui=wpf quick_support={QuickSupportRuntime.Enabled}{Environment.NewLine}");
-            return 0;
-        }
-        catch (Exception exception)
-        {
-            // A marker that cannot be written is ignored. The exit code still reports the failure.
-            try
+            else
             {
-                File.WriteAllText(Path.GetFullPath(arguments[0]),
-                    $"SOLVOVEX_CLIENT_PACKAGE_FAILED {exception.GetBaseException().Message}{Environment.NewLine}");
+                // PrepareViewer is false after it brought an existing instance forward or on Cancel.
+                if (!QuickSupportRuntime.Enabled && !ProfileProcessOwner.PrepareViewer()) return 0;
+                // A viewer beside a host process of this same image is its split viewer.
+                var host = ProfileProcessOwner.Inspect(ProfileProcessOwner.Root, host: true);
+                splitViewer = !QuickSupportRuntime.Enabled && host.Busy && ProfileProcessOwner.IsOwnImage(host);
+                owner = ProfileProcessOwner.TryAcquire(ProfileProcessOwner.Root, host: false);
             }
-            catch
+        }
+        catch (IOException) { owner = null; }
+        if (owner is null)
+        {
+            ShowInstanceConflict();
+            return Environment.ExitCode;
+        }
+        using var ownerScope = owner;
+
+        bool reliability = args.Contains(ReliabilityTestArgument, StringComparer.OrdinalIgnoreCase);
+        bool motion = args.Contains(MotionTestArgument, StringComparer.OrdinalIgnoreCase);
+        bool wpfShell = !hostProcess && !reliability && !motion;
+        using var form = new Form1(reliability, motion, autoHost && !hostProcess,
+            args.Contains(TrayArgument, StringComparer.OrdinalIgnoreCase), options.BrokerUrl,
+            options.AllowUnsafePrivateLanTest, options.WebRtcMode, options.ManagedTransportMode, wpfShell);
+        if (hostProcess)
+        {
+            form.InitializeHostProcess();
+            owner.SetWindowHandle(form.Handle);
+            HostProcessRuntime.LaunchArguments = args;
+            using var serving = new CancellationTokenSource();
+            bool exiting = false;
+            async void Exit()
             {
-                // Ignore.
+                if (exiting) return;
+                exiting = true;
+                await form.ShutdownHostProcessAsync();
+                serving.Cancel();
+                Application.ExitThread();
             }
-            return 1;
+            form.HostProcessExit += Exit;
+            // An exit is acknowledged first; a migration or update exit only once it was prepared.
+            _ = HostProcessChannel.ServeAsync(viewer: false, form.HandleHostProcessRequestAsync, serving.Token, request =>
+            {
+                if (request.Command == HostProcessCommand.Exit ||
+                    request.Command == HostProcessCommand.MigrationExit && form.MigrationExitPrepared ||
+                    request.Command == HostProcessCommand.UpdateExit && form.UpdateExitPrepared)
+                    form.BeginInvoke((Action)Exit);
+            });
+            // The window is never shown, so its Shown start does not run: the start is asked for
+            // as the viewer asks for it.
+            if (autoHost) _ = form.HandleHostProcessRequestAsync(new HostProcessRequest(HostProcessCommand.Start), CancellationToken.None);
+            Application.Run();
+            return Environment.ExitCode;
         }
-    }
-}
-
-/// <summary>
-/// Read-only COM stream over one entry of a remote clipboard offer, pulling bytes through the
-/// owning session. Each instance keeps its own position.
-/// </summary>
-[System.Runtime.InteropServices.ComVisible(true)]
-[System.Runtime.InteropServices.ClassInterface(System.Runtime.InteropServices.ClassInterfaceType.None)]
-internal sealed class ClipboardReadStream : IStream
-{
-    private readonly ClipboardFileSession owner;
-    private readonly ClipboardFileOffer offer;
-    private readonly int index;
-    private long position;
-
-    public ClipboardReadStream(ClipboardFileSession session, ClipboardFileOffer offer, int index)
-    {
-        owner = session;
-        this.offer = offer;
-        this.index = index;
+        owner.SetWindowHandle(form.Handle);
+        // Every viewer but Quick Support's answers on its channel; a split one also follows its host process.
+        if (splitViewer || wpfShell && !QuickSupportRuntime.Enabled) form.InitializeSplitViewer(splitViewer);
+        if (wpfShell) DesktopApplication.Run(form);
+        else Application.Run(form);
+        return Environment.ExitCode;
     }
 
-    public void Read(byte[] buffer, int count, nint read)
+    private static void ShowInstanceConflict()
     {
-        if (count < 0 || count > buffer.Length)
-        {
-            throw new ArgumentOutOfRangeException(nameof(count));
-        }
-        // Zero is reported up front so a caller still sees zero bytes if a chunk read throws.
-        if (read != nint.Zero)
-        {
-            System.Runtime.InteropServices.Marshal.WriteInt32(read, 0);
-        }
-        var total = 0;
-        while (total < count && position < offer.Entries[index].Length)
-        {
-            // Each request is capped at 64 KiB and at the bytes left in the entry, so the int cast
-            // cannot overflow. For example, 100 KiB left and count 200 KiB gives 64 KiB.
-            var requested = (int)Math.Min(Math.Min(count - total, 64 * 1024),
-                offer.Entries[index].Length - position);
-            var chunk = owner.ReadBufferedAsync(offer, index, position, requested).GetAwaiter().GetResult();
-            chunk.CopyTo(buffer, total);
-            total += chunk.Length;
-            position += chunk.Length;
-        }
-        // The offer is checked after reading, so bytes from an offer that was replaced while
-        // reading are not reported as a successful read.
-        if (owner.RemoteOffer?.Id != offer.Id)
-        {
-            throw new IOException("Clipboard offer expired.");
-        }
-        if (read != nint.Zero)
-        {
-            System.Runtime.InteropServices.Marshal.WriteInt32(read, total);
-        }
+        DesktopMessageBox.Show(QuickSupportRuntime.Text(
+                "Eine andere Link2View-/SolvoVex-Instanz läuft bereits oder die Instanzprüfung ist nicht verfügbar. Beenden Sie die bisherige Instanz über das Hauptfenster oder den Infobereich und versuchen Sie es erneut.",
+                "Another Link2View/SolvoVex instance is already running or the instance check is unavailable. Exit the existing instance using its main window or tray menu and try again."),
+            "Link2View", MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1);
+        // This only sets the exit code; the process continues until the caller returns.
+        Environment.ExitCode = 75;
     }
 
-    public void Seek(long offset, int origin, nint position)
-    {
-        var start = origin switch
-        {
-            0 => 0L,
-            1 => this.position,
-            2 => offer.Entries[index].Length,
-            _ => throw new ArgumentOutOfRangeException(nameof(origin))
-        };
-        // Overflow throws OverflowException instead of wrapping to a bogus position.
-        var value = checked(start + offset);
-        // The position may equal the entry length (end of stream) but never go past it or below
-        // zero.
-        if (value < 0 || value > offer.Entries[index].Length)
-        {
-            throw new IOException("Invalid stream position.");
-        }
-        this.position = value;
-        if (position != nint.Zero)
-        {
-            System.Runtime.InteropServices.Marshal.WriteInt64(position, value);
-        }
-    }
 
-    public void Stat(out STATSTG stat, int flags)
+    private static FileStream? AcquireUpdateRunLease()
     {
-        stat = new STATSTG
-        {
-            type = 2,
-            cbSize = offer.Entries[index].Length,
-            grfMode = 0,
-            pwcsName = (flags & 1) == 0
-                ? offer.Entries[index].Name
-                : null
-        };
-    }
-
-    public void Clone(out IStream stream)
-    {
-        // The clone shares the session and offer but moves its position independently.
-        stream = new ClipboardReadStream(owner, offer, index) { position = position };
-    }
-
-    public void CopyTo(IStream target, long count, nint read, nint written)
-    {
-        long copied = 0;
-        var buffer = new byte[64 * 1024];
-        var countPointer = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(sizeof(int));
+        // The update folder is a sibling of the install folder, e.g. C:\App gives C:\App.update.
+        // Without installation.json no lease is taken.
+        string directory = Path.GetDirectoryName(Environment.ProcessPath!) + ".update";
+        if (!File.Exists(Path.Combine(directory, "installation.json"))) return null;
         try
         {
-            // This stops at the requested count or at the end of the entry, whichever comes first.
-            while (copied < count && position < offer.Entries[index].Length)
+            // FileNotFoundException is an IOException, so a missing run.lock also ends the
+            // process. The returned stream must stay open for the lease to hold.
+            var lease = new FileStream(Path.Combine(directory, "run.lock"),
+                FileMode.Open, FileAccess.Read, FileShare.Read);
+            if (File.Exists(Path.Combine(directory, "activation.lock")))
             {
-                Read(buffer, (int)Math.Min(buffer.Length, count - copied), countPointer);
-                var actual = System.Runtime.InteropServices.Marshal.ReadInt32(countPointer);
-                // The same pointer receives the read count and then the write count. A short write
-                // is rejected, so read and written always report the same total.
-                target.Write(buffer, actual, countPointer);
-                if (System.Runtime.InteropServices.Marshal.ReadInt32(countPointer) != actual)
-                {
-                    throw new IOException("Incomplete clipboard write.");
-                }
-                copied += actual;
+                lease.Dispose();
+                Environment.Exit(75);
+                return null;
             }
-            if (read != nint.Zero)
-            {
-                System.Runtime.InteropServices.Marshal.WriteInt64(read, copied);
-            }
-            if (written != nint.Zero)
-            {
-                System.Runtime.InteropServices.Marshal.WriteInt64(written, copied);
-            }
+            return lease;
         }
-        finally
+        catch (IOException)
         {
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(countPointer);
+            Environment.Exit(75);
+            return null;
         }
+    }
+}
+
+internal sealed class QuickSupportIdentity : IDisposable
+{
+    private readonly object _sync = new();
+    private RSA? _key = RSA.Create(2048);
+    private UnattendedPasswordVerifier? _verifier;
+    internal string Password { get; private set; } =
+        UnattendedAccessCrypto.CreateRandomPassword(18);
+    internal string PublicKeySpki { get; }
+    internal string Fingerprint { get; }
+
+    internal QuickSupportIdentity()
+    {
+        PublicKeySpki = Convert.ToBase64String(_key!.ExportSubjectPublicKeyInfo());
+        Fingerprint = UnattendedAccessCrypto.PublicKeyFingerprint(PublicKeySpki);
+        _verifier = UnattendedAccessCrypto.CreatePasswordVerifier(Password);
+    }
+
+    internal bool Authenticate(RemoteRequestInfo request, string locator) =>
+        Authenticate(request, locator, out _);
+
+    internal bool Authenticate(RemoteRequestInfo request, string locator,
+        out string? operatorCommitment)
+    {
+        operatorCommitment = null;
+        lock (_sync)
+        {
+            // The checks run under the lock so Dispose cannot drop the key midway. After Dispose
+            // they return false. Allows runs first, which guarantees UnattendedAuthentication is
+            // non-null for the dereferences after it.
+            if (_key == null || _verifier == null || !QuickSupportRuntime.Allows(request) ||
+                !SecretValue.FixedTimeEquals(Fingerprint,
+                    request.UnattendedAuthentication!.HostKeyFingerprint) ||
+                !UnattendedAccessCrypto.TryDecryptAuthentication(_key,
+                    request.UnattendedAuthentication, locator, request.RequestedCapabilities,
+                    DateTimeOffset.UtcNow, out var payload) ||
+                payload?.OperatorKeyCommitment is not { } commitment ||
+                !UnattendedAccessCrypto.VerifyPassword(payload.Password, _verifier))
+                return false;
+            operatorCommitment = commitment;
+            return true;
+        }
+    }
+
+    internal string SignHandshake(ManagedHandshakeTranscript transcript)
+    {
+        // After Dispose this throws instead of signing with a null key.
+        lock (_sync) return ManagedHandshakeCrypto.Sign(_key
+            ?? throw new ObjectDisposedException(nameof(QuickSupportIdentity)), transcript);
+    }
+
+    public void Dispose()
+    {
+        lock (_sync)
+        {
+            _key?.Dispose();
+            _key = null;
+            _verifier = null;
+            // Clearing the password keeps it from being shown after disposal.
+            Password = string.Empty;
+        }
+    }
+}
+
+internal static class QuickSupportRuntime
+{
+    internal static bool Enabled { get; private set; }
+    /// <summary>
+    /// A built-in default applies when no QuickSupportBrokerUrl metadata is present.
+    /// </summary>
+    internal static string DefaultBrokerUrl => typeof(QuickSupportRuntime).Assembly
+        .GetCustomAttributes(typeof(AssemblyMetadataAttribute), false)
+        .Cast<AssemblyMetadataAttribute>()
+        .FirstOrDefault(static a => a.Key == "QuickSupportBrokerUrl")?.Value ?? "https://broker.example:8443";
+
+    internal static void Initialize(IEnumerable<string> args)
+    {
+        // With |= the flag, once set, stays set across calls.
+        Enabled |= args.Contains("--quick-support", StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>
-    /// Clipboard file streams are read-only.
+    /// RemoteControl is required, and any bit above the low four (e.g. 0x10) rejects the request.
     /// </summary>
-    public void Write(byte[] buffer, int count, nint written)
-    {
-        throw new UnauthorizedAccessException();
-    }
-    public void SetSize(long size)
-    {
-        throw new UnauthorizedAccessException();
-    }
+    internal static bool Allows(RemoteRequestInfo request) =>
+        request.UnattendedAuthentication != null && request.DirectDiscoveryProof == null &&
+        request.RequestedCapabilities.HasFlag(RemoteCapability.Control) &&
+        ((int)request.RequestedCapabilities & ~0xF) == 0;
+
     /// <summary>
-    /// There are never pending writes, so committing has nothing to do.
+    /// Any code other than "de" gets English.
     /// </summary>
-    public void Commit(int flags)
-    {
-    }
-    public void Revert()
-    {
-        throw new NotSupportedException();
-    }
-    public void LockRegion(long offset, long count, int type)
-    {
-        throw new NotSupportedException();
-    }
-    public void UnlockRegion(long offset, long count, int type)
-    {
-        throw new NotSupportedException();
-    }
+    internal static string Text(string de, string en) =>
+        UiLanguage.CurrentCode == "de" ? de : en;
 }
 
-internal readonly partial record struct NativeVideoRuntimeGate
+internal readonly record struct RdpInspiredVideoGate(
+    bool Requested,
+    bool Enabled,
+    string BackendId);
+
+internal static class RdpInspiredVideoRuntimeGate
 {
-    public static NativeVideoRuntimeGate Evaluate()
-    {
-        // Quick Support overrides everything, including the evaluation environment variable.
-        if (QuickSupportRuntime.Enabled)
-        {
-            return new NativeVideoRuntimeGate(false, false, BuiltInBackendId);
-        }
-        // Only the exact, case-sensitive value "jrs5" selects the evaluation backend. Any other
-        // value falls through to the runtime mode.
-        if (string.Equals(
-                Environment.GetEnvironmentVariable(EvaluationEnvironmentVariable),
-                "jrs5",
-                StringComparison.Ordinal))
-        {
-            return new NativeVideoRuntimeGate(true, true, EvaluationBackendId);
-        }
-        if (VideoEvaluationRuntime.Current == VideoEvaluationMode.Jrs4)
-        {
-            return new NativeVideoRuntimeGate(false, false, BuiltInBackendId);
-        }
+    public const string EnvironmentVariable = "SOLVOVEX_RDPI_SHADOW_DAMAGE";
 
-        return new NativeVideoRuntimeGate(true, true, BuiltInBackendId);
+    public static RdpInspiredVideoGate Evaluate()
+    {
+        // Anything but exactly "0" enables it, including an unset variable or "false". Requested
+        // and Enabled are always equal here.
+        bool requested = !string.Equals(
+            Environment.GetEnvironmentVariable(EnvironmentVariable),
+            "0",
+            StringComparison.Ordinal);
+        return new(requested, requested, "jrs4.verified-shadow.v1");
     }
 }
-
-internal sealed record PersistentDeviceIdentityMetadata(
-    string KeyName,
-    string Provider,
-    string PublicKeySpki,
-    string PublicKeyFingerprint,
-    string? ProtectedPrivateKeyFile = null,
-    int Version = 1)
-{
-    /// <summary>
-    /// True only for the platform (TPM) crypto provider.
-    /// </summary>
-    internal bool HardwareBacked
-        => Provider == System.Security.Cryptography.CngProvider.MicrosoftPlatformCryptoProvider.Provider;
-}
-
-/// <summary>
-/// Creates, opens and deletes persisted 3072-bit RSA device keys in one CNG provider.
-/// </summary>
-internal class WindowsDeviceKeys(
-    System.Security.Cryptography.CngProvider provider) : IHardwareDeviceKeys
-{
-    public System.Security.Cryptography.RSA Create(string name)
-    {
-        var parameters = new System.Security.Cryptography.CngKeyCreationParameters
-        {
-            Provider = provider,
-            ExportPolicy = System.Security.Cryptography.CngExportPolicies.None,
-            KeyCreationOptions = System.Security.Cryptography.CngKeyCreationOptions.None,
-            KeyUsage = System.Security.Cryptography.CngKeyUsages.Decryption
-                | System.Security.Cryptography.CngKeyUsages.Signing
-        };
-        // The CNG "Length" property takes the key size in bits as a 4-byte integer.
-        parameters.Parameters.Add(new System.Security.Cryptography.CngProperty(
-            "Length", BitConverter.GetBytes(3072),
-            System.Security.Cryptography.CngPropertyOptions.None));
-        using var key = System.Security.Cryptography.CngKey.Create(
-            System.Security.Cryptography.CngAlgorithm.Rsa, name, parameters);
-        // A key that fails validation is deleted so no unusable persisted key is left behind.
-        try { return Validate(key); }
-        catch { key.Delete(); throw; }
-    }
-    public System.Security.Cryptography.RSA Open(string name)
-    {
-        // Silent open fails rather than showing a provider prompt.
-        using var key = System.Security.Cryptography.CngKey.Open(name, provider,
-            System.Security.Cryptography.CngKeyOpenOptions.Silent);
-        return Validate(key);
-    }
-    private System.Security.Cryptography.RSA Validate(
-        System.Security.Cryptography.CngKey key)
-    {
-        // Both created and opened keys must match the provider, be non-exportable and be 3072
-        // bits. This rejects keys stored under the same name with other settings.
-        if (key.Provider != provider
-            || key.ExportPolicy != System.Security.Cryptography.CngExportPolicies.None
-            || key.KeySize != 3072)
-        {
-            throw new System.Security.Cryptography.CryptographicException(
-                UiLanguage.Text("identity.tpmRequired"));
-        }
-        return new System.Security.Cryptography.RSACng(key);
-    }
-    public void Delete(string name)
-    {
-        using var key = System.Security.Cryptography.CngKey.Open(name, provider,
-            System.Security.Cryptography.CngKeyOpenOptions.Silent);
-        key.Delete();
-    }
-}
-/// <summary>
-/// The TPM-backed store uses the platform crypto provider.
-/// </summary>
-internal sealed class TpmDeviceKeys()
-    : WindowsDeviceKeys(System.Security.Cryptography.CngProvider.MicrosoftPlatformCryptoProvider);
-internal sealed class SoftwareDeviceKeys()
-    : WindowsDeviceKeys(System.Security.Cryptography.CngProvider.MicrosoftSoftwareKeyStorageProvider);
