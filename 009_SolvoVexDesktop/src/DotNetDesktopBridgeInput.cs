@@ -55,7 +55,7 @@ internal sealed class DotNetDesktopBridgeInput(Func<bool> permitted, string devi
             DotNetDesktopBridgeWindows.Require(permitted());
             // If fewer events are inserted than given, only the key-up entries are resent so no
             // unicode key stays down, and then the call fails.
-            if ((long)SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<NativeInput>()) != inputs.Length)
+            if (SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<NativeInput>()) != inputs.Length)
             {
                 var keys = inputs.Where(item => item.Union.Key.Flags == 6).ToArray();
                 _ = SendInput((uint)keys.Length, keys, Marshal.SizeOf<NativeInput>());

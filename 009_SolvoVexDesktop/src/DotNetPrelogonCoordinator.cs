@@ -46,11 +46,11 @@ internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
                 // Pass 0 always replaces, so the first eligible pass starts a fresh host. _stop is
                 // set whenever _worker is.
                 bool replace=pass==0||_worker is null || _worker.IsFaulted || state is null ||
-                    _revision!=unchecked((long)state.Revision)||_authority!=state.Authority ||_stop!.IsCancellationRequested;
+                    _revision!=state.Revision||_authority!=state.Authority ||_stop!.IsCancellationRequested;
                 if(replace&&eligible)
                 {
                     await StopCore(ct).ConfigureAwait(false);
-                    _revision=unchecked((long)state!.Revision);_authority=state.Authority;
+                    _revision=state!.Revision;_authority=state.Authority;
                     _stop=CancellationTokenSource.CreateLinkedTokenSource(ct);
                     // WhenAll finishes only after both tasks do. A host that faults early is
                     // therefore seen as faulted no sooner than six minutes after start, which
