@@ -9,7 +9,7 @@ namespace SolvoVex.Desktop;
 /// <summary>
 /// The frame owns its bitmap, and disposing the frame disposes the bitmap.
 /// </summary>
-internal sealed record DotNetDesktopBridgeFrame(ulong Epoch, ulong Sequence, long CapturedAt, Bitmap Bitmap, RemoteCursorState Cursor,
+internal sealed record DotNetDesktopBridgeFrame(ulong Epoch, ulong Frame, long CapturedAt, Bitmap Bitmap, RemoteCursorState Cursor,
     ulong DesktopGeneration, bool SecurityScreen) : IDisposable
 {
     public void Dispose() => Bitmap.Dispose();

@@ -29,10 +29,10 @@ internal sealed class DotNetHostBridgeSession(IDotNetDesktopBridgeChannel channe
         var bounds = new Rectangle(Point.Empty, frame.Bitmap.Size);
         // The captured frame takes over the bridge frame's bitmap.
         return new CapturedScreenFrame(frame.Bitmap, [bounds], [], false, frame.Cursor, true, null, false, frame.SecurityScreen,
-            captureGeneration, checked((long)frame.Sequence))
+            captureGeneration, checked((long)frame.Frame))
         {
             BridgeEpoch = frame.Epoch,
-            BridgeFrame = frame.Sequence,
+            BridgeFrame = frame.Frame,
             SecurityCapturedAt = Stopwatch.GetTimestamp(),
             SecureAttentionEpoch = sas?.CaptureEpoch ?? 0,
         };
