@@ -5,7 +5,7 @@ namespace SolvoVex.Desktop;
 
 internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
 {
-    private DotNetDesktopBridgeTrust _owner;
+    private DotNetDesktopBridgeTrust _trust;
     private readonly SemaphoreSlim _gate=new(1);
     private CancellationTokenSource? _stop;
     private Task? _worker;
@@ -13,7 +13,7 @@ internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
     private long _revision;
     private string? _authority;
     private long _restartAfter;
-    public DotNetPrelogonCoordinator(DotNetDesktopBridgeTrust trust) => _owner=trust;
+    public DotNetPrelogonCoordinator(DotNetDesktopBridgeTrust trust) => _trust=trust;
     /// <summary>
     /// Polls every 250 ms, reloads state and decides whether to start, replace or stop the host.
     /// Cancellation while waiting on the gate escapes as OperationCanceledException, and
@@ -27,7 +27,7 @@ internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
             DotNetPrelogonState? state;
             try
             {
-                DotNetPrelogonStore store=new(_owner.Image,_owner.OwnerSid);
+                DotNetPrelogonStore store=new(_trust.Image,_trust.OwnerSid);
                 state=store.Load();
             }catch{state=null;}
             uint console=DotNetDesktopBridgeWindows.ConsoleSession;
@@ -74,9 +74,9 @@ internal sealed class DotNetPrelogonCoordinator:IAsyncDisposable
     private async Task RunHost(DotNetPrelogonState state,uint session,CancellationToken ct)
     {
         using RSA key=DotNetPrelogonStore.OpenKey(state.KeyName,false);
-        using DotNetDesktopBridgeImage image=new(_owner.Authorize);
+        using DotNetDesktopBridgeImage image=new(_trust.Authorize);
         using DotNetPrelogonBroker broker=new(state.Authority);
-        DotNetPrelogonStore store=new(_owner.Image,_owner.OwnerSid);
+        DotNetPrelogonStore store=new(_trust.Image,_trust.OwnerSid);
         // Reloads the store on every call. The host stays allowed only while it is enabled with
         // the same revision, generation and certificate, and a load failure denies.
         Func<bool> permitted=()=>{try{DotNetPrelogonState? now=store.Load();return now is{Enabled:true} && now.Revision==state.Revision &&
