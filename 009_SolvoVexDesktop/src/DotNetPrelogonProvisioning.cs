@@ -94,7 +94,7 @@ internal static class DotNetPrelogonProvisioning
                     var reuse = false;
                     // Each prepare gets a fresh random key name, so the key referenced by the
                     // stored record stays intact until the new record is saved.
-                    var name = reuse ? previous!.KeyName : "SolvoVex.DotNet.Prelogon." + Guid.NewGuid().ToString("N");
+                    var name = reuse ? previous!.KeyName : DotNetPrelogonState.KeyPrefix + Guid.NewGuid().ToString("N");
                     // Generation goes up by one per prepare; for example, stored generation 3
                     // gives 4, and no record gives 1.
                     var generation = reuse ? previous!.Generation : checked((previous?.Generation ?? 0) + 1);

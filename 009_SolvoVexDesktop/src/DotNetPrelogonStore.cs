@@ -122,7 +122,7 @@ internal sealed class DotNetPrelogonStore {
     /// </summary>
     internal static RSA OpenKey(string name, bool create = false) {
         DotNetDesktopBridgeWindows.EnsureSystem();
-        if (!name.StartsWith("SolvoVex.DotNet.Prelogon.", StringComparison.Ordinal) || name.Length != "SolvoVex.DotNet.Prelogon.".Length + 32)
+        if (!name.StartsWith(DotNetPrelogonState.KeyPrefix, StringComparison.Ordinal) || name.Length != DotNetPrelogonState.KeyPrefix.Length + 32)
             throw new CryptographicException("Invalid service key name.");
         CngProvider provider = CngProvider.MicrosoftSoftwareKeyStorageProvider;
         CngKey key;
