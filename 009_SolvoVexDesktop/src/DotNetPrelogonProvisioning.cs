@@ -142,7 +142,7 @@ internal static class DotNetPrelogonProvisioning
                         using var broker = new BrokerApiClient(next.Authority, false);
                         var challengeResponse = await broker.CreateServiceDelegationChallengeAsync(
                             next.Locator,
-                            1,
+                            (int)HostServiceDelegationPurpose.Registration,
                             generation,
                             timeout.Token).ConfigureAwait(false);
                         var proof = HostServiceDelegationCrypto.SignChallenge(
