@@ -55,11 +55,11 @@ internal sealed partial class DotNetPrelogonHost
                 RemoteCapability.Control)) == 0) ||
             request.DirectDiscoveryProof != null || request.DisplaySwitch ||
             request.Jrs5Video || request.SecureDesktopBridge ||
-            request.ServiceChallenge is not { } d ||
-            request.UnattendedAuthentication is not { } u ||
-            u.ServiceBinding is not { } b ||
+            request.ServiceChallenge is not { } challenge ||
+            request.UnattendedAuthentication is not { } authentication ||
+            authentication.ServiceBinding is not { } binding ||
             !HostServiceAuthenticationCrypto.TryDecryptAuthentication(key,
-                new HostServiceAuthenticationEnvelope(u, b), d, state.Certificate,
+                new HostServiceAuthenticationEnvelope(authentication, binding), challenge, state.Certificate,
                 state.Certificate.Payload.RootKeyFingerprint, state.Authority,
                 state.Locator, request.RequestedCapabilities, now,
                 out var payload) ||
@@ -117,9 +117,9 @@ internal sealed partial class DotNetPrelogonHost
                 ? new HostSecureAttentionSession(stop.Token, sasCall) : null;
             if (sas != null) await sas.InitializeAsync(
                 desktopReady: true).ConfigureAwait(false);
-            var descriptor = await openAgent(caps.HasFlag(RemoteCapability.Control),
+            var channel = await openAgent(caps.HasFlag(RemoteCapability.Control),
                 stop.Token).ConfigureAwait(false);
-            await using var bridge = new DotNetHostBridgeSession(descriptor, sas,
+            await using var bridge = new DotNetHostBridgeSession(channel, sas,
                 caps.HasFlag(RemoteCapability.Control), stop.Token);
             // Losing Control during the session revokes the secure-attention channel and the
             // bridge, not just local input.
