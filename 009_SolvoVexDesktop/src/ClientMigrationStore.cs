@@ -287,7 +287,7 @@ internal static class ClientMigrationStore
     {
         // The read cap is the plaintext cap plus 64 KiB for headers and per-chunk protection
         // overhead.
-        byte[]? bytes = ReadRaw(path, 16 * 1024 * 1024 + 64 * 1024); if (bytes is null) return null; byte[]? result = null;
+        byte[]? bytes = ReadRaw(path, Maximum + 64 * 1024); if (bytes is null) return null; byte[]? result = null;
         try {
             using MemoryStream file = new(bytes, false); using BinaryReader reader = new(file);
             if (!reader.ReadBytes(8).AsSpan().SequenceEqual("JRMC0001"u8)) throw Denied(); byte[] id = reader.ReadBytes(16);
