@@ -129,8 +129,8 @@ internal sealed class DxgiNativeVideoCaptureSource : IDisposable
                 // frame and returns the metadata arrays in finally.
                 cancellationToken.ThrowIfCancellationRequested();
 
-                dirtyRectangles = ReadDirtyRectangles(duplication, out var dirtyRegion);
-                moveRectangles = ReadMoveRectangles(duplication, out var moveRegion);
+                dirtyRectangles = ReadDirtyRectangles(duplication, out var dirtyCount);
+                moveRectangles = ReadMoveRectangles(duplication, out var moveCount);
                 using var sourceTexture = resource!.QueryInterface<ID3D11Texture2D>();
                 if (!_converter.TryConvertTexture(sourceTexture, out var nv12Frame, cancellationToken) || nv12Frame is null)
                 {
@@ -145,7 +145,7 @@ internal sealed class DxgiNativeVideoCaptureSource : IDisposable
                     return false;
                 }
 
-                frame = new DxgiNativeVideoFrameLease(nv12Frame, dirtyRectangles, dirtyRegion, moveRectangles, moveRegion, frameInfo);
+                frame = new DxgiNativeVideoFrameLease(nv12Frame, dirtyRectangles, dirtyCount, moveRectangles, moveCount, frameInfo);
                 // The lease now owns the pooled arrays. Nulling them keeps finally from returning
                 // arrays the lease still uses.
                 dirtyRectangles = null;
