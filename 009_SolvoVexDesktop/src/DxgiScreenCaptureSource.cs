@@ -144,10 +144,10 @@ internal sealed class DxgiScreenCaptureSource : IScreenCaptureSource, IDisposabl
                     // Read while the frame is still acquired; the finally block releases it.
                     var dirty = ReadDirtyRectangles();
                     var moves = ReadMoveRectangles();
-                    var pixels = dirty.Count > 0 || moves.Count > 0;
+                    var hasRectangles = dirty.Count > 0 || moves.Count > 0;
                     // Reuse happens only once a surface exists. Before the first copy, even a
                     // pointer-only frame falls through and is copied in full.
-                    if (!HasDesktopUpdate(info.LastPresentTime, info.AccumulatedFrames, pixels) &&
+                    if (!HasDesktopUpdate(info.LastPresentTime, info.AccumulatedFrames, hasRectangles) &&
                         TryLeaseLastSurface(out var previous))
                     {
                         _decisions.Record(CaptureDecision.PointerReuse);
@@ -176,8 +176,8 @@ internal sealed class DxgiScreenCaptureSource : IScreenCaptureSource, IDisposabl
                         published = true;
                         // An update without dirty or move rectangles is recorded as a full
                         // refresh, and the frame reports no native damage.
-                        _decisions.Record(pixels ? CaptureDecision.NativeDamage : CaptureDecision.FullRefresh);
-                        return CreateFrame(surface, dirty, moves, pixels, false);
+                        _decisions.Record(hasRectangles ? CaptureDecision.NativeDamage : CaptureDecision.FullRefresh);
+                        return CreateFrame(surface, dirty, moves, hasRectangles, false);
                     }
                     finally
                     {
@@ -264,9 +264,9 @@ internal sealed class DxgiScreenCaptureSource : IScreenCaptureSource, IDisposabl
     {
         // Returns the first desktop-attached output whose device name matches, ignoring case. The
         // returned adapter and output belong to the caller; all others are disposed here.
-        for (uint a = 0; factory.EnumAdapters1(a, out var adapter).Success; a++)
+        for (uint adapterIndex = 0; factory.EnumAdapters1(adapterIndex, out var adapter).Success; adapterIndex++)
         {
-            for (uint o = 0; adapter.EnumOutputs(o, out var output).Success; o++)
+            for (uint outputIndex = 0; adapter.EnumOutputs(outputIndex, out var output).Success; outputIndex++)
             {
                 if (!output.Description.AttachedToDesktop ||
                     !string.Equals(output.Description.DeviceName, screen.DeviceName,
