@@ -222,8 +222,7 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
             // screen: the client has seen only sampled preview regions, so a
             // partial key frame would violate its coherent-framebuffer rule
             // and trigger avoidable recovery.
-            var diagnosticRectangles = new Rectangle(Point.Empty, bitmap.Size);
-            var frame = CreateFramePacket(ScreenPacketKind.KeyFrame, bitmap, [diagnosticRectangles],
+            var frame = CreateFramePacket(ScreenPacketKind.KeyFrame, bitmap, [new Rectangle(Point.Empty, bitmap.Size)],
                 regionCodec, now, regionJpegQuality);
             packets.Add(frame);
             _lastKeyFrame = now;
