@@ -202,17 +202,17 @@ sealed class ClipboardFileSession : IDisposable
         try
         {
             if (local is null) throw new IOException("Invalid clipboard read.");
-            var readRoot = Path.GetFullPath(local.Paths[request.Index]);
-            await using var file = new FileStream(readRoot, FileMode.Open, FileAccess.Read, FileShare.Read, 65536,
+            var sourcePath = Path.GetFullPath(local.Paths[request.Index]);
+            await using var file = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536,
                 FileOptions.SequentialScan | FileOptions.Asynchronous);
             // The file must still match the size and timestamp captured when the offer was made.
             if (file.Length != local.Offer.Entries[request.Index].Length
                 || File.GetLastWriteTimeUtc(file.SafeFileHandle).Ticks != local.Offer.Entries[request.Index].LastWriteUtcTicks
-                || (File.GetAttributes(readRoot) & FileAttributes.ReparsePoint) != 0)
+                || (File.GetAttributes(sourcePath) & FileAttributes.ReparsePoint) != 0)
                 throw new IOException("Local clipboard source changed.");
-            var handle = new StringBuilder(4096);
-            if (GetFinalPathNameByHandle(file.SafeFileHandle, handle, (uint)handle.Capacity, 0) == 0
-                || !handle.ToString().Equals(@"\\?\" + readRoot, StringComparison.OrdinalIgnoreCase))
+            var finalPath = new StringBuilder(4096);
+            if (GetFinalPathNameByHandle(file.SafeFileHandle, finalPath, (uint)finalPath.Capacity, 0) == 0
+                || !finalPath.ToString().Equals(@"\\?\" + sourcePath, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Local clipboard source changed.");
             byte[] bytes = new byte[request.Count]; file.Seek(request.Offset, SeekOrigin.Begin);
             await _readGate.WaitAsync(_token).ConfigureAwait(false);
