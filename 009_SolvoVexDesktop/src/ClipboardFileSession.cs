@@ -52,7 +52,7 @@ sealed class ClipboardFileSession : IDisposable
         var entries = new List<ClipboardFileEntry>(); var files = new List<string>();
         // The cap of 10000 covers recorded entries and, when children are pushed, entries still
         // waiting on the stack. This fails early instead of after enumerating a huge tree.
-        if (roots.Length > 10000) throw new InvalidDataException("Too many clipboard entries.");
+        if (roots.Length > ClipboardFileOffer.MaxEntries) throw new InvalidDataException("Too many clipboard entries.");
         foreach (string root in roots)
         {
             var stack = new Stack<(string Path, string Relative)>();
@@ -69,11 +69,11 @@ sealed class ClipboardFileSession : IDisposable
                 // Directories record length 0. Length and last-write ticks are kept so later reads
                 // can detect a changed source.
                 entries.Add(new(item.Relative, directory, directory ? 0 : ((FileInfo)info).Length, info.LastWriteTimeUtc.Ticks));
-                files.Add(item.Path); if (entries.Count > 10000) throw new InvalidDataException("Too many clipboard entries.");
+                files.Add(item.Path); if (entries.Count > ClipboardFileOffer.MaxEntries) throw new InvalidDataException("Too many clipboard entries.");
                 if (directory)
                     foreach (string child in Directory.EnumerateFileSystemEntries(item.Path))
                     {
-                        if (stack.Count + entries.Count >= 10000) throw new InvalidDataException("Too many clipboard entries.");
+                        if (stack.Count + entries.Count >= ClipboardFileOffer.MaxEntries) throw new InvalidDataException("Too many clipboard entries.");
                         stack.Push((child, item.Relative + "\\" + Path.GetFileName(child)));
                     }
             }
