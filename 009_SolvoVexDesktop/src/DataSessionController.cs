@@ -106,7 +106,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             if (!_pendingLists.TryAdd(id, completion)) { throw new InvalidOperationException(); }
             try
             {
-                await _client.SendJsonAsync(DataMessageKind.FileSystemListRequest, id, new FileSystemListRequest(directory, offset, 500), ct).ConfigureAwait(false);
+                await _client.SendJsonAsync(DataMessageKind.FileSystemListRequest, id, new FileSystemListRequest(directory, offset, FileSystemSessionService.DefaultPageSize), ct).ConfigureAwait(false);
                 var page = await completion.Task.WaitAsync(TimeSpan.FromSeconds(15), ct).ConfigureAwait(false);
                 if (page.Error is not null) { throw new IOException(page.Error); }
                 // The reply must name the directory that was asked for, ignoring case and trailing

@@ -78,10 +78,10 @@ internal sealed class FileManagerPanel : UserControl
         _create.Click += async (_, _) => await CreateDirectoryAsync();
         // Pages hold 500 entries, the same size passed to both listings. Stepping back stops at
         // offset 0.
-        _localPrevious.Click += async (_, _) => { _localOffset = Math.Max(0, _localOffset - 500); await RefreshLocalAsync(); };
-        _localNext.Click += async (_, _) => { _localOffset += 500; await RefreshLocalAsync(); };
-        _remotePrevious.Click += async (_, _) => { _remoteOffset = Math.Max(0, _remoteOffset - 500); await RefreshRemoteAsync(); };
-        _remoteNext.Click += async (_, _) => { _remoteOffset += 500; await RefreshRemoteAsync(); };
+        _localPrevious.Click += async (_, _) => { _localOffset = Math.Max(0, _localOffset - FileSystemSessionService.DefaultPageSize); await RefreshLocalAsync(); };
+        _localNext.Click += async (_, _) => { _localOffset += FileSystemSessionService.DefaultPageSize; await RefreshLocalAsync(); };
+        _remotePrevious.Click += async (_, _) => { _remoteOffset = Math.Max(0, _remoteOffset - FileSystemSessionService.DefaultPageSize); await RefreshRemoteAsync(); };
+        _remoteNext.Click += async (_, _) => { _remoteOffset += FileSystemSessionService.DefaultPageSize; await RefreshRemoteAsync(); };
         _localDrives.Click += async (_, _) => await ShowDrivesAsync(true);
         _remoteDrives.Click += async (_, _) => await ShowDrivesAsync(false);
         _local.Enter += (_, _) => MarkActive(_local);
@@ -238,7 +238,7 @@ internal sealed class FileManagerPanel : UserControl
     {
         try
         {
-            var response = FileSystemSessionService.List(_localPath.Text, _localOffset, 500);
+            var response = FileSystemSessionService.List(_localPath.Text, _localOffset, FileSystemSessionService.DefaultPageSize);
             if (response.Error is not null) { _status.Text = "Viewer: " + response.Error; return; }
             _localPath.Text = response.Path;
             _localOffset = response.Offset;
@@ -267,7 +267,7 @@ internal sealed class FileManagerPanel : UserControl
     {
         if (!_fileCapability || RemoteListRequested is null) return;
         _status.Text = UiLanguage.Text("fileManager.loadingHost");
-        await RemoteListRequested.Invoke(_remotePath.Text, _remoteOffset, 500);
+        await RemoteListRequested.Invoke(_remotePath.Text, _remoteOffset, FileSystemSessionService.DefaultPageSize);
     }
 
     private async Task OpenSelectedAsync(bool local)
@@ -971,8 +971,8 @@ internal sealed class FileManagerPanel : UserControl
             Up = new UiCommand(() => owner.GoUpAsync(local), () => Enabled);
             Drives = new UiCommand(() => owner.ShowDrivesAsync(local), () => Enabled);
             Open = new UiCommand(() => owner.OpenSelectedAsync(local), () => Enabled && Selected is not null);
-            Previous = new UiCommand(async () => { if (local) owner._localOffset = Math.Max(0, owner._localOffset - 500); else owner._remoteOffset = Math.Max(0, owner._remoteOffset - 500); if (local) await owner.RefreshLocalAsync(); else await owner.RefreshRemoteAsync(); }, () => Enabled && (local ? owner._localPrevious.Enabled : owner._remotePrevious.Enabled));
-            Next = new UiCommand(async () => { if (local) { owner._localOffset += 500; await owner.RefreshLocalAsync(); } else { owner._remoteOffset += 500; await owner.RefreshRemoteAsync(); } }, () => Enabled && (local ? owner._localNext.Enabled : owner._remoteNext.Enabled));
+            Previous = new UiCommand(async () => { if (local) owner._localOffset = Math.Max(0, owner._localOffset - FileSystemSessionService.DefaultPageSize); else owner._remoteOffset = Math.Max(0, owner._remoteOffset - FileSystemSessionService.DefaultPageSize); if (local) await owner.RefreshLocalAsync(); else await owner.RefreshRemoteAsync(); }, () => Enabled && (local ? owner._localPrevious.Enabled : owner._remotePrevious.Enabled));
+            Next = new UiCommand(async () => { if (local) { owner._localOffset += FileSystemSessionService.DefaultPageSize; await owner.RefreshLocalAsync(); } else { owner._remoteOffset += FileSystemSessionService.DefaultPageSize; await owner.RefreshRemoteAsync(); } }, () => Enabled && (local ? owner._localNext.Enabled : owner._remoteNext.Enabled));
             Update();
         }
         public event PropertyChangedEventHandler? PropertyChanged;
