@@ -177,8 +177,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
     {
         using PreparedTransfer? archive = await Task.Run(() => TransferArchivePreparer.PrepareSelectionAsync(paths, ct), ct).ConfigureAwait(false);
         if (archive is null) { return false; }
-        var stream = File.OpenRead(archive.PayloadPath);
-        await using var disposeStream = stream;
+        await using var stream = File.OpenRead(archive.PayloadPath);
         var names = paths.Select(Path.GetFileName).ToArray()!;
         var metadata = new FileTransferMetadata(archive.DisplayName, stream.Length, directory, IsArchive: true, archive.RootName, archive.OriginalLength, SelectionNames: names);
         // The serialized metadata must fit in 32,768 bytes. Too many or too long names make the
