@@ -450,10 +450,10 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             // pending requests. Each marker is sent only when the matching local capability is
             // granted.
             if (capabilities.HasFlag(RemoteCapability.ClipboardFileTransfer))
-                await _client.SendJsonAsync(DataMessageKind.FileSystemListResponse, Guid.NewGuid(), new FileSystemListResponse("solvovex://capabilities/clipboard-files-v1", [], null, 0, false, false, false), linked.Token).ConfigureAwait(false);
+                await _client.SendJsonAsync(DataMessageKind.FileSystemListResponse, Guid.NewGuid(), new FileSystemListResponse(ClipboardFileOffer.CapabilityPath, [], null, 0, false, false, false), linked.Token).ConfigureAwait(false);
 
             if (capabilities.HasFlag(RemoteCapability.FileTransfer))
-                await _client.SendJsonAsync(DataMessageKind.FileSystemListResponse, Guid.NewGuid(), new FileSystemListResponse("solvovex://capabilities/file-ranges-v1", [], null, 0, false, false, false), linked.Token).ConfigureAwait(false);
+                await _client.SendJsonAsync(DataMessageKind.FileSystemListResponse, Guid.NewGuid(), new FileSystemListResponse(FileRanges.CapabilityPath, [], null, 0, false, false, false), linked.Token).ConfigureAwait(false);
             if (_serveHostTools && capabilities.HasFlag(RemoteCapability.FileTransfer))
                 await _client.SendJsonAsync(DataMessageKind.FileSystemListResponse, Guid.NewGuid(), new FileSystemListResponse(HostToolsCapabilityPath, [], null, 0, false, false, false), linked.Token).ConfigureAwait(false);
         }
@@ -968,13 +968,13 @@ internal sealed partial class DataSessionController : IAsyncDisposable
     {
         var response = JsonSerializer.Deserialize<FileSystemListResponse>(packet.Payload)
             ?? throw new InvalidDataException("Verzeichnisantwort fehlt.");
-        if (response.Path == "solvovex://capabilities/clipboard-files-v1")
+        if (response.Path == ClipboardFileOffer.CapabilityPath)
         {
             if (_capabilities.HasFlag(RemoteCapability.ClipboardFileTransfer))
                 ClipboardFiles.Negotiate();
             return;
         }
-        if (response.Path == "solvovex://capabilities/file-ranges-v1")
+        if (response.Path == FileRanges.CapabilityPath)
         {
             if (_capabilities.HasFlag(RemoteCapability.FileTransfer))
                 Interlocked.Exchange(ref _remoteRangesSupported, 1);
