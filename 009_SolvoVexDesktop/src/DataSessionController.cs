@@ -198,7 +198,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         {
             if (await SendSelectionAsync(request.SelectionPaths!, request.DestinationDirectory!, id, cancel.Token).ConfigureAwait(false))
                 return;
-            await SendSelectionErrorAsync(id, "selection_too_large").ConfigureAwait(false);
+            await SendSelectionErrorAsync(id, FileSelection.TooLarge).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested) { await SendSelectionErrorAsync(id, "Transfer cancelled.").ConfigureAwait(false); }
         catch (Exception ex) { ClientDiagnostics.Exception("file_selection", "download_failed", ex); await SendSelectionErrorAsync(id, "Selection could not be prepared or sent.").ConfigureAwait(false); }
@@ -241,7 +241,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
             sent = true;
             var result = await pending.Completion.Task.WaitAsync(ct).ConfigureAwait(false);
             // "selection_too_large" from the peer becomes a false return rather than an error.
-            if (selection is not null && !result.Success && result.Error == "selection_too_large") { return false; }
+            if (selection is not null && !result.Success && result.Error == FileSelection.TooLarge) { return false; }
             if (!result.Success) { throw new IOException(result.Error); }
             return true;
         }

@@ -29,7 +29,7 @@ internal sealed record DotNetPrelogonState(int Version, string Owner, string Loc
             throw new CryptographicException("Invalid prelogon binding.");
         // Salt and verifier must each decode to 32 bytes. Malformed base64 throws FormatException
         // from the decoder, not CryptographicException.
-        if (Verifier.Algorithm is not "PBKDF2-HMAC-SHA256" || Verifier.Iterations is < 100_000 or > 2_000_000
+        if (Verifier.Algorithm is not UnattendedAccessCrypto.PasswordAlgorithm || Verifier.Iterations is < 100_000 or > 2_000_000
                 || Convert.FromBase64String(Verifier.Salt).Length != 32
                 || Convert.FromBase64String(Verifier.Verifier).Length != 32)
             throw new CryptographicException("Invalid prelogon verifier.");

@@ -9,7 +9,7 @@ namespace SolvoVex.Desktop;
 /// </summary>
 internal static class HostProcessRuntime
 {
-    private static readonly string[] HostArguments = ["--host-runtime", "--auto-host", "--broker-migration-restart"];
+    private static readonly string[] HostArguments = ["--host-runtime", "--auto-host", ClientMigrationCoordinator.RestartArgument];
 
     internal static string[] LaunchArguments { get; set; } = Environment.GetCommandLineArgs()[1..];
 
