@@ -248,7 +248,7 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
             // More than 512 merged rectangles always becomes a full frame. The coverage threshold
             // applies only to JPEG-eligible deltas, so a sharp UI delta stays partial however
             // large it is.
-            var fullFrame = pixelDamage.Count > 512
+            var fullFrame = pixelDamage.Count > ScreenPacket.MaxRegions
                 || (jpegDelta && updateFullFrameCoverage >= fullFrameCoverageThreshold);
             List<ScreenRegion>? regions = null;
             if (!fullFrame)
@@ -262,7 +262,7 @@ internal sealed class AdaptiveScreenPipeline : IDisposable
                 // than the dimensions-only threshold estimates. Keep the
                 // receiver's immediate reliable delta below one command
                 // without rendering a potentially torn framebuffer.
-                fullFrame = 48 + regions.Sum(x => 24 + x.Payload.Length) > 8 * 1024 * 1024;
+                fullFrame = ScreenPacket.HeaderLength + regions.Sum(x => ScreenPacket.RegionHeaderLength + x.Payload.Length) > ScreenPacket.MaxPacketBytes;
             }
             if (fullFrame)
             {

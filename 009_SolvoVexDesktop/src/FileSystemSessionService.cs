@@ -175,7 +175,7 @@ internal static partial class FileSystemSessionService
     internal static void ValidateSelectionNames(string[] names)
     {
         // A selection holds 2 to 64 names. Duplicates are rejected case-insensitively.
-        if (names.Length is < 2 or > 64 ||
+        if (names.Length is < 2 or > FileSelection.MaxItems ||
             names.Distinct(StringComparer.OrdinalIgnoreCase).Count() != names.Length)
             throw new InvalidDataException("Invalid selection names.");
 

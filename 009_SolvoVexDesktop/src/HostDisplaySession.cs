@@ -15,7 +15,7 @@ internal sealed class HostDisplaySession(Screen initial, Func<Screen, IRemoteInp
     /// Snapshot taken once and capped at 16 screens. Selection indices always refer to this array,
     /// even if monitors change later.
     /// </summary>
-    private readonly Screen[] _screens = Screen.AllScreens.Take(16).ToArray();
+    private readonly Screen[] _screens = Screen.AllScreens.Take(DisplayControlPacket.MaxDisplays).ToArray();
     private Screen _selected = initial;
     private int _revision, _acknowledged;
     /// <summary>
