@@ -136,7 +136,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         if (QuickSupportRuntime.Enabled ||
             !_capabilities.HasFlag(RemoteCapability.FileTransfer) ||
             Volatile.Read(ref _remoteSelectionSupported) == 0 ||
-            paths.Length is < 2 or > 64 ||
+            paths.Length is < 2 or > FileSelection.MaxItems ||
             !TryEnterHandler()) { return false; }
         try
         {
@@ -1090,7 +1090,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
         // path releases it.
         if (request.SelectionPaths is { } selection)
         {
-            if (QuickSupportRuntime.Enabled || request.RawFile || request.ConflictPolicy != FileConflictPolicy.Cancel || selection.Length is < 2 or > 64 || !_rawDownloads.IsEmpty || !TryEnterHandler())
+            if (QuickSupportRuntime.Enabled || request.RawFile || request.ConflictPolicy != FileConflictPolicy.Cancel || selection.Length is < 2 or > FileSelection.MaxItems || !_rawDownloads.IsEmpty || !TryEnterHandler())
             {
                 await SendSelectionErrorAsync(packet.TransferId, "Selection download is unavailable.").ConfigureAwait(false);
                 return;
