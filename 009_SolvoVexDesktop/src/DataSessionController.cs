@@ -726,7 +726,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
                 // full transfer. Any other snapshot error is handed to the resumable engine rather
                 // than treated as a fallback.
                 bool fullTransfer = snapshot.Error is "snapshot_not_file" or "snapshot_too_large" or "snapshot_empty"
-                    || snapshot.Error is null && (snapshot.Length is 0 or > 2_147_483_648L);
+                    || snapshot.Error is null && (snapshot.Length is 0 or > FileRanges.MaximumFileBytes);
                 if (!fullTransfer)
                 {
                     var engine = new ResumableFileDownload(_downloadCheckpointDirectory ?? Path.Combine(UnattendedAccessProfileStore.SolvoVexLocalDirectory(), "download-checkpoints"), _ensureFreeSpace, null);
