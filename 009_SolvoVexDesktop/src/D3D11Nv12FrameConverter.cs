@@ -184,8 +184,7 @@ internal sealed partial class D3D11Nv12FrameConverter : IDisposable
         _videoContext!.VideoProcessorBlt(_processor!, surface.View!, 0, 1, _streams).CheckError();
         // The lease's release callback captures this surface and returns it to the pool when
         // invoked.
-        var captured = surface;
-        return new(captured.Texture!, _width, _height, () => Release(captured), _gpuInputMode);
+        return new(surface.Texture!, _width, _height, () => Release(surface), _gpuInputMode);
     }
 
     private unsafe void UploadBitmap(Bitmap bitmap)
