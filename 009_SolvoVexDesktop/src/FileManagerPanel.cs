@@ -369,13 +369,13 @@ internal sealed class FileManagerPanel : UserControl
             // CanContinue also fails when the Files capability is lost or the panel is disposed.
             // In that case the method returns silently, with no "cancelled" status.
             if (!CanContinue(cancellation)) return;
-            var files = selected.Where(source => conflicts!.ContainsKey(source.Name)).ToArray();
+            var clashing = selected.Where(source => conflicts!.ContainsKey(source.Name)).ToArray();
             // One clash goes straight to the per-item dialog, which offers Keep both. Two or more
             // clashes get one batch dialog first, where Keep both is not offered.
-            var choice = files.Length > 1 ? AskConflict(destination, files, conflicts!) : ConflictChoice.Review;
+            var choice = clashing.Length > 1 ? AskConflict(destination, clashing, conflicts!) : ConflictChoice.Review;
             if (choice == ConflictChoice.Cancel) throw new OperationCanceledException();
             var replacements = new List<(FileSystemEntry Source, FileConflictPolicy Policy)>();
-            foreach (var source in files)
+            foreach (var source in clashing)
             {
                 if (!CanContinue(cancellation)) return;
                 // Replace applies only when both sides are files. A clash between a file and a
