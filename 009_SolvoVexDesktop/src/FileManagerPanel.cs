@@ -393,7 +393,7 @@ internal sealed class FileManagerPanel : UserControl
             }
             // Clash-free items go in groups of 64. For example, 130 items give groups of 64, 64
             // and 2.
-            foreach (var group in selected.Where(source => !conflicts!.ContainsKey(source.Name)).Chunk(64))
+            foreach (var group in selected.Where(source => !conflicts!.ContainsKey(source.Name)).Chunk(FileSelection.MaxItems))
             {
                 if (!CanContinue(cancellation)) return;
                 // A group of one never uses the batch path. If TransferSelection returns false,
