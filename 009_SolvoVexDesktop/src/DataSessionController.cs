@@ -263,7 +263,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Ties an incoming FileBegin to the pending download. A selection download must arrive under
+    /// Ties an incoming FileStart to the pending download. A selection download must arrive under
     /// the request id itself and name exactly the requested files in the requested directory;
     /// otherwise it is rejected. A single-item download binds the first transfer whose file name
     /// (or archive root name) and directory match. Once bound, other transfer ids are ignored.
@@ -1489,7 +1489,7 @@ internal sealed partial class DataSessionController : IAsyncDisposable
     }
 
     /// <summary>
-    /// Request is a fresh id sent with the download request; Transfer is set once a FileBegin binds
+    /// Request is a fresh id sent with the download request; Transfer is set once a FileStart binds
     /// to it. Name is the last path segment after trailing separators are trimmed, e.g.
     /// "C:\data\reports\" gives "reports". Directory is the full path without a trailing separator,
     /// matching how BindLegacyDownload normalizes incoming metadata.
