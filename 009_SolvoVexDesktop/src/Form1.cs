@@ -37,7 +37,8 @@ public sealed partial class Form1 : Form
         {
             ct.ThrowIfCancellationRequested();
             _hostStart.Enabled = false;
-            // KORREKTUR v1.6.0 F-06: Wartephase von „teilen“ klar unterscheiden.
+            // The wait reads differently from sharing: Stop is shown and the status says what it
+            // waits for.
             _hostStop.Enabled = _hostStop.Visible = true;
             _hostStatus.Text = QuickSupportRuntime.Text("Freigabe wartet auf die Rückkehr zur Windows-Konsole.", "Sharing is waiting for this Windows session to return to the console.");
             await Task.Delay(500, ct).ConfigureAwait(true);
