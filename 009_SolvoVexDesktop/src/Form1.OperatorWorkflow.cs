@@ -25,7 +25,7 @@ public sealed partial class Form1 : Form
     /// saved recovery credential and creates a fresh request. It does so after a viewer handoff or
     /// after a failure that the recovery policy gives a nonzero retry delay.
     /// </summary>
-    private async Task WorkflowAsync(
+    private async Task RunOperatorWorkflowAsync(
         BrokerApiClient broker,
         LeaseCredentials lease,
         ManagedOperatorHandshake? handshake,
@@ -43,7 +43,7 @@ public sealed partial class Form1 : Form
         bool pastSuccessfulAuth = false;
         bool? toService = null;
         int reconnectDelayMs = 0;
-        string? tunnelFailure = null;
+        string? workflowFailure = null;
         try
         {
             try
@@ -322,7 +322,7 @@ public sealed partial class Form1 : Form
                     ("cancelled", ct.IsCancellationRequested));
                 // Tunnel mode shows a generic transport message rather than the detailed
                 // connection error.
-                tunnelFailure = tunnelListener is null
+                workflowFailure = tunnelListener is null
                     ? DescribeConnectionError(ex)
                     : UiLanguage.Text("tunnel.transportFailed");
             }
@@ -335,7 +335,7 @@ public sealed partial class Form1 : Form
             catch (ObjectDisposedException) { }
             // Only the current workflow updates the UI, so a superseded one cannot overwrite a
             // newer workflow's state.
-            if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishTunnel(tunnelFailure));
+            if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishOperatorAsync(workflowFailure));
         }
     }
 
@@ -371,23 +371,23 @@ public sealed partial class Form1 : Form
     /// <summary>
     /// Starts one operator connection to the host ID typed in: the broker request (authenticated
     /// with the password remembered for that host, else asking the host's user), then the
-    /// workflow. With nameOnly the session is a TCP tunnel from the local port to the remote port
+    /// workflow. With tunnel the session is a TCP tunnel from the local port to the remote port
     /// instead of a viewer.
     /// </summary>
-    private async Task StartOperatorAsync(bool nameOnly)
+    private async Task StartOperatorAsync(bool tunnel)
     {
         if (_operatorCancellation is not null) return;
         // A typed IPv4 endpoint (viewer only) is discovered first: the product's direct service,
         // or a standard remote-screen server for the compatible viewer.
         Uri? directIp = null;
         if (!HostLocator.TryNormalize(_operatorCode.Text, out var locator)
-            && (nameOnly || !ViewerConnectionTarget.TryParseDirectIpEndpoint(_operatorCode.Text, out directIp)))
+            && (tunnel || !ViewerConnectionTarget.TryParseDirectIpEndpoint(_operatorCode.Text, out directIp)))
         {
             _operatorStatus.Text = UiLanguage.Text("savedConnections.invalidTarget");
             return;
         }
         TcpListener? tunnelListener = null;
-        if (nameOnly)
+        if (tunnel)
         {
             tunnelListener = new TcpListener(IPAddress.Loopback, (int)_tunnelLocalPort.Value);
             try { tunnelListener.Start(); }
@@ -431,10 +431,10 @@ public sealed partial class Form1 : Form
                 _operatorDirectEndpointOverride = discovered.Endpoint;
                 _operatorDiscoveredFingerprint = discovered.Fingerprint;
             }
-            var capabilities = nameOnly ? RemoteCapability.TcpTunnel
+            var capabilities = tunnel ? RemoteCapability.TcpTunnel
                 : RemoteCapability.View | RemoteCapability.Control | RemoteCapability.Clipboard | RemoteCapability.File;
             SavedViewerCredential? saved = null;
-            try { saved = nameOnly ? null : _viewerCredentialStore.Get(locator); }
+            try { saved = tunnel ? null : _viewerCredentialStore.Get(locator); }
             catch (Exception exception) when (exception is IOException or InvalidDataException or CryptographicException)
             {
                 ClientDiagnostics.Exception("viewer", "credential_store_rejected", exception);
@@ -457,16 +457,16 @@ public sealed partial class Form1 : Form
                     new ViewerRecoveryCredential(locator, saved.HostKeyFingerprint, capabilities, saved.Password))?.Dispose();
             }
             var created = await broker.CreateOperatorRequestAsync(locator, CreateFingerprint(), capabilities, discoveryProof!, envelope, ct,
-                !nameOnly && !serviceChallenge, !nameOnly && capabilities.HasFlag(RemoteCapability.SecureAttention),
-                !nameOnly && !serviceChallenge && NativeVideoRuntimeGate.Evaluate().UsesBuiltInJrs5,
-                !nameOnly && !serviceChallenge, false, !nameOnly && !serviceChallenge, false).ConfigureAwait(false);
+                !tunnel && !serviceChallenge, !tunnel && capabilities.HasFlag(RemoteCapability.SecureAttention),
+                !tunnel && !serviceChallenge && NativeVideoRuntimeGate.Evaluate().UsesBuiltInJrs5,
+                !tunnel && !serviceChallenge, false, !tunnel && !serviceChallenge, false).ConfigureAwait(false);
             var lease = new LeaseCredentials(created.OperatorLeaseId, created.OperatorLeaseToken);
             StartOperatorRenewal(broker, lease,
                 created.OperatorLeaseExpiresUtc == default ? created.ExpiresUtc.AddMinutes(3) : created.OperatorLeaseExpiresUtc, ct);
             // The workflow owns the handshake from here and disposes it.
             var workflowHandshake = handshake;
             handshake = null;
-            _operatorWorkflow = WorkflowAsync(broker, lease, workflowHandshake, pending, created.RequestId, maximum,
+            _operatorWorkflow = RunOperatorWorkflowAsync(broker, lease, workflowHandshake, pending, created.RequestId, maximum,
                 tunnelListener, (int)_tunnelRemotePort.Value, generation, ct);
             await _operatorWorkflow;
         }
@@ -474,7 +474,7 @@ public sealed partial class Form1 : Form
         catch (Exception exception)
         {
             ClientDiagnostics.Exception("viewer", "start_failed", exception);
-            if (IsCurrentOperatorWorkflow(generation, ct)) await FinishTunnel(DescribeConnectionError(exception));
+            if (IsCurrentOperatorWorkflow(generation, ct)) await FinishOperatorAsync(DescribeConnectionError(exception));
         }
         finally { handshake?.Dispose(); }
     }
@@ -542,7 +542,7 @@ public sealed partial class Form1 : Form
             ClientDiagnostics.Exception("compatible", "session_failed", exception);
             failure = exception is CompatibleAuthenticationException ? exception.Message : DescribeConnectionError(exception);
         }
-        if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishTunnel(failure));
+        if (IsCurrentOperatorWorkflow(generation, ct)) await InvokeOnUiAsync(() => FinishOperatorAsync(failure));
     }
 
     /// <summary>A fingerprint of this viewer (machine and user) the host is shown with the request.</summary>
@@ -563,7 +563,7 @@ public sealed partial class Form1 : Form
     /// Ends the current operator workflow, viewer or tunnel alike, and says how it ended: the
     /// failure, or that it ended normally.
     /// </summary>
-    private async Task FinishTunnel(string? failure)
+    private async Task FinishOperatorAsync(string? failure)
     {
         await StopOperatorAsync(waitForWorkflow: false);
         _operatorRequest.Enabled = true;

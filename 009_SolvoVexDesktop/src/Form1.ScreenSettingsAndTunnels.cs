@@ -29,7 +29,7 @@ public sealed partial class Form1 : Form
                 throw new InvalidOperationException("Zwischenablage enthält keine gültige kurzlebige Sitzungs-ID.");
             _operatorCode.Text = normalized;
             var firstFrameTimer = Stopwatch.StartNew();
-            await StartOperatorAsync(nameOnly: false);
+            await StartOperatorAsync(tunnel: false);
             // The form is polled every 25 ms. If neither a frame nor an error appears before the
             // timeout, the result stays TIMEOUT.
             while (firstFrameTimer.Elapsed < ReliabilityFirstFrameTimeout)
@@ -362,8 +362,8 @@ public sealed partial class Form1 : Form
         _tunnelStart.Text = UiLanguage.Text("tunnel.start");
         _tunnelStart.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
         _tunnelStart.Margin = new Padding(0, 0, 8, 0);
-        // Starting a tunnel runs the operator start with nameOnly set.
-        _tunnelStart.Click += async (_, _) => await StartOperatorAsync(nameOnly: true);
+        // Starting a tunnel runs the operator start with tunnel set.
+        _tunnelStart.Click += async (_, _) => await StartOperatorAsync(tunnel: true);
         row.Controls.Add(_tunnelStart, 0, 0);
         row.Controls.Add(new SolvoVexLabeledField(UiLanguage.Text("tunnel.localPort"), _tunnelLocalPort, 32)
         { Dock = DockStyle.Fill, Margin = new Padding(0, 0, 8, 0) }, 1, 0);
