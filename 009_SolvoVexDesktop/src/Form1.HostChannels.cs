@@ -107,7 +107,7 @@ public sealed partial class Form1 : Form
             managedWan?.ControlTransport ?? webRtc?.ControlTransport;
         IDesktopWebSocketTransport? selectedData =
             managedWan?.DataTransport ?? webRtc?.DataTransport;
-        string? webRtcTransportMode = managedWan is not null
+        string? selectedTransportMode = managedWan is not null
             ? managedWan.IsRelay ? "managed-relay" : "managed-direct"
             : webRtc is null ? null : webRtc.IsRelay ? "webrtc-relay" : "webrtc-direct";
         // The secure attention session exists only when control is granted.
@@ -146,7 +146,7 @@ public sealed partial class Form1 : Form
             }
             // The view starts through the UI thread. The continuity predicate exists only for
             // continuity sessions and turns false once the authority revokes control.
-            var view = StartHostViewAsync(() => RunCaptureAsync(screen, sessionId, mediaCapture, linked.Token, selectedView, webRtcTransportMode, displays, sas, jrs5Video, bridge,
+            var view = StartHostViewAsync(() => RunCaptureAsync(screen, sessionId, mediaCapture, linked.Token, selectedView, selectedTransportMode, displays, sas, jrs5Video, bridge,
                 continuity ? () => Volatile.Read(ref authorityControlRevoked) == 0 : null, screenSettings, jrs5Resize));
             List<Task> sessionTasks = [view];
             if (capabilities.HasFlag(RemoteCapability.Control))

@@ -160,9 +160,9 @@ public sealed partial class Form1 : Form
                 channels.transport.start.form._inputTransmitter = null;
             // After control is revoked, secure attention is reported as unavailable to whichever
             // viewer is active.
-            var s = new SecureAttentionPacket(SecureAttentionStatus.Unavailable, 0, 0);
-            if (servicePaint is not null) servicePaint.ReceiveSecureAttention(s);
-            else sasViewer?.Receive(s);
+            var unavailable = new SecureAttentionPacket(SecureAttentionStatus.Unavailable, 0, 0);
+            if (servicePaint is not null) servicePaint.ReceiveSecureAttention(unavailable);
+            else sasViewer?.Receive(unavailable);
             return Task.CompletedTask;
         }
         internal Task ReceiveAsync(ReadOnlyMemory<byte> packet)

@@ -139,7 +139,7 @@ public sealed partial class Form1 : Form
         _rfvPresentationEpoch = surface.Epoch.Value;
         _rfvPresentationSequence = surface.Sequence;
         var previous = _viewer.Image;
-        var firstFrame = previous is not null;
+        var hadImage = previous is not null;
         _jrs5PresentationBitmap = bitmap;
         // The Image property is reassigned only when the instance changes, because a reused bitmap
         // is already attached.
@@ -178,7 +178,7 @@ public sealed partial class Form1 : Form
         }
 
         // This block runs only when the viewer had no image before this frame.
-        if (!firstFrame)
+        if (!hadImage)
         {
             _operatorStatus.Text = _inputTransmitter is null
                 ? UiLanguage.Text("desktop.viewerViewOnly")
@@ -222,7 +222,7 @@ public sealed partial class Form1 : Form
         // treated as non-continuous.
         ResetRfvPresentation();
         var previous = _viewer.Image;
-        var firstFrame = previous is not null;
+        var hadImage = previous is not null;
         _viewer.Image = bitmap;
         _viewerMediaCapture.OfferFrame(bitmap);
         if (!ReferenceEquals(previous, _remoteFramebuffer.Bitmap))
@@ -230,7 +230,7 @@ public sealed partial class Form1 : Form
             previous?.Dispose();
         }
 
-        if (!firstFrame)
+        if (!hadImage)
         {
             _operatorStatus.Text = _inputTransmitter is null
                 ? UiLanguage.Text("desktop.viewerViewOnly")
