@@ -529,7 +529,7 @@ public sealed partial class Form1 : Form
     private static extern bool RemoveClipboardFormatListener(IntPtr window);
 
     [DllImport("user32.dll", EntryPoint = "RegisterWindowMessageW", CharSet = CharSet.Unicode)]
-    private static extern int RegisterClipboardClaimMessage(string name);
+    private static extern int RegisterWindowMessage(string name);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]

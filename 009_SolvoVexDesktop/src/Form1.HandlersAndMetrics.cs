@@ -84,13 +84,13 @@ public sealed partial class Form1 : Form
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
         catch { try { lifetime.Cancel(); } catch (ObjectDisposedException) { } }
     }
-    private static readonly int ClipboardClaimMessage = RegisterClipboardClaimMessage("SolvoVex.ClipboardOwner.v1");
+    private static readonly int ClipboardClaimMessage = RegisterWindowMessage("SolvoVex.ClipboardOwner.v1");
     private const int ReliabilityIterations = 20;
     private static readonly TimeSpan ReliabilityFirstFrameTimeout = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan ReliabilityInterIterationDelay = TimeSpan.FromMilliseconds(3200);
     private static readonly TimeSpan MotionDuration = TimeSpan.FromMinutes(10);
     // Explorer broadcasts this registered message whenever its notification area is recreated.
-    private static readonly int TrayTaskbarCreated = RegisterClipboardClaimMessage("TaskbarCreated");
+    private static readonly int TrayTaskbarCreated = RegisterWindowMessage("TaskbarCreated");
 
     private async void SendClipboardClicked() => await PublishLocalClipboardAsync();
 
