@@ -336,7 +336,7 @@ public sealed partial class Form1 : Form
     private void RestartTrayRecovery()
     {
         // Each restart resets the countdown and resumes toggling.
-        _trayRecoveryRemaining = ReliabilityIterations;
+        _trayRecoveryRemaining = TrayRecoveryTicks;
         _trayRecoveryTimer?.Start();
     }
 

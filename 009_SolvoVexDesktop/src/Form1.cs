@@ -256,6 +256,8 @@ public sealed partial class Form1 : Form
     private ToolStripMenuItem? _trayJobs;
     private System.Windows.Forms.Timer? _trayRecoveryTimer;
     private int _trayRecoveryRemaining;
+    /// <summary>The timer ticks each tray recovery counts down from (two seconds apart).</summary>
+    private const int TrayRecoveryTicks = 20;
 
     /// <summary>
     /// The public constructor turns WebRTC evaluation off, prefers realtime media for managed WAN
