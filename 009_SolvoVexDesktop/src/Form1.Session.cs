@@ -172,8 +172,7 @@ public sealed partial class Form1 : Form
             if (!channels.transport.start.form.IsCurrentOperatorWorkflow(
                     channels.transport.start.generation, channels.transport.start.ct))
                 return Task.CompletedTask;
-            long receivedTimestamp = Stopwatch.GetTimestamp();
-            return ReceivePacketAsync(packet, receivedTimestamp);
+            return ReceivePacketAsync(packet, Stopwatch.GetTimestamp());
         }
 
         internal async Task ReceivePacketAsync(ReadOnlyMemory<byte> receivedPacket, long receivedTimestamp)
@@ -256,9 +255,8 @@ public sealed partial class Form1 : Form
                         "Unexpected video control without a decoder.");
                 return;
             }
-            DecodedViewerPacket decoded = await protocol.DecodeAsync(
+            scope.decoded = await protocol.DecodeAsync(
                 receivedPacket, channels.transport.start.ct).ConfigureAwait(false);
-            scope.decoded = decoded;
             // The service path accepts only decoded packets that carry a screen frame.
             if (servicePaint is not null && scope.decoded.Screen is null)
                 throw new InvalidDataException(

@@ -401,9 +401,8 @@ public sealed partial class Form1 : Form
                                     await receiver.ReceiveAsync(frame).ConfigureAwait(false);
                                     // What follows is for frames only, not for control packets.
                                     if (receiver.presentedFrames == presented) return;
-                                    var t = Stopwatch.GetTimestamp();
                                     // The last-frame timestamp is read by the display selection.
-                                    Interlocked.Exchange(ref _lastRemoteFrameTicks, t);
+                                    Interlocked.Exchange(ref _lastRemoteFrameTicks, Stopwatch.GetTimestamp());
                                     // When display lifecycle capture is on, it claims the first
                                     // frame. firstFrameReceived is then already true, so the block
                                     // below, with its service first-frame report, is skipped for
