@@ -127,7 +127,7 @@ public sealed partial class Form1 : Form
     private async Task OpenDeviceDirectoryAsync()
     {
         using var window = new DeviceDirectoryWindow(_brokerUrl, _allowUntrustedLanCertificate, canCopy: () => _operatorDataController is null);
-        if (window.ShowDialog(_fullscreenWindow ?? (IWin32Window)this) != DialogResult.OK || window.SelectedLocator is not { } locator || _operatorCancellation is not null)
+        if (window.ShowDialog(_fullscreenWindow ?? this) != DialogResult.OK || window.SelectedLocator is not { } locator || _operatorCancellation is not null)
             return;
         _operatorCode.Text = HostLocator.Format(locator);
         await StartOperatorAsync(false);

@@ -476,11 +476,11 @@ public sealed partial class Form1 : Form
 				ClientDiagnostics.Warning("control_input", "temporarily_blocked", ("reason", reason));
 				// Controls must be touched on the UI thread; BeginInvoke queues the update without
 				// waiting for it.
-				owner.BeginInvoke((Action)(() => owner._hostStatus.Text = result.BlockReason == InputBlockReason.SecureDesktop ? UiLanguage.Text("desktop.controlBlockedDesktop") : UiLanguage.Text("desktop.controlBlockedWindows")));
+				owner.BeginInvoke(() => owner._hostStatus.Text = result.BlockReason == InputBlockReason.SecureDesktop ? UiLanguage.Text("desktop.controlBlockedDesktop") : UiLanguage.Text("desktop.controlBlockedWindows"));
 			}
 			else if (result.Transition == InputApplicationTransition.Resumed) {
 				ClientDiagnostics.Event("control_input", "resumed");
-				owner.BeginInvoke((Action)ShowControlResumed);
+				owner.BeginInvoke(ShowControlResumed);
 			}
 		}
 	}

@@ -52,7 +52,7 @@ public sealed partial class Form1 : Form
             operatorData?.ClipboardAllowed == true) { TopMost = _fullscreenWindow?.TopMost == true };
 
         dialog.OnboardingStep = onboardingStep;
-        if (dialog.ShowDialog(_fullscreenWindow ?? (IWin32Window)this) != DialogResult.OK)
+        if (dialog.ShowDialog(_fullscreenWindow ?? this) != DialogResult.OK)
             return;
 
         // Any change to enablement, the fixed locator, the password or a reset counts as an

@@ -344,7 +344,7 @@ internal static class Program
                 if (request.Command == HostProcessCommand.Exit ||
                     request.Command == HostProcessCommand.MigrationExit && form.MigrationExitPrepared ||
                     request.Command == HostProcessCommand.UpdateExit && form.UpdateExitPrepared)
-                    form.BeginInvoke((Action)Exit);
+                    form.BeginInvoke(Exit);
             });
             // The window is never shown, so its Shown start does not run: the start is asked for
             // as the viewer asks for it.
