@@ -13,11 +13,8 @@ using SolvoVex.Video.Jrs5Provider;
 using SolvoVex.Video.ProviderLoading;
 using Vortice.Direct3D11;
 using DrawingBitmap = System.Drawing.Bitmap;
-using DrawingButton = System.Windows.Forms.Button;
-using DrawingClipboard = System.Windows.Forms.Clipboard;
 using DrawingColor = System.Drawing.Color;
 using DrawingFont = System.Drawing.Font;
-using DrawingKeys = System.Windows.Forms.Keys;
 using DrawingGraphics = System.Drawing.Graphics;
 using DrawingGraphicsUnit = System.Drawing.GraphicsUnit;
 using DrawingImage = System.Drawing.Image;
@@ -27,9 +24,6 @@ using DrawingSize = System.Drawing.Size;
 using DrawingStringFormat = System.Drawing.StringFormat;
 using DrawingSystemFonts = System.Drawing.SystemFonts;
 using DrawingSystemIcons = System.Drawing.SystemIcons;
-using DrawingLabel = System.Windows.Forms.Label;
-using DrawingKeyEventHandler = System.Windows.Forms.KeyEventHandler;
-using DrawingMouseEventHandler = System.Windows.Forms.MouseEventHandler;
 
 namespace SolvoVex.Desktop;
 
