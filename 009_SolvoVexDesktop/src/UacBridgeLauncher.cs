@@ -26,9 +26,9 @@ internal static class UacBridgeLauncher
             try
             {
                 // The caller is checked as on the provisioning pipe, and again with every packet.
-                var (process, session, Client) = DotNetPrelogonProvisioning.Caller(pipe, image, trust);
+                var (process, session, client) = DotNetPrelogonProvisioning.Caller(pipe, image, trust);
                 using var handle = process;
-                await RelayAsync(pipe, session, policy, Client, async (hello, permitted, token) =>
+                await RelayAsync(pipe, session, policy, client, async (hello, permitted, token) =>
                 {
                     var agent = await DotNetDesktopBridgeAgentProcess.LaunchAsync(image, session, hello, permitted, token).ConfigureAwait(false);
                     return (agent.Pipe, agent);

@@ -114,8 +114,8 @@ public partial class ExtendedWindow : Window
     TunnelPreference ReadTunnel()
     {
         // Non-numeric port text throws here, and Run turns that into a status message.
-        if(!int.TryParse(LocalPort.Text,out var l)||!int.TryParse(RemotePort.Text,out var r)) throw new InvalidDataException(UiLanguage.Text("extended.invalidPorts"));
-        return new(){Target=TunnelTarget.Text,Automatic=Automatic.IsChecked==true,LocalPort=l,RemotePort=r};
+        if(!int.TryParse(LocalPort.Text,out var localPort)||!int.TryParse(RemotePort.Text,out var remotePort)) throw new InvalidDataException(UiLanguage.Text("extended.invalidPorts"));
+        return new(){Target=TunnelTarget.Text,Automatic=Automatic.IsChecked==true,LocalPort=localPort,RemotePort=remotePort};
     }
     async void SaveTunnel(object sender, RoutedEventArgs e) => await Run(() =>{_service.SaveTunnel(ReadTunnel());SetStatus(() => UiLanguage.Text("extended.tunnelSaved"));return Task.CompletedTask;});
     /// <summary>
