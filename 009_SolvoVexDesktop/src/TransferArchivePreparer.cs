@@ -193,9 +193,8 @@ internal static class TransferArchivePreparer
 
     internal static async Task<PreparedTransferBatch> PrepareBatchAsync(string sourcePath, long targetPartBytes, CancellationToken ct)
     {
-        long minimumBytes = 1L;
         // A part target must be between 1 byte and 100 GiB.
-        if (targetPartBytes < minimumBytes || targetPartBytes > MaxTransferBytes)
+        if (targetPartBytes < 1 || targetPartBytes > MaxTransferBytes)
             throw new ArgumentOutOfRangeException(nameof(targetPartBytes));
         var fullPath = Path.GetFullPath(sourcePath);
         return await MappedDriveAccess.Run(fullPath, () => PrepareBatchCoreAsync(fullPath, targetPartBytes, ct)).ConfigureAwait(false);

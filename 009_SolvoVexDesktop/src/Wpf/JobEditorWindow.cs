@@ -124,7 +124,7 @@ public partial class JobEditorWindow : Window {
            || !int.TryParse(MaxRetries.Text,out var retries)) throw new InvalidDataException(UiLanguage.Text("extended.invalidRetries"));
         // The target and source lists are copied, so later edits in the window do not change the
         // job that was built here.
-        var job=_job with {
+        return _job with {
             Name=JobName.Text.Trim(), Category=Category.Text.Trim(),
             Targets=[.._targets], Sources=[.._sources], Destination=Destination.Text,
             StartUtc=Immediately.IsChecked==true?DateTimeOffset.Now:ReadTime(StartTime.Text),
@@ -132,7 +132,6 @@ public partial class JobEditorWindow : Window {
             RetryMinutes=minutes, MaxRetries=retries,
             Conflict=(FileConflictPolicy)(byte)Conflict.SelectedIndex
         };
-        return job;
     }
 
     private async void SaveDraft(object sender, RoutedEventArgs e) => await Run(() => {
