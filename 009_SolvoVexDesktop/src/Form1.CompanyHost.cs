@@ -28,8 +28,8 @@ public sealed partial class Form1 : Form
         }
 
         using BrokerApiClient broker = new BrokerApiClient(_brokerUrl, _allowUntrustedLanCertificate);
-        PersistentDeviceRegistrationChallengeResponse result = await broker.CreatePersistentDeviceRegistrationChallengeAsync(company.Locator, ct).ConfigureAwait(continueOnCapturedContext: false);
-        PersistentDeviceLeaseProof registration = _persistentDeviceIdentityStore.CreateLeaseProof(identity, company.Locator, result);
+        PersistentDeviceRegistrationChallengeResponse challenge = await broker.CreatePersistentDeviceRegistrationChallengeAsync(company.Locator, ct).ConfigureAwait(continueOnCapturedContext: false);
+        PersistentDeviceLeaseProof registration = _persistentDeviceIdentityStore.CreateLeaseProof(identity, company.Locator, challenge);
         // A removal sends an empty directory entry flagged ReadKeyRemoved, while enroll and update
         // send the captured profile with ReadKeyHash cleared.
         ManagedHostRequest managedHostRequest = new ManagedHostRequest(company.Id, operation, registration, operation != "remove" ? DeviceDirectoryPublisher.Capture(profile) with { ReadKeyHash = null } : new DeviceDirectoryUpdate("", "", "", Array.Empty<string>(), null, Remove: true), "");

@@ -255,10 +255,10 @@ internal static class Program
         if (DotNetPrelogonStartup.TryRun(args, out int exitCode) ||
             ClientMigrationCoordinator.TryHandleStartup(args, out exitCode)) return exitCode;
         // A Quick Support package is checked with "--quick-support" beside the probe's switch.
-        var mode = args.Where(argument => !string.Equals(argument, "--quick-support", StringComparison.OrdinalIgnoreCase)).ToArray();
-        if (mode.FirstOrDefault() == PackageSmokeProbe.Argument) return PackageSmokeProbe.Run(mode[1..]);
+        var probeArguments = args.Where(argument => !string.Equals(argument, "--quick-support", StringComparison.OrdinalIgnoreCase)).ToArray();
+        if (probeArguments.FirstOrDefault() == PackageSmokeProbe.Argument) return PackageSmokeProbe.Run(probeArguments[1..]);
         if (DesktopUpdateControl.TryHandleStartup(args, out exitCode)) return exitCode;
-        if (mode.FirstOrDefault() == WebRtcSmokeTestArgument) return WebRtcRuntimeSmokeProbe.Run(mode[1..]);
+        if (probeArguments.FirstOrDefault() == WebRtcSmokeTestArgument) return WebRtcRuntimeSmokeProbe.Run(probeArguments[1..]);
 
         var settings = QuickSupportRuntime.Enabled ? new ClientSettings(QuickSupportRuntime.DefaultBrokerUrl, false) : ClientSettings.Load();
         StartupOptions options;
