@@ -436,10 +436,10 @@ public sealed partial class Form1
         if (virtualKey is <= 0 or >= 255)
             return false;
 
-        // 0x7A is F11. It toggles fullscreen locally and is never sent to the host. Both down and
+        // F11 toggles fullscreen locally and is never sent to the host. Both down and
         // up return true, so the key-up cannot reach the host either. The toggle goes through
         // BeginInvoke so it runs after this message is handled.
-        if (virtualKey == 0x7A && _fullscreen.Enabled)
+        if (virtualKey == (int)Keys.F11 && _fullscreen.Enabled)
         {
             if (isKeyDown)
                 BeginInvoke(new Action(ToggleFullscreen));
@@ -447,7 +447,7 @@ public sealed partial class Form1
         }
         // F10 is swallowed on key-up too, and also while fullscreen, when the zoom switch is
         // skipped. That keeps a lone F10 press or release from ever reaching the host.
-        if ((_wpfViewer is not null || _fullscreenWindow is { IsDisposed: false }) && virtualKey == 0x79)
+        if ((_wpfViewer is not null || _fullscreenWindow is { IsDisposed: false }) && virtualKey == (int)Keys.F10)
         {
             if (isKeyDown && !_viewerWindowIsFullscreen && _fullscreenViewer is { IsDisposed: false } viewer)
                 BeginInvoke(() =>

@@ -157,10 +157,10 @@ public sealed partial class Form1 : Form
         networkSearchButton.Click += async (_, _) => await ShowSolvoVexNetworkSearchAsync();
 
         Button altTabButton = ViewerToolbarButton("\uE7C9", UiLanguage.Text("viewer.altTabTip"), toolTip);
-        altTabButton.Click += (_, _) => SendRemoteShortcut(new[] { 18, 9 });
+        altTabButton.Click += (_, _) => SendRemoteShortcut(new[] { (int)Keys.Menu, (int)Keys.Tab });
 
         Button ctrlEscButton = ViewerToolbarButton("\uE782", UiLanguage.Text("viewer.ctrlEscTip"), toolTip);
-        ctrlEscButton.Click += (_, _) => SendRemoteShortcut(new[] { 17, 27 });
+        ctrlEscButton.Click += (_, _) => SendRemoteShortcut(new[] { (int)Keys.ControlKey, (int)Keys.Escape });
 
         Button secureAttentionButton = ViewerToolbarButton("\uE7BA", UiLanguage.Text("viewer.sasTip"), toolTip);
         secureAttentionButton.Name = "ViewerSecureAttentionButton";

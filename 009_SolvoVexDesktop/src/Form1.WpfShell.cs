@@ -538,8 +538,8 @@ public sealed partial class Form1 : Form
         var toolTip = new ToolTip();
         var recordingButton = new Button();
         var hostRecordingButton = new Button();
-        // The shortcut codes are Windows virtual keys: 0x12/0x09 is Alt+Tab and 0x11/0x1B is
-        // Ctrl+Esc. Host-dependent actions are disabled during a viewer transition.
+        // The shortcuts are sent as Windows virtual keys (Alt+Tab and Ctrl+Esc). Host-dependent
+        // actions are disabled during a viewer transition.
         var actions = new[]
         {
             new ViewerAction("\uE7F4", SolvoVex.Localization.UiLanguage.Text("viewer.selectDisplay"), UiCommand.From(ShowRemoteDisplays, () => _displaySelection is { Pending: false, Displays.Length: > 1 })),
@@ -547,8 +547,8 @@ public sealed partial class Form1 : Form
             Action("\uE946", "viewer.hostInfoTip", ShowRemoteHostInformationAsync, () => !_viewerTransition && _operatorDataController?.RemoteHostToolsSupported == true),
             Action("\uE721", "viewer.networkSearchTip", ShowSolvoVexNetworkSearchAsync, () => !_viewerTransition && _operatorDataController?.RemoteHostToolsSupported == true),
             Action("\uE740", "viewer.fullscreenTip", ToggleFullscreen, null),
-            Action("\uE7C9", "viewer.altTabTip", () => SendRemoteShortcut(0x12, 0x09), () => _inputTransmitter is not null),
-            Action("\uE782", "viewer.ctrlEscTip", () => SendRemoteShortcut(0x11, 0x1B), () => _inputTransmitter is not null),
+            Action("\uE7C9", "viewer.altTabTip", () => SendRemoteShortcut((int)Keys.Menu, (int)Keys.Tab), () => _inputTransmitter is not null),
+            Action("\uE782", "viewer.ctrlEscTip", () => SendRemoteShortcut((int)Keys.ControlKey, (int)Keys.Escape), () => _inputTransmitter is not null),
             Action("\uE7BA", "viewer.sasTip", RequestSecureAttention, null),
             Action("\uE722", "viewer.screenshotViewerTip", SaveViewerScreenshot, null),
             Action("\uE8CE", "viewer.screenshotHostTip", SaveHostScreenshotAsync, () => !_viewerTransition && _operatorDataController is not null),
