@@ -405,7 +405,7 @@ internal sealed class QuickSupportIdentity : IDisposable
     private RSA? _key = RSA.Create(2048);
     private UnattendedPasswordVerifier? _verifier;
     internal string Password { get; private set; } =
-        UnattendedAccessCrypto.CreateRandomPassword(18);
+        UnattendedAccessCrypto.CreateRandomPassword(UnattendedAccessCrypto.DefaultGeneratedPasswordLength);
     internal string PublicKeySpki { get; }
     internal string Fingerprint { get; }
 

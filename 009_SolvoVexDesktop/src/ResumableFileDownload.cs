@@ -121,7 +121,7 @@ internal sealed class ResumableFileDownload
                 while (position < snapshot.Length)
                 {
                     ct.ThrowIfCancellationRequested();
-                    var count = (int)Math.Min(64 * 1024, snapshot.Length - position);
+                    var count = (int)Math.Min(FileRanges.MaximumRangeBytes, snapshot.Length - position);
                     var response = await read(new(snapshot.SnapshotId, position, count), ct)
                         .ConfigureAwait(false);
                     ct.ThrowIfCancellationRequested();

@@ -26,7 +26,7 @@ internal sealed class ScreenRegionEncoder : IDisposable
     private long _useSequence;
     private long _cachedPixels;
     // The JRS4 response limit rejects rather than silently resizing oversized visual regions.
-    private readonly BoundedPooledStream _stream = new(4 * 1024 * 1024);
+    private readonly BoundedPooledStream _stream = new(ScreenPacket.MaxRegionPayloadBytes);
     /// <summary>
     /// Single throws at construction if the system exposes no JPEG encoder, or more than one.
     /// </summary>
@@ -101,7 +101,7 @@ internal sealed class ScreenRegionEncoder : IDisposable
             throw new InvalidDataException("Ein codierter Bildschirmbereich überschreitet das Transportlimit.", exception);
         }
         // Also rejects an empty result from an encoder that wrote nothing without throwing.
-        if (_stream.LimitExceeded || _stream.Length is <= 0 or > 4 * 1024 * 1024)
+        if (_stream.LimitExceeded || _stream.Length is <= 0 or > ScreenPacket.MaxRegionPayloadBytes)
             throw new InvalidDataException("Ein codierter Bildschirmbereich überschreitet das Transportlimit.");
 
         // codec is JPEG here if the fallback ran. ToExactArray copies, so the returned payload

@@ -20,11 +20,11 @@ internal static class TransferArchivePreparer
     /// 100 GiB limit for a single file and for every archive produced.
     /// </summary>
     private const long MaxTransferBytes = 107_374_182_400L;
-    private const int MaxSelectionEntries = 4096;
+    private const int MaxSelectionEntries = FileSelection.MaxEntries;
     /// <summary>
     /// 256 MiB of uncompressed file content for a multi-item selection.
     /// </summary>
-    private const long MaxSelectionBytes = 268_435_456L;
+    private const long MaxSelectionBytes = FileSelection.MaxExpandedBytes;
     /// <summary>
     /// Reparse points are skipped so recursion never follows links or junctions. Inaccessible
     /// entries throw instead of being silently left out of the archive.
@@ -111,7 +111,7 @@ internal static class TransferArchivePreparer
                 return null;
             var source = sources[index];
             // Every selected item is nested under one common top folder in the archive.
-            var root = $"SolvoVexSelection/{roots[index]}";
+            var root = $"{FileSelection.ArchiveRoot}/{roots[index]}";
             if (!MappedDriveAccess.Run(source, () =>
             {
                 FileReceiveCommit.CheckAncestors(source);
@@ -180,7 +180,7 @@ internal static class TransferArchivePreparer
             }
             await output.FlushAsync(ct).ConfigureAwait(false);
             // The reported length is the uncompressed file total, not the archive size.
-            return new PreparedTransfer(archivePath, "SolvoVexSelection.zip", true, "SolvoVexSelection", total, true);
+            return new PreparedTransfer(archivePath, FileSelection.ArchiveRoot + ".zip", true, FileSelection.ArchiveRoot, total, true);
         }
         catch
         {

@@ -207,7 +207,7 @@ public partial class JobEditorWindow : Window {
 
     private async void SetCredential(object sender, RoutedEventArgs e) => await Run(async () => {
         if(Targets.SelectedItem is not DistributionTarget target) throw new InvalidDataException(UiLanguage.Text("extended.selectRecipient"));
-        var field=new InputField(UiLanguage.Text("extended.hostPassword"),"",true,false,128);
+        var field=new InputField(UiLanguage.Text("extended.hostPassword"),"",true,false,UnattendedAccessCrypto.MaximumPasswordLength);
         try {
             var dialog=new InputDialog(UiLanguage.Text("extended.saveAccess"),
                 UiLanguage.Text("extended.accessHelp"),UiLanguage.Text("extended.checkSave"),
