@@ -465,9 +465,9 @@ public sealed partial class Form1 : Form
 			var started = Stopwatch.GetTimestamp();
 			var result = inputGate.Apply(controlEvent);
 			// Click and release diagnostics are each capped at 64 entries per instance.
-			if (InteractionDiagnostics.IsClick(controlEvent) && ++diagnosticClicks <= 64)
+			if (InteractionDiagnostics.IsClick(controlEvent) && ++diagnosticClicks <= InteractionDiagnostics.MaxClicks)
 				InteractionDiagnostics.Write("host_click_applied", ("control_sequence", controlEvent.Sequence), ("applied", result.Applied), ("apply_ms", Stopwatch.GetElapsedTime(started).TotalMilliseconds), ("blocked", result.BlockReason?.ToString() ?? "none"));
-			if (InteractionDiagnostics.IsRelease(controlEvent) && ++diagnosticReleases <= 64)
+			if (InteractionDiagnostics.IsRelease(controlEvent) && ++diagnosticReleases <= InteractionDiagnostics.MaxClicks)
 				InteractionDiagnostics.Write("host_button_release_applied", ("control_sequence", controlEvent.Sequence), ("applied", result.Applied), ("apply_ms", Stopwatch.GetElapsedTime(started).TotalMilliseconds), ("blocked", result.BlockReason?.ToString() ?? "none"));
 			// Reported once, for the first applied event only.
 			if (result.Applied && Interlocked.Exchange(ref appliedInputReported, 1) == 0) ClientDiagnostics.Event("control_input", "first_applied", ("kind", controlEvent.Kind));
