@@ -387,7 +387,7 @@ public sealed partial class Form1 : Form
 			if (ViewVideoControlPacket.TryDecode(packet.Span, out var feedback) &&
 				feedback is not null &&
 				feedback.Kind == ViewVideoControlKind.RecoveryRequest &&
-				string.Equals(feedback.CodecId, "jrs4", StringComparison.Ordinal)) {
+				string.Equals(feedback.CodecId, ScreenPacket.ContractVersion, StringComparison.Ordinal)) {
 				// The recovery flag is set whether or not a video session exists to forward to.
 				Interlocked.Exchange(ref ForceJrs4Recovery, 1);
 				if (RoyaltyFreeVideo is not null)

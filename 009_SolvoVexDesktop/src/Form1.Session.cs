@@ -73,7 +73,7 @@ public sealed partial class Form1 : Form
             // Math.Max clamps a negative sequence to 0, so the checked ulong cast cannot overflow.
             // For example, -5 is sent as 0 and 42 is sent as 42.
             var request = new ViewVideoControlPacket(ViewVideoControlKind.KeyframeRequest, 1, checked(
-                (ulong)Math.Max(0L, lastSequence)), "jrs4", "", ViewVideoRecoveryReason.SequenceGap);
+                (ulong)Math.Max(0L, lastSequence)), ScreenPacket.ContractVersion, "", ViewVideoRecoveryReason.SequenceGap);
             await socket.SendFrameAsync(request.Encode(), token).ConfigureAwait(false);
             ClientDiagnostics.Warning("wan_adaptive", "jrs4_recovery_sent",
                 ("last_sequence", lastSequence));
@@ -247,7 +247,7 @@ public sealed partial class Form1 : Form
                 {
                     await channels.transport.socket.SendFrameAsync(new ViewVideoControlPacket(
                         ViewVideoControlKind.KeyframeRequest, jrs5Control.Epoch,
-                        0, "jrs4", "", ViewVideoRecoveryReason.DecoderReset).Encode(),
+                        0, ScreenPacket.ContractVersion, "", ViewVideoRecoveryReason.DecoderReset).Encode(),
                         channels.transport.start.ct).ConfigureAwait(false);
                 }
                 else if (jrs5Control.Kind != ViewVideoControlKind.Migration)

@@ -121,7 +121,7 @@ public sealed partial class Form1 : Form
     /// A factory field, so the listener creation can be replaced. The nullable result means the
     /// direct listener on port 52755 may not be available.
     /// </summary>
-    private Func<DirectHostListener?> _createDirectHostListener = () => DirectHostListener.TryStart(52755);
+    private Func<DirectHostListener?> _createDirectHostListener = () => DirectHostListener.TryStart(DirectProtocol.DefaultPort);
     private string _viewerTransportText = SolvoVex.Localization.UiLanguage.Text("desktop.transportBuilding");
     private string _viewerTransportDetails = SolvoVex.Localization.UiLanguage.Text("desktop.transportNegotiating");
     private string _viewerTransportMode = "unknown";
