@@ -109,7 +109,7 @@ public sealed partial class Form1 : Form
         public SolvoVex.Client.Core.ViewerProtocolSession protocol = null!;
         public SolvoVex.Client.Core.PipelineLatencyDiagnostics providerLatencyDiagnostics = null!;
         public bool firstFrameReceived;
-        public System.Threading.CancellationTokenSource firstFrameTimeout = null!;
+        public System.Threading.CancellationTokenSource receiveLifetime = null!;
         public SolvoVex.Client.Core.PipelineLatencyDiagnostics viewerLatencyDiagnostics = null!;
         public long nextWanViewerDiagnosticAt;
         public Form1.ViewChannelScope channels = null!;

@@ -296,13 +296,13 @@ public sealed partial class Form1 : Form
                             ? new VideoEvaluationProcessSampler() : null;
                         // This token bounds the receive loop when there is no service paint
                         // session. The service session uses its own token instead.
-                        using var firstFrameTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                        using var receiveLifetime = CancellationTokenSource.CreateLinkedTokenSource(ct);
                         var firstFrameReceived = false;
                         // Only service and bridge sessions need presentation confirmation and
                         // handoff tracking.
                         var servicePaint = serviceSession || secureDesktopBridge
                             ? new ServiceViewerPaintSession(this, transmitter,
-                                viewer.SendFrameAsync, firstFrameTimeout.Token)
+                                viewer.SendFrameAsync, receiveLifetime.Token)
                             : null;
                         try
                         {
@@ -376,7 +376,7 @@ public sealed partial class Form1 : Form
                                     servicePaint = servicePaint, sasViewer = sasViewer!, protocol = protocol,
                                     providerLatencyDiagnostics = providerLatencyDiagnostics,
                                     viewerLatencyDiagnostics = viewerLatencyDiagnostics,
-                                    firstFrameTimeout = firstFrameTimeout,
+                                    receiveLifetime = receiveLifetime,
                                     nextWanViewerDiagnosticAt = nextWanViewerDiagnosticAt,
                                     channels = new ViewChannelScope
                                     {
@@ -415,7 +415,7 @@ public sealed partial class Form1 : Form
                                         servicePaint?.ReportFirstFrame();
                                         Interlocked.Exchange(ref _copyAvailabilityReported, 0);
                                     }
-                                }, servicePaint?.Token ?? firstFrameTimeout.Token);
+                                }, servicePaint?.Token ?? receiveLifetime.Token);
                                 // An authenticated close by the peer without a handoff request
                                 // means recovery must not reconnect.
                                 if (viewer.AuthenticatedPeerClose
