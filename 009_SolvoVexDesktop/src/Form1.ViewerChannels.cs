@@ -19,11 +19,11 @@ public sealed partial class Form1 : Form
         bool displaySwitch, bool secureAttention, bool jrs5Video, bool serviceSession, Action? userSessionHandoff,
         ManagedTransportAuthenticationContext? authentication, bool secureDesktopBridge, SessionAuthority? authority,
         bool screenSettings, bool jrs5Resize)
-        => CaptureAndConnectOperatorAsync(generation, lease, broker, sessionId, grant, directTransport, capabilities,
+        => ConnectViewerChannelsAsync(generation, lease, broker, sessionId, grant, directTransport, capabilities,
             serviceSession, secureDesktopBridge, authentication, authority, jrs5Video, displaySwitch, screenSettings,
             jrs5Resize, secureAttention, userSessionHandoff, ct);
 
-    private async Task CaptureAndConnectOperatorAsync(long generation, LeaseCredentials lease,
+    private async Task ConnectViewerChannelsAsync(long generation, LeaseCredentials lease,
         BrokerApiClient broker, string sessionId, string grant,
         DirectTransportSession? directTransport, RemoteCapability capabilities,
         bool serviceSession, bool secureDesktopBridge, ManagedTransportAuthenticationContext? authentication,
