@@ -603,7 +603,7 @@ public sealed partial class Form1
         // Input is dropped here, not buffered. Nothing typed or clicked during a transition is
         // replayed later.
         if (_viewerTransition || _displaySelection?.Pending == true)
-            return; // 畫面切換/連線遷移期間移除所有輸入流量。
+            return; // All input is dropped during a display switch or connection migration.
         // The transmitter is read into a local once, so a field cleared during the call cannot be
         // dereferenced as null.
         var transmitter = _inputTransmitter;
