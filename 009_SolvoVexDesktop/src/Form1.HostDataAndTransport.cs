@@ -261,16 +261,16 @@ public sealed partial class Form1 : WinForms.Form
             _controlStop.Visible = _dataStop.Visible = _hostStop.Visible = false;
             // The auxiliary tasks are snapshotted, so later additions to the dictionary are not
             // waited on by this cleanup.
-            var asynchronous = new List<Task>(_auxiliaryTasks.Values);
-            if (leaseRenewal is not null) asynchronous.Add(leaseRenewal);
-            if (directoryPublisher is not null) asynchronous.Add(directoryPublisher);
-            if (workflow is not null) asynchronous.Add(workflow);
+            var cleanup = new List<Task>(_auxiliaryTasks.Values);
+            if (leaseRenewal is not null) cleanup.Add(leaseRenewal);
+            if (directoryPublisher is not null) cleanup.Add(directoryPublisher);
+            if (workflow is not null) cleanup.Add(workflow);
             // The broker calls need both the broker and its lease. The session is stopped only
             // when one exists, within 750 ms. The lease release gets its own 1500 ms and runs even
             // if the stop failed or timed out.
             if (broker is not null && brokerLease is not null)
             {
-                asynchronous.Add(Task.Run(async () =>
+                cleanup.Add(Task.Run(async () =>
                 {
                     using var stopTimeout = new CancellationTokenSource(TimeSpan.FromMilliseconds(750));
                     if (session is not null)
@@ -290,16 +290,16 @@ public sealed partial class Form1 : WinForms.Form
                     catch { }
                 }));
             }
-            if (controller is not null) asynchronous.Add(controller.DisposeAsync().AsTask());
-            if (webRtc is not null) asynchronous.Add(webRtc.DisposeAsync().AsTask());
-            if (managedWan is not null) asynchronous.Add(managedWan.DisposeAsync().AsTask());
-            if (directListener is not null) asynchronous.Add(directListener.DisposeAsync().AsTask());
+            if (controller is not null) cleanup.Add(controller.DisposeAsync().AsTask());
+            if (webRtc is not null) cleanup.Add(webRtc.DisposeAsync().AsTask());
+            if (managedWan is not null) cleanup.Add(managedWan.DisposeAsync().AsTask());
+            if (directListener is not null) cleanup.Add(directListener.DisposeAsync().AsTask());
             // Chained onto the previous pending cleanup so earlier cleanups stay observed. The
             // method itself returns synchronously, and teardown continues detached.
             _pendingHostCleanup = Task.WhenAll(
                 _pendingHostCleanup,
                 FinishDetachedHostCleanupAsync(
-                    asynchronous,
+                    cleanup,
                     cancellation,
                     broker,
                     lease));
