@@ -16,6 +16,7 @@ sealed class ClipboardFileSession : IDisposable
     private readonly CancellationToken _token;
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _readGate = new(1, 1);
+    private readonly SemaphoreSlim _serveGate = new(1, 1);
     private readonly SemaphoreSlim _bufferReadGate = new(1, 1);
     private readonly object _bufferSync = new();
     private readonly ConcurrentDictionary<Guid, TaskCompletionSource<ClipboardFileData>> _pending = new();
@@ -215,7 +216,7 @@ sealed class ClipboardFileSession : IDisposable
                 || !finalPath.ToString().Equals(@"\\?\" + sourcePath, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("Local clipboard source changed.");
             byte[] bytes = new byte[request.Count]; file.Seek(request.Offset, SeekOrigin.Begin);
-            await _readGate.WaitAsync(_token).ConfigureAwait(false);
+            await _serveGate.WaitAsync(_token).ConfigureAwait(false);
             try
             {
                 // ReadAsync may return fewer bytes than asked for. A zero return before count
@@ -227,7 +228,7 @@ sealed class ClipboardFileSession : IDisposable
                     have += n;
                 }
             }
-            finally { _readGate.Release(); }
+            finally { _serveGate.Release(); }
             await _send(DataMessageKind.ClipboardFileData, packet.Id, new ClipboardFileData(request.OfferId, request.Index, request.Offset, bytes, SHA256.HashData(bytes), false), _token).ConfigureAwait(false);
         }
         catch
