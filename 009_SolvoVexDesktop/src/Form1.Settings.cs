@@ -62,7 +62,8 @@ public sealed partial class Form1 : Form
                                   StringComparison.Ordinal) ||
                               dialog.NewUnattendedPassword is not null ||
                               dialog.ResetDeviceIdentity;
-        // Only a host that was already running is stopped here and started again at the end.
+        // Only a host that was already running is stopped here and started again at the end, or
+        // when a later step fails.
         var startRestartedHost = identityChanged && _hostCancellation is not null;
         // In split-viewer mode the separate host process is prepared instead; a null result
         // abandons everything before any setting is saved.
@@ -92,6 +93,8 @@ public sealed partial class Form1 : Form
         {
             DesktopMessageBox.Show(this, exception.Message, UiLanguage.Text("mediaSettings.title"),
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (startRestartedHost)
+                await StartHostAsync();
             return;
         }
         if (!string.Equals(UiLanguage.CurrentCode, dialog.LanguageCode, StringComparison.Ordinal))
@@ -176,6 +179,8 @@ public sealed partial class Form1 : Form
         {
             DesktopMessageBox.Show(this, exception.Message, UiLanguage.Text("mediaSettings.title"),
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (startRestartedHost)
+                await StartHostAsync();
         }
     }
 }
