@@ -160,6 +160,10 @@ public sealed class RoyaltyFreeVideoHostSession : IAsyncDisposable
                 _orchestrator.ObserveHealth(_candidate, _epoch, new VideoProviderHealthReport(VideoProviderHealth.Healthy, "product_gate_healthy"));
                 _orchestrator.ObserveTransport(_candidate, _epoch, success: true);
                 return;
+            case ViewVideoControlKind.RecoveryRequest when jrs5 && control.RecoveryReason == ViewVideoRecoveryReason.CapabilityChanged:
+                // The viewer shows JRS5 now.
+                if (_orchestrator.ConfirmDisplay(_epoch) == VideoCommandResult.Applied) Volatile.Write(ref _visible, 1);
+                return;
             case ViewVideoControlKind.RecoveryRequest when jrs5:
                 // A lost or refused unit: the next frame is a recovery frame.
                 await _encoderGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -174,12 +178,6 @@ public sealed class RoyaltyFreeVideoHostSession : IAsyncDisposable
                 }
                 return;
             case ViewVideoControlKind.RecoveryRequest when string.Equals(control.CodecId, ScreenPacket.ContractVersion, StringComparison.Ordinal):
-                if (control.RecoveryReason == ViewVideoRecoveryReason.CapabilityChanged)
-                {
-                    // The viewer shows JRS5 now.
-                    if (_orchestrator.ConfirmDisplay(_epoch) == VideoCommandResult.Applied) Volatile.Write(ref _visible, 1);
-                    return;
-                }
                 // The viewer fell back to JRS4 and waits for its key frame.
                 MarkFailed();
                 ClientDiagnostics.Warning("jrs5_host", "viewer_fallback", ("reason", control.RecoveryReason));

@@ -337,8 +337,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
             _epoch,
             new VideoProviderHealthReport(VideoProviderHealth.Healthy, "decoded_healthy"));
         // On the first confirmed display, the shown size is recorded and a CapabilityChanged
-        // request is sent under the screen contract version, with the sequence of the displayed
-        // unit.
+        // request is sent under the JRS5 codec id, with the sequence of the displayed unit.
         if (_orchestrator.ReadyToDisplay(_candidate!, _epoch)
             && _orchestrator.ConfirmDisplay(_epoch)== VideoCommandResult.Applied)
         {
@@ -349,7 +348,7 @@ public sealed partial class RoyaltyFreeVideoViewerSession : IAsyncDisposable
                         _epoch,
                         accessUnit.Sequence,
                         VideoRecoveryReason.CapabilityChanged),
-                    ScreenPacket.ContractVersion,
+                    Jrs5VideoCodecProvider.CodecId.Value,
                     cancellationToken)
                 .ConfigureAwait(false);
         }

@@ -107,6 +107,10 @@ public sealed class ClientCoreViewerTests
         Assert.Equal(ViewerPacketKind.Video, decoded.Kind);
         Assert.Equal(Dimensions, decoded.Surface!.Dimensions);
         Assert.True(viewer.Video.EvaluationSucceeded);
+        // The host is told under the JRS5 codec id, not as a JRS4 recovery request.
+        var shown = viewer.Sent[^1];
+        Assert.Equal((ViewVideoControlKind.RecoveryRequest, Jrs5VideoCodecProvider.CodecId.Value, ViewVideoRecoveryReason.CapabilityChanged),
+            (shown.Kind, shown.CodecId, shown.RecoveryReason));
         // JRS5 is now visible: JRS4 frames are no longer presented.
         Assert.False(viewer.Protocol.ShouldPresent(Screen(ScreenPacketKind.KeyFrame)));
     }
